@@ -1,0 +1,4 @@
+/// <summary>
+/// Neutral is the default value, as zero.
+/// </summary>
+public enum ToyVisitorEmotion { Neutral, Curious, Pleased, Displeased }
