@@ -10,7 +10,7 @@ public static class ArtOrderOptions {
   /// </summary>
   public static bool CanUseArrival(
     ExhibitionState state, ArtworkArrival arrival) =>
-    arrival == ArtworkArrival.Crate ||
+    arrival == ArtworkArrival.Tumble ||
     arrival == ArtworkArrival.Van &&
       GalleryProgression.Has(state, "arrival_van") ||
     arrival == ArtworkArrival.Float &&

@@ -183,7 +183,7 @@ public sealed class ArtParcelTool : MonoBehaviour
         DorsatorHints.Hide("parcel");
     }
 
-    internal void TickPointer(bool held, bool pressed, bool damageModifier, float delta)
+    internal void TickPointer(bool held, bool pressed, bool damageModifier, float delta = 0f)
     {
         var cam = Camera.main;
         if (Blocked(cam))
@@ -324,7 +324,7 @@ public sealed class ArtParcelTool : MonoBehaviour
             else if (equipped && targetKind == ArtKnifeTarget.Artwork)
             {
                 // A card without an ArtParcel gets one restored before it is cut.
-                var parcel = card.GetComponent<ArtParcel>() ?? ArtParcel.Restore(card, 0, 0);
+                var parcel = card.GetComponent<ArtParcel>() ?? ArtParcel.Restore(card, 0, 0, null);
                 // Cuts only join consecutive points on the same parcel less than maximumStrokeGap
                 // apart. The first point only sets the start.
                 if (lastArt == parcel && Vector3.Distance(lastPoint, hit.point) < ArtParcelConfig.Physics.maximumStrokeGap

@@ -379,8 +379,7 @@ public sealed class ArtWorldRuntimeHarness
                     (i < 2 ? -1 : 1) * (receiving.width / 2f - 0.01f),
                     i % 2 == 0 ? receiving.height - .01f : .01f,
                     -receiving.depth / 2f + .01f);
-                // save:false keeps these boundary cards out of saved positions.
-                spawner.SpawnImportedCards(new List<ArtworkRecord> { record }, deliveryPoint, 0, 0, false, 2, false, save:false);
+                spawner.SpawnImportedCards(new List<ArtworkRecord> { record }, deliveryPoint, 0, 0, false, 2, false);
                 var spawnedCard = CardData.All.Single(c => c != null && c.id == record.id);
                 var card = spawnedCard.gameObject; spawned.Add(card);
                 card.GetComponent<Rigidbody>().isKinematic = true;

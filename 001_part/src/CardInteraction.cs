@@ -169,6 +169,7 @@ public class CardInteraction : MonoBehaviour
         SuspendCardFocus();
         StopAllUpdateCoroutines();
         placementPreview?.Suspend();
+        DorsatorGate.PlacementActive = false;
     }
 
     private void InitializeComponents()
@@ -1066,7 +1067,7 @@ public class CardInteraction : MonoBehaviour
         rb.isKinematic = false;
         rb.useGravity = true;
         rb.AddForce(impulse, ForceMode.Impulse);
-        CardInteractionEvents.Raise(new CardInteractionEventData(CardInteractionEventType.ReleasedToPhysics,
+        CardInteractionEvents.Raise(new CardInteractionEventData(CardInteractionEventType.Dropped,
             CardId(card), card.transform.position, default, CardPlacementSurface.None,
             impulse.magnitude, "set-down"));
 
@@ -1436,6 +1437,7 @@ public class CardInteraction : MonoBehaviour
 
     private void SetSessionState(CardInteractionState next)
     {
+        DorsatorGate.PlacementActive = next == CardInteractionState.Pinning || next == CardInteractionState.PlacementPreview;
         // Changes to the same state are ignored, so repeated calls each frame do nothing.
         if (sessionState == next) return;
         sessionState = next;

@@ -64,7 +64,7 @@ public static class CardSnapshotMapper
             artHeightM = card.GetArtHeightM(),
             acquisitionCostKnown = card.HasKnownAcquisitionCost,
             acquisitionCost = card.GetAcquisitionCost(),
-            parcelStyle = card.GetComponent<ArtParcel>()?.Style ?? default(ArtParcelStyle),
+            parcelStyle = card.GetComponent<ArtParcel>()?.Style ?? 0,
             parcelRemoved = card.GetComponent<ArtParcel>()?.Removed ?? 0,
             parcelBrokenSeals = card.GetComponent<ArtParcel>()?.BrokenSeals ?? 0,
             artCuts = card.GetComponent<ArtParcel>() != null ? new List<ArtCut>(card.GetComponent<ArtParcel>().Cuts) : new List<ArtCut>(),

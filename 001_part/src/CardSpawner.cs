@@ -177,7 +177,7 @@ public class CardSpawner : MonoBehaviour
     {
         RequestArtworkDelivery(
             count, source,
-            van ? ArtworkArrival.Van : ArtworkArrival.Conveyor);
+            van ? ArtworkArrival.Van : ArtworkArrival.Tumble);
     }
 
     /// <summary>

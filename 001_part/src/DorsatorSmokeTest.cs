@@ -35,7 +35,7 @@ public class DorsatorSmokeTest : MonoBehaviour
         }
         if (Array.Exists(Environment.GetCommandLineArgs(), a => a == "-progressiontest"))
         {
-            yield return GalleryProgressionRuntimeHarness.Run();
+            yield return GalleryProgressionEffectsHarness.Run();
             yield break;
         }
 
@@ -63,19 +63,19 @@ public class DorsatorSmokeTest : MonoBehaviour
             if (Array.Exists(Environment.GetCommandLineArgs(), a => a == "-at-gallery-button"))
             {
                 var console = UnityEngine.Object.FindFirstObjectByType<GalleryConsole>();
-                var player = UnityEngine.Object.FindFirstObjectByType<FirstPersonController>();
-                var body = player.GetComponent<CharacterController>();
+                var manualPlayer = UnityEngine.Object.FindFirstObjectByType<FirstPersonController>();
+                var manualBody = manualPlayer.GetComponent<CharacterController>();
                 // The CharacterController is turned off while teleporting, because an enabled
                 // controller can override a direct transform change.
-                body.enabled = false;
+                manualBody.enabled = false;
                 // This puts the capsule bottom about 0.05 above y=0. For example, height 2 and
                 // center.y 1 give y=0.05.
-                float y = body.height * 0.5f - body.center.y + 0.05f;
-                player.transform.SetPositionAndRotation(
+                float y = manualBody.height * 0.5f - manualBody.center.y + 0.05f;
+                manualPlayer.transform.SetPositionAndRotation(
                     new Vector3(console.InteractionPoint.x, y, console.InteractionPoint.z + 2.4f),
                     Quaternion.Euler(0f, 180f, 0f));
-                body.enabled = true;
-                player.canMove = false;
+                manualBody.enabled = true;
+                manualPlayer.canMove = false;
                 Camera.main.transform.LookAt(console.InteractionPoint);
                 Cursor.lockState = CursorLockMode.Locked;
                 Cursor.visible = false;
@@ -595,6 +595,7 @@ public static class DorsatorSystems
     /// </summary>
     public static bool IsSmokeTest { get; } = Environment.CommandLine.Contains("-smoketest");
 
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
     internal static void Install()
     {
         GalleryProgressionView.Install();

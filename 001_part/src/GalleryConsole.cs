@@ -135,7 +135,7 @@ public sealed class GalleryConsole : MonoBehaviour
         // range, so the hint shows. The real press is checked in TryUse.
         if (SelectAction(transform, view, ExhibitionState.Current.opened, true, false, false, false) == Action.None)
         { DorsatorHints.Hide("gallery-button"); return; }
-        DorsatorHints.Show(GameCopy.Get("GalleryConsole.gallery_button"),
+        DorsatorHints.Show("gallery-button",
             GameCopy.Get(GamepadInput.Active ? "GalleryConsole.controller_interact" : "GalleryConsole.e_or_click") + ButtonText.Replace('\n', ' '),
             80);
         bool click = Input.GetMouseButtonDown(0);

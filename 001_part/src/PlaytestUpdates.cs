@@ -44,10 +44,10 @@ public sealed class PlaytestUpdates : MonoBehaviour
 
     /// <summary>
     /// A page from the chosen release wins. Otherwise the configured page is used, but only while
-    /// config is Loaded.
+    /// config is Ready.
     /// </summary>
     string ReleasePageUrl => releasePageUrl.Length > 0 ? releasePageUrl
-        : PlaytestConfig.ConfigState == PlaytestConfigState.Loaded
+        : PlaytestConfig.ConfigState == PlaytestConfigState.Ready
             ? PlaytestConfig.Current.releasePageUrl : "";
 
     public void CheckNow()
@@ -57,7 +57,7 @@ public sealed class PlaytestUpdates : MonoBehaviour
         // Clears the candidate before validation so a failed check never leaves an older download
         // link usable.
         ClearCandidate();
-        if (PlaytestConfig.ConfigState != PlaytestConfigState.Loaded)
+        if (PlaytestConfig.ConfigState != PlaytestConfigState.Ready)
         {
             SetState(UpdateState.ConfigurationError,
                 PlaytestConfig.ConfigState == PlaytestConfigState.Missing
@@ -70,7 +70,7 @@ public sealed class PlaytestUpdates : MonoBehaviour
             SetState(UpdateState.NotConfigured, "PlaytestUpdates.not_configured");
             return;
         }
-        if (PlaytestConfig.BuildState != PlaytestBuildState.Loaded)
+        if (PlaytestConfig.BuildState != PlaytestConfigState.Ready)
         {
             SetState(UpdateState.ConfigurationError, "PlaytestUpdates.build_invalid");
             return;

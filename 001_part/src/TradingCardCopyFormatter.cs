@@ -1,4 +1,3 @@
-#if UNITY_EDITOR
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -421,4 +420,3 @@ public static class TradingCardCopyFormatter
         return uri.Host.StartsWith("www.") ? uri.Host.Substring(4) : uri.Host;
     }
 }
-#endif

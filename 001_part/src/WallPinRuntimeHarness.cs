@@ -1,4 +1,3 @@
-#if UNITY_EDITOR
 using System;
 using System.Collections;
 using System.Reflection;
@@ -320,4 +319,3 @@ public static class WallPinRuntimeHarness
         }
     }
 }
-#endif

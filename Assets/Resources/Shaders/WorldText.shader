@@ -1,0 +1,2 @@
+// Placeholder shader: the stand-in engine loads it by name and draws nothing.
+Shader "Dorsator/World Text" {}

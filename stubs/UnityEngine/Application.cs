@@ -1,0 +1,89 @@
+// Stand-in for the Unity engine: Application (paths, platform, quit, OpenURL, log events), RuntimePlatform and friends.
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
+        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+    }
+    public enum SystemLanguage { English = 10, Unknown = 43 }
+    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+    public enum ApplicationInstallMode { Unknown = 0, Store = 1, DeveloperBuild = 2, Adhoc = 3, Enterprise = 4, Editor = 5 }
+
+    public static class Application
+    {
+        internal static string s_DataPath = Path.Combine(Directory.GetCurrentDirectory(), "Assets").Replace('\\', '/');
+        internal static string s_PersistentDataPath = Path.Combine(Path.GetTempPath(), "unity-standin-persistent").Replace('\\', '/');
+
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public delegate void LowMemoryCallback();
+
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+        public static event Func<bool> wantsToQuit;
+        public static event LowMemoryCallback lowMemory;
+        public static event Action<bool> focusChanged;
+
+        internal static void RaiseLog(string condition, string stack, LogType type)
+        {
+            try { logMessageReceivedThreaded?.Invoke(condition, stack, type); } catch (Exception) { }
+            // Like the engine, the main-thread event is raised on the main thread: a log from another thread is queued.
+            if (System.Threading.Thread.CurrentThread.ManagedThreadId == Engine.s_MainThread)
+                try { logMessageReceived?.Invoke(condition, stack, type); } catch (Exception) { }
+            else
+                Engine.s_Context.Post(_ => { try { logMessageReceived?.Invoke(condition, stack, type); } catch (Exception) { } }, null);
+        }
+        internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
+        internal static void RaiseLowMemory() => lowMemory?.Invoke();
+
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isBatchMode => false;
+        public static bool isFocused { get; internal set; } = true;
+        public static bool isMobilePlatform => false;
+        public static bool isConsolePlatform => false;
+        public static RuntimePlatform platform =>
+            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
+            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static string version => "1.0";
+        public static string unityVersion => "6000.0.0f1";
+        public static string productName => "Game";
+        public static string companyName => "DefaultCompany";
+        public static string identifier => "com.DefaultCompany.Game";
+        public static string buildGUID => "";
+        public static bool genuine => true;
+        public static SystemLanguage systemLanguage => SystemLanguage.English;
+        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
+        public static ApplicationInstallMode installMode => ApplicationInstallMode.DeveloperBuild;
+        public static string dataPath => s_DataPath;
+        public static string streamingAssetsPath => s_DataPath + "/StreamingAssets";
+        public static string persistentDataPath => s_PersistentDataPath;
+        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "unity-standin-cache").Replace('\\', '/');
+        public static string consoleLogPath => "";
+        public static string absoluteURL => "";
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; }
+
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            if (wantsToQuit != null) foreach (Func<bool> f in wantsToQuit.GetInvocationList()) if (!f()) return;
+            Engine.QuitRequested = true;
+            Engine.ExitCode = exitCode;
+        }
+        public static void OpenURL(string url)
+        {
+            Console.Out.WriteLine("OpenURL: " + url);
+            lock (Engine.OpenedUrls) Engine.OpenedUrls.Add(url);
+        }
+        public static bool CanStreamedLevelBeLoaded(string levelName) => true;
+        public static bool CanStreamedLevelBeLoaded(int levelIndex) => true;
+        internal static void SetFocus(bool focus) { isFocused = focus; focusChanged?.Invoke(focus); }
+    }
+}

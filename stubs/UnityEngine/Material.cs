@@ -1,0 +1,270 @@
+// Stand-in for the Unity engine: Shader, Material and MaterialPropertyBlock (properties and keywords held in dictionaries; nothing is drawn).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace UnityEngine
+{
+    public sealed class Shader : Object
+    {
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>(StringComparer.Ordinal);
+        static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>(StringComparer.Ordinal);
+        static readonly Dictionary<int, object> globals = new Dictionary<int, object>();
+        static readonly HashSet<string> globalKeywords = new HashSet<string>();
+
+        // Properties the shaders the game names declare, so HasProperty answers as it would under the engine.
+        const string StandardProps = "_Color _MainTex _Cutoff _Glossiness _GlossMapScale _SmoothnessTextureChannel _Metallic _MetallicGlossMap _SpecularHighlights _GlossyReflections _BumpScale _BumpMap _Parallax _ParallaxMap _OcclusionStrength _OcclusionMap _EmissionColor _EmissionMap _DetailMask _DetailAlbedoMap _DetailNormalMapScale _DetailNormalMap _UVSec _Mode _SrcBlend _DstBlend _ZWrite";
+        static readonly Dictionary<string, (string props, int queue)> known = new Dictionary<string, (string, int)>
+        {
+            ["Standard"] = (StandardProps, 2000),
+            ["Standard (Specular setup)"] = (StandardProps + " _SpecColor _SpecGlossMap", 2000),
+            ["Universal Render Pipeline/Lit"] = ("_BaseColor _BaseMap _Color _MainTex _Cutoff _Smoothness _Glossiness _Metallic _MetallicGlossMap _SpecColor _BumpScale _BumpMap _OcclusionStrength _EmissionColor _EmissionMap _Surface _Blend _SrcBlend _DstBlend _ZWrite _Cull", 2000),
+            ["Universal Render Pipeline/Unlit"] = ("_BaseColor _BaseMap _Color _MainTex _Cutoff _Surface _Blend", 2000),
+            ["Unlit/Color"] = ("_Color", 2000),
+            ["Unlit/Texture"] = ("_MainTex", 2000),
+            ["Unlit/Transparent"] = ("_MainTex", 3000),
+            ["Sprites/Default"] = ("_MainTex _Color _RendererColor _Flip _AlphaTex _EnableExternalAlpha PixelSnap", 3000),
+            ["UI/Default"] = ("_MainTex _Color _StencilComp _Stencil _StencilOp _StencilWriteMask _StencilReadMask _ColorMask _UseUIAlphaClip", 3000),
+            ["Skybox/Procedural"] = ("_SunDisk _SunSize _SunSizeConvergence _AtmosphereThickness _SkyTint _GroundColor _Exposure", 1000),
+            ["Skybox/Panoramic"] = ("_Tint _Exposure _Rotation _MainTex _Mapping _ImageType _MirrorOnBack _Layout", 1000),
+            ["Dorsator/Archive Foil"] = ("_Color _MainTex _GoldColor _Metallic _Glossiness _EmissionColor _FoilStrength _PrismStrength _FoilScale _FoilSpeed _FoilPhase _FoilEmission _TypeDirection _DataDensity _NetworkStrength _ArchiveAge _ReadLater _Location", 2000),
+            ["Dorsator/World Text"] = ("_MainTex _Color", 3000),
+            ["GUI/Text Shader"] = ("_MainTex _Color", 3000),
+            ["Hidden/InternalErrorShader"] = ("", 2000),
+        };
+
+        internal readonly HashSet<int> properties = new HashSet<int>();
+        public bool isSupported => true;
+        public int renderQueue { get; private set; } = 2000;
+        public int maximumLOD { get; set; } = -1;
+        public static int globalMaximumLOD { get; set; } = int.MaxValue;
+
+        Shader(string shaderName, IEnumerable<string> props, int queue)
+        {
+            name = shaderName; renderQueue = queue;
+            foreach (var p in props) properties.Add(PropertyToID(p));
+        }
+
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            if (found.TryGetValue(name, out var s) && !(s is null) && s) return s;
+            known.TryGetValue(name, out var info);
+            s = new Shader(name, (info.props ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries), info.props == null ? 2000 : info.queue);
+            Object.DontDestroyOnLoad(s);
+            return found[name] = s;
+        }
+
+        /// <summary>For Resources: a .shader file becomes the shader named on its `Shader "..."` line, with the properties it lists.</summary>
+        internal static Shader FromFile(string path)
+        {
+            string text = File.ReadAllText(path);
+            var header = Regex.Match(text, "Shader\\s+\"([^\"]+)\"");
+            string shaderName = header.Success ? header.Groups[1].Value : Path.GetFileNameWithoutExtension(path);
+            var shader = Find(shaderName);
+            foreach (Match m in Regex.Matches(text, @"^\s*(?:\[[^\]]*\]\s*)*(_\w+)\s*\(", RegexOptions.Multiline))
+                shader.properties.Add(PropertyToID(m.Groups[1].Value));
+            var queue = Regex.Match(text, "\"Queue\"\\s*=\\s*\"(\\w+)\\s*([+-]\\s*\\d+)?\"");
+            if (queue.Success)
+            {
+                int q = queue.Groups[1].Value switch { "Background" => 1000, "AlphaTest" => 2450, "Transparent" => 3000, "Overlay" => 4000, _ => 2000 };
+                if (queue.Groups[2].Success) q += int.Parse(queue.Groups[2].Value.Replace(" ", ""));
+                shader.renderQueue = q;
+            }
+            return shader;
+        }
+
+        public static int PropertyToID(string name)
+        {
+            lock (ids)
+            {
+                if (!ids.TryGetValue(name ?? "", out int id)) { ids[name ?? ""] = id = ids.Count + 1; names.Add(name ?? ""); }
+                return id;
+            }
+        }
+        static readonly List<string> names = new List<string>();
+        internal static string NameOfID(int id) { lock (ids) return id >= 1 && id <= names.Count ? names[id - 1] : "#" + id; }
+
+        public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
+        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
+        public static float GetGlobalFloat(int nameID) => globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
+        public static void SetGlobalInt(string name, int value) => globals[PropertyToID(name)] = (float)value;
+        public static void SetGlobalInt(int nameID, int value) => globals[nameID] = (float)value;
+        public static int GetGlobalInt(string name) => (int)GetGlobalFloat(name);
+        public static int GetGlobalInt(int nameID) => (int)GetGlobalFloat(nameID);
+        public static void SetGlobalColor(string name, Color value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalColor(int nameID, Color value) => globals[nameID] = value;
+        public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
+        public static Color GetGlobalColor(int nameID) => globals.TryGetValue(nameID, out var v) && v is Color c ? c : default;
+        public static void SetGlobalVector(string name, Vector4 value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalVector(int nameID, Vector4 value) => globals[nameID] = value;
+        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
+        public static Vector4 GetGlobalVector(int nameID) => globals.TryGetValue(nameID, out var v) && v is Vector4 c ? c : default;
+        public static void SetGlobalTexture(string name, Texture value) => globals[PropertyToID(name)] = value;
+        public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
+        public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
+        public static Texture GetGlobalTexture(int nameID) => globals.TryGetValue(nameID, out var v) ? v as Texture : null;
+        public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
+        public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
+        public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
+
+        internal static void ResetGlobals() { globals.Clear(); globalKeywords.Clear(); }
+    }
+
+    public class Material : Object
+    {
+        internal readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
+        internal readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
+        internal readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
+        internal readonly HashSet<string> keywords = new HashSet<string>();
+        Shader shaderValue;
+        int queue = -1;
+        internal Renderer instanceOwner; // set on the copy that Renderer.material makes
+        static readonly int ColorID = Shader.PropertyToID("_Color"), MainTexID = Shader.PropertyToID("_MainTex");
+
+        static Material defaultMaterial;
+        /// <summary>The shared "Default-Material" (Standard shader) that primitives and bare renderers start with.</summary>
+        internal static Material DefaultMaterial
+        {
+            get
+            {
+                if (defaultMaterial is null || !defaultMaterial) { defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" }; DontDestroyOnLoad(defaultMaterial); }
+                return defaultMaterial;
+            }
+        }
+
+        public Material(Shader shader)
+        {
+            if (shader is null) throw new ArgumentNullException(nameof(shader), "Material: the shader is null");
+            shaderValue = shader; name = "";
+        }
+        public Material(Material source)
+        {
+            if (source is null) throw new ArgumentNullException(nameof(source));
+            name = source.name; shaderValue = source.shaderValue;
+            CopyPropertiesFromMaterial(source);
+            queue = source.queue;
+        }
+
+        public Shader shader { get => shaderValue; set { if (!(value is null)) shaderValue = value; } }
+        public int renderQueue { get => queue >= 0 ? queue : shaderValue?.renderQueue ?? 2000; set => queue = value; }
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public int passCount => 1;
+
+        public Color color { get => GetColor(ColorID); set => SetColor(ColorID, value); }
+        public Texture mainTexture { get => GetTexture(MainTexID); set => SetTexture(MainTexID, value); }
+        public Vector2 mainTextureScale { get => GetTextureScale(MainTexID); set => SetTextureScale(MainTexID, value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexID); set => SetTextureOffset(MainTexID, value); }
+
+        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); } }
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+        public bool HasProperty(int nameID) =>
+            (!(shaderValue is null) && shaderValue.properties.Contains(nameID)) || floats.ContainsKey(nameID) || colors.ContainsKey(nameID) ||
+            vectors.ContainsKey(nameID) || textures.ContainsKey(nameID);
+        public bool HasFloat(string name) => HasProperty(name);
+        public bool HasColor(string name) => HasProperty(name);
+        public bool HasTexture(string name) => HasProperty(name);
+        public bool HasVector(string name) => HasProperty(name);
+
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Color GetColor(int nameID)
+        {
+            if (colors.TryGetValue(nameID, out var c)) return c;
+            if (vectors.TryGetValue(nameID, out var v)) return new Color(v.x, v.y, v.z, v.w);
+            // Colour properties of the built-in shaders default to white, emission to black.
+            return HasProperty(nameID) && nameID != Shader.PropertyToID("_EmissionColor") ? Color.white : default;
+        }
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public void SetFloat(int nameID, float value) => floats[nameID] = value;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out var f) ? f : 0f;
+        public void SetInt(string name, int value) => SetFloat(name, value);
+        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => (int)GetFloat(nameID);
+        public void SetInteger(string name, int value) => SetFloat(name, value);
+        public void SetInteger(int nameID, int value) => SetFloat(nameID, value);
+        public int GetInteger(string name) => (int)GetFloat(name);
+        public int GetInteger(int nameID) => (int)GetFloat(nameID);
+        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+        public void SetVector(int nameID, Vector4 value) => vectors[nameID] = value;
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+        public Vector4 GetVector(int nameID)
+        {
+            if (vectors.TryGetValue(nameID, out var v)) return v;
+            if (colors.TryGetValue(nameID, out var c)) return new Vector4(c.r, c.g, c.b, c.a);
+            return default;
+        }
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public Texture GetTexture(int nameID) => textures.TryGetValue(nameID, out var t) && !(t is null) && t ? t : null;
+
+        // Texture scale/offset live in the <name>_ST vector as (scale.x, scale.y, offset.x, offset.y).
+        static int ST(int nameID) => Shader.PropertyToID(NameOf(nameID) + "_ST");
+        static string NameOf(int nameID) => Shader.NameOfID(nameID);
+        Vector4 GetST(int nameID) => vectors.TryGetValue(ST(nameID), out var st) ? st : new Vector4(1, 1, 0, 0);
+        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
+        public void SetTextureScale(int nameID, Vector2 value) { var st = GetST(nameID); vectors[ST(nameID)] = new Vector4(value.x, value.y, st.z, st.w); }
+        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
+        public Vector2 GetTextureScale(int nameID) { var st = GetST(nameID); return new Vector2(st.x, st.y); }
+        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
+        public void SetTextureOffset(int nameID, Vector2 value) { var st = GetST(nameID); vectors[ST(nameID)] = new Vector4(st.x, st.y, value.x, value.y); }
+        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
+        public Vector2 GetTextureOffset(int nameID) { var st = GetST(nameID); return new Vector2(st.z, st.w); }
+
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            if (mat is null) throw new ArgumentNullException(nameof(mat));
+            foreach (var p in mat.floats) floats[p.Key] = p.Value;
+            foreach (var p in mat.colors) colors[p.Key] = p.Value;
+            foreach (var p in mat.vectors) vectors[p.Key] = p.Value;
+            foreach (var p in mat.textures) textures[p.Key] = p.Value;
+            keywords.Clear(); foreach (var k in mat.keywords) keywords.Add(k);
+        }
+        public void SetOverrideTag(string tag, string val) { tags[tag] = val; }
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
+        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
+        public void SetShaderPassEnabled(string passName, bool enabled) { }
+    }
+
+    [Flags]
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<int, object> values = new Dictionary<int, object>();
+        public bool isEmpty => values.Count == 0;
+        public void Clear() => values.Clear();
+        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
+        public void SetFloat(int nameID, float value) => values[nameID] = value;
+        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
+        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
+        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
+        public void SetColor(int nameID, Color value) => values[nameID] = value;
+        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
+        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
+        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
+        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
+        public Vector4 GetVector(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4 c ? c : default;
+        public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
+        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
+    }
+}

@@ -1,0 +1,61 @@
+// Stand-in for the Unity engine: Time, driven by Engine.Frame as a virtual clock (nothing reads the wall clock).
+using System;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        internal static double s_Time, s_FixedTime, s_Unscaled, s_Realtime, s_LevelLoadTime;
+        internal static float s_Delta, s_UnscaledDelta, s_Smooth;
+        internal static bool s_InFixed;
+        static int s_FrameCount;
+        static float s_TimeScale = 1f, s_FixedDelta = 0.02f, s_MaxDelta = 1f / 3f;
+
+        internal static void BeginFrame(float dt)
+        {
+            if (dt < 0 || float.IsNaN(dt)) dt = 0;
+            s_FrameCount++;
+            s_UnscaledDelta = dt;
+            s_Unscaled += dt;
+            s_Realtime += dt;
+            s_Delta = Math.Min(dt, s_MaxDelta) * s_TimeScale;
+            s_Time += s_Delta;
+            s_Smooth = s_FrameCount == 1 ? s_Delta : s_Smooth + (s_Delta - s_Smooth) * 0.2f;
+        }
+
+        internal static void ResetAll()
+        {
+            s_Time = s_FixedTime = s_Unscaled = s_Realtime = s_LevelLoadTime = 0;
+            s_Delta = s_UnscaledDelta = s_Smooth = 0;
+            s_InFixed = false; s_FrameCount = 0;
+            s_TimeScale = 1f; s_FixedDelta = 0.02f; s_MaxDelta = 1f / 3f;
+            captureFramerate = 0;
+        }
+
+        public static float time => (float)timeAsDouble;
+        public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
+        public static float deltaTime => s_InFixed ? s_FixedDelta : s_Delta;
+        public static float unscaledTime => (float)s_Unscaled;
+        public static double unscaledTimeAsDouble => s_Unscaled;
+        public static float unscaledDeltaTime => s_InFixed ? s_FixedDelta : s_UnscaledDelta;
+        public static float fixedUnscaledDeltaTime => s_FixedDelta;
+        public static float realtimeSinceStartup => (float)s_Realtime;
+        public static double realtimeSinceStartupAsDouble => s_Realtime;
+        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
+        public static double timeSinceLevelLoadAsDouble => s_Time - s_LevelLoadTime;
+        public static int frameCount => s_FrameCount;
+        public static float fixedTime => (float)s_FixedTime;
+        public static double fixedTimeAsDouble => s_FixedTime;
+        public static float smoothDeltaTime => s_Smooth;
+        public static bool inFixedTimeStep => s_InFixed;
+        public static int captureFramerate { get; set; }
+        public static float captureDeltaTime { get; set; }
+        public static float timeScale
+        {
+            get => s_TimeScale;
+            set { if (value < 0 || float.IsNaN(value)) throw new ArgumentException("Time.timeScale can't be negative."); s_TimeScale = value; }
+        }
+        public static float fixedDeltaTime { get => s_FixedDelta; set => s_FixedDelta = Math.Max(0.0001f, value); }
+        public static float maximumDeltaTime { get => s_MaxDelta; set => s_MaxDelta = Math.Max(value, s_FixedDelta); }
+    }
+}
