@@ -30,6 +30,7 @@ namespace Player
                 double ahead = frames * FrameSeconds - clock.Elapsed.TotalSeconds;
                 if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
+            Engine.Shutdown();
             return Engine.ExitCode;
         }
 

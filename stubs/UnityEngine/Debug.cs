@@ -62,7 +62,10 @@ namespace UnityEngine
         }
         public void LogException(Exception e, Object context)
         {
-            Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "");
+            string stack = e.StackTrace ?? "";
+            for (var inner = e.InnerException; inner != null; inner = inner.InnerException)
+                stack += "\nRethrow as / caused by " + inner.GetType().Name + ": " + inner.Message + "\n" + inner.StackTrace;
+            Write(LogType.Exception, e.GetType().Name + ": " + e.Message, stack);
         }
         static void Write(LogType type, string msg, string stack)
         {

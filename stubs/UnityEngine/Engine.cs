@@ -139,6 +139,7 @@ namespace UnityEngine.StandIn
             QuitRequested = false;
             ExitCode = 0;
             OpenedUrls.Clear();
+            Application.isFocused = true;
             s_Context.Clear();
             try { InputState.Reset(); } catch (Exception e) { Console.WriteLine(e); }
             // Every other owner's static state: internal static parameterless ResetAll()/ResetState() methods.
