@@ -169,7 +169,6 @@ public class CardInteraction : MonoBehaviour
         SuspendCardFocus();
         StopAllUpdateCoroutines();
         placementPreview?.Suspend();
-        DorsatorGate.PlacementActive = false;
     }
 
     private void InitializeComponents()
@@ -1437,7 +1436,6 @@ public class CardInteraction : MonoBehaviour
 
     private void SetSessionState(CardInteractionState next)
     {
-        DorsatorGate.PlacementActive = next == CardInteractionState.Pinning || next == CardInteractionState.PlacementPreview;
         // Changes to the same state are ignored, so repeated calls each frame do nothing.
         if (sessionState == next) return;
         sessionState = next;

@@ -18,13 +18,14 @@ public sealed class DorsaTorSetup : MonoBehaviour
     {
         if (FindFirstObjectByType<FirstPersonController>() == null) BuildPlayer();
         Ensure<CardManager>("CardManager");
+        // The minimap starts before the spawner, so its dots are ready for a restored collection.
+        Ensure<MinimapManager>("MinimapManager");
         CardSpawner spawner = Ensure<CardSpawner>("CardSpawner");
         if (spawner.cardPrefab == null) spawner.cardPrefab = BuildCardTemplate(spawner.transform);
         _ = ArtCatalog.Instance;
         Ensure<TutorialManager>("TutorialManager");
         Ensure<PauseMenuManager>("PauseMenuManager");
         Ensure<SettingsManager>("SettingsManager");
-        Ensure<MinimapManager>("MinimapManager");
         Ensure<AppManager>("AppManager");
 
         DorsatorLook.Install();
@@ -46,6 +47,10 @@ public sealed class DorsaTorSetup : MonoBehaviour
         // Built inactive so the controller and the card hands wake with their camera in place.
         var player = new GameObject("Player");
         player.SetActive(false);
+        // It stands where the scene had it: at the layout's spawn, facing the delivery pile.
+        Vector3 toward = ArtWorldLayout.DumpPoint - ArtWorldLayout.SpawnPos;
+        toward.y = 0f;
+        player.transform.SetPositionAndRotation(ArtWorldLayout.SpawnPos, Quaternion.LookRotation(toward));
         var body = player.AddComponent<CharacterController>();
         body.height = PlayerHeight;
         body.radius = PlayerRadius;

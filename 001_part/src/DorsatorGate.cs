@@ -17,16 +17,39 @@ public static class DorsatorGate
     public static bool SearchActive { get; set; }
     public static bool TypingInField { get; set; }
     /// <summary>
-    /// True while the card hand shows a pin or placement preview (set by CardInteraction). It does
-    /// not block world input, since the preview itself is answered by world input.
+    /// True while the card hand (an enabled CardInteraction) shows a pin or placement preview. It
+    /// does not block world input, since the preview itself is answered by world input.
     /// </summary>
-    public static bool PlacementActive { get; set; }
+    public static bool PlacementActive
+    {
+        get
+        {
+            CardInteraction hand = Object.FindFirstObjectByType<CardInteraction>();
+            return hand != null && hand.isActiveAndEnabled
+                && (hand.SessionState == CardInteractionState.Pinning
+                    || hand.SessionState == CardInteractionState.PlacementPreview);
+        }
+    }
 
     /// <summary>
     /// The frame on which a press was used to open or close a modal (or set down a lamp). The
     /// same press must not also act on the world in that frame.
     /// </summary>
     public static int DeliveryOrderClosedFrame { get; set; } = -1;
+
+    /// <summary>
+    /// A new play session starts with no screen open and the player not frozen, also when domain
+    /// reload is off in the editor.
+    /// </summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+    private static void Reset()
+    {
+        DeliveryOrderActive = InspectActive = ExhibitionActive = PlaytestActive = ProgressionActive = false;
+        PauseActive = SettingsActive = AccessibilityActive = SearchActive = TypingInField = false;
+        DeliveryOrderClosedFrame = -1;
+        escClaimedFrame = -1;
+        frozen = movedBeforeFreeze = interactedBeforeFreeze = false;
+    }
 
     public static bool WorldInputBlocked =>
         FreezingScreenOpen || InspectActive || SearchActive || TypingInField

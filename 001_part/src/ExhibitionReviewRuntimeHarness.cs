@@ -19,7 +19,7 @@ public static class ExhibitionReviewRuntimeHarness
         var exhibition = UnityEngine.Object.FindFirstObjectByType<ExhibitionLoop>();
         var system = EventSystem.current;
         Require(exhibition != null && system != null, "The exhibition desk or EventSystem is missing.");
-        var module = system.GetComponent<StandaloneInputModule>();
+        var module = system.GetComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
         Require(module != null && module.isActiveAndEnabled, "The production mouse module is unavailable.");
         var previousState = ExhibitionState.Current;
         var previousTimeScale = Time.timeScale;

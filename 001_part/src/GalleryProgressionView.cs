@@ -112,6 +112,13 @@ public sealed class GalleryProgressionView : MonoBehaviour
         // Progression is saved with the exhibition state in the card layout file.
         if (unlocked) CardManager.Instance?.SaveCardPositions();
         Refresh();
+        // The owned skill's button is no longer pressable and gave up the selection; the pad moves
+        // on to the next skill that is.
+        if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == null)
+        {
+            Row next = rows.Skip(rows.IndexOf(row)).Concat(rows).FirstOrDefault(other => other.unlock.interactable);
+            EventSystem.current.SetSelectedGameObject((next != null ? next.unlock : back).gameObject);
+        }
     }
 
     private void Refresh()

@@ -24,7 +24,7 @@ public static class OrderMenuPointerHarness
         // stop being the one whose input module gets overridden below, and the driven mouse would
         // go nowhere.
         Require(events != null && Object.FindObjectsByType<EventSystem>(FindObjectsSortMode.None).Length == 1, "Expected one EventSystem.");
-        var module = events.GetComponent<StandaloneInputModule>();
+        var module = events.GetComponent<UnityEngine.InputSystem.UI.InputSystemUIInputModule>();
         Require(module != null && module.isActiveAndEnabled, "Mouse input module is missing or disabled.");
         var oldInput = module.inputOverride;
         var oldFocus = events.isFocused;

@@ -218,7 +218,45 @@ public sealed class SettingsManager : MonoBehaviour
         var cancel = DorsatorUI.Button(page, GameCopy.Get("SettingsManager.cancel"), DorsatorUI.ButtonBg, Cancel, 20);
         cancel.name = "Cancel";
         At((RectTransform)cancel.transform, 1030, 810, 170, 56);
+        Link(page.GetComponentsInChildren<Selectable>());
         canvas.gameObject.SetActive(false);
+    }
+
+    /// <summary>
+    /// Explicit pad navigation: up and down stay in a column (graphics left, display and play
+    /// right), left and right move along a row and then across the columns. Sliders keep left and
+    /// right for their value.
+    /// </summary>
+    private static void Link(Selectable[] controls)
+    {
+        Vector2 At(Selectable c) => ((RectTransform)c.transform).anchoredPosition * new Vector2(1f, -1f);
+        bool Right(Selectable c) => At(c).x >= 640f;
+        Selectable Nearest(Selectable from, Func<Selectable, bool> where)
+        {
+            Selectable best = null;
+            float score = float.MaxValue;
+            foreach (var c in controls)
+            {
+                if (c == from || !where(c)) continue;
+                Vector2 d = At(c) - At(from);
+                float value = Mathf.Abs(d.y) * 10000f + Mathf.Abs(d.x);
+                if (value < score) { score = value; best = c; }
+            }
+            return best;
+        }
+        foreach (var c in controls)
+        {
+            Vector2 p = At(c);
+            var nav = new Navigation { mode = Navigation.Mode.Explicit };
+            nav.selectOnUp = Nearest(c, o => Right(o) == Right(c) && At(o).y < p.y - 12f);
+            nav.selectOnDown = Nearest(c, o => Right(o) == Right(c) && At(o).y > p.y + 12f);
+            if (!(c is Slider))
+            {
+                nav.selectOnLeft = Nearest(c, o => Mathf.Abs(At(o).y - p.y) <= 12f && At(o).x < p.x) ?? (Right(c) ? Nearest(c, o => !Right(o)) : null);
+                nav.selectOnRight = Nearest(c, o => Mathf.Abs(At(o).y - p.y) <= 12f && At(o).x > p.x) ?? (!Right(c) ? Nearest(c, o => Right(o)) : null);
+            }
+            c.navigation = nav;
+        }
     }
 
     private void Refresh()

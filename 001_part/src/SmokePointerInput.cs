@@ -6,8 +6,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// A mouse for the self-checks: the StandaloneInputModule takes it as its inputOverride and reads
-/// position, buttons and wheel from it, so a click travels the EventSystem's own pointer path.
+/// A mouse for the self-checks: the EventSystem's input module takes it as its inputOverride and
+/// reads position, buttons and wheel from it, so a click travels the EventSystem's own pointer path.
 /// </summary>
 public sealed class SmokePointerInput : BaseInput
 {

@@ -16,7 +16,7 @@ public sealed class ToyVisitorVisual : MonoBehaviour
     public Vector3 EyePosition => head != null ? head.TransformPoint(eyeLocal) : transform.position + Vector3.up * StandingHeight;
     public DotEyeToyExpression Expression { get; private set; }
 
-    private Transform head, torso;
+    private Transform head, body;
     private Vector3 eyeLocal;
     private float tempo;
     private ExhibitionVisitorPresence presence;
@@ -38,11 +38,14 @@ public sealed class ToyVisitorVisual : MonoBehaviour
         Color card = Color.HSVToRGB((float)random.NextDouble(), 0.35f, 0.85f);
         Color ink = new Color(0.08f, 0.07f, 0.07f);
 
-        toy.torso = Part(PrimitiveType.Cube, root.transform, "Torso", new Vector3(0f, height * 0.36f, 0f),
-            new Vector3(0.46f, height * 0.62f, 0.24f), card).transform;
+        // An unscaled body pivot carries torso, head and arms, so the torso's box scale never skews them.
+        toy.body = new GameObject("Body").transform;
+        toy.body.SetParent(root.transform, false);
+        Part(PrimitiveType.Cube, toy.body, "Torso", new Vector3(0f, height * 0.36f, 0f),
+            new Vector3(0.46f, height * 0.62f, 0.24f), card);
         var headPivot = new GameObject("Head pivot").transform;
-        headPivot.SetParent(toy.torso, false);
-        headPivot.position = root.transform.position + Vector3.up * height * 0.72f;
+        headPivot.SetParent(toy.body, false);
+        headPivot.localPosition = Vector3.up * height * 0.72f;
         toy.head = Part(PrimitiveType.Sphere, headPivot, "Head", new Vector3(0f, height * 0.14f, 0f),
             Vector3.one * height * 0.28f, Color.Lerp(card, Color.white, 0.5f)).transform;
         // The eyes sit on the front of the head, a little above its centre.
@@ -50,8 +53,8 @@ public sealed class ToyVisitorVisual : MonoBehaviour
 
         var expression = root.AddComponent<DotEyeToyExpression>();
         expression.headPivot = headPivot;
-        expression.leftArmPivot = Arm(toy.torso, root.transform, -1, height, card);
-        expression.rightArmPivot = Arm(toy.torso, root.transform, 1, height, card);
+        expression.leftArmPivot = Arm(toy.body, -1, height, card);
+        expression.rightArmPivot = Arm(toy.body, 1, height, card);
         expression.neutralEyes = Eyes(toy.head, "Neutral eyes", new Vector3(1f, 1f, 1f), 0f, ink);
         expression.curiousEyes = Eyes(toy.head, "Curious eyes", new Vector3(1.35f, 1.35f, 1f), 0f, ink);
         expression.pleasedEyes = Eyes(toy.head, "Pleased eyes", new Vector3(1.3f, 0.45f, 1f), 0f, ink);
@@ -76,7 +79,7 @@ public sealed class ToyVisitorVisual : MonoBehaviour
             reaction != null && reaction.Art.Positive, reaction != null && reaction.Arrangement.Positive));
         // A walking sway whose beat follows the visitor's tempo; it stills when the agent stops.
         float speed = agent != null ? Mathf.Clamp01(agent.velocity.magnitude) : 0f;
-        torso.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(Time.time * 7f * tempo) * 5f * speed);
+        body.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(Time.time * 7f * tempo) * 5f * speed);
     }
 
     private static GameObject Part(PrimitiveType shape, Transform parent, string name, Vector3 localPosition,
@@ -93,11 +96,11 @@ public sealed class ToyVisitorVisual : MonoBehaviour
         return part;
     }
 
-    private static Transform Arm(Transform torso, Transform root, int side, float height, Color color)
+    private static Transform Arm(Transform body, int side, float height, Color color)
     {
         var pivot = new GameObject(side < 0 ? "Left arm pivot" : "Right arm pivot").transform;
-        pivot.SetParent(torso, false);
-        pivot.position = root.position + new Vector3(side * 0.27f, height * 0.62f, 0f);
+        pivot.SetParent(body, false);
+        pivot.localPosition = new Vector3(side * 0.27f, height * 0.62f, 0f);
         Part(PrimitiveType.Cube, pivot, "Arm", new Vector3(side * 0.04f, -height * 0.17f, 0f),
             new Vector3(0.08f, height * 0.34f, 0.08f), color);
         return pivot;

@@ -213,9 +213,31 @@ namespace UnityEngine.EventSystems
 
         internal BaseInputModule ActiveModule()
         {
+            if (currentInputModule != null) return currentInputModule;
             foreach (var m in GetComponents<BaseInputModule>())
                 if (m.isActiveAndEnabled && m.IsModuleSupported()) return m;
             return null;
+        }
+
+        /// As the engine's EventSystem each frame: every enabled module updates; the first (component order)
+        /// that is supported and wants to activate becomes the one current module (if none is current, the
+        /// first supported one); only the current module processes, and not on the frame it changed.
+        internal override void EngineUpdate()
+        {
+            if (current != this) return;
+            var modules = GetComponents<BaseInputModule>().Where(m => m.isActiveAndEnabled).ToList();
+            foreach (var m in modules) m.UpdateModule();
+            bool changed = false;
+            foreach (var m in modules)
+                if (m.IsModuleSupported() && m.ShouldActivateModule())
+                {
+                    if (currentInputModule != m) { SetCurrentModule(m); changed = true; }
+                    break;
+                }
+            if (currentInputModule == null)
+                foreach (var m in modules)
+                    if (m.IsModuleSupported()) { SetCurrentModule(m); changed = true; break; }
+            if (!changed && currentInputModule != null) currentInputModule.Process();
         }
 
         internal void SetCurrentModule(BaseInputModule m)
@@ -311,17 +333,6 @@ namespace UnityEngine.EventSystems
             var results = new List<RaycastResult>();
             es.RaycastAll(data, results);
             return results.Count > 0;
-        }
-
-        /// Each frame (while enabled): the EventSystem on this object processes with its first enabled module.
-        internal override void EngineUpdate()
-        {
-            var es = eventSystem;
-            if (es == null || !es.isActiveAndEnabled || es != EventSystem.current) return;
-            if (es.ActiveModule() != this) return;
-            es.SetCurrentModule(this);
-            UpdateModule();
-            Process();
         }
 
         internal override void EngineOnDisable()
@@ -624,6 +635,26 @@ namespace UnityEngine.EventSystems
 
         public override bool IsModuleSupported() => forceModuleActive || input.mousePresent || input.touchSupported;
 
+        Vector2 m_LastMousePosition, m_MousePosition;
+
+        public override void UpdateModule()
+        {
+            var es = eventSystem;
+            if (es == null || !es.isFocused) return;
+            m_LastMousePosition = m_MousePosition;
+            m_MousePosition = input.mousePosition;
+        }
+
+        /// As the engine's module: it takes over only on its own input this frame (submit, cancel, an axis, mouse movement or press).
+        public override bool ShouldActivateModule()
+        {
+            if (!base.ShouldActivateModule()) return false;
+            var inp = input;
+            return forceModuleActive || inp.GetButtonDown(submitButton) || inp.GetButtonDown(cancelButton)
+                || !Mathf.Approximately(inp.GetAxisRaw(horizontalAxis), 0f) || !Mathf.Approximately(inp.GetAxisRaw(verticalAxis), 0f)
+                || (m_MousePosition - m_LastMousePosition).sqrMagnitude > 0f || inp.GetMouseButtonDown(0) || inp.touchCount > 0;
+        }
+
         public override void Process()
         {
             var es = eventSystem;
@@ -685,6 +716,7 @@ namespace UnityEngine.EventSystems
         {
             var es = eventSystem;
             if (es == null) return;
+            m_MousePosition = m_LastMousePosition = input.mousePosition;
             GameObject toSelect = es.currentSelectedGameObject;
             if (toSelect == null) toSelect = es.firstSelectedGameObject;
             es.SetSelectedGameObject(toSelect, GetBaseEventData());

@@ -136,7 +136,8 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        Vector3[] points = Array.Empty<Vector3>();
+        // A new line has two points, as in the engine.
+        Vector3[] points = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;

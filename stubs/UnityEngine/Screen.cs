@@ -35,7 +35,8 @@ namespace UnityEngine
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
         public static int sleepTimeout { get; set; }
         public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
-        public static Resolution currentResolution => new Resolution { width = s_Width, height = s_Height, refreshRate = 60, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        /// <summary>As in a windowed player, the desktop's resolution, not the window's.</summary>
+        public static Resolution currentResolution => new Resolution { width = kDefaultWidth, height = kDefaultHeight, refreshRate = 60, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
         public static Resolution[] resolutions => new[]
         {
             new Resolution { width = 1280, height = 720, refreshRate = 60, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } },
