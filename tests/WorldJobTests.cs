@@ -16,13 +16,11 @@ namespace Tests
         // The copy is read from the project's Assets before the first state is made.
         public WorldJobTests() => Engine.Boot(new string[0], Path.Combine(Path.GetTempPath(), "dorsator-jobs"), global::Player.Program.ProjectRoot());
 
-        // In this process the exhibition state outlives a session; a fresh run starts from a new one.
-        static GameSession Fresh(params string[] skills)
+        // In this process the exhibition state outlives a session; a fresh run starts from a new one
+        // (with the smoke test's room seed, so the furnishings stand where they stood last time).
+        static GameSession Fresh()
         {
-            ExhibitionState.Current = new ExhibitionState
-            {
-                progression = new GalleryProgressionState { unlocked = new List<string>(skills) },
-            };
+            ExhibitionState.Current = new ExhibitionState { roomSeed = 1001, progression = new GalleryProgressionState() };
             var game = Start();
             game.Until(() => Object.FindFirstObjectByType<GalleryConsole>() != null && !Loading(), 5f, "the world");
             game.Frames(5);
@@ -122,7 +120,7 @@ namespace Tests
                 Assert.Equal(1, Object.FindFirstObjectByType<DorsatorLamps>().LampCount);
             }
         }
-    
+
         [Fact]
         public void WasdWalksSpaceJumpsAndTheMovementSkillsRaiseTheJumpAndFly()
         {
@@ -191,11 +189,11 @@ namespace Tests
                 game.Tap(KeyCode.L);
                 game.Tap(KeyCode.Q);
                 Assert.Equal(1, lamps.LampCount);
-                for (int i = 0; i < 2; i++) { Player.transform.Rotate(0, 90, 0); game.Tap(KeyCode.L); Click(game); }
+                for (int i = 0; i < 2; i++) { InputState.MoveMouse(new Vector2(450f, 0f)); game.Tap(KeyCode.L); Click(game); }
                 Assert.Equal(2, lamps.LampCount);
                 Assert.Equal(GameCopy.Format("DorsatorLamps.limit_lamps_available_move_an_existing_lamp_or_learn_more_lightin", 2), Flash);
                 ExhibitionState.Current.progression.unlocked.Add("lamps_4");
-                for (int i = 0; i < 3; i++) { Player.transform.Rotate(0, 90, 0); game.Tap(KeyCode.L); Click(game); }
+                for (int i = 0; i < 3; i++) { InputState.MoveMouse(new Vector2(450f, 0f)); game.Tap(KeyCode.L); Click(game); }
                 Assert.Equal(4, lamps.LampCount);
             }
             using (var again = Start(dataPath))
@@ -277,7 +275,7 @@ namespace Tests
             app.HideLoading();
             Assert.False(Loading());
         }
-    
+
         /// <summary>Puts the player at a spot, as walking there would.</summary>
         static void Stand(GameSession game, Vector3 position)
         {
@@ -390,7 +388,7 @@ namespace Tests
                 Slip.View.Q<UnityEngine.UIElements.Button>(GameCopy.Get("ArtDeliveryOrder.send_my_order")).style.display.value);
             game.Tap(KeyCode.Escape);
         }
-    
+
         /// <summary>A delivered work of the given parcel style (1 carton, 2 cloth), laid flat at a spot.</summary>
         static ArtParcel Parcel(GameSession game, int style, Vector3 at)
         {
@@ -481,7 +479,7 @@ namespace Tests
                 Assert.False(CardData.All.Single(c => c != null && c.id == clothId).GetComponent<ArtParcel>().Wrapped);
             }
         }
-    
+
         static List<string> Played() => Object.FindFirstObjectByType<DorsatorAudio>().GetComponentsInChildren<AudioSource>()
             .SelectMany(source => source.PlayedClips).Select(clip => clip.name).ToList();
 
