@@ -13,8 +13,8 @@ namespace Tests
             game.Until(() => Object.FindFirstObjectByType<GalleryConsole>() != null, 5f, "the gallery console");
             var spawner = Object.FindFirstObjectByType<CardSpawner>();
             var records = BundledArtworkLibrary.Records()
-                .Where(w => ArtDeliverySizing.FitsFirstGallery(w) && w.art_width_m <= .9 && w.art_height_m <= .9).ToList();
-            // Two works hung on the gallery's north wall, as the smoke test hangs its fixture.
+                .Where(ArtDeliverySizing.FitsFirstGallery).OrderBy(w => w.art_width_m * w.art_height_m).ToList();
+            // The two smallest works (within the visitors' budgets) hung on the north wall, as the smoke test hangs its fixture.
             var hung = new CardData[2];
             for (int i = 0; i < 2; i++)
             {
