@@ -28,9 +28,7 @@ public sealed class AccessibilityManager : MonoBehaviour
     private Canvas canvas;
     private Toggle reduceMotion;
     private TMP_Text colorVision;
-    private float priorTime = 1f;
-    private bool priorCursor;
-    private CursorLockMode priorLock;
+    private DorsatorGate.ModalHold hold;
 
     private void Awake()
     {
@@ -53,12 +51,9 @@ public sealed class AccessibilityManager : MonoBehaviour
         // Only the pause menu opens this screen, after it has closed and given time back.
         if (IsOpen) return;
         if (canvas == null) Build();
-        priorTime = Time.timeScale; priorLock = Cursor.lockState; priorCursor = Cursor.visible;
         IsOpen = true;
         DorsatorGate.AccessibilityActive = true;
-        DorsatorGate.SetPlayerFrozen(true);
-        Time.timeScale = 0f;
-        Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+        hold = DorsatorGate.ModalHold.Take();
         canvas.gameObject.SetActive(true);
         Refresh();
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(reduceMotion.gameObject);
@@ -73,9 +68,7 @@ public sealed class AccessibilityManager : MonoBehaviour
         IsOpen = false;
         DorsatorGate.AccessibilityActive = false;
         canvas.gameObject.SetActive(false);
-        DorsatorGate.SetPlayerFrozen(false);
-        Time.timeScale = priorTime;
-        Cursor.lockState = priorLock; Cursor.visible = priorCursor;
+        hold.Release();
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
         if (cue.HasValue) DorsatorAudio.PlayUi(cue.Value);
     }

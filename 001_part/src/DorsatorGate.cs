@@ -114,4 +114,33 @@ public static class DorsatorGate
         }
         if (interaction != null) interaction.enabled = interactedBeforeFreeze;
     }
+
+    /// <summary>
+    /// What a screen that pauses the game takes while it is open: the player, the clock and the
+    /// cursor. Release gives them back as Take found them. The screen raises its own flag first.
+    /// </summary>
+    public struct ModalHold
+    {
+        private float timeScale;
+        private CursorLockMode lockState;
+        private bool cursorVisible;
+
+        public static ModalHold Take()
+        {
+            var hold = new ModalHold { timeScale = Time.timeScale, lockState = Cursor.lockState, cursorVisible = Cursor.visible };
+            SetPlayerFrozen(true);
+            Time.timeScale = 0f;
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+            return hold;
+        }
+
+        public void Release()
+        {
+            SetPlayerFrozen(false);
+            Time.timeScale = timeScale;
+            Cursor.lockState = lockState;
+            Cursor.visible = cursorVisible;
+        }
+    }
 }

@@ -36,9 +36,7 @@ public sealed class GalleryProgressionView : MonoBehaviour
     private TMP_Text message;
     private Button back;
     private readonly List<Row> rows = new List<Row>();
-    private float priorTime = 1f;
-    private bool priorCursor;
-    private CursorLockMode priorLock;
+    private DorsatorGate.ModalHold hold;
 
     public static void Install()
     {
@@ -60,12 +58,9 @@ public sealed class GalleryProgressionView : MonoBehaviour
         // A second open must not capture the paused clock as the one to restore.
         if (IsOpen) return;
         if (canvas == null) Build();
-        priorTime = Time.timeScale; priorLock = Cursor.lockState; priorCursor = Cursor.visible;
         IsOpen = true;
         DorsatorGate.ProgressionActive = true;
-        DorsatorGate.SetPlayerFrozen(true);
-        Time.timeScale = 0f;
-        Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+        hold = DorsatorGate.ModalHold.Take();
         canvas.gameObject.SetActive(true);
         message.text = "";
         Refresh();
@@ -80,9 +75,7 @@ public sealed class GalleryProgressionView : MonoBehaviour
         IsOpen = false;
         DorsatorGate.ProgressionActive = false;
         canvas.gameObject.SetActive(false);
-        DorsatorGate.SetPlayerFrozen(false);
-        Time.timeScale = priorTime;
-        Cursor.lockState = priorLock; Cursor.visible = priorCursor;
+        hold.Release();
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
         DorsatorAudio.PlayUi(DorsatorSfxCue.UiBack);
     }

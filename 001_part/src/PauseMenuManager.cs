@@ -21,9 +21,7 @@ public sealed class PauseMenuManager : MonoBehaviour
     private Button resume;
     private Button backToMenu;
     private Button autoTrail;
-    private float priorTime = 1f;
-    private bool priorCursor;
-    private CursorLockMode priorLock;
+    private DorsatorGate.ModalHold hold;
 
     private void Update()
     {
@@ -50,12 +48,9 @@ public sealed class PauseMenuManager : MonoBehaviour
         // A second call while open must not capture the paused values as the ones to restore.
         if (IsPaused) return;
         if (canvas == null) Build();
-        priorTime = Time.timeScale; priorLock = Cursor.lockState; priorCursor = Cursor.visible;
         IsPaused = true;
         DorsatorGate.PauseActive = true;
-        DorsatorGate.SetPlayerFrozen(true);
-        Time.timeScale = 0f;
-        Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+        hold = DorsatorGate.ModalHold.Take();
         canvas.gameObject.SetActive(true);
         ShowPage(false);
         RefreshAutoTrail();
@@ -76,9 +71,7 @@ public sealed class PauseMenuManager : MonoBehaviour
         IsPaused = false;
         DorsatorGate.PauseActive = false;
         canvas.gameObject.SetActive(false);
-        DorsatorGate.SetPlayerFrozen(false);
-        Time.timeScale = priorTime;
-        Cursor.lockState = priorLock; Cursor.visible = priorCursor;
+        hold.Release();
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
         if (cue.HasValue) DorsatorAudio.PlayUi(cue.Value);
     }

@@ -25,9 +25,7 @@ public sealed class SettingsManager : MonoBehaviour
     private Button firstControl;
     private TMP_Text presetStatus;
     private readonly List<Action> refreshers = new List<Action>();
-    private float priorTime = 1f;
-    private bool priorCursor;
-    private CursorLockMode priorLock;
+    private DorsatorGate.ModalHold hold;
 
     private void Awake() => saved = Load();
 
@@ -44,12 +42,9 @@ public sealed class SettingsManager : MonoBehaviour
         if (IsOpen) return;
         if (canvas == null) Build();
         editing = Copy(saved);
-        priorTime = Time.timeScale; priorLock = Cursor.lockState; priorCursor = Cursor.visible;
         IsOpen = true;
         DorsatorGate.SettingsActive = true;
-        DorsatorGate.SetPlayerFrozen(true);
-        Time.timeScale = 0f;
-        Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+        hold = DorsatorGate.ModalHold.Take();
         canvas.gameObject.SetActive(true);
         Refresh();
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(firstControl.gameObject);
@@ -66,9 +61,7 @@ public sealed class SettingsManager : MonoBehaviour
         editing = null;
         DorsatorGate.SettingsActive = false;
         canvas.gameObject.SetActive(false);
-        DorsatorGate.SetPlayerFrozen(false);
-        Time.timeScale = priorTime;
-        Cursor.lockState = priorLock; Cursor.visible = priorCursor;
+        hold.Release();
         if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
         if (cue.HasValue) DorsatorAudio.PlayUi(cue.Value);
     }
