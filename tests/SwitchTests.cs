@@ -20,7 +20,7 @@ namespace Tests
 
         public SwitchRuns()
         {
-            const int Quits = 300, StaysOpen = 90;
+            const int Quits = 300, StaysOpen = 60;
             var plan = new (string name, int seconds, string[] switches)[]
             {
                 ("smoke", Quits, new[] { "-smoketest" }),
