@@ -153,33 +153,20 @@ public sealed class AccessibilityManager : MonoBehaviour
         var page = DorsatorUI.Panel(canvas.transform, "Accessibility page").rectTransform;
         DorsatorUI.Place(page, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(760f, 520f));
 
-        Label(page, GameCopy.Get("AccessibilityManager.title"), 40, Color.white, 40, 28, 680, 56, DorsatorUI.Display);
-        At(DorsatorUI.Rule(page, DorsatorUI.Pink).rectTransform, 40, 92, 680, 2);
+        DorsatorUI.PageLabel(page, GameCopy.Get("AccessibilityManager.title"), 40, Color.white, 40, 28, 680, 56, DorsatorUI.Display);
+        DorsatorUI.PlaceTopLeft(DorsatorUI.Rule(page, DorsatorUI.Pink).rectTransform, 40, 92, 680, 2);
         reduceMotion = DorsatorUI.Toggle(page, GameCopy.Get("AccessibilityManager.reduce_motion"), Settings.reduceMotion, SetReduceMotion, 20);
-        At((RectTransform)reduceMotion.transform, 40, 124, 680, 36);
-        Label(page, GameCopy.Get("AccessibilityManager.reduce_motion_note"), 17, DorsatorUI.MutedInk, 40, 166, 680, 50);
+        DorsatorUI.PlaceTopLeft((RectTransform)reduceMotion.transform, 40, 124, 680, 36);
+        DorsatorUI.PageLabel(page, GameCopy.Get("AccessibilityManager.reduce_motion_note"), 17, DorsatorUI.MutedInk, 40, 166, 680, 50);
         var vision = DorsatorUI.Button(page, "", DorsatorUI.ButtonBg, NextColorVision, 19);
         vision.name = "ColorVision";
-        At((RectTransform)vision.transform, 40, 236, 680, 52);
+        DorsatorUI.PlaceTopLeft((RectTransform)vision.transform, 40, 236, 680, 52);
         colorVision = vision.GetComponentInChildren<TMP_Text>();
-        Label(page, GameCopy.Get("AccessibilityManager.color_vision_note"), 17, DorsatorUI.MutedInk, 40, 298, 680, 60);
+        DorsatorUI.PageLabel(page, GameCopy.Get("AccessibilityManager.color_vision_note"), 17, DorsatorUI.MutedInk, 40, 298, 680, 60);
         var close = DorsatorUI.Button(page, GameCopy.Get("AccessibilityManager.close"), DorsatorUI.ButtonBg, CloseAccessibilityMenu, 20);
         close.name = "Close";
-        At((RectTransform)close.transform, 40, 430, 220, 56);
+        DorsatorUI.PlaceTopLeft((RectTransform)close.transform, 40, 430, 220, 56);
         canvas.gameObject.SetActive(false);
     }
 
-    private static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, float x, float y, float w, float h, TMP_FontAsset font = null)
-    {
-        var label = DorsatorUI.Label(parent, text, size, color, TextAlignmentOptions.TopLeft, font: font);
-        label.raycastTarget = false;
-        label.textWrappingMode = TextWrappingModes.Normal;
-        At(label.rectTransform, x, y, w, h);
-        return label;
-    }
-
-    private static void At(RectTransform rect, float x, float y, float width, float height)
-    {
-        DorsatorUI.Place(rect, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
-    }
 }

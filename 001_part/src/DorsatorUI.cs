@@ -158,6 +158,17 @@ public static class DorsatorUI
         return label;
     }
 
+    /// A wrapping label that takes no clicks, placed top-left inside a page.
+    public static TextMeshProUGUI PageLabel(Transform parent, string text, float size, Color color,
+                                            float x, float y, float width, float height, TMP_FontAsset font = null)
+    {
+        TextMeshProUGUI label = Label(parent, text, size, color, TextAlignmentOptions.TopLeft, font: font);
+        label.raycastTarget = false;
+        label.textWrappingMode = TextWrappingModes.Normal;
+        PlaceTopLeft(label.rectTransform, x, y, width, height);
+        return label;
+    }
+
     public static TextMeshProUGUI SectionHeader(Transform parent, string text, float size = 13f)
     {
         return Label(parent, text, size, Pink, TextAlignmentOptions.BottomLeft, font: Display, tracking: 1f);
@@ -280,6 +291,12 @@ public static class DorsatorUI
         rect.anchorMax = Vector2.one;
         rect.offsetMin = Vector2.zero;
         rect.offsetMax = Vector2.zero;
+    }
+
+    /// Top-left placement inside a page; y grows downward.
+    public static void PlaceTopLeft(RectTransform rect, float x, float y, float width, float height)
+    {
+        Place(rect, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
     }
 
     public static void Place(RectTransform rect, Vector2 anchor, Vector2 pivot, Vector2 position, Vector2 size)

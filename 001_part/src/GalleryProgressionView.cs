@@ -149,8 +149,8 @@ public sealed class GalleryProgressionView : MonoBehaviour
         Label(content, GameCopy.Get("GalleryProgressionView.how_to_earn"), 17, DorsatorUI.MutedInk, 30, 124, 1400, 28, null);
         back = DorsatorUI.Button(content, GameCopy.Get("GalleryProgressionView.close"), DorsatorUI.ButtonBg, Close, 21);
         back.name = "Close skills";
-        At((RectTransform)back.transform, 1570, 30, 200, 54);
-        At(DorsatorUI.Rule(content, DorsatorUI.Pink).rectTransform, 30, 162, 1740, 2);
+        DorsatorUI.PlaceTopLeft((RectTransform)back.transform, 1570, 30, 200, 54);
+        DorsatorUI.PlaceTopLeft(DorsatorUI.Rule(content, DorsatorUI.Pink).rectTransform, 30, 162, 1740, 2);
 
         const float columnWidth = 420f, gap = 20f, top = 186f, rowHeight = 236f;
         for (int column = 0; column < Branches.Length; column++)
@@ -169,7 +169,7 @@ public sealed class GalleryProgressionView : MonoBehaviour
     {
         var plate = DorsatorUI.Panel(parent, "Skill " + node.Id);
         plate.raycastTarget = false;
-        At(plate.rectTransform, x, y, width, height);
+        DorsatorUI.PlaceTopLeft(plate.rectTransform, x, y, width, height);
         var row = new Row { node = node };
         Transform card = plate.transform;
         Label(card, node.Name, 21, Color.white, 18, 14, width - 36, 30, DorsatorUI.Display);
@@ -181,23 +181,15 @@ public sealed class GalleryProgressionView : MonoBehaviour
         row.state = Label(card, "", 15, DorsatorUI.MutedInk, 18, 150, width - 36, 22, DorsatorUI.Display);
         row.unlock = DorsatorUI.Button(card, "", DorsatorUI.ButtonBg, () => Unlock(row), 17);
         row.unlock.name = "Unlock " + node.Id;
-        At((RectTransform)row.unlock.transform, 18, height - 50, 180, 40);
+        DorsatorUI.PlaceTopLeft((RectTransform)row.unlock.transform, 18, height - 50, 180, 40);
         row.caption = row.unlock.GetComponentInChildren<TMP_Text>();
         return row;
     }
 
     private static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, float x, float y, float w, float h, TMP_FontAsset font)
     {
-        var label = DorsatorUI.Label(parent, text, size, color, TextAlignmentOptions.TopLeft, font: font);
-        label.raycastTarget = false;
-        label.textWrappingMode = TextWrappingModes.Normal;
+        var label = DorsatorUI.PageLabel(parent, text, size, color, x, y, w, h, font);
         label.overflowMode = TextOverflowModes.Ellipsis;
-        At(label.rectTransform, x, y, w, h);
         return label;
-    }
-
-    private static void At(RectTransform rect, float x, float y, float width, float height)
-    {
-        DorsatorUI.Place(rect, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
     }
 }

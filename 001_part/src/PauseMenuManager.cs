@@ -93,8 +93,8 @@ public sealed class PauseMenuManager : MonoBehaviour
         backdrop.color = new Color(0f, 0f, 0f, 0.72f);
 
         menuPage = Page("Pause menu", new Vector2(1000f, 760f));
-        Label(menuPage, GameCopy.Get("PauseMenuManager.title"), 40, Color.white, 40, 30, 600, 56, DorsatorUI.Display);
-        At(DorsatorUI.Rule(menuPage, DorsatorUI.Pink).rectTransform, 40, 96, 920, 2);
+        DorsatorUI.PageLabel(menuPage, GameCopy.Get("PauseMenuManager.title"), 40, Color.white, 40, 30, 600, 56, DorsatorUI.Display);
+        DorsatorUI.PlaceTopLeft(DorsatorUI.Rule(menuPage, DorsatorUI.Pink).rectTransform, 40, 96, 920, 2);
 
         var left = new List<Button>
         {
@@ -107,9 +107,9 @@ public sealed class PauseMenuManager : MonoBehaviour
             MenuButton("Settings", "PauseMenuManager.settings", HandOff(() => FindFirstObjectByType<SettingsManager>()?.OpenSettings())),
             MenuButton("Accessibility", "PauseMenuManager.accessibility", HandOff(OpenAccessibility)),
         };
-        for (int i = 0; i < left.Count; i++) At((RectTransform)left[i].transform, 40, 120 + i * 68, 440, 56);
+        for (int i = 0; i < left.Count; i++) DorsatorUI.PlaceTopLeft((RectTransform)left[i].transform, 40, 120 + i * 68, 440, 56);
 
-        Label(menuPage, GameCopy.Get("PauseMenuManager.photos"), 18, DorsatorUI.Pink, 520, 112, 440, 28);
+        DorsatorUI.PageLabel(menuPage, GameCopy.Get("PauseMenuManager.photos"), 18, DorsatorUI.Pink, 520, 112, 440, 28);
         var right = new List<Button>
         {
             // A photo waits for the frame's end, by which time the menu is already hidden.
@@ -120,18 +120,18 @@ public sealed class PauseMenuManager : MonoBehaviour
             MenuButton("Playtest", "PauseMenuManager.playtest", HandOff(() => PlaytestView.Show())),
         };
         int[] rows = { 1, 2, 3, 4, 6 };
-        for (int i = 0; i < right.Count; i++) At((RectTransform)right[i].transform, 520, 120 + rows[i] * 68, 440, 56);
-        Label(menuPage, GameCopy.Get("PauseMenuManager.hint"), 17, DorsatorUI.MutedInk, 40, 690, 920, 40);
+        for (int i = 0; i < right.Count; i++) DorsatorUI.PlaceTopLeft((RectTransform)right[i].transform, 520, 120 + rows[i] * 68, 440, 56);
+        DorsatorUI.PageLabel(menuPage, GameCopy.Get("PauseMenuManager.hint"), 17, DorsatorUI.MutedInk, 40, 690, 920, 40);
         Link(left, right, rows);
 
         controlsPage = Page("Pause controls", new Vector2(1000f, 760f));
-        Label(controlsPage, GameCopy.Get("PauseMenuManager.controls_title"), 40, Color.white, 40, 30, 600, 56, DorsatorUI.Display);
-        At(DorsatorUI.Rule(controlsPage, DorsatorUI.Pink).rectTransform, 40, 96, 920, 2);
-        controlsText = Label(controlsPage, "", 20, Color.white, 40, 120, 920, 520, null);
+        DorsatorUI.PageLabel(controlsPage, GameCopy.Get("PauseMenuManager.controls_title"), 40, Color.white, 40, 30, 600, 56, DorsatorUI.Display);
+        DorsatorUI.PlaceTopLeft(DorsatorUI.Rule(controlsPage, DorsatorUI.Pink).rectTransform, 40, 96, 920, 2);
+        controlsText = DorsatorUI.PageLabel(controlsPage, "", 20, Color.white, 40, 120, 920, 520, null);
         backToMenu = DorsatorUI.Button(controlsPage, GameCopy.Get("PauseMenuManager.back_to_menu"), DorsatorUI.ButtonBg,
             () => { DorsatorAudio.PlayUi(DorsatorSfxCue.UiBack); ShowPage(false); }, 20);
         backToMenu.name = "BackToMenu";
-        At((RectTransform)backToMenu.transform, 40, 670, 300, 56);
+        DorsatorUI.PlaceTopLeft((RectTransform)backToMenu.transform, 40, 670, 300, 56);
         canvas.gameObject.SetActive(false);
     }
 
@@ -218,21 +218,6 @@ public sealed class PauseMenuManager : MonoBehaviour
         autoTrail.GetComponentInChildren<TMP_Text>().text = GameCopy.Get(shots != null && shots.AutoTrailEnabled
             ? "PauseMenuManager.auto_trail_on" : "PauseMenuManager.auto_trail_off");
         autoTrail.interactable = shots != null;
-    }
-
-    private static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, float x, float y, float w, float h, TMP_FontAsset font = null)
-    {
-        var label = DorsatorUI.Label(parent, text, size, color, TextAlignmentOptions.TopLeft, font: font);
-        label.raycastTarget = false;
-        label.textWrappingMode = TextWrappingModes.Normal;
-        At(label.rectTransform, x, y, w, h);
-        return label;
-    }
-
-    /// <summary>Top-left layout inside a page; y grows downward.</summary>
-    private static void At(RectTransform rect, float x, float y, float width, float height)
-    {
-        DorsatorUI.Place(rect, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
     }
 
     /// <summary>A disabled menu must not leave the game paused with a free cursor.</summary>

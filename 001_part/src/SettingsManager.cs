@@ -147,22 +147,22 @@ public sealed class SettingsManager : MonoBehaviour
         var page = DorsatorUI.Panel(canvas.transform, "Settings page").rectTransform;
         DorsatorUI.Place(page, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1240f, 900f));
 
-        Label(page, GameCopy.Get("SettingsManager.title"), 40, Color.white, 40, 28, 700, 56, DorsatorUI.Display);
-        At(DorsatorUI.Rule(page, DorsatorUI.Pink).rectTransform, 40, 92, 1160, 2);
+        DorsatorUI.PageLabel(page, GameCopy.Get("SettingsManager.title"), 40, Color.white, 40, 28, 700, 56, DorsatorUI.Display);
+        DorsatorUI.PlaceTopLeft(DorsatorUI.Rule(page, DorsatorUI.Pink).rectTransform, 40, 92, 1160, 2);
 
         // Graphics: the three presets, then every value they set, each editable as Custom.
-        Label(page, GameCopy.Get("SettingsManager.graphics"), 18, DorsatorUI.Pink, 40, 110, 560, 28);
+        DorsatorUI.PageLabel(page, GameCopy.Get("SettingsManager.graphics"), 18, DorsatorUI.Pink, 40, 110, 560, 28);
         string[] presets = { "SettingsManager.preset_performance", "SettingsManager.preset_balanced", "SettingsManager.preset_quality" };
         for (int i = 0; i < presets.Length; i++)
         {
             int preset = i;
             var button = DorsatorUI.Button(page, GameCopy.Get(presets[i]), DorsatorUI.ButtonBg,
                 () => { GraphicsQuality.SelectPreset(editing, preset); Refresh(); DorsatorAudio.PlayUi(DorsatorSfxCue.UiConfirm); }, 18);
-            At((RectTransform)button.transform, 40 + i * 188, 146, 176, 48);
+            DorsatorUI.PlaceTopLeft((RectTransform)button.transform, 40 + i * 188, 146, 176, 48);
             if (i == 0) firstControl = button;
             refreshers.Add(() => Highlight(button, !editing.customGraphics && editing.graphicsQuality == preset));
         }
-        presetStatus = Label(page, "", 17, DorsatorUI.MutedInk, 40, 200, 560, 26);
+        presetStatus = DorsatorUI.PageLabel(page, "", 17, DorsatorUI.MutedInk, 40, 200, 560, 26);
         refreshers.Add(() => presetStatus.text = GameCopy.Get(editing.customGraphics ? "SettingsManager.custom" : "SettingsManager.preset_note"));
 
         Cycle(page, 40, 236, "SettingsManager.shadows", 3, s => s.shadowQuality, (s, v) => s.shadowQuality = v,
@@ -191,7 +191,7 @@ public sealed class SettingsManager : MonoBehaviour
             Switch(page, 40 + (i % 2) * 280, 512 + (i / 2) * 40, switches[i].key, true, switches[i].get, switches[i].set);
 
         // Display and play.
-        Label(page, GameCopy.Get("SettingsManager.display"), 18, DorsatorUI.Pink, 660, 110, 540, 28);
+        DorsatorUI.PageLabel(page, GameCopy.Get("SettingsManager.display"), 18, DorsatorUI.Pink, 660, 110, 540, 28);
         Switch(page, 660, 150, "SettingsManager.fullscreen", false, s => s.fullscreen, (s, v) => s.fullscreen = v);
         Switch(page, 940, 150, "SettingsManager.vsync", false, s => s.enableVSync, (s, v) => s.enableVSync = v);
         Choice(page, 660, 200, "SettingsManager.resolution_limit", ResolutionLimits, s => s.resolutionLimit, (s, v) => s.resolutionLimit = v,
@@ -199,18 +199,18 @@ public sealed class SettingsManager : MonoBehaviour
         SliderRow(page, 660, 254, "SettingsManager.display_scale", 50f, 100f, true, s => s.displayScale, (s, v) => s.displayScale = Mathf.RoundToInt(v));
         Choice(page, 660, 308, "SettingsManager.frame_rate", FrameRates, s => s.targetFrameRate, (s, v) => s.targetFrameRate = v,
             v => v < 0 ? GameCopy.Get("SettingsManager.unlimited") : v.ToString(), false);
-        Label(page, GameCopy.Get("SettingsManager.controls"), 18, DorsatorUI.Pink, 660, 380, 540, 28);
+        DorsatorUI.PageLabel(page, GameCopy.Get("SettingsManager.controls"), 18, DorsatorUI.Pink, 660, 380, 540, 28);
         SliderRow(page, 660, 416, "SettingsManager.mouse_sensitivity", 0.5f, 6f, false, s => s.mouseSensitivity, (s, v) => s.mouseSensitivity = v);
 
         var save = DorsatorUI.Button(page, GameCopy.Get("SettingsManager.save"), DorsatorUI.Pink, Save, 20);
         save.name = "Save";
-        At((RectTransform)save.transform, 660, 810, 170, 56);
+        DorsatorUI.PlaceTopLeft((RectTransform)save.transform, 660, 810, 170, 56);
         var reset = DorsatorUI.Button(page, GameCopy.Get("SettingsManager.reset"), DorsatorUI.ButtonBg, ResetToDefaults, 20);
         reset.name = "Reset";
-        At((RectTransform)reset.transform, 845, 810, 170, 56);
+        DorsatorUI.PlaceTopLeft((RectTransform)reset.transform, 845, 810, 170, 56);
         var cancel = DorsatorUI.Button(page, GameCopy.Get("SettingsManager.cancel"), DorsatorUI.ButtonBg, Cancel, 20);
         cancel.name = "Cancel";
-        At((RectTransform)cancel.transform, 1030, 810, 170, 56);
+        DorsatorUI.PlaceTopLeft((RectTransform)cancel.transform, 1030, 810, 170, 56);
         Link(page.GetComponentsInChildren<Selectable>());
         canvas.gameObject.SetActive(false);
     }
@@ -273,7 +273,7 @@ public sealed class SettingsManager : MonoBehaviour
             DorsatorAudio.PlayUi(value ? DorsatorSfxCue.UiToggleOn : DorsatorSfxCue.UiToggleOff);
             Changed(graphics);
         }, 18);
-        At((RectTransform)toggle.transform, x, y, 260, 32);
+        DorsatorUI.PlaceTopLeft((RectTransform)toggle.transform, x, y, 260, 32);
         refreshers.Add(() => toggle.SetIsOnWithoutNotify(get(editing)));
     }
 
@@ -286,7 +286,7 @@ public sealed class SettingsManager : MonoBehaviour
             DorsatorAudio.PlayUi(DorsatorSfxCue.UiConfirm);
             Changed(true);
         }, 18);
-        At((RectTransform)button.transform, x, y, 560, 44);
+        DorsatorUI.PlaceTopLeft((RectTransform)button.transform, x, y, 560, 44);
         var caption = button.GetComponentInChildren<TMP_Text>();
         refreshers.Add(() => caption.text = GameCopy.Format(key, GameCopy.Get(names[Mathf.Clamp(get(editing), 0, count - 1)])));
     }
@@ -300,14 +300,14 @@ public sealed class SettingsManager : MonoBehaviour
             DorsatorAudio.PlayUi(DorsatorSfxCue.UiConfirm);
             Changed(graphics);
         }, 18);
-        At((RectTransform)button.transform, x, y, 540, 44);
+        DorsatorUI.PlaceTopLeft((RectTransform)button.transform, x, y, 540, 44);
         var caption = button.GetComponentInChildren<TMP_Text>();
         refreshers.Add(() => caption.text = GameCopy.Format(key, name(get(editing))));
     }
 
     private void SliderRow(RectTransform page, float x, float y, string key, float min, float max, bool graphics, Func<AppSettings, float> get, Action<AppSettings, float> set)
     {
-        var label = Label(page, "", 17, Color.white, x, y, 260, 40);
+        var label = DorsatorUI.PageLabel(page, "", 17, Color.white, x, y, 260, 40);
         bool whole = min >= 1f;
         Slider slider = DorsatorUI.Slider(page, min, max, min, value =>
         {
@@ -315,7 +315,7 @@ public sealed class SettingsManager : MonoBehaviour
             Changed(graphics);
         });
         slider.wholeNumbers = whole;
-        At((RectTransform)slider.transform, x + 270, y + 10, 270, 20);
+        DorsatorUI.PlaceTopLeft((RectTransform)slider.transform, x + 270, y + 10, 270, 20);
         refreshers.Add(() =>
         {
             float value = get(editing);
@@ -332,16 +332,4 @@ public sealed class SettingsManager : MonoBehaviour
         button.colors = colors;
     }
 
-    private static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, float x, float y, float w, float h, TMP_FontAsset font = null)
-    {
-        var label = DorsatorUI.Label(parent, text, size, color, TextAlignmentOptions.TopLeft, font: font);
-        label.raycastTarget = false;
-        At(label.rectTransform, x, y, w, h);
-        return label;
-    }
-
-    private static void At(RectTransform rect, float x, float y, float width, float height)
-    {
-        DorsatorUI.Place(rect, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
-    }
 }

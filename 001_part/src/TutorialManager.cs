@@ -88,17 +88,17 @@ public sealed class TutorialManager : MonoBehaviour
         card.raycastTarget = false;
         DorsatorUI.Place(card.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(32f, -32f), new Vector2(560f, 250f));
         var page = card.rectTransform;
-        Label(page, GameCopy.Get("TutorialManager.title"), 15, DorsatorUI.Pink, 24, 18, 300, 24, DorsatorUI.Display);
-        counter = Label(page, "", 15, DorsatorUI.MutedInk, 330, 18, 206, 24, null);
+        DorsatorUI.PageLabel(page, GameCopy.Get("TutorialManager.title"), 15, DorsatorUI.Pink, 24, 18, 300, 24, DorsatorUI.Display);
+        counter = DorsatorUI.PageLabel(page, "", 15, DorsatorUI.MutedInk, 330, 18, 206, 24, null);
         counter.alignment = TextAlignmentOptions.TopRight;
-        body = Label(page, "", 19, Color.white, 24, 50, 512, 132, null);
+        body = DorsatorUI.PageLabel(page, "", 19, Color.white, 24, 50, 512, 132, null);
         var next = DorsatorUI.Button(page, "", DorsatorUI.ButtonBg, Next, 16);
         next.name = "TutorialNext";
-        At((RectTransform)next.transform, 24, 194, 250, 40);
+        DorsatorUI.PlaceTopLeft((RectTransform)next.transform, 24, 194, 250, 40);
         nextCaption = next.GetComponentInChildren<TMP_Text>();
         var skip = DorsatorUI.Button(page, GameCopy.Get("TutorialManager.skip"), DorsatorUI.ButtonBg, Skip, 16);
         skip.name = "TutorialSkip";
-        At((RectTransform)skip.transform, 286, 194, 250, 40);
+        DorsatorUI.PlaceTopLeft((RectTransform)skip.transform, 286, 194, 250, 40);
         canvas.gameObject.SetActive(false);
     }
 
@@ -107,17 +107,4 @@ public sealed class TutorialManager : MonoBehaviour
         if (canvas != null) Destroy(canvas.gameObject);
     }
 
-    private static TextMeshProUGUI Label(Transform parent, string text, float size, Color color, float x, float y, float w, float h, TMP_FontAsset font)
-    {
-        var label = DorsatorUI.Label(parent, text, size, color, TextAlignmentOptions.TopLeft, font: font);
-        label.raycastTarget = false;
-        label.textWrappingMode = TextWrappingModes.Normal;
-        At(label.rectTransform, x, y, w, h);
-        return label;
-    }
-
-    private static void At(RectTransform rect, float x, float y, float width, float height)
-    {
-        DorsatorUI.Place(rect, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
-    }
 }
