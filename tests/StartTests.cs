@@ -8,10 +8,13 @@ namespace Tests
         [Fact]
         public void ThePlayerStartsTheGameRunsFramesAndExitsWithTheQuitCode()
         {
-            // The room preview switch makes the smoke run quit with 0 after its ten-second wait,
-            // which only passes when the installer ran and frames advanced the clock.
-            var run = new GameProcess().Run(120, "-smoketest", RoomPreviewCapture.Switch);
+            // The room preview makes the smoke run quit with 0 after its ten-second wait, which
+            // only passes when the installer ran, the rooms were built and frames advanced the clock.
+            var game = new GameProcess();
+            string capture = System.IO.Path.Combine(game.DataPath, "rooms.png");
+            var run = game.Run(120, "-smoketest", RoomPreviewCapture.Switch + capture);
             Assert.Contains("[SmokeTest] armed", run.Output);
+            Assert.True(System.IO.File.Exists(capture), run.Output);
             Assert.Equal(0, run.ExitCode);
         }
 
