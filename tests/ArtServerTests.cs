@@ -115,7 +115,6 @@ namespace Tests
         public void AnOrderTheShelfCannotFillIsFetchedSizedCachedChargedAndDelivered()
         {
             using var server = new LocalArtServer();
-            ExhibitionState.Current = new ExhibitionState();
             using var game = GameSession.Start();
             game.Until(() => Object.FindFirstObjectByType<CardSpawner>() != null, 5f, "the delivery bay");
             var spawner = Object.FindFirstObjectByType<CardSpawner>();

@@ -24,10 +24,15 @@ namespace Tests
             DataPath = dataPath;
         }
 
-        /// <summary>Starts the game as the player does; a data folder from an earlier session can be reused.</summary>
-        public static GameSession Start(string dataPath = null)
+        /// <summary>
+        /// Starts the game as the player does; a data folder from an earlier session can be reused.
+        /// The game's exhibition state is a static that a new process starts fresh: it starts from
+        /// the state given, or a new one.
+        /// </summary>
+        public static GameSession Start(string dataPath = null, ExhibitionState state = null)
         {
             Engine.Reset();
+            ExhibitionState.Current = state ?? new ExhibitionState();
             dataPath ??= Path.Combine(Path.GetTempPath(), "dorsator-session-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataPath);
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dataPath);

@@ -17,11 +17,9 @@ namespace Tests
     {
         public MenuTests() => Engine.Boot(new string[0], Path.Combine(Path.GetTempPath(), "dorsator-menus"), global::Player.Program.ProjectRoot());
 
-        // The exhibition state outlives a session in this process; each run starts from a new one.
         static GameSession Fresh(string dataPath = null, int points = 0)
         {
-            ExhibitionState.Current = new ExhibitionState { progression = new GalleryProgressionState { points = points } };
-            var game = GameSession.Start(dataPath);
+            var game = GameSession.Start(dataPath, new ExhibitionState { progression = new GalleryProgressionState { points = points } });
             game.Until(() => Object.FindFirstObjectByType<GalleryConsole>() != null, 5f, "the world");
             game.Seconds(1f);
             return game;

@@ -16,23 +16,13 @@ namespace Tests
         // The copy is read from the project's Assets before the first state is made.
         public WorldJobTests() => Engine.Boot(new string[0], Path.Combine(Path.GetTempPath(), "dorsator-jobs"), global::Player.Program.ProjectRoot());
 
-        // In this process the exhibition state outlives a session; a fresh run starts from a new one
-        // (with the smoke test's room seed, so the furnishings stand where they stood last time).
+        // A fresh run with the smoke test's room seed, so the furnishings stand where they stood last time.
         static GameSession Fresh()
         {
-            ExhibitionState.Current = new ExhibitionState { roomSeed = 1001, progression = new GalleryProgressionState() };
-            var game = Start();
+            var game = GameSession.Start(null, new ExhibitionState { roomSeed = 1001, progression = new GalleryProgressionState() });
             game.Until(() => Object.FindFirstObjectByType<GalleryConsole>() != null && !Loading(), 5f, "the world");
             game.Frames(5);
             return game;
-        }
-
-        // The game's static gate also outlives a session: a frame number from an earlier run would
-        // block world input in the same frame of this one.
-        static GameSession Start(string dataPath = null)
-        {
-            DorsatorGate.DeliveryOrderClosedFrame = -1;
-            return GameSession.Start(dataPath);
         }
 
         static T Field<T>(object target, string name) =>
@@ -84,10 +74,9 @@ namespace Tests
         [Fact]
         public void TheStartRaisesTheWorldRunsTheCurtainAndBringsBackTheCollectionAndLamps()
         {
-            ExhibitionState.Current = new ExhibitionState();
             string dataPath;
             var steps = new List<string>();
-            using (var game = Start())
+            using (var game = GameSession.Start())
             {
                 dataPath = game.DataPath;
                 var text = Field<TMPro.TextMeshProUGUI>(AppManager.Instance, "loadingText");
@@ -113,7 +102,7 @@ namespace Tests
                 Assert.True(File.Exists(Path.Combine(dataPath, "CardPositions.json")));
                 Assert.True(File.Exists(Path.Combine(dataPath, "lamps.json")));
             }
-            using (var again = Start(dataPath))
+            using (var again = GameSession.Start(dataPath))
             {
                 again.Seconds(1f);
                 Assert.Contains(CardData.All, c => c != null && c.GetCardId() == "wm21857470");
@@ -196,7 +185,7 @@ namespace Tests
                 for (int i = 0; i < 3; i++) { InputState.MoveMouse(new Vector2(450f, 0f)); game.Tap(KeyCode.L); Click(game); }
                 Assert.Equal(4, lamps.LampCount);
             }
-            using (var again = Start(dataPath))
+            using (var again = GameSession.Start(dataPath))
             {
                 again.Frames(3);
                 var lights = Object.FindObjectsByType<DorsatorLampMarker>(FindObjectsSortMode.None)
@@ -471,7 +460,7 @@ namespace Tests
                 game.Tap(ArtParcelConfig.SheathKey);
                 Assert.False(ArtParcelTool.KnifeEquipped);
             }
-            using (var again = Start(dataPath))
+            using (var again = GameSession.Start(dataPath))
             {
                 again.Frames(3);
                 var carton = CardData.All.Single(c => c != null && c.id == cartonId).GetComponent<ArtParcel>();
