@@ -32,9 +32,11 @@ namespace Tests
         public static GameSession Start(string dataPath = null, ExhibitionState state = null)
         {
             Engine.Reset();
-            ExhibitionState.Current = state ?? new ExhibitionState();
             dataPath ??= Path.Combine(Path.GetTempPath(), "dorsator-session-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataPath);
+            // The engine knows the project's data before a new state reads its words.
+            Engine.Boot(new string[0], dataPath, Player.Program.ProjectRoot());
+            ExhibitionState.Current = state ?? new ExhibitionState();
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dataPath);
             Player.Program.Start(new string[0]);
             var session = new GameSession(dataPath);
