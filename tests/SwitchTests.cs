@@ -2,7 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace Tests
@@ -10,7 +15,7 @@ namespace Tests
     /// <summary>
     /// Every switch's run of the player, all started at once as processes (each with its own data
     /// folder) while the local art server answers the catalogue and image hosts. Runs that stay
-    /// open by design (playtests, -progressiontest, -autoshot) are stopped at their time limit.
+    /// open by design (playtests, -autoshot, a plain run) are stopped at their time limit.
     /// </summary>
     public sealed class SwitchRuns
     {
@@ -25,7 +30,7 @@ namespace Tests
             {
                 ("smoke", Quits, new[] { "-smoketest" }),
                 ("gamepad", Quits, new[] { "-smoketest", "-gamepadcheck" }),
-                ("progression", StaysOpen, new[] { "-smoketest", "-progressiontest" }),
+                ("progression", Quits, new[] { "-smoketest", "-progressiontest" }),
                 ("parcel", Quits, new[] { "-smoketest", "-parceltest", "-parcel-capture=" + ParcelCapture }),
                 ("artcache", Quits, new[] { "-smoketest", "-art-cache-check", "-art-offline", "-art-bundle-only" }),
                 ("thumbnail", Quits, new[] { "-smoketest", "-thumbnailtest" }),
@@ -36,7 +41,7 @@ namespace Tests
                 ("visitor", StaysOpen, new[] { "-smoketest", "-visitor-playtest", "-release-captures=" + Path.Combine(Captures, "visitor") }),
                 ("captures", Quits, new[] { "-smoketest", "-release-captures=" + Path.Combine(Captures, "release") }),
                 ("layoutseed", Quits, new[] { "-smoketest", "-layout-seed=7" }),
-                ("roomseed", Quits, new[] { "-smoketest", "-room-seed=5" }),
+                ("roomseed", StaysOpen, new[] { "-room-seed=5" }),
                 ("autoshot", 45, new[] { "-autoshot" }),
                 ("joyplaytest", StaysOpen, new[] { "-smoketest", "-joy-playtest" }),
             };
@@ -85,7 +90,18 @@ namespace Tests
         public void GamepadCheck() => Quits(runs["gamepad"], "GAMEPAD CHECK COMPLETE");
 
         [Fact]
-        public void ProgressionTestPassesAndStaysOpen() => StaysOpen(runs["progression"], "[ProgressionEffects] PASS");
+        public void ProgressionTest() => Quits(runs["progression"], "[ProgressionEffects] PASS");
+
+        [Fact]
+        public void ProgressionTestQuitsWithOneWhenACheckFails()
+        {
+            // Without -smoketest there is no isolated save, and the first check refuses to run.
+            using var game = GameSession.Start();
+            UnityEngine.Object.FindFirstObjectByType<CardManager>().StartCoroutine(GalleryProgressionRuntimeHarness.Run());
+            game.Frames(1);
+            Assert.True(Engine.QuitRequested);
+            Assert.Equal(1, Engine.ExitCode);
+        }
 
         [Fact]
         public void ParcelTestWritesItsCapture()
@@ -130,10 +146,28 @@ namespace Tests
         }
 
         [Fact]
-        public void LayoutSeedRunsTheSmokeTestOnGeneratedRooms() => Quits(runs["layoutseed"], "SMOKETEST COMPLETE");
+        public void LayoutSeedRunsTheSmokeTestOnGeneratedRooms()
+        {
+            Quits(runs["layoutseed"], "SMOKETEST COMPLETE");
+            // The run logs nothing of its rooms: the same start in this process shows the layout
+            // they are built from.
+            var seeded = FreshGame.Layout("-smoketest", "-layout-seed=7");
+            var plain = FreshGame.Layout("-smoketest");
+            Assert.Equal(7, seeded.seed);
+            Assert.NotEqual(plain.seed, seeded.seed);
+            Assert.NotEqual(plain.galleryWidth, seeded.galleryWidth);
+        }
 
         [Fact]
-        public void RoomSeedRunsTheSmokeTestOnOtherDressing() => Quits(runs["roomseed"], "SMOKETEST COMPLETE");
+        public void RoomSeedDressesTheRoomsFromItsSeed()
+        {
+            // The rooms are dressed from the seed that the saved collection keeps; a run without
+            // the switch draws a new one.
+            var run = runs["roomseed"];
+            Assert.Equal(StillRunning, run.ExitCode);
+            var saved = JObject.Parse(File.ReadAllText(Path.Combine(run.DataPath, "CardPositions.json")));
+            Assert.Equal(5, (int)saved["exhibition"]["roomSeed"]);
+        }
 
         [Fact]
         public void AutoshotTakesOnePhoto()
@@ -145,5 +179,46 @@ namespace Tests
 
         [Fact]
         public void JoyPlaytestHandsTheReviewToManualPlay() => StaysOpen(runs["joyplaytest"], "[JoyPlaytest] Ready");
+    }
+
+    /// <summary>
+    /// A copy of the game and the engine loaded afresh in this process, so that their statics start
+    /// new, started through the player's start with these switches on the process's command line.
+    /// </summary>
+    sealed class FreshGame : AssemblyLoadContext
+    {
+        static readonly FieldInfo CommandLine = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic);
+
+        FreshGame() : base(isCollectible: true) { }
+
+        protected override Assembly Load(AssemblyName name) =>
+            name.Name is "Game" or "UnityEngine" or "DesignSystem" or "Player"
+                ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+
+        /// <summary>The seed and gallery width of the layout the rooms stand on once they are built.</summary>
+        public static (int seed, float galleryWidth) Layout(params string[] switches)
+        {
+            var game = new FreshGame();
+            string[] before = Environment.GetCommandLineArgs();
+            Type engine = null;
+            try
+            {
+                CommandLine.SetValue(null, before.Take(1).Concat(switches).ToArray());
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "dorsator-fresh-" + Guid.NewGuid().ToString("N")));
+                Assembly player = game.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+                engine = game.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.StandIn.Engine");
+                Type layout = game.LoadFromAssemblyName(new AssemblyName("Game")).GetType("ArtWorldLayout");
+                player.GetType("Player.Program").GetMethod("Start").Invoke(null, new object[] { switches });
+                for (int frame = 0; frame < 30; frame++) engine.GetMethod("Frame").Invoke(null, new object[] { GameSession.FrameSeconds });
+                Assert.NotNull(game.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.GameObject").GetMethod("Find").Invoke(null, new object[] { "Rooms" }));
+                return ((int)layout.GetProperty("Seed").GetValue(null), (float)layout.GetProperty("GalleryW").GetValue(null));
+            }
+            finally
+            {
+                engine?.GetMethod("Reset").Invoke(null, null);
+                CommandLine.SetValue(null, before);
+                game.Unload();
+            }
+        }
     }
 }

@@ -35,7 +35,7 @@ public class DorsatorSmokeTest : MonoBehaviour
         }
         if (Array.Exists(Environment.GetCommandLineArgs(), a => a == "-progressiontest"))
         {
-            yield return GalleryProgressionEffectsHarness.Run();
+            yield return GalleryProgressionRuntimeHarness.Run();
             yield break;
         }
 
