@@ -52,6 +52,20 @@ namespace Tests
             game.Frames(1);
         }
 
+        /// <summary>Clicks with the mouse in the middle of the button, which must be on the screen.</summary>
+        static void Click(GameSession game, Button button)
+        {
+            var corners = new Vector3[4];
+            ((RectTransform)button.transform).GetWorldCorners(corners);
+            Vector3 middle = (corners[0] + corners[2]) / 2f;
+            Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(middle), button.name + " is off the screen at " + middle);
+            InputState.MousePosition = middle;
+            InputState.SetMouseButton(0, true);
+            game.Frames(1);
+            InputState.SetMouseButton(0, false);
+            game.Frames(1);
+        }
+
         static PauseMenuManager OpenPause(GameSession game)
         {
             var pause = Find<PauseMenuManager>();
@@ -141,7 +155,8 @@ namespace Tests
         [Fact]
         public void SelectOpensTheSkillsWhoseUnlocksReachTheGame()
         {
-            using var game = Fresh(points: 12);
+            using var game = Fresh(points: 14);
+            Screen.SetResolution(1920, 1080, false);
             var pad = InputSystem.AddDevice<Gamepad>();
             game.Frames(1);
             Pad(game, pad, GamepadButton.Select);
@@ -153,8 +168,8 @@ namespace Tests
             Assert.Equal("Unlock knife", Selected);
             Pad(game, pad, GamepadButton.South);
             Assert.True(GalleryProgression.Has(state, "knife") && Selected == "Unlock lamps_4");
-            foreach (string id in new[] { "jump_1", "jump_2", "flight", "lamps_4", "orders_6", "arrival_van", "paintings_large" })
-                Press(game, Named(skills, "Unlock " + id));
+            foreach (string id in new[] { "jump_1", "jump_2", "flight", "lamps_4", "orders_6", "arrival_van", "arrival_float", "paintings_large" })
+                Click(game, Named(skills, "Unlock " + id));
             Assert.Equal(0, GalleryProgression.Points(state));
             Assert.Contains(skills.GetComponentsInChildren<TMP_Text>(), t => t.text.EndsWith(Copy("GalleryProgression.copy_unlocked")));
             Pad(game, pad, GamepadButton.East);
@@ -201,9 +216,12 @@ namespace Tests
                 var settings = Find<SettingsManager>();
                 Press(game, Captioned(settings, Copy("SettingsManager.preset_quality")));
                 Switch(settings, Copy("SettingsManager.crt")).isOn = false;
+                Press(game, Captioned(settings, GameCopy.Format("SettingsManager.frame_rate", "60")));
+                Switch(settings, Copy("SettingsManager.vsync")).isOn = false;
                 Press(game, Captioned(settings, "SAVE"));
                 Assert.True(!settings.IsOpen && !DorsatorGate.WorldInputBlocked);
                 Assert.True(QualitySettings.shadows == ShadowQuality.All && QualitySettings.pixelLightCount == 12 && !DorsatorScreenFX.CrtEnabled);
+                Assert.True(Application.targetFrameRate == 120 && QualitySettings.vSyncCount == 0);
 
                 // Cancel leaves the saved settings alone.
                 OpenPause(game); Press(game, Named(pause, "Settings"));
@@ -214,7 +232,10 @@ namespace Tests
             QualitySettings.shadows = ShadowQuality.Disable;
             using (var game = Fresh(data))
             {
+                // Past the app manager's preferences step, which applies what it finds saved.
+                game.Seconds(1.5f);
                 Assert.True(QualitySettings.shadows == ShadowQuality.All && QualitySettings.pixelLightCount == 12 && !DorsatorScreenFX.CrtEnabled);
+                Assert.True(Application.targetFrameRate == 120 && QualitySettings.vSyncCount == 0);
                 var pause = OpenPause(game); Press(game, Named(pause, "Settings"));
                 var settings = Find<SettingsManager>();
                 Press(game, Captioned(settings, "RESET"));

@@ -32,6 +32,7 @@ namespace Tests
 
         static bool Loading() => AppManager.Instance != null && Field<Canvas>(AppManager.Instance, "loadingCanvas").gameObject.activeSelf;
         static string Flash => Field<string>(typeof(DorsatorHints), "flashText");
+        static string HintLine => Field<TMPro.TextMeshProUGUI>(Object.FindFirstObjectByType<DorsatorHints>(), "hintLabel").text;
 
         static FirstPersonController Player => Object.FindFirstObjectByType<FirstPersonController>();
 
@@ -246,8 +247,13 @@ namespace Tests
             app.DismissError();
             game.Frames(1);
             Assert.Equal("second", errorText.text);
+            // Over the pause menu one Esc takes the error away and leaves the menu open.
+            var pause = Object.FindFirstObjectByType<PauseMenuManager>();
+            pause.ShowMenu();
             game.Tap(KeyCode.Escape);
             Assert.False(errorCanvas.gameObject.activeSelf);
+            Assert.True(pause.IsPaused);
+            pause.HideMenu();
             app.ShowError("third");
             game.Seconds(5.2f);
             Assert.False(errorCanvas.gameObject.activeSelf);
@@ -320,6 +326,14 @@ namespace Tests
             var spawner = Object.FindFirstObjectByType<CardSpawner>();
             void Arrived(int cards) => game.Until(() => Cards == cards && !spawner.DeliveryRequestInFlight
                 && !ArtDelivery.Instance.IsBusy, 40f, cards + " cards delivered");
+
+            // The hint line: the guidance over the show's status, the console's prompt while it is aimed at.
+            Assert.Equal(GameCopy.Get("DorsatorLibrary.esc_order_artwork_or_aim_at_the_red_button_and_press_e"), HintLine);
+            var console = GameObject.Find("New Delivery Button").transform;
+            Stand(game, console.position + new Vector3(2.2f, 0f, 0f));
+            Aim(game, console.Find("Button").position);
+            game.Frames(1);
+            Assert.Equal(GameCopy.Get("DorsatorLibrary.e_or_click_plan_a_delivery"), HintLine);
 
             // The van is locked: the slip says why, and its send does nothing.
             Order(game, 0, 0, ArtworkArrival.Van);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// The hint line near the bottom of the screen. Systems keep keyed hints up with Show and take
-/// them down with Hide; of those, the highest priority shows. Flash puts up a short message of its
+/// them down with Hide; of those, the highest rank shows. Flash puts up a short message of its
 /// own for a few seconds. Every call is static and safe before any instance exists: the host is
 /// created on first use.
 /// </summary>
@@ -17,8 +17,12 @@ public class DorsatorHints : MonoBehaviour
         public string text;
         public int priority;
         public int contentVersion;
-        // Raised when the hint first appears or its content changes; breaks priority ties.
+        // Raised when the hint first appears or its content changes; breaks rank ties.
         public int announced;
+        // Guidance kept up without a priority ranks by its content version: the delivery button's
+        // prompt (80) with the gallery button's, the core-loop guidance (4) over the exhibition
+        // status while a show is prepared (3) and under it during a visit (5).
+        public int Rank => Mathf.Max(priority, contentVersion);
     }
 
     static readonly Dictionary<string, Hint> hints = new Dictionary<string, Hint>();
@@ -84,15 +88,15 @@ public class DorsatorHints : MonoBehaviour
     }
 
     /// <summary>
-    /// The hint with the highest priority; among equals, the one announced last.
+    /// The hint with the highest rank; among equals, the one announced last.
     /// </summary>
     static string CurrentHint()
     {
         Hint best = null;
         foreach (Hint hint in hints.Values)
         {
-            if (best == null || hint.priority > best.priority
-                || (hint.priority == best.priority && hint.announced > best.announced))
+            if (best == null || hint.Rank > best.Rank
+                || (hint.Rank == best.Rank && hint.announced > best.announced))
                 best = hint;
         }
         return best?.text;

@@ -152,7 +152,7 @@ public sealed class GalleryProgressionView : MonoBehaviour
         DorsatorUI.PlaceTopLeft((RectTransform)back.transform, 1570, 30, 200, 54);
         DorsatorUI.PlaceTopLeft(DorsatorUI.Rule(content, DorsatorUI.Pink).rectTransform, 30, 162, 1740, 2);
 
-        const float columnWidth = 420f, gap = 20f, top = 186f, rowHeight = 236f;
+        const float columnWidth = 420f, gap = 20f, top = 186f, rowHeight = 174f;
         for (int column = 0; column < Branches.Length; column++)
         {
             float x = 30 + column * (columnWidth + gap);
@@ -172,16 +172,18 @@ public sealed class GalleryProgressionView : MonoBehaviour
         DorsatorUI.PlaceTopLeft(plate.rectTransform, x, y, width, height);
         var row = new Row { node = node };
         Transform card = plate.transform;
-        Label(card, node.Name, 21, Color.white, 18, 14, width - 36, 30, DorsatorUI.Display);
-        Label(card, node.Description, 16, DorsatorUI.MutedInk, 18, 48, width - 36, 66, null);
+        // The Unlock button stands beside the name, so the longest column (four skills) ends above
+        // the message line and every button stays on a 1080-high screen.
+        Label(card, node.Name, 21, Color.white, 18, 14, width - 234, 30, DorsatorUI.Display);
+        Label(card, node.Description, 16, DorsatorUI.MutedInk, 18, 54, width - 36, 44, null);
         var required = GalleryProgression.Nodes.FirstOrDefault(other => other.Id == node.Prerequisite);
         string terms = node.Prerequisite == null ? GameCopy.Format("GalleryProgressionView.cost", node.Cost)
             : GameCopy.Format("GalleryProgressionView.cost_after", node.Cost, required != null ? required.Name : node.Prerequisite);
-        Label(card, terms, 16, Color.white, 18, 118, width - 36, 26, null);
-        row.state = Label(card, "", 15, DorsatorUI.MutedInk, 18, 150, width - 36, 22, DorsatorUI.Display);
+        Label(card, terms, 16, Color.white, 18, 100, width - 36, 24, null);
+        row.state = Label(card, "", 15, DorsatorUI.MutedInk, 18, 128, width - 36, 22, DorsatorUI.Display);
         row.unlock = DorsatorUI.Button(card, "", DorsatorUI.ButtonBg, () => Unlock(row), 17);
         row.unlock.name = "Unlock " + node.Id;
-        DorsatorUI.PlaceTopLeft((RectTransform)row.unlock.transform, 18, height - 50, 180, 40);
+        DorsatorUI.PlaceTopLeft((RectTransform)row.unlock.transform, width - 198, 12, 180, 40);
         row.caption = row.unlock.GetComponentInChildren<TMP_Text>();
         return row;
     }

@@ -30,7 +30,7 @@ public sealed class PauseMenuManager : MonoBehaviour
         bool esc = Input.GetKeyDown(KeyCode.Escape);
         if (IsPaused)
         {
-            if (!esc && !GamepadInput.CancelPressed) return;
+            if ((!esc && !GamepadInput.CancelPressed) || DorsatorGate.EscClaimedThisFrame) return;
             DorsatorGate.ClaimEsc();
             if (controlsPage.gameObject.activeSelf) ShowPage(false);
             else Resume();

@@ -27,7 +27,13 @@ public sealed class SettingsManager : MonoBehaviour
     private readonly List<Action> refreshers = new List<Action>();
     private DorsatorGate.ModalHold hold;
 
-    private void Awake() => saved = Load();
+    private void Awake()
+    {
+        saved = Load();
+        // The app manager applies these two keys at its start and, when it ends, writes back the
+        // values it started with; the saved settings put theirs in place before it reads them.
+        KeepFramePacing(saved);
+    }
 
     /// <summary>Applied a frame late, so the look installers have put their cameras in place.</summary>
     private IEnumerator Start()
@@ -71,11 +77,15 @@ public sealed class SettingsManager : MonoBehaviour
         saved = Copy(editing);
         Apply(saved, true);
         PlayerPrefs.SetString(Preference, JsonUtility.ToJson(saved));
-        // The app manager reads these two keys at start.
-        PlayerPrefs.SetInt("TargetFrameRate", saved.targetFrameRate);
-        PlayerPrefs.SetInt("EnableVSync", saved.enableVSync ? 1 : 0);
+        KeepFramePacing(saved);
         PlayerPrefs.Save();
         Close(DorsatorSfxCue.SettingsSave);
+    }
+
+    private static void KeepFramePacing(AppSettings s)
+    {
+        PlayerPrefs.SetInt("TargetFrameRate", s.targetFrameRate);
+        PlayerPrefs.SetInt("EnableVSync", s.enableVSync ? 1 : 0);
     }
 
     private void ResetToDefaults()
