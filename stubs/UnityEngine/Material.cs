@@ -14,23 +14,17 @@ namespace UnityEngine
         static readonly Dictionary<int, object> globals = new Dictionary<int, object>();
         static readonly HashSet<string> globalKeywords = new HashSet<string>();
 
-        // Properties the shaders the game names declare, so HasProperty answers as it would under the engine.
+        // The built-in shaders the game names, with the properties they declare, so HasProperty answers as it would under the engine.
+        // Any other shader is one of the project's: a .shader file under Assets/Resources (see FromFile).
         const string StandardProps = "_Color _MainTex _Cutoff _Glossiness _GlossMapScale _SmoothnessTextureChannel _Metallic _MetallicGlossMap _SpecularHighlights _GlossyReflections _BumpScale _BumpMap _Parallax _ParallaxMap _OcclusionStrength _OcclusionMap _EmissionColor _EmissionMap _DetailMask _DetailAlbedoMap _DetailNormalMapScale _DetailNormalMap _UVSec _Mode _SrcBlend _DstBlend _ZWrite";
         static readonly Dictionary<string, (string props, int queue)> known = new Dictionary<string, (string, int)>
         {
             ["Standard"] = (StandardProps, 2000),
-            ["Standard (Specular setup)"] = (StandardProps + " _SpecColor _SpecGlossMap", 2000),
             ["Universal Render Pipeline/Lit"] = ("_BaseColor _BaseMap _Color _MainTex _Cutoff _Smoothness _Glossiness _Metallic _MetallicGlossMap _SpecColor _BumpScale _BumpMap _OcclusionStrength _EmissionColor _EmissionMap _Surface _Blend _SrcBlend _DstBlend _ZWrite _Cull", 2000),
-            ["Universal Render Pipeline/Unlit"] = ("_BaseColor _BaseMap _Color _MainTex _Cutoff _Surface _Blend", 2000),
             ["Unlit/Color"] = ("_Color", 2000),
-            ["Unlit/Texture"] = ("_MainTex", 2000),
-            ["Unlit/Transparent"] = ("_MainTex", 3000),
             ["Sprites/Default"] = ("_MainTex _Color _RendererColor _Flip _AlphaTex _EnableExternalAlpha PixelSnap", 3000),
-            ["UI/Default"] = ("_MainTex _Color _StencilComp _Stencil _StencilOp _StencilWriteMask _StencilReadMask _ColorMask _UseUIAlphaClip", 3000),
             ["Skybox/Procedural"] = ("_SunDisk _SunSize _SunSizeConvergence _AtmosphereThickness _SkyTint _GroundColor _Exposure", 1000),
             ["Skybox/Panoramic"] = ("_Tint _Exposure _Rotation _MainTex _Mapping _ImageType _MirrorOnBack _Layout", 1000),
-            ["Dorsator/Archive Foil"] = ("_Color _MainTex _GoldColor _Metallic _Glossiness _EmissionColor _FoilStrength _PrismStrength _FoilScale _FoilSpeed _FoilPhase _FoilEmission _TypeDirection _DataDensity _NetworkStrength _ArchiveAge _ReadLater _Location", 2000),
-            ["Dorsator/World Text"] = ("_MainTex _Color", 3000),
             ["GUI/Text Shader"] = ("_MainTex _Color", 3000),
             ["Hidden/InternalErrorShader"] = ("", 2000),
         };
@@ -41,29 +35,53 @@ namespace UnityEngine
         public int maximumLOD { get; set; } = -1;
         public static int globalMaximumLOD { get; set; } = int.MaxValue;
 
-        Shader(string shaderName, IEnumerable<string> props, int queue)
+        Shader(string shaderName, string props, int queue)
         {
             name = shaderName; renderQueue = queue;
-            foreach (var p in props) properties.Add(PropertyToID(p));
+            foreach (var p in props.Split(' ', StringSplitOptions.RemoveEmptyEntries)) properties.Add(PropertyToID(p));
         }
 
+        /// <summary>A built-in shader the game names, or a shader of the project; null for any other name.</summary>
         public static Shader Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            if (found.TryGetValue(name, out var s) && !(s is null) && s) return s;
-            known.TryGetValue(name, out var info);
-            s = new Shader(name, (info.props ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries), info.props == null ? 2000 : info.queue);
+            var s = Loaded(name);
+            if (!(s is null)) return s;
+            if (known.ContainsKey(name)) return Make(name);
+            string file = ProjectFile(name);
+            return file == null ? null : FromFile(file);
+        }
+
+        static Shader Loaded(string name) => found.TryGetValue(name, out var s) && !(s is null) && s ? s : null;
+        static Shader Make(string name)
+        {
+            bool builtIn = known.TryGetValue(name, out var info);
+            var s = new Shader(name, builtIn ? info.props : "", builtIn ? info.queue : 2000);
             Object.DontDestroyOnLoad(s);
             return found[name] = s;
         }
 
-        /// <summary>For Resources: a .shader file becomes the shader named on its `Shader "..."` line, with the properties it lists.</summary>
+        static string NameIn(string text)
+        {
+            var header = Regex.Match(text, "Shader\\s+\"([^\"]+)\"");
+            return header.Success ? header.Groups[1].Value : null;
+        }
+
+        /// <summary>The .shader file under Assets/Resources whose `Shader "..."` line gives this name, or null.</summary>
+        static string ProjectFile(string name)
+        {
+            string root = Path.Combine(Application.dataPath ?? "", "Resources");
+            if (!Directory.Exists(root)) return null;
+            return Directory.GetFiles(root, "*.shader", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
+                .FirstOrDefault(f => NameIn(File.ReadAllText(f)) == name);
+        }
+
+        /// <summary>For Resources and Find: a .shader file becomes the shader named on its `Shader "..."` line, with the properties it lists.</summary>
         internal static Shader FromFile(string path)
         {
             string text = File.ReadAllText(path);
-            var header = Regex.Match(text, "Shader\\s+\"([^\"]+)\"");
-            string shaderName = header.Success ? header.Groups[1].Value : Path.GetFileNameWithoutExtension(path);
-            var shader = Find(shaderName);
+            string shaderName = NameIn(text) ?? Path.GetFileNameWithoutExtension(path);
+            var shader = Loaded(shaderName) ?? Make(shaderName);
             foreach (Match m in Regex.Matches(text, @"^\s*(?:\[[^\]]*\]\s*)*(_\w+)\s*\(", RegexOptions.Multiline))
                 shader.properties.Add(PropertyToID(m.Groups[1].Value));
             var queue = Regex.Match(text, "\"Queue\"\\s*=\\s*\"(\\w+)\\s*([+-]\\s*\\d+)?\"");
