@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UnityEngine.AI (NavMesh with built area bounds, straight paths, NavMeshAgent walking its path).
+// Stand-in for the Unity engine: UnityEngine.AI (NavMesh with built area bounds, straight paths between points on the mesh, NavMeshAgent walking its path).
 using System;
 using System.Collections.Generic;
 
@@ -172,7 +172,8 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             if (path == null) return false;
-            if (instances.Count == 0) { path.ClearCorners(); return false; }
+            // A straight line, found only when both ends lie on the navmesh (the rule of OnMesh); else no path.
+            if (!OnMesh(sourcePosition, 0f) || !OnMesh(targetPosition, 0f)) { path.ClearCorners(); return false; }
             path.m_Corners = new[] { sourcePosition, targetPosition };
             path.status = NavMeshPathStatus.PathComplete;
             return true;
@@ -250,7 +251,8 @@ namespace UnityEngine.AI
 
         public bool SetDestination(Vector3 target)
         {
-            if (!isOnNavMesh) return false;
+            // A destination off the navmesh has no path: the agent does not set off.
+            if (!isOnNavMesh || !NavMesh.OnMesh(target, 0f)) return false;
             dest = target; hasDest = true; corners = new[] { target }; cornerIndex = 0; requestFrame = Time.frameCount;
             return true;
         }
@@ -265,6 +267,7 @@ namespace UnityEngine.AI
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p)
         {
             if (!isOnNavMesh || p == null) return false;
+            if (!NavMesh.OnMesh(targetPosition, 0f)) { p.ClearCorners(); return false; }
             p.m_Corners = new[] { Position, targetPosition }; p.status = NavMeshPathStatus.PathComplete; return true;
         }
         public void ResetPath() { hasDest = false; corners = Array.Empty<Vector3>(); cornerIndex = 0; vel = Vector3.zero; desired = Vector3.zero; }
