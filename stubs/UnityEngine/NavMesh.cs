@@ -4,10 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
-    public enum ObstacleAvoidanceType { NoObstacleAvoidance = 0, LowQualityObstacleAvoidance = 1, MedQualityObstacleAvoidance = 2, GoodQualityObstacleAvoidance = 3, HighQualityObstacleAvoidance = 4 }
-    public enum NavMeshCollectGeometry { RenderMeshes = 0, PhysicsColliders = 1 }
-    public enum NavMeshBuildSourceShape { Mesh = 0, Terrain = 1, Box = 2, Sphere = 3, Capsule = 4, ModifierBox = 5 }
+    public enum NavMeshPathStatus { PathComplete = 0, PathInvalid = 2 }
+    public enum NavMeshCollectGeometry { PhysicsColliders = 1 }
+    public enum NavMeshBuildSourceShape { Box = 2 }
 
     public struct NavMeshHit
     {
@@ -34,7 +33,6 @@ namespace UnityEngine.AI
         public float minRegionArea { get; set; }
         public bool overrideVoxelSize { get; set; }
         public float voxelSize { get; set; }
-        public bool overrideTileSize { get; set; }
         public int tileSize { get; set; }
     }
 
@@ -48,13 +46,7 @@ namespace UnityEngine.AI
         public Component component { get; set; }
     }
 
-    public struct NavMeshBuildMarkup
-    {
-        public bool overrideArea { get; set; }
-        public int area { get; set; }
-        public bool ignoreFromBuild { get; set; }
-        public Transform root { get; set; }
-    }
+    public struct NavMeshBuildMarkup { }
 
     public class NavMeshData : Object
     {
@@ -62,14 +54,12 @@ namespace UnityEngine.AI
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public NavMeshData() { }
-        public NavMeshData(int agentTypeID) { }
     }
 
     public struct NavMeshDataInstance
     {
         internal NavMeshData data; internal int id;
         public bool valid => data != null && NavMesh.instances.ContainsKey(id);
-        public Object owner { get; set; }
         public void Remove() { NavMesh.instances.Remove(id); }
     }
 
@@ -86,17 +76,11 @@ namespace UnityEngine.AI
                 results.Add(new NavMeshBuildSource { transform = Matrix4x4.TRS(b.center, Quaternion.identity, Vector3.one), size = b.size, shape = NavMeshBuildSourceShape.Box, area = defaultArea, sourceObject = c, component = c });
             }
         }
-        public static void CollectSources(Transform root, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
-            => CollectSources(new Bounds(Vector3.zero, Vector3.one * 1e6f), includedLayerMask, geometry, defaultArea, markups, results);
         public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
         {
             var data = new NavMeshData { position = position, rotation = rotation };
             data.sourceBounds = new Bounds(position + rotation * localBounds.center, localBounds.size);
             return data;
-        }
-        public static bool UpdateNavMeshData(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
-        {
-            data.sourceBounds = new Bounds(data.position + data.rotation * localBounds.center, localBounds.size); return true;
         }
     }
 
@@ -105,7 +89,6 @@ namespace UnityEngine.AI
         internal Vector3[] m_Corners = Array.Empty<Vector3>();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
         public Vector3[] corners => (Vector3[])m_Corners.Clone();
-        public int GetCornersNonAlloc(Vector3[] results) { int n = Math.Min(results.Length, m_Corners.Length); Array.Copy(m_Corners, results, n); return n; }
         public void ClearCorners() { m_Corners = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
     }
 
@@ -114,8 +97,6 @@ namespace UnityEngine.AI
         public const int AllAreas = -1;
         internal static readonly Dictionary<int, NavMeshData> instances = new Dictionary<int, NavMeshData>();
         static int nextId = 1;
-        public static float avoidancePredictionTime = 2f;
-        public static int pathfindingIterationsPerFrame = 100;
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData data)
         {
@@ -123,14 +104,8 @@ namespace UnityEngine.AI
             int id = nextId++; instances[id] = data;
             return new NavMeshDataInstance { data = data, id = id };
         }
-        public static NavMeshDataInstance AddNavMeshData(NavMeshData data, Vector3 position, Quaternion rotation) => AddNavMeshData(data);
-        public static void RemoveNavMeshData(NavMeshDataInstance handle) => handle.Remove();
-        public static void RemoveAllNavMeshData() => instances.Clear();
         internal static void ResetState() { instances.Clear(); }
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => new NavMeshBuildSettings { agentTypeID = 0, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.4f, minRegionArea = 2f, voxelSize = 0.1666667f, tileSize = 256 };
-        public static NavMeshBuildSettings GetSettingsByID(int agentTypeID) => GetSettingsByIndex(0);
-        public static int GetSettingsCount() => 1;
-        public static int GetAreaFromName(string areaName) => areaName == "Walkable" ? 0 : areaName == "Not Walkable" ? 1 : areaName == "Jump" ? 2 : -1;
 
         // A point lies on the navmesh when it is inside the bounds of any built, live navmesh data.
         internal static bool OnMesh(Vector3 p, float slack)
@@ -178,13 +153,6 @@ namespace UnityEngine.AI
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
-            => CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = targetPosition, normal = Vector3.up, distance = (targetPosition - sourcePosition).magnitude, hit = false };
-            return false;
-        }
     }
 
     public class NavMeshAgent : Behaviour
@@ -194,50 +162,27 @@ namespace UnityEngine.AI
         public float acceleration = 8f;
         public float stoppingDistance;
         public bool autoBraking = true;
-        public bool autoRepath = true;
-        public bool autoTraverseOffMeshLink = true;
         public float radius = 0.5f;
         public float height = 2f;
         public float baseOffset;
         public int agentTypeID;
         public int areaMask = NavMesh.AllAreas;
         public int avoidancePriority = 50;
-        public ObstacleAvoidanceType obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public bool updatePosition = true;
         public bool updateRotation = true;
-        public bool updateUpAxis = true;
         public bool isStopped;
 
         Vector3[] corners = Array.Empty<Vector3>();
         int cornerIndex;
         bool hasDest;
-        Vector3 dest, vel, desired, simPos;
+        Vector3 vel, simPos;
         bool simValid;
         int requestFrame = -1;
 
         public bool isOnNavMesh => enabled && gameObject != null && gameObject.activeInHierarchy;
-        public bool isOnOffMeshLink => false;
-        public bool hasPath => hasDest && cornerIndex < corners.Length;
         public bool pathPending => hasDest && requestFrame == Time.frameCount;
-        public NavMeshPathStatus pathStatus => hasDest ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
-        public bool isPathStale => false;
-        public Vector3 destination { get => hasDest ? dest : Position; set => SetDestination(value); }
-        public Vector3 velocity { get => vel; set => vel = value; }
-        public Vector3 desiredVelocity => desired;
-        public Vector3 steeringTarget => hasPath ? corners[cornerIndex] : Position;
-        public Vector3 nextPosition { get => Position; set { simPos = value; simValid = true; if (updatePosition) transform.position = value + Vector3.up * baseOffset; } }
+        public Vector3 velocity => vel;
         Vector3 Position => simValid && !updatePosition ? simPos : transform.position - Vector3.up * baseOffset;
-        public NavMeshPath path
-        {
-            get { var p = new NavMeshPath(); if (hasDest) { p.m_Corners = Remaining(); p.status = NavMeshPathStatus.PathComplete; } return p; }
-            set => SetPath(value);
-        }
-        Vector3[] Remaining()
-        {
-            var l = new List<Vector3> { Position };
-            for (int i = cornerIndex; i < corners.Length; i++) l.Add(corners[i]);
-            return l.ToArray();
-        }
         public float remainingDistance
         {
             get
@@ -253,7 +198,7 @@ namespace UnityEngine.AI
         {
             // A destination off the navmesh has no path: the agent does not set off.
             if (!isOnNavMesh || !NavMesh.OnMesh(target, 0f)) return false;
-            dest = target; hasDest = true; corners = new[] { target }; cornerIndex = 0; requestFrame = Time.frameCount;
+            hasDest = true; corners = new[] { target }; cornerIndex = 0; requestFrame = Time.frameCount;
             return true;
         }
         public bool SetPath(NavMeshPath p)
@@ -261,7 +206,7 @@ namespace UnityEngine.AI
             if (p == null || p.status == NavMeshPathStatus.PathInvalid || p.m_Corners.Length == 0) { ResetPath(); return false; }
             var c = p.m_Corners; int start = c.Length > 1 ? 1 : 0;
             corners = new Vector3[c.Length - start]; Array.Copy(c, start, corners, 0, corners.Length);
-            cornerIndex = 0; dest = c[c.Length - 1]; hasDest = true; requestFrame = -1;
+            cornerIndex = 0; hasDest = true; requestFrame = -1;
             return true;
         }
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath p)
@@ -270,18 +215,12 @@ namespace UnityEngine.AI
             if (!NavMesh.OnMesh(targetPosition, 0f)) { p.ClearCorners(); return false; }
             p.m_Corners = new[] { Position, targetPosition }; p.status = NavMeshPathStatus.PathComplete; return true;
         }
-        public void ResetPath() { hasDest = false; corners = Array.Empty<Vector3>(); cornerIndex = 0; vel = Vector3.zero; desired = Vector3.zero; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition + Vector3.up * baseOffset; simPos = newPosition; simValid = false; ResetPath(); return true; }
-        public void Move(Vector3 offset) { transform.position += offset; }
-        public void Stop() { isStopped = true; }
-        public void Resume() { isStopped = false; }
-        public bool SamplePathPosition(int areaMask, float maxDistance, out NavMeshHit hit) { hit = new NavMeshHit { position = Position, hit = false }; return false; }
-        public bool FindClosestEdge(out NavMeshHit hit) { hit = new NavMeshHit { position = Position, hit = true }; return true; }
+        public void ResetPath() { hasDest = false; corners = Array.Empty<Vector3>(); cornerIndex = 0; vel = Vector3.zero; }
 
         internal override void EngineUpdate()
         {
             float dt = Time.deltaTime;
-            if (dt <= 0 || !hasDest) { desired = Vector3.zero; vel = Vector3.zero; return; }
+            if (dt <= 0 || !hasDest) { vel = Vector3.zero; return; }
             Vector3 p = Position;
             // Skip corners already reached.
             while (cornerIndex < corners.Length - 1 && (corners[cornerIndex] - p).sqrMagnitude < 1e-6f) cornerIndex++;
@@ -289,13 +228,12 @@ namespace UnityEngine.AI
             if (cornerIndex >= corners.Length || remaining <= Mathf.Max(stoppingDistance, 1e-4f))
             {
                 if (cornerIndex >= corners.Length - 1 && remaining <= 1e-4f) cornerIndex = corners.Length;
-                desired = Vector3.zero; vel = Vector3.MoveTowards(vel, Vector3.zero, acceleration * dt); if (stoppingDistance <= 0) vel = Vector3.zero;
+                vel = Vector3.MoveTowards(vel, Vector3.zero, acceleration * dt); if (stoppingDistance <= 0) vel = Vector3.zero;
                 return;
             }
             Vector3 target = corners[cornerIndex], to = target - p;
             float targetSpeed = speed;
             if (autoBraking && acceleration > 0) targetSpeed = Mathf.Min(speed, Mathf.Sqrt(2f * acceleration * Mathf.Max(0f, remaining - stoppingDistance)) + 0.05f);
-            desired = to.normalized * speed;
             if (isStopped) { vel = Vector3.MoveTowards(vel, Vector3.zero, acceleration * dt); }
             else
             {
@@ -315,14 +253,5 @@ namespace UnityEngine.AI
             if (updateRotation && flat.sqrMagnitude > 1e-6f && !isStopped)
                 transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(flat), angularSpeed * dt);
         }
-    }
-
-    public class NavMeshObstacle : Behaviour
-    {
-        public bool carving;
-        public Vector3 center;
-        public Vector3 size = Vector3.one;
-        public float radius = 0.5f;
-        public float height = 2f;
     }
 }
