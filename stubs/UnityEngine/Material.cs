@@ -12,7 +12,6 @@ namespace UnityEngine
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>(StringComparer.Ordinal);
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>(StringComparer.Ordinal);
         static readonly Dictionary<int, object> globals = new Dictionary<int, object>();
-        static readonly HashSet<string> globalKeywords = new HashSet<string>();
 
         // The built-in shaders the game names, with the properties they declare, so HasProperty answers as it would under the engine.
         // Any other shader is one of the project's: a .shader file under Assets/Resources (see FromFile).
@@ -32,8 +31,6 @@ namespace UnityEngine
         internal readonly HashSet<int> properties = new HashSet<int>();
         public bool isSupported => true;
         public int renderQueue { get; private set; } = 2000;
-        public int maximumLOD { get; set; } = -1;
-        public static int globalMaximumLOD { get; set; } = int.MaxValue;
 
         Shader(string shaderName, string props, int queue)
         {
@@ -105,31 +102,11 @@ namespace UnityEngine
         static readonly List<string> names = new List<string>();
         internal static string NameOfID(int id) { lock (ids) return id >= 1 && id <= names.Count ? names[id - 1] : "#" + id; }
 
-        public static void SetGlobalFloat(string name, float value) => globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => globals[nameID] = value;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int nameID) => globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public static void SetGlobalInt(string name, int value) => globals[PropertyToID(name)] = (float)value;
-        public static void SetGlobalInt(int nameID, int value) => globals[nameID] = (float)value;
-        public static int GetGlobalInt(string name) => (int)GetGlobalFloat(name);
-        public static int GetGlobalInt(int nameID) => (int)GetGlobalFloat(nameID);
-        public static void SetGlobalColor(string name, Color value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalColor(int nameID, Color value) => globals[nameID] = value;
-        public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
-        public static Color GetGlobalColor(int nameID) => globals.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-        public static void SetGlobalVector(string name, Vector4 value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => globals[nameID] = value;
-        public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
-        public static Vector4 GetGlobalVector(int nameID) => globals.TryGetValue(nameID, out var v) && v is Vector4 c ? c : default;
-        public static void SetGlobalTexture(string name, Texture value) => globals[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(int nameID, Texture value) => globals[nameID] = value;
-        public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
-        public static Texture GetGlobalTexture(int nameID) => globals.TryGetValue(nameID, out var v) ? v as Texture : null;
-        public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
 
-        internal static void ResetGlobals() { globals.Clear(); globalKeywords.Clear(); }
+        internal static void ResetGlobals() => globals.Clear();
     }
 
     public class Material : Object
@@ -168,31 +145,20 @@ namespace UnityEngine
             queue = source.queue;
         }
 
-        public Shader shader { get => shaderValue; set { if (!(value is null)) shaderValue = value; } }
+        public Shader shader => shaderValue;
         public int renderQueue { get => queue >= 0 ? queue : shaderValue?.renderQueue ?? 2000; set => queue = value; }
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
 
         public Color color { get => GetColor(ColorID); set => SetColor(ColorID, value); }
         public Texture mainTexture { get => GetTexture(MainTexID); set => SetTexture(MainTexID, value); }
         public Vector2 mainTextureScale { get => GetTextureScale(MainTexID); set => SetTextureScale(MainTexID, value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexID); set => SetTextureOffset(MainTexID, value); }
 
-        public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); } }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) =>
             (!(shaderValue is null) && shaderValue.properties.Contains(nameID)) || floats.ContainsKey(nameID) || colors.ContainsKey(nameID) ||
             vectors.ContainsKey(nameID) || textures.ContainsKey(nameID);
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
@@ -208,39 +174,19 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => floats.TryGetValue(nameID, out var f) ? f : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public void SetInteger(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public int GetInteger(int nameID) => (int)GetFloat(nameID);
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID)
-        {
-            if (vectors.TryGetValue(nameID, out var v)) return v;
-            if (colors.TryGetValue(nameID, out var c)) return new Vector4(c.r, c.g, c.b, c.a);
-            return default;
-        }
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => textures.TryGetValue(nameID, out var t) && !(t is null) && t ? t : null;
 
         // Texture scale/offset live in the <name>_ST vector as (scale.x, scale.y, offset.x, offset.y).
         static int ST(int nameID) => Shader.PropertyToID(NameOf(nameID) + "_ST");
         static string NameOf(int nameID) => Shader.NameOfID(nameID);
         Vector4 GetST(int nameID) => vectors.TryGetValue(ST(nameID), out var st) ? st : new Vector4(1, 1, 0, 0);
-        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
         public void SetTextureScale(int nameID, Vector2 value) { var st = GetST(nameID); vectors[ST(nameID)] = new Vector4(value.x, value.y, st.z, st.w); }
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
         public Vector2 GetTextureScale(int nameID) { var st = GetST(nameID); return new Vector2(st.x, st.y); }
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
         public void SetTextureOffset(int nameID, Vector2 value) { var st = GetST(nameID); vectors[ST(nameID)] = new Vector4(st.x, st.y, value.x, value.y); }
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
         public Vector2 GetTextureOffset(int nameID) { var st = GetST(nameID); return new Vector2(st.z, st.w); }
 
         public void CopyPropertiesFromMaterial(Material mat)
@@ -252,37 +198,8 @@ namespace UnityEngine
             foreach (var p in mat.textures) textures[p.Key] = p.Value;
             keywords.Clear(); foreach (var k in mat.keywords) keywords.Add(k);
         }
-        public void SetOverrideTag(string tag, string val) { tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        readonly Dictionary<string, string> tags = new Dictionary<string, string>();
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
     }
 
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
-
-    public sealed class MaterialPropertyBlock
-    {
-        readonly Dictionary<int, object> values = new Dictionary<int, object>();
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
-        public void SetFloat(string name, float value) => values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetInt(string name, int value) => values[Shader.PropertyToID(name)] = (float)value;
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
-        public void SetColor(string name, Color value) => values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetTexture(string name, Texture value) => values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => values[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Color c ? c : default;
-        public Vector4 GetVector(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4 c ? c : default;
-        public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
-        public bool HasProperty(string name) => values.ContainsKey(Shader.PropertyToID(name));
-    }
+    /// <summary>Only named: Graphics.DrawMesh takes one, and the game passes none.</summary>
+    public sealed class MaterialPropertyBlock { }
 }
