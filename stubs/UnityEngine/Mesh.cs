@@ -5,24 +5,16 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     public sealed class Mesh : Object
     {
         Vector3[] vertexArray = Array.Empty<Vector3>(), normalArray = Array.Empty<Vector3>();
-        Vector4[] tangentArray = Array.Empty<Vector4>();
-        Vector2[] uv0 = Array.Empty<Vector2>(), uv1 = Array.Empty<Vector2>();
-        Color[] colorArray = Array.Empty<Color>();
+        Vector2[] uv0 = Array.Empty<Vector2>();
         readonly List<int[]> subMeshes = new List<int[]> { Array.Empty<int>() };
-        readonly List<MeshTopology> topologies = new List<MeshTopology> { MeshTopology.Triangles };
         Bounds meshBounds;
-        internal MeshFilter instanceOwner; // the filter whose .mesh made this copy
 
         public Mesh() { name = ""; }
 
-        public int vertexCount => vertexArray.Length;
-        public bool isReadable => true;
-        public Bounds bounds { get => meshBounds; set => meshBounds = value; }
+        public Bounds bounds => meshBounds;
 
         public Vector3[] vertices
         {
@@ -30,15 +22,7 @@ namespace UnityEngine
             set { vertexArray = value == null ? Array.Empty<Vector3>() : (Vector3[])value.Clone(); RecalculateBounds(); }
         }
         public Vector3[] normals { get => (Vector3[])normalArray.Clone(); set => normalArray = Checked(value); }
-        public Vector4[] tangents { get => (Vector4[])tangentArray.Clone(); set => tangentArray = Checked(value); }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = Checked(value); }
-        public Vector2[] uv2 { get => (Vector2[])uv1.Clone(); set => uv1 = Checked(value); }
-        public Color[] colors { get => (Color[])colorArray.Clone(); set => colorArray = Checked(value); }
-        public Color32[] colors32
-        {
-            get => colorArray.Select(c => (Color32)c).ToArray();
-            set => colorArray = Checked(value?.Select(c => (Color)c).ToArray());
-        }
 
         // Per-vertex channels must match the vertex count (or be empty), as the engine demands.
         T[] Checked<T>(T[] value)
@@ -54,7 +38,7 @@ namespace UnityEngine
 
         public int[] triangles
         {
-            get => subMeshes.Where((s, i) => topologies[i] == MeshTopology.Triangles).SelectMany(s => s).ToArray();
+            get => subMeshes.SelectMany(s => s).ToArray();
             set { subMeshCount = 1; SetTriangles(value, 0); }
         }
         public int subMeshCount
@@ -63,36 +47,18 @@ namespace UnityEngine
             set
             {
                 value = Math.Max(1, value);
-                while (subMeshes.Count < value) { subMeshes.Add(Array.Empty<int>()); topologies.Add(MeshTopology.Triangles); }
-                while (subMeshes.Count > value) { subMeshes.RemoveAt(subMeshes.Count - 1); topologies.RemoveAt(topologies.Count - 1); }
+                while (subMeshes.Count < value) subMeshes.Add(Array.Empty<int>());
+                while (subMeshes.Count > value) subMeshes.RemoveAt(subMeshes.Count - 1);
             }
         }
 
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(vertexArray); }
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(normalArray); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents?.ToArray();
-        public void SetColors(List<Color> inColors) => colors = inColors?.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs?.ToArray(); else if (channel == 1) uv2 = uvs?.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; else if (channel == 1) uv2 = uvs; }
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); result.AddRange(channel == 0 ? uv0 : channel == 1 ? uv1 : Array.Empty<Vector2>()); }
-
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
-        public int[] GetTriangles(int submesh) => topologies[CheckSub(submesh)] == MeshTopology.Triangles ? (int[])subMeshes[submesh].Clone() : Array.Empty<int>();
-        public void GetTriangles(List<int> result, int submesh) { result.Clear(); result.AddRange(GetTriangles(submesh)); }
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
+        public void SetTriangles(int[] indices, int submesh, bool calculateBounds)
         {
             CheckSub(submesh);
             indices ??= Array.Empty<int>();
-            if (topology == MeshTopology.Triangles && indices.Length % 3 != 0)
+            if (indices.Length % 3 != 0)
             {
                 Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
                 return;
@@ -103,29 +69,16 @@ namespace UnityEngine
                     Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + indices.Length + ", VertexCount: " + vertexArray.Length);
                     return;
                 }
-            subMeshes[submesh] = (int[])indices.Clone(); topologies[submesh] = topology;
+            subMeshes[submesh] = (int[])indices.Clone();
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetIndices(int submesh) => (int[])subMeshes[CheckSub(submesh)].Clone();
-        public MeshTopology GetTopology(int submesh) => topologies[CheckSub(submesh)];
         int CheckSub(int submesh)
         {
             if (submesh < 0 || submesh >= subMeshes.Count) throw new IndexOutOfRangeException("Mesh submesh index " + submesh + " is out of range (" + subMeshes.Count + ").");
             return submesh;
         }
 
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
-        {
-            vertexArray = Array.Empty<Vector3>(); normalArray = Array.Empty<Vector3>(); tangentArray = Array.Empty<Vector4>();
-            uv0 = Array.Empty<Vector2>(); uv1 = Array.Empty<Vector2>(); colorArray = Array.Empty<Color>();
-            for (int i = 0; i < subMeshes.Count; i++) subMeshes[i] = Array.Empty<int>();
-            meshBounds = default;
-        }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
-        public void RecalculateTangents() { }
 
         public void RecalculateBounds()
         {
@@ -141,7 +94,6 @@ namespace UnityEngine
             var n = new Vector3[vertexArray.Length];
             for (int s = 0; s < subMeshes.Count; s++)
             {
-                if (topologies[s] != MeshTopology.Triangles) continue;
                 int[] t = subMeshes[s];
                 for (int i = 0; i + 2 < t.Length; i += 3)
                 {
@@ -152,17 +104,6 @@ namespace UnityEngine
             }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0 ? n[i].normalized : Vector3.zero;
             normalArray = n;
-        }
-
-        internal Mesh Copy()
-        {
-            var m = new Mesh { name = name + " Instance" };
-            m.vertexArray = (Vector3[])vertexArray.Clone(); m.normalArray = (Vector3[])normalArray.Clone(); m.tangentArray = (Vector4[])tangentArray.Clone();
-            m.uv0 = (Vector2[])uv0.Clone(); m.uv1 = (Vector2[])uv1.Clone(); m.colorArray = (Color[])colorArray.Clone();
-            m.subMeshes.Clear(); m.topologies.Clear();
-            for (int i = 0; i < subMeshes.Count; i++) { m.subMeshes.Add((int[])subMeshes[i].Clone()); m.topologies.Add(topologies[i]); }
-            m.meshBounds = meshBounds;
-            return m;
         }
 
         // ---- Built-in primitive meshes (shared, as the engine shares them) ----
@@ -293,18 +234,5 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        /// <summary>The first read copies the shared mesh into an instance owned by this filter, as the engine does.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                var m = sharedMesh;
-                if (m is null || !m) m = new Mesh();
-                else if (!ReferenceEquals(m.instanceOwner, this)) m = m.Copy();
-                m.instanceOwner = this;
-                return sharedMesh = m;
-            }
-            set { sharedMesh = value; if (!(value is null)) value.instanceOwner = this; }
-        }
     }
 }
