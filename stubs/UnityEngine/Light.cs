@@ -1,13 +1,12 @@
-// Stand-in for the Unity engine: Light, RenderSettings, ReflectionProbe, Skybox, DynamicGI and their enums (settings only; nothing is lit).
+// Stand-in for the Unity engine: Light, RenderSettings, ReflectionProbe, DynamicGI and their enums (settings only; nothing is lit).
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
+    public enum FogMode { Exponential = 2, ExponentialSquared = 3 }
 
     public class Light : Behaviour
     {
@@ -19,19 +18,8 @@ namespace UnityEngine
         public float innerSpotAngle { get; set; } = 21.80208f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = .05f;
-        public float shadowNormalBias { get; set; } = .4f;
-        public float shadowNearPlane { get; set; } = .2f;
-        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
         public LightRenderMode renderMode { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
-        public Vector2 areaSize { get; set; } = Vector2.one;
+        public int cullingMask { get; } = -1;
     }
 
     public static class RenderSettings
@@ -52,7 +40,6 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; }
         public static Color fogColor { get; set; }
@@ -78,27 +65,9 @@ namespace UnityEngine
         int renders;
         public ReflectionProbeMode mode { get; set; } = ReflectionProbeMode.Baked;
         public ReflectionProbeRefreshMode refreshMode { get; set; } = ReflectionProbeRefreshMode.OnAwake;
-        public ReflectionProbeTimeSlicingMode timeSlicingMode { get; set; }
         public bool boxProjection { get; set; }
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
-        public float intensity { get; set; } = 1f;
-        public int resolution { get; set; } = 128;
-        public int importance { get; set; } = 1;
-        public float blendDistance { get; set; } = 1f;
-        public bool hdr { get; set; } = true;
-        public int cullingMask { get; set; } = -1;
-        public float nearClipPlane { get; set; } = .3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public Texture customBakedTexture { get; set; }
-        public Bounds bounds => new Bounds(transform.position + center, size);
         /// <summary>Returns a render id; the render finishes at once, since nothing is drawn.</summary>
         public int RenderProbe(RenderTexture targetTexture = null) => ++renders;
-        public bool IsFinishedRendering(int renderId) => true;
-    }
-
-    public sealed class Skybox : Behaviour
-    {
-        public Material material { get; set; }
     }
 }
