@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: renderers (bounds are real; nothing is drawn), LineRenderer, TrailRenderer, TextMesh, Font and the text enums.
+// Stand-in for the Unity engine: renderers (bounds are real; nothing is drawn), LineRenderer, TextMesh, Font and the text enums.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,20 +14,12 @@ namespace UnityEngine
         bool enabledValue = true;
 
         public bool enabled { get => enabledValue; set => enabledValue = value; }
-        public bool isVisible => enabledValue && !forceRenderingOff && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         void Put(int i, Material m)
         {
@@ -40,21 +32,12 @@ namespace UnityEngine
             get => shared.Length > 0 ? shared[0] : null;
             set => Put(0, value);
         }
-        public Material[] sharedMaterials
-        {
-            get => (Material[])shared.Clone();
-            set => shared = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
-        }
+        public Material[] sharedMaterials => (Material[])shared.Clone();
         /// <summary>The first read makes this renderer's own copy of the shared material, as the engine does.</summary>
         public Material material
         {
             get => Instance(0);
             set => sharedMaterial = value;
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
-            set => sharedMaterials = value;
         }
         Material Instance(int i)
         {
@@ -70,29 +53,13 @@ namespace UnityEngine
             return m;
         }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
-        public void SetMaterials(List<Material> m) => sharedMaterials = m?.ToArray();
-
-        MaterialPropertyBlock block;
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties;
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { }
-        public bool HasPropertyBlock() => block != null;
 
         /// <summary>What this renderer draws, in its own space; false when it draws nothing measurable.</summary>
         internal virtual bool TryLocalBounds(out Bounds b) { b = default; return false; }
 
-        public Bounds localBounds
-        {
-            get => TryLocalBounds(out var b) ? b : new Bounds(Vector3.zero, Vector3.zero);
-            set { }
-        }
+        public Bounds localBounds => TryLocalBounds(out var b) ? b : new Bounds(Vector3.zero, Vector3.zero);
         /// <summary>World-space box around what is drawn: the local bounds carried through the transform; a zero box at the position when nothing is drawn.</summary>
-        public virtual Bounds bounds
-        {
-            get => TryLocalBounds(out var b) ? Transformed(b, transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
-            set { }
-        }
+        public virtual Bounds bounds => TryLocalBounds(out var b) ? Transformed(b, transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
         internal static Bounds Transformed(Bounds b, Matrix4x4 m)
         {
             Vector3 c = m.MultiplyPoint3x4(b.center), e = b.extents;
@@ -106,7 +73,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         internal override bool TryLocalBounds(out Bounds b)
         {
             var filter = GetComponent<MeshFilter>();
@@ -117,39 +83,17 @@ namespace UnityEngine
         }
     }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = Array.Empty<Transform>();
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        internal override bool TryLocalBounds(out Bounds b)
-        {
-            if (!(sharedMesh is null) && sharedMesh) { b = sharedMesh.bounds; return true; }
-            b = default; return false;
-        }
-    }
-
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-
     public class LineRenderer : Renderer
     {
         // A new line has two points, as in the engine.
         Vector3[] points = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get => startWidth; set { float k = startWidth == 0 ? 0 : endWidth / startWidth; startWidth = value; endWidth = value * (k == 0 ? 1 : k); } }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
 
         public int positionCount
         {
@@ -161,18 +105,11 @@ namespace UnityEngine
             if (index < 0 || index >= points.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             var a = (Vector3[])points.Clone(); a[index] = position; points = a;
         }
-        public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
         public void SetPositions(Vector3[] positions)
         {
             if (positions == null) return;
             var a = (Vector3[])points.Clone();
             Array.Copy(positions, a, Math.Min(positions.Length, a.Length)); points = a;
-        }
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions?.Length ?? 0, points.Length);
-            for (int i = 0; i < n; i++) positions[i] = points[i];
-            return n;
         }
 
         Bounds PointBox()
@@ -189,39 +126,17 @@ namespace UnityEngine
             b = useWorldSpace ? Transformed(PointBox(), transform.worldToLocalMatrix) : PointBox();
             return true;
         }
-        public override Bounds bounds
-        {
-            get => points.Length == 0 ? new Bounds(transform.position, Vector3.zero) : useWorldSpace ? PointBox() : Transformed(PointBox(), transform.localToWorldMatrix);
-            set { }
-        }
+        public override Bounds bounds => points.Length == 0 ? new Bounds(transform.position, Vector3.zero) : useWorldSpace ? PointBox() : Transformed(PointBox(), transform.localToWorldMatrix);
     }
 
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public float minVertexDistance { get; set; } = .1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public int positionCount => 0;
-        public void Clear() { }
-    }
-
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum FontStyle { Normal = 0 }
+    public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4, LowerCenter = 7 }
+    public enum TextAlignment { Left = 0, Center = 1 }
 
     public class Font : Object
     {
         /// <summary>Raised when a dynamic font's atlas is rebuilt; this stand-in never rebuilds one.</summary>
         public static event Action<Font> textureRebuilt;
-        internal static void RaiseTextureRebuilt(Font f) => textureRebuilt?.Invoke(f);
 
         Material atlasMaterial;
         public Font() { name = ""; }
@@ -234,18 +149,7 @@ namespace UnityEngine
                     atlasMaterial = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material", mainTexture = new Texture2D(256, 256, TextureFormat.Alpha8, false) { name = "Font Texture" } };
                 return atlasMaterial;
             }
-            set => atlasMaterial = value;
         }
-        public bool dynamic => true;
-        public int fontSize { get; internal set; } = 16;
-        public int lineHeight => Mathf.RoundToInt(fontSize * 1.15f);
-        public int ascent => Mathf.RoundToInt(fontSize * .9f);
-        public string[] fontNames { get; set; } = Array.Empty<string>();
-        public bool HasCharacter(char c) => !char.IsControl(c) || c == '\n';
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Liberation Sans", "DejaVu Sans" };
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size, fontNames = new[] { fontname } };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames?.FirstOrDefault() ?? "") { fontSize = size, fontNames = fontnames ?? Array.Empty<string>() };
 
         /// <summary>For Resources: a font file (ttf/otf) becomes a Font named after the file.</summary>
         internal static Font FromFile(string path) => new Font(System.IO.Path.GetFileNameWithoutExtension(path));
@@ -253,18 +157,14 @@ namespace UnityEngine
 
     /// <summary>3D text. Nothing is drawn; its MeshRenderer's bounds follow a simple measure:
     /// a line is characterSize × fontSize × 0.1 units high (font size 0 counts as 13), a character
-    /// is 0.55 of that wide, and the anchor places the block around the origin.</summary>
+    /// is 0.55 of that wide (a tab is four), and the anchor places the block around the origin.</summary>
     [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "Hello World";
         public Font font { get; set; }
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float tabSize { get; set; } = 4f;
-        public float offsetZ { get; set; }
         public TextAnchor anchor { get; set; } = TextAnchor.UpperLeft;
         public TextAlignment alignment { get; set; } = TextAlignment.Left;
         public bool richText { get; set; } = true;
@@ -278,13 +178,13 @@ namespace UnityEngine
             if (richText) shown = Tags.Replace(shown, "");
             string[] lines = shown.Replace("\r", "").Split('\n');
             float lineHeight = characterSize * (fontSize > 0 ? fontSize : 13) * .1f;
-            int longest = lines.Max(l => l.Replace("\t", new string(' ', Math.Max(1, (int)tabSize))).Length);
+            int longest = lines.Max(l => l.Replace("\t", "    ").Length);
             if (shown.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
-            float w = longest * lineHeight * .55f, h = lines.Length * lineHeight * lineSpacing;
+            float w = longest * lineHeight * .55f, h = lines.Length * lineHeight;
             int a = (int)anchor;
             float x = (a % 3) switch { 0 => w * .5f, 1 => 0f, _ => -w * .5f };
             float y = (a / 3) switch { 0 => -h * .5f, 1 => 0f, _ => h * .5f };
-            return new Bounds(new Vector3(x, y, offsetZ), new Vector3(w, h, 0f));
+            return new Bounds(new Vector3(x, y, 0f), new Vector3(w, h, 0f));
         }
     }
 }
