@@ -1,31 +1,19 @@
 // Stand-in for the Unity engine: namespace UnityEngine.Rendering (the enums and GraphicsSettings the game uses; settings only).
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
-    public enum ReflectionProbeMode { Baked = 0, Realtime = 1, Custom = 2 }
-    public enum ReflectionProbeRefreshMode { OnAwake = 0, EveryFrame = 1, ViaScripting = 2 }
-    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce = 0, IndividualFaces = 1, NoTimeSlicing = 2 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum LightShadowResolution { FromQualitySettings = -1, Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1 }
+    public enum DefaultReflectionMode { Skybox = 0 }
+    public enum ReflectionProbeMode { Baked = 0, Realtime = 1 }
+    public enum ReflectionProbeRefreshMode { OnAwake = 0, ViaScripting = 2 }
 
     public abstract class RenderPipelineAsset : ScriptableObject { }
 
     /// <summary>The built-in pipeline: no render pipeline asset is assigned.</summary>
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset renderPipelineAsset { get; set; }
-        public static RenderPipelineAsset defaultRenderPipeline { get => renderPipelineAsset; set => renderPipelineAsset = value; }
-        public static RenderPipelineAsset currentRenderPipeline => QualitySettingsPipeline ?? renderPipelineAsset;
-        internal static RenderPipelineAsset QualitySettingsPipeline;
-        public static bool lightsUseLinearIntensity { get; set; }
-        public static bool lightsUseColorTemperature { get; set; }
+        public static RenderPipelineAsset currentRenderPipeline => null;
     }
 
-    public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 }

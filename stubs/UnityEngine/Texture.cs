@@ -6,50 +6,36 @@ using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, RG16 = 62, R8 = 63 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7 }
+    public enum FilterMode { Bilinear = 1 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1 }
 
     public class Texture : Object
     {
         protected int texWidth, texHeight;
-        public virtual int width { get => texWidth; set => throw new NotSupportedException("Texture.width cannot be set on this texture type."); }
-        public virtual int height { get => texHeight; set => throw new NotSupportedException("Texture.height cannot be set on this texture type."); }
+        public int width => texWidth;
+        public int height => texHeight;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
-        public virtual bool isReadable => false;
-        public Vector2 texelSize => new Vector2(1f / Mathf.Max(1, width), 1f / Mathf.Max(1, height));
     }
 
     public class Texture2D : Texture
     {
         Color32[] pixels;
-        bool mipChain, readable = true;
         public TextureFormat format { get; private set; }
-        public override int mipmapCount => mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(texWidth, texHeight)), 2)) : 1;
-        public override bool isReadable => readable;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D dimensions must be positive.");
-            this.mipChain = mipChain; format = textureFormat;
+            format = textureFormat;
             Allocate(width, height);
         }
-
-        static Texture2D white, black, gray;
-        public static Texture2D whiteTexture => white ??= Solid("UnityWhite", Color.white);
-        public static Texture2D blackTexture => black ??= Solid("UnityBlack", Color.black);
-        public static Texture2D grayTexture => gray ??= Solid("UnityGray", new Color(.5f, .5f, .5f, .5f));
-        static Texture2D Solid(string name, Color c) { var t = new Texture2D(4, 4) { name = name }; t.Fill(c); return t; }
 
         void Allocate(int w, int h)
         {
@@ -68,7 +54,6 @@ namespace UnityEngine
             else if (format == TextureFormat.Alpha8) { v.r = v.g = v.b = 255; }
             return v;
         }
-        internal Color32[] RawPixels => pixels;
 
         int Wrap(int v, int size, TextureWrapMode mode)
         {
@@ -82,18 +67,7 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => pixels[Wrap(y, texHeight, wrapModeV) * texWidth + Wrap(x, texWidth, wrapModeU)];
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float fx = u * texWidth - .5f, fy = v * texHeight - .5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), tx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), tx);
-            return Color.Lerp(a, b, ty);
-        }
         public Color[] GetPixels() => GetPixels(0, 0, texWidth, texHeight);
-        public Color[] GetPixels(int miplevel) => GetPixels();
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             CheckBlock(x, y, blockWidth, blockHeight);
@@ -102,29 +76,9 @@ namespace UnityEngine
                 for (int i = 0; i < blockWidth; i++) result[j * blockWidth + i] = pixels[(y + j) * texWidth + x + i];
             return result;
         }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= texWidth || y >= texHeight) return;
-            pixels[y * texWidth + x] = Clip(color);
-        }
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
         public void SetPixels(Color[] colors) => SetPixels(0, 0, texWidth, texHeight, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            if (colors == null || colors.Length < blockWidth * blockHeight)
-                throw new ArgumentException("Array size must be at least width*height");
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) pixels[(y + j) * texWidth + x + i] = Clip(colors[j * blockWidth + i]);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
-        public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, texWidth, texHeight, colors);
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
             CheckBlock(x, y, blockWidth, blockHeight);
             if (colors == null || colors.Length < blockWidth * blockHeight)
@@ -138,27 +92,8 @@ namespace UnityEngine
                 throw new ArgumentException($"Texture rectangle is out of bounds ({x},{y},{w},{h}) for a {texWidth}x{texHeight} texture");
         }
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) readable = false; }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mipChain);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            if (width <= 0 || height <= 0) return false;
-            this.format = format; mipChain = hasMipMap; Allocate(width, height); return true;
-        }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
-
-        /// <summary>Copies a rectangle of the current render target. Nothing is drawn here, so it is the target's clear colour.</summary>
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
-        {
-            Color blank = Camera.BlankColor(RenderTexture.active);
-            int w = (int)source.width, h = (int)source.height;
-            for (int j = 0; j < h; j++)
-                for (int i = 0; i < w; i++) SetPixel(destX + i, destY + j, blank);
-        }
+        /// <summary>Nothing to upload: the pixels are the texture.</summary>
+        public void Apply() { }
 
         // Image files: rows are stored top-down in files and bottom-up here.
         internal bool Decode(byte[] data)
@@ -217,31 +152,19 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (tex == null) throw new ArgumentNullException(nameof(tex));
-            if (!tex.Decode(data)) return false;
-            if (markNonReadable) tex.Apply(false, true);
-            return true;
+            return tex.Decode(data);
         }
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.Encode(false, 100);
-        public static byte[] EncodeToJPG(this Texture2D tex) => tex.Encode(true, 75);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => tex.Encode(true, quality);
     }
 
     public class RenderTexture : Texture
     {
-        bool created;
-        public static RenderTexture active { get; set; }
-        public override int width { get => texWidth; set => texWidth = value; }
-        public override int height { get => texHeight; set => texHeight = value; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public bool sRGB { get; private set; }
 
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -252,10 +175,8 @@ namespace UnityEngine
             this.format = format == RenderTextureFormat.Default ? RenderTextureFormat.ARGB32 : format == RenderTextureFormat.DefaultHDR ? RenderTextureFormat.ARGBHalf : format;
             sRGB = readWrite != RenderTextureReadWrite.Linear;
         }
-        public bool Create() { created = true; return true; }
-        public void Release() => created = false;
-        public bool IsCreated() => created;
-        public void DiscardContents() { }
+        public bool Create() => true;
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
             RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
@@ -268,7 +189,6 @@ namespace UnityEngine
         {
             if (temp is null) return;
             temp.Release();
-            if (active == temp) active = null;
         }
     }
 
@@ -276,13 +196,9 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Bounds bounds => new Bounds(
-            new Vector3((rect.width * .5f - pivot.x) / pixelsPerUnit, (rect.height * .5f - pivot.y) / pixelsPerUnit, 0f),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, .2f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
@@ -296,7 +212,7 @@ namespace UnityEngine
             };
         }
     }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+    public enum SpriteMeshType { Tight = 1 }
 }
 
 namespace UnityEngine
