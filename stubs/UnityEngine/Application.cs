@@ -8,12 +8,9 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7,
+        LinuxPlayer = 13, LinuxEditor = 16
     }
-    public enum SystemLanguage { English = 10, Unknown = 43 }
-    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-    public enum ApplicationInstallMode { Unknown = 0, Store = 1, DeveloperBuild = 2, Adhoc = 3, Enterprise = 4, Editor = 5 }
 
     public static class Application
     {
@@ -28,7 +25,6 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
         public static event LowMemoryCallback lowMemory;
-        public static event Action<bool> focusChanged;
 
         internal static void RaiseLog(string condition, string stack, LogType type)
         {
@@ -40,33 +36,16 @@ namespace UnityEngine
                 Engine.s_Context.Post(_ => { try { logMessageReceived?.Invoke(condition, stack, type); } catch (Exception) { } }, null);
         }
         internal static void RaiseQuitting() { try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); } }
-        internal static void RaiseLowMemory() => lowMemory?.Invoke();
 
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => false;
         public static bool isFocused { get; internal set; } = true;
-        public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
         public static RuntimePlatform platform =>
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer :
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-        public static string version => "1.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName => "Game";
-        public static string companyName => "DefaultCompany";
-        public static string identifier => "com.DefaultCompany.Game";
-        public static string buildGUID => "";
-        public static bool genuine => true;
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static ApplicationInstallMode installMode => ApplicationInstallMode.DeveloperBuild;
         public static string dataPath => s_DataPath;
         public static string streamingAssetsPath => s_DataPath + "/StreamingAssets";
         public static string persistentDataPath => s_PersistentDataPath;
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "unity-standin-cache").Replace('\\', '/');
-        public static string consoleLogPath => "";
-        public static string absoluteURL => "";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
@@ -82,8 +61,5 @@ namespace UnityEngine
             Console.Out.WriteLine("OpenURL: " + url);
             lock (Engine.OpenedUrls) Engine.OpenedUrls.Add(url);
         }
-        public static bool CanStreamedLevelBeLoaded(string levelName) => true;
-        public static bool CanStreamedLevelBeLoaded(int levelIndex) => true;
-        internal static void SetFocus(bool focus) { isFocused = focus; focusChanged?.Invoke(focus); }
     }
 }

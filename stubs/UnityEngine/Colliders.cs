@@ -1,28 +1,15 @@
-// Stand-in for the Unity engine: Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider, CharacterController, PhysicsMaterial.
+// Stand-in for the Unity engine: Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider, CharacterController.
 using System;
 
 namespace UnityEngine
 {
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4, CollidedSides = 1, CollidedAbove = 2, CollidedBelow = 4 }
-    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
-
-    public class PhysicsMaterial : Object
-    {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicsMaterialCombine frictionCombine, bounceCombine;
-        public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
-    }
+    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
     public class Collider : Component
     {
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger;
-        public float contactOffset = 0.01f;
-        public bool providesContacts;
-        public PhysicsMaterial sharedMaterial;
-        public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject != null ? GetComponentInParent<Rigidbody>() : null;
         // A collider takes part in queries only when enabled on an active object.
         internal bool Live => m_Enabled && this && gameObject != null && gameObject.activeInHierarchy && HasShape;
@@ -30,13 +17,6 @@ namespace UnityEngine
         internal virtual PhysicsShape Shape() => default;
         public Bounds bounds => Shape().WorldBounds();
         public Vector3 ClosestPoint(Vector3 position) => Shape().ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Live || !Shape().Raycast(ray.origin, ray.direction, maxDistance, out float d, out Vector3 n)) return false;
-            hitInfo = new RaycastHit(this, ray.GetPoint(d), n, d); return true;
-        }
     }
 
     public class BoxCollider : Collider
@@ -70,7 +50,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         // Like the engine, a collider without a mesh takes the one of its MeshFilter.
         internal override bool HasShape
         {
@@ -91,23 +70,12 @@ namespace UnityEngine
         public float height = 2f;
         public float slopeLimit = 45f;
         public float stepOffset = 0.3f;
-        public float skinWidth = 0.08f;
-        public float minMoveDistance = 0.001f;
         public bool detectCollisions = true;
         public bool enableOverlapRecovery = true;
         public bool isGrounded { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
         public Vector3 velocity { get; private set; }
         internal override PhysicsShape Shape() => PhysicsShape.CapsuleOf(transform, center, radius, height, 1);
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            speed.y = 0;
-            fallSpeed = isGrounded ? 0f : fallSpeed + Physics.gravity.y * Time.deltaTime;
-            Move((speed + Vector3.up * fallSpeed) * Time.deltaTime);
-            return isGrounded;
-        }
-        float fallSpeed;
 
         public CollisionFlags Move(Vector3 motion)
         {

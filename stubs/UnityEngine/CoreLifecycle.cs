@@ -484,7 +484,6 @@ namespace UnityEngine.StandIn
         internal static void Add(MonoBehaviour mb, string name, float time, float repeat)
             => s_Entries.Add(new Entry { mb = mb, name = name, due = Time.timeAsDouble + Math.Max(0f, time), repeat = repeat });
         internal static void Cancel(MonoBehaviour mb, string name) => s_Entries.RemoveAll(e => e.mb == (object)mb && (name == null || e.name == name));
-        internal static bool IsInvoking(MonoBehaviour mb, string name) => s_Entries.Exists(e => e.mb == (object)mb && (name == null || e.name == name));
 
         internal static void Run()
         {

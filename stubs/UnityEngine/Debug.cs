@@ -14,16 +14,8 @@ namespace UnityEngine
 
     public interface ILogger : ILogHandler
     {
-        ILogHandler logHandler { get; set; }
         bool logEnabled { get; set; }
         LogType filterLogType { get; set; }
-        bool IsLogTypeAllowed(LogType logType);
-        void Log(LogType logType, object message);
-        void Log(LogType logType, object message, Object context);
-        void Log(object message);
-        void LogWarning(string tag, object message);
-        void LogError(string tag, object message);
-        void LogException(Exception exception);
     }
 
     public class Logger : ILogger
@@ -39,17 +31,11 @@ namespace UnityEngine
             return logType <= filterLogType;
         }
         public void Log(LogType logType, object message) { if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, null, "{0}", Debug.Str(message)); }
-        public void Log(LogType logType, object message, Object context) { if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, context, "{0}", Debug.Str(message)); }
-        public void Log(object message) => Log(LogType.Log, message);
-        public void LogWarning(string tag, object message) => Log(LogType.Warning, tag + ": " + Debug.Str(message));
-        public void LogError(string tag, object message) => Log(LogType.Error, tag + ": " + Debug.Str(message));
-        public void LogException(Exception exception) => LogException(exception, null);
         public void LogException(Exception exception, Object context) { if (logEnabled) logHandler.LogException(exception, context); }
         public void LogFormat(LogType logType, Object context, string format, params object[] args)
         {
             if (IsLogTypeAllowed(logType)) logHandler.LogFormat(logType, context, format, args);
         }
-        public void LogFormat(LogType logType, string format, params object[] args) => LogFormat(logType, null, format, args);
     }
 
     sealed class ConsoleLogHandler : ILogHandler
@@ -83,35 +69,15 @@ namespace UnityEngine
         static readonly Logger s_Logger = new Logger(new ConsoleLogHandler());
         public static ILogger unityLogger => s_Logger;
         public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         internal static string Str(object o) => o == null ? "Null" : o.ToString();
 
         public static void Log(object message) => s_Logger.Log(LogType.Log, message);
-        public static void Log(object message, Object context) => s_Logger.Log(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Log, null, format, args);
-        public static void LogFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Log, context, format, args);
         public static void LogWarning(object message) => s_Logger.Log(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => s_Logger.Log(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, null, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Warning, context, format, args);
         public static void LogError(object message) => s_Logger.Log(LogType.Error, message);
-        public static void LogError(object message, Object context) => s_Logger.Log(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => s_Logger.LogFormat(LogType.Error, null, format, args);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => s_Logger.LogFormat(LogType.Error, context, format, args);
         public static void LogException(Exception exception) => s_Logger.LogException(exception, null);
         public static void LogException(Exception exception, Object context) => s_Logger.LogException(exception, context);
-        public static void LogAssertion(object message) => s_Logger.Log(LogType.Assert, message);
 
-        public static void Assert(bool condition) { if (!condition) s_Logger.Log(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) s_Logger.Log(LogType.Assert, message); }
-        public static void Assert(bool condition, string message) { if (!condition) s_Logger.Log(LogType.Assert, message); }
-        public static void Assert(bool condition, object message, Object context) { if (!condition) s_Logger.Log(LogType.Assert, message, context); }
-        public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) s_Logger.LogFormat(LogType.Assert, null, format, args); }
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
-        public static void ClearDeveloperConsole() { }
     }
 }

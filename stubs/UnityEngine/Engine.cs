@@ -105,9 +105,6 @@ namespace UnityEngine.StandIn
             }
         }
 
-        /// Runs queued main-thread work (await continuations) without advancing time.
-        public static void PumpMainThread() => s_Context.Pump();
-
         /// What the engine does when the player ends: OnApplicationQuit on scripts, Application.quitting, PlayerPrefs saved.
         public static void Shutdown()
         {

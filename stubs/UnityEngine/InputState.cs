@@ -35,10 +35,8 @@ namespace UnityEngine.StandIn
         }
         public static void Press(KeyCode key) => SetKey(key, true);
         public static void Release(KeyCode key) => SetKey(key, false);
-        /// <summary>Press and release within the coming frame.</summary>
-        public static void Tap(KeyCode key) { SetKey(key, true); SetKey(key, false); }
 
-        /// <summary>Mouse button 0 left, 1 right, 2 middle (up to 6), the same as KeyCode.Mouse0 + button.</summary>
+        /// <summary>Mouse button 0 left, 1 right, 2 middle, the same as KeyCode.Mouse0 + button.</summary>
         public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         /// <summary>Moves the pointer: adds to MouseDelta and MousePosition.</summary>
         public static void MoveMouse(Vector2 delta)
@@ -47,17 +45,11 @@ namespace UnityEngine.StandIn
             MousePosition += new Vector3(delta.x, delta.y, 0f);
         }
         public static void AddScroll(Vector2 scroll) => Scroll += scroll;
-        /// <summary>Characters typed this frame (Input.inputString); '\b' is backspace, '\n' return.</summary>
-        public static void TypeText(string text) => typed.Append(text);
-        /// <summary>Fixes an axis of Input.GetAxis/GetAxisRaw to a value until ClearAxis (or Reset).</summary>
-        public static void SetAxis(string name, float value) => axes[name] = value;
-        public static void ClearAxis(string name) => axes.Remove(name);
 
         public static bool IsHeld(KeyCode key) => held.Contains(key);
         public static bool WentDown(KeyCode key) => downNow.Contains(key);
         public static bool WentUp(KeyCode key) => upNow.Contains(key);
         internal static bool AnyHeld => held.Count > 0;
-        internal static bool AnyDown => downNow.Count > 0;
         internal static bool AnyKeyboardDown
         {
             get { foreach (var k in downNow) if (k < KeyCode.Mouse0) return true; return false; }

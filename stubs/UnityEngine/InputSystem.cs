@@ -10,7 +10,7 @@ namespace UnityEngine.InputSystem
 {
     public class InputSettings
     {
-        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices = 0, ResetAndDisableAllDevices = 1, IgnoreFocus = 2 }
+        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices = 0, IgnoreFocus = 2 }
         public BackgroundBehavior backgroundBehavior { get; set; }
         public float defaultButtonPressPoint { get; set; } = 0.5f;
         public float defaultDeadzoneMin { get; set; } = 0.125f;
@@ -30,7 +30,6 @@ namespace UnityEngine.InputSystem
         static int nextId = 1;
 
         public static InputSettings settings { get; set; } = new InputSettings();
-        public static IReadOnlyList<InputDevice> devices => list;
 
         // The desktop always has a keyboard and a mouse.
         static InputSystem() => AddDesktop();
@@ -67,9 +66,6 @@ namespace UnityEngine.InputSystem
             device.enabled = false;
             device.OnRemoved();
         }
-
-        public static void EnableDevice(InputDevice device) { if (device != null && device.added) device.enabled = true; }
-        public static void DisableDevice(InputDevice device) { if (device != null) device.enabled = false; }
 
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1) where TState : struct
         {
@@ -108,7 +104,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl
     {
         public string name { get; internal set; }
-        public string displayName => name;
         public InputDevice device { get; internal set; }
         public string path => device == null || device == this ? "/" + name : device.path + "/" + name;
         public override string ToString() => path;
@@ -117,7 +112,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public object ReadValueAsObject() => ReadValue();
     }
 
     public abstract class InputDevice : InputControl
@@ -140,7 +134,6 @@ namespace UnityEngine.InputSystem
         internal GamepadState state, previous;
 
         public static Gamepad current { get; private set; }
-        public static IReadOnlyList<Gamepad> all => pads;
 
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
@@ -157,23 +150,6 @@ namespace UnityEngine.InputSystem
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
         public DpadControl dpad { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
-
-        public ButtonControl this[GamepadButton button] => button switch
-        {
-            GamepadButton.DpadUp => dpad.up, GamepadButton.DpadDown => dpad.down,
-            GamepadButton.DpadLeft => dpad.left, GamepadButton.DpadRight => dpad.right,
-            GamepadButton.North => buttonNorth, GamepadButton.East => buttonEast,
-            GamepadButton.South => buttonSouth, GamepadButton.West => buttonWest,
-            GamepadButton.LeftStick => leftStickButton, GamepadButton.RightStick => rightStickButton,
-            GamepadButton.LeftShoulder => leftShoulder, GamepadButton.RightShoulder => rightShoulder,
-            GamepadButton.Start => startButton, GamepadButton.Select => selectButton,
-            GamepadButton.LeftTrigger => leftTrigger, GamepadButton.RightTrigger => rightTrigger,
-            _ => throw new ArgumentOutOfRangeException(nameof(button)),
-        };
 
         public Gamepad()
         {
@@ -295,7 +271,6 @@ namespace UnityEngine.InputSystem.Controls
         bool WasPressed => device.enabled && prev != null && prev() >= PressPoint;
         public bool wasPressedThisFrame => down != null ? device.enabled && down() : isPressed && !WasPressed;
         public bool wasReleasedThisFrame => up != null ? device.enabled && up() : !isPressed && WasPressed;
-        public bool IsPressed(float buttonPressPoint = 0) => ReadValue() >= (buttonPressPoint > 0 ? buttonPressPoint : PressPoint);
     }
 
     public class AnyKeyControl : ButtonControl
@@ -372,7 +347,6 @@ namespace UnityEngine.InputSystem.LowLevel
         DpadUp = 0, DpadDown = 1, DpadLeft = 2, DpadRight = 3, North = 4, East = 5, South = 6, West = 7,
         LeftStick = 8, RightStick = 9, LeftShoulder = 10, RightShoulder = 11, Start = 12, Select = 13,
         LeftTrigger = 32, RightTrigger = 33,
-        X = West, Y = North, A = South, B = East, Cross = South, Square = West, Triangle = North, Circle = East,
     }
 
     public struct GamepadState
@@ -382,11 +356,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 rightStick;
         public float leftTrigger;
         public float rightTrigger;
-
-        public GamepadState(params GamepadButton[] pressed) : this()
-        {
-            foreach (var b in pressed) this = WithButton(b);
-        }
 
         /// <summary>A copy with the button set (LeftTrigger/RightTrigger set the trigger to 1 or 0).</summary>
         public GamepadState WithButton(GamepadButton button, bool value = true)
@@ -422,7 +391,6 @@ namespace UnityEngine.InputSystem.UI
 
         /// <summary>The default UI actions are built in here; nothing to assign.</summary>
         public void AssignDefaultActions() { }
-        public void UnassignActions() { }
 
         static Vector2 NavigationVector()
         {

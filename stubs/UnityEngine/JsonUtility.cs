@@ -148,7 +148,6 @@ namespace Unity.Serialization.Json
     {
         public List<IJsonAdapter> UserDefinedAdapters { get; set; }
         public bool Minified { get; set; }
-        public bool Simplified { get; set; }
     }
 
     /// The writer an adapter receives.
@@ -157,11 +156,6 @@ namespace Unity.Serialization.Json
         readonly Newtonsoft.Json.JsonWriter m_Writer;
         internal JsonWriterRef(Newtonsoft.Json.JsonWriter writer) { m_Writer = writer; }
         public void WriteValueLiteral(string value) => m_Writer.WriteRawValue(value);
-        public void WriteValue(string value) => m_Writer.WriteValue(value);
-        public void WriteValue(double value) => m_Writer.WriteValue(value);
-        public void WriteValue(long value) => m_Writer.WriteValue(value);
-        public void WriteValue(bool value) => m_Writer.WriteValue(value);
-        public void WriteNull() => m_Writer.WriteNull();
     }
 
     public readonly struct SerializedValueView
@@ -170,10 +164,6 @@ namespace Unity.Serialization.Json
         internal SerializedValueView(JToken token) { m_Token = token; }
         public double AsDouble() => m_Token.Type == JTokenType.String
             ? double.Parse((string)m_Token, System.Globalization.CultureInfo.InvariantCulture) : m_Token.Value<double>();
-        public float AsFloat() => (float)AsDouble();
-        public long AsInt64() => m_Token.Value<long>();
-        public bool AsBool() => m_Token.Value<bool>();
-        public bool IsNull() => m_Token.Type == JTokenType.Null;
         public override string ToString() => m_Token.Type == JTokenType.String ? (string)m_Token : m_Token.ToString(Formatting.None);
     }
 
@@ -225,11 +215,5 @@ namespace Unity.Serialization.Json
             => JsonConvert.SerializeObject(value, typeof(T), Settings(parameters));
         public static T FromJson<T>(string json, JsonSerializationParameters parameters = default)
             => JsonConvert.DeserializeObject<T>(json, Settings(parameters));
-        public static void FromJsonOverride<T>(string json, ref T container, JsonSerializationParameters parameters = default)
-        {
-            object boxed = container;
-            JsonConvert.PopulateObject(json, boxed, Settings(parameters));
-            container = (T)boxed;
-        }
     }
 }

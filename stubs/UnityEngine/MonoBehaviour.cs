@@ -31,11 +31,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
         internal CoreLifecycle.ScriptInfo m_Info;
 
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
-
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -46,34 +41,10 @@ namespace UnityEngine
             }
             return CoreCoroutines.Start(this, routine, null);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = CoreLifecycle.FindMethod(GetType(), methodName, value != null ? 1 : 0) ?? CoreLifecycle.FindMethod(GetType(), methodName, 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var e = m.Invoke(this, m.GetParameters().Length == 1 ? new[] { value } : null) as IEnumerator;
-            if (e == null) return null;
-            var c = StartCoroutine(e);
-            if (c != null) c.m_MethodName = methodName;
-            return c;
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_Owner == this) CoreCoroutines.Stop(routine); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_Coroutines.ToArray()) if (c.m_Root == routine) CoreCoroutines.Stop(c);
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in m_Coroutines.ToArray()) if (c.m_MethodName == methodName) CoreCoroutines.Stop(c);
-        }
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) CoreCoroutines.Stop(c); }
 
         public void Invoke(string methodName, float time) => CoreInvokes.Add(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => CoreInvokes.Add(this, methodName, time, repeatRate);
-        public void CancelInvoke() => CoreInvokes.Cancel(this, null);
-        public void CancelInvoke(string methodName) => CoreInvokes.Cancel(this, methodName);
-        public bool IsInvoking() => CoreInvokes.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => CoreInvokes.IsInvoking(this, methodName);
     }
 
     public class YieldInstruction { }
@@ -124,19 +95,5 @@ namespace UnityEngine
             }
         }
         public override void Reset() { m_Until = -1; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
     }
 }

@@ -23,8 +23,7 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
-        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST",
-            kHttpVerbPUT = "PUT", kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
+        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD";
 
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> responseHeaders;
@@ -34,7 +33,6 @@ namespace UnityEngine.Networking
         bool aborted, finished, disposed;
 
         public string url { get; set; }
-        public Uri uri { get => url == null ? null : new Uri(url); set => url = value?.ToString(); }
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -45,52 +43,24 @@ namespace UnityEngine.Networking
         /// <summary>Seconds; 0 means no timeout.</summary>
         public int timeout { get; set; }
         public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
-        public bool chunkedTransfer { get; set; }
 
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone { get { Poll(); return finished; } }
         public bool isModifiable => task == null;
-        public float downloadProgress => isDone ? 1f : task != null ? 0.5f : -1f;
-        public float uploadProgress => isDone ? 1f : task != null ? 0.5f : -1f;
         public ulong downloadedBytes { get; private set; }
         public ulong uploadedBytes { get; private set; }
 
         public UnityWebRequest() { }
-        public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(Uri uri) { url = uri?.ToString(); }
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(Uri uri, string method) : this(uri?.ToString(), method) { }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
             this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
         }
-        public UnityWebRequest(Uri uri, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-            : this(uri?.ToString(), method, downloadHandler, uploadHandler) { }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Get(Uri uri) => Get(uri?.ToString());
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Put(string uri, byte[] bodyData) =>
-            new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData ?? ""));
-        /// <summary>POST with the body sent as the given content type (Unity's Post(url, postData, contentType)).</summary>
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var up = new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType };
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), up);
-        }
-        /// <summary>POST of a form-encoded string (Unity's Post(url, postData)).</summary>
-        public static UnityWebRequest Post(string uri, string postData) =>
-            Post(uri, postData, "application/x-www-form-urlencoded");
 
         public static string EscapeURL(string s) => s == null ? throw new ArgumentNullException(nameof(s)) : WebUtility.UrlEncode(s);
-        public static string EscapeURL(string s, Encoding e) => EscapeURL(s);
-        public static string UnEscapeURL(string s) => s == null ? throw new ArgumentNullException(nameof(s)) : WebUtility.UrlDecode(s);
-        public static string UnEscapeURL(string s, Encoding e) => UnEscapeURL(s);
 
         public void SetRequestHeader(string name, string value)
         {
@@ -99,10 +69,6 @@ namespace UnityEngine.Networking
             if (!isModifiable) throw new InvalidOperationException("UnityWebRequest has already been sent and its request headers cannot be altered");
             requestHeaders[name] = value;
         }
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : "";
-        public string GetResponseHeader(string name) =>
-            isDone && responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => isDone ? responseHeaders : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -295,7 +261,6 @@ namespace UnityEngine.Networking
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
         /// <summary>Polls the request first, so a finished transfer is seen without waiting for the frame pump.</summary>
         public new bool isDone { get { _ = webRequest.isDone; return base.isDone; } }
-        public new float progress => isDone ? 1f : m_Progress;
         internal void Finish() => MarkDone();
     }
 
@@ -305,7 +270,6 @@ namespace UnityEngine.Networking
         public string error { get; protected set; }
         public byte[] data => GetData();
         public string text => GetText();
-        public byte[] nativeData => GetData();
 
         protected virtual byte[] GetData() => null;
         protected virtual string GetText()
@@ -316,7 +280,6 @@ namespace UnityEngine.Networking
         protected virtual bool ReceiveData(byte[] data, int dataLength) => true;
         protected virtual void ReceiveContentLengthHeader(ulong contentLength) { }
         protected virtual void CompleteContent() { }
-        protected virtual float GetProgress() => isDone ? 1f : 0f;
         public virtual void Dispose() { }
 
         internal virtual int ChunkSize => 64 * 1024;
@@ -330,7 +293,6 @@ namespace UnityEngine.Networking
         readonly MemoryStream buffer = new MemoryStream();
         protected override bool ReceiveData(byte[] data, int dataLength) { lock (buffer) buffer.Write(data, 0, dataLength); return true; }
         protected override byte[] GetData() { lock (buffer) return buffer.ToArray(); }
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
     }
 
     public class DownloadHandlerScript : DownloadHandler
@@ -339,24 +301,6 @@ namespace UnityEngine.Networking
         public DownloadHandlerScript() { chunk = 64 * 1024; }
         public DownloadHandlerScript(byte[] preallocatedBuffer) { chunk = Math.Max(1, preallocatedBuffer?.Length ?? 64 * 1024); }
         internal override int ChunkSize => chunk;
-    }
-
-    public sealed class DownloadHandlerFile : DownloadHandler
-    {
-        readonly string path;
-        FileStream stream;
-        public bool removeFileOnAbort { get; set; }
-        public DownloadHandlerFile(string path) { this.path = path; }
-        public DownloadHandlerFile(string path, bool append) { this.path = path; if (append) stream = new FileStream(path, FileMode.Append); }
-        protected override bool ReceiveData(byte[] data, int dataLength)
-        {
-            stream ??= new FileStream(path, FileMode.Create);
-            stream.Write(data, 0, dataLength);
-            return true;
-        }
-        protected override void CompleteContent() { stream ??= new FileStream(path, FileMode.Create); stream.Dispose(); }
-        protected override byte[] GetData() => throw new NotSupportedException("Raw data access is not supported");
-        public override void Dispose() => stream?.Dispose();
     }
 
     /// <summary>Keeps the bytes; the Texture2D is decoded (Texture2D.LoadImage) on first use of <c>texture</c>.</summary>
@@ -394,18 +338,11 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress => 0f;
         public virtual void Dispose() { }
-    }
-
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data) { this.data = data; contentType = "application/octet-stream"; }
     }
 
     public class CertificateHandler : IDisposable
     {
-        protected virtual bool ValidateCertificate(byte[] certificateData) => false;
         public virtual void Dispose() { }
     }
 
@@ -414,6 +351,5 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
         public static UnityWebRequest GetTexture(string uri, bool nonReadable) =>
             new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
-        public static UnityWebRequest GetTexture(Uri uri) => GetTexture(uri?.ToString());
     }
 }

@@ -9,12 +9,11 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, DontSave = 52, HideAndDontSave = 61
     }
 
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
+    public enum FindObjectsInactive { Include = 1 }
 
     public class Object
     {
@@ -62,17 +61,11 @@ namespace UnityEngine
 
         // ---- Instantiate ----
         public static Object Instantiate(Object original) => CoreClone.Clone(original, null, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Instantiate(original, parent, false);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => CoreClone.Clone(original, parent, true, instantiateInWorldSpace, default, default, false);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
             => CoreClone.Clone(original, null, false, true, position, rotation, true);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
             => CoreClone.Clone(original, parent, true, true, position, rotation, true);
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Instantiate((Object)original, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
@@ -97,14 +90,6 @@ namespace UnityEngine
                 if (o is T t) yield return t;
         }
         public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object
-            => FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sort(FindAll<T>(false), sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
             => Sort(FindAll<T>(inactive == FindObjectsInactive.Include), sortMode);

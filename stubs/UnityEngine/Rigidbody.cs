@@ -8,32 +8,24 @@ namespace UnityEngine
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+        FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
+        FreezeRotation = 112
     }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
+    public enum CollisionDetectionMode { ContinuousDynamic = 2, ContinuousSpeculative = 3 }
 
     public class Rigidbody : Component
     {
         public float mass = 1f;
         public float linearDamping;
         public float angularDamping = 0.05f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public bool useGravity = true;
         public bool detectCollisions = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
         public float maxAngularVelocity = 7f;
-        public float maxDepenetrationVelocity = 10f;
-        public float sleepThreshold = 0.005f;
-        public int solverIterations = 6;
         public Vector3 centerOfMass;
-        public Vector3 inertiaTensor = Vector3.one;
-        public bool automaticCenterOfMass = true;
 
         bool m_Kinematic;
         public bool isKinematic
@@ -44,19 +36,11 @@ namespace UnityEngine
         Vector3 m_Velocity, m_Angular, pendingV, pendingW;
         bool sleeping; float restTime;
         public Vector3 linearVelocity { get => m_Velocity; set { m_Velocity = value; if (value.sqrMagnitude > 0) sleeping = false; } }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get => m_Angular; set { m_Angular = value; if (value.sqrMagnitude > 0) sleeping = false; } }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public void MovePosition(Vector3 p) { transform.position = p; }
-        public void MoveRotation(Quaternion r) { transform.rotation = r; }
         public void Sleep() { sleeping = true; m_Velocity = Vector3.zero; m_Angular = Vector3.zero; }
-        public void WakeUp() { sleeping = false; restTime = 0; }
-        public bool IsSleeping() => sleeping;
-        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
-        public void ResetInertiaTensor() { inertiaTensor = Vector3.one; }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_Angular, worldPoint - worldCenterOfMass);
 
         // Velocity change of a force; Force and Acceleration act over one fixed step.
@@ -72,8 +56,6 @@ namespace UnityEngine
             if (perStep) pendingV += d * Time.fixedDeltaTime; else pendingV += d;
             sleeping = false;
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (m_Kinematic) return;
@@ -81,19 +63,10 @@ namespace UnityEngine
             if (perStep) pendingW += d * Time.fixedDeltaTime; else pendingW += d;
             sleeping = false;
         }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-        public void AddExplosionForce(float force, Vector3 center, float radius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 p = worldCenterOfMass, d = p - center + Vector3.down * upwardsModifier; float dist = (p - center).magnitude;
-            if (radius > 0 && dist > radius) return;
-            float k = radius > 0 ? 1f - dist / radius : 1f;
-            AddForce((d.sqrMagnitude > 1e-8f ? d.normalized : Vector3.up) * force * k, mode);
         }
 
         List<Collider> OwnColliders() => GetComponentsInChildren<Collider>().Where(c => c.Live && !c.isTrigger && c.attachedRigidbody == this).ToList();

@@ -36,26 +36,16 @@ namespace UnityEngine
         public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixed ? s_FixedDelta : s_Delta;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_InFixed ? s_FixedDelta : s_UnscaledDelta;
-        public static float fixedUnscaledDeltaTime => s_FixedDelta;
         public static float realtimeSinceStartup => (float)s_Realtime;
         public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static double timeSinceLevelLoadAsDouble => s_Time - s_LevelLoadTime;
         public static int frameCount => s_FrameCount;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float smoothDeltaTime => s_Smooth;
-        public static bool inFixedTimeStep => s_InFixed;
         public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
         public static float timeScale
         {
             get => s_TimeScale;
             set { if (value < 0 || float.IsNaN(value)) throw new ArgumentException("Time.timeScale can't be negative."); s_TimeScale = value; }
         }
         public static float fixedDeltaTime { get => s_FixedDelta; set => s_FixedDelta = Math.Max(0.0001f, value); }
-        public static float maximumDeltaTime { get => s_MaxDelta; set => s_MaxDelta = Math.Max(value, s_FixedDelta); }
     }
 }
