@@ -73,14 +73,11 @@ namespace UnityEngine
         public bool detectCollisions = true;
         public bool enableOverlapRecovery = true;
         public bool isGrounded { get; private set; }
-        public CollisionFlags collisionFlags { get; private set; }
-        public Vector3 velocity { get; private set; }
         internal override PhysicsShape Shape() => PhysicsShape.CapsuleOf(transform, center, radius, height, 1);
 
         public CollisionFlags Move(Vector3 motion)
         {
             if (!Live || float.IsNaN(motion.x) || float.IsNaN(motion.y) || float.IsNaN(motion.z)) return CollisionFlags.None;
-            Vector3 start = transform.position;
             CollisionFlags flags = CollisionFlags.None;
             const float contact = 0.002f;
             var world = Physics.Solids(this);
@@ -113,10 +110,7 @@ namespace UnityEngine
             {
                 if (Physics.SweepNearest(Shape(), Vector3.down, contact * 2f + 0.001f, world, out _, out Vector3 n) && n.y > 0.3f) flags |= CollisionFlags.Below;
             }
-            collisionFlags = flags;
             isGrounded = (flags & CollisionFlags.Below) != 0;
-            float dt = Time.deltaTime;
-            velocity = dt > 0 ? (transform.position - start) / dt : Vector3.zero;
             return flags;
         }
 

@@ -118,8 +118,7 @@ namespace UnityEngine.StandIn
                     }
             }
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && go.GetComponent(req) == null) AddComponent(go, req, lifecycle);
+                if (rc.m_Type0 != null && go.GetComponent(rc.m_Type0) == null) AddComponent(go, rc.m_Type0, lifecycle);
 
             var c = CreateComponent(type, go);
             go.m_Components.Add(c);
@@ -347,7 +346,7 @@ namespace UnityEngine.StandIn
                     if (mb.m_Destroyed || mb.m_Started || !mb.m_RuntimeEnabled) continue;
                     mb.m_Started = true;
                     var r = Call(mb, mb.m_Info.Start);
-                    if (r is IEnumerator e && !mb.m_Destroyed && mb.m_GameObject.activeInHierarchy) CoreCoroutines.Start(mb, e, "Start");
+                    if (r is IEnumerator e && !mb.m_Destroyed && mb.m_GameObject.activeInHierarchy) CoreCoroutines.Start(mb, e);
                 }
             }
         }
@@ -394,9 +393,9 @@ namespace UnityEngine.StandIn
         static readonly List<Coroutine> s_All = new List<Coroutine>();
         internal static int s_FixedSteps;
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_Owner = owner, m_Root = routine, m_MethodName = methodName };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Push(routine);
             owner.m_Coroutines.Add(co);
             s_All.Add(co);

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine.StandIn
 {
@@ -94,7 +93,6 @@ namespace UnityEngine.StandIn
                 CoreLifecycle.ProcessDestroyQueue();
                 CoreCoroutines.Run(1);
                 CoreLifecycle.ProcessDestroyQueue();
-                SceneManager.ProcessPendingLoad();
                 SceneRegistry.Compact();
             }
             finally
@@ -128,7 +126,6 @@ namespace UnityEngine.StandIn
             Time.ResetAll();
             Random.InitState(Random.kDefaultSeed);
             Resources.ClearCache();
-            SceneManager.ResetAll();
             PlayerPrefs.Invalidate();
             Screen.ResetAll();
             Debug.unityLogger.filterLogType = LogType.Log;
@@ -136,13 +133,12 @@ namespace UnityEngine.StandIn
             QuitRequested = false;
             ExitCode = 0;
             OpenedUrls.Clear();
-            Application.isFocused = true;
             s_Context.Clear();
             try { InputState.Reset(); } catch (Exception e) { Console.WriteLine(e); }
             // Every other owner's static state: internal static parameterless ResetAll()/ResetState() methods.
             foreach (var t in typeof(Engine).Assembly.GetTypes())
             {
-                if (t == typeof(Time) || t == typeof(SceneManager) || t == typeof(Screen) || t.Namespace == "UnityEngine.StandIn" || t.ContainsGenericParameters) continue;
+                if (t == typeof(Time) || t == typeof(Screen) || t.Namespace == "UnityEngine.StandIn" || t.ContainsGenericParameters) continue;
                 foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if ((m.Name == "ResetAll" || m.Name == "ResetState") && m.GetParameters().Length == 0 && m.ReturnType == typeof(void))
                         try { m.Invoke(null, null); } catch (Exception e) { Console.WriteLine(e.InnerException ?? e); }

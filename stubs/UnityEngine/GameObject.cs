@@ -7,7 +7,6 @@ using UnityEngine.StandIn;
 namespace UnityEngine
 {
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
-    public enum SendMessageOptions { RequireReceiver = 0 }
 
     public sealed class GameObject : Object
     {
@@ -111,14 +110,12 @@ namespace UnityEngine
             return default;
         }
 
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
+        public void SendMessage(string methodName, object value)
         {
             bool any = false;
             foreach (var c in m_Components.ToArray())
                 if (c is MonoBehaviour mb && !mb.m_Destroyed && CoreLifecycle.CallMessage(mb, methodName, value)) any = true;
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
+            if (!any) Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
 
         // ---- statics ----

@@ -22,7 +22,6 @@ namespace UnityEngine
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName)
         {
-            if (InputState.TryAxis(axisName, out float v)) return v;
             switch (axisName)
             {
                 case "Horizontal":
@@ -54,7 +53,8 @@ namespace UnityEngine
             _ => null,
         };
 
-        public static string inputString => InputState.Typed;
+        /// <summary>Nothing is typed here: always empty.</summary>
+        public static string inputString => "";
         public static Vector3 mousePosition => InputState.MousePosition;
         public static Vector2 mouseScrollDelta => InputState.Scroll;
     }

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine: the one input state (keys, mouse, scroll, typed text, axis overrides) that tests and runs set.
+// Stand-in for the Unity engine: the one input state (keys, mouse, scroll) that tests and runs set.
 using System.Collections.Generic;
-using System.Text;
 
 namespace UnityEngine.StandIn
 {
@@ -15,8 +14,6 @@ namespace UnityEngine.StandIn
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> downNow = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> upNow = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-        static readonly StringBuilder typed = new StringBuilder();
 
         /// <summary>Screen position of the mouse in pixels (origin bottom-left), kept across frames.</summary>
         public static Vector3 MousePosition;
@@ -54,15 +51,12 @@ namespace UnityEngine.StandIn
         {
             get { foreach (var k in downNow) if (k < KeyCode.Mouse0) return true; return false; }
         }
-        internal static string Typed => typed.ToString();
-        internal static bool TryAxis(string name, out float value) => axes.TryGetValue(name, out value);
 
         /// <summary>End of a frame (called by Engine.Frame): rolls edges, clears deltas, applies queued pad events.</summary>
         internal static void EndFrame()
         {
             downNow.Clear();
             upNow.Clear();
-            typed.Clear();
             MouseDelta = Vector2.zero;
             Scroll = Vector2.zero;
             FramesEnded++;
@@ -72,7 +66,7 @@ namespace UnityEngine.StandIn
         /// <summary>Back to nothing held, mouse at the origin, no pads (called by Engine.Reset).</summary>
         internal static void Reset()
         {
-            held.Clear(); downNow.Clear(); upNow.Clear(); axes.Clear(); typed.Clear();
+            held.Clear(); downNow.Clear(); upNow.Clear();
             MousePosition = Vector3.zero;
             MouseDelta = Vector2.zero;
             Scroll = Vector2.zero;

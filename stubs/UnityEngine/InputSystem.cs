@@ -27,7 +27,6 @@ namespace UnityEngine.InputSystem
     {
         static readonly List<InputDevice> list = new List<InputDevice>();
         static readonly List<(InputDevice device, object state)> queue = new List<(InputDevice, object)>();
-        static int nextId = 1;
 
         public static InputSettings settings { get; set; } = new InputSettings();
 
@@ -50,7 +49,6 @@ namespace UnityEngine.InputSystem
             if (device.added) return;
             if (list.Any(d => d.name == device.name))
                 device.name += list.Count(d => d.GetType() == device.GetType());
-            device.deviceId = nextId++;
             device.added = true;
             device.enabled = true;
             list.Add(device);
@@ -116,16 +114,13 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputDevice : InputControl
     {
-        public int deviceId { get; internal set; }
         public bool added { get; internal set; }
         public bool enabled { get; internal set; }
-        public bool wasUpdatedThisFrame { get; internal set; }
-        public double lastUpdateTime { get; internal set; }
         public virtual void MakeCurrent() { }
         internal virtual void OnAdded() { }
         internal virtual void OnRemoved() { }
         internal virtual void ApplyState(object state) => throw new ArgumentException("State not accepted by " + name);
-        internal virtual void Roll() => wasUpdatedThisFrame = false;
+        internal virtual void Roll() { }
     }
 
     public class Gamepad : InputDevice
@@ -167,8 +162,8 @@ namespace UnityEngine.InputSystem
             rightStickButton = Button("rightStickPress", GamepadButton.RightStick);
             leftTrigger = new ButtonControl(this, "leftTrigger", () => state.leftTrigger, () => previous.leftTrigger);
             rightTrigger = new ButtonControl(this, "rightTrigger", () => state.rightTrigger, () => previous.rightTrigger);
-            leftStick = new StickControl(this, "leftStick", () => state.leftStick, () => previous.leftStick);
-            rightStick = new StickControl(this, "rightStick", () => state.rightStick, () => previous.rightStick);
+            leftStick = new StickControl(this, "leftStick", () => state.leftStick);
+            rightStick = new StickControl(this, "rightStick", () => state.rightStick);
             dpad = new DpadControl(this, "dpad",
                 () => Bit(state, GamepadButton.DpadUp), () => Bit(state, GamepadButton.DpadDown),
                 () => Bit(state, GamepadButton.DpadLeft), () => Bit(state, GamepadButton.DpadRight),
@@ -192,8 +187,6 @@ namespace UnityEngine.InputSystem
         {
             if (!(s is GamepadState gs)) { base.ApplyState(s); return; }
             state = gs;
-            wasUpdatedThisFrame = true;
-            lastUpdateTime = Time.realtimeSinceStartup;
             current = this;
         }
         internal override void Roll() { base.Roll(); previous = state; }
@@ -221,7 +214,6 @@ namespace UnityEngine.InputSystem
     {
         static Mouse s_current;
         public static Mouse current { get { InputSystem.Init(); return s_current; } private set => s_current = value; }
-        public Vector2Control position { get; }
         public Vector2Control delta { get; }
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
@@ -231,7 +223,6 @@ namespace UnityEngine.InputSystem
         {
             name = "Mouse";
             device = this;
-            position = new Vector2Control(this, "position", () => (Vector2)InputState.MousePosition);
             delta = new Vector2Control(this, "delta", () => InputState.MouseDelta);
             // The Input System reports 120 per wheel notch.
             scroll = new Vector2Control(this, "scroll", () => InputState.Scroll * 120f);
@@ -282,31 +273,14 @@ namespace UnityEngine.InputSystem.Controls
     public class Vector2Control : InputControl<Vector2>
     {
         readonly Func<Vector2> now;
-        public AxisControl x { get; }
-        public AxisControl y { get; }
-        internal Vector2Control(InputDevice d, string n, Func<Vector2> now)
-        {
-            device = d; name = n; this.now = now;
-            x = new AxisControl(d, n + "/x", () => ReadValue().x);
-            y = new AxisControl(d, n + "/y", () => ReadValue().y);
-        }
+        internal Vector2Control(InputDevice d, string n, Func<Vector2> now) { device = d; name = n; this.now = now; }
         public override Vector2 ReadValue() => now != null && device.enabled ? now() : Vector2.zero;
     }
 
     /// <summary>A stick with the Input System's default radial dead zone (0.125..0.925).</summary>
     public class StickControl : Vector2Control
     {
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-        internal StickControl(InputDevice d, string n, Func<Vector2> now, Func<Vector2> prev) : base(d, n, () => DeadZone(now()))
-        {
-            up = new ButtonControl(d, n + "/up", () => Math.Max(0f, DeadZone(now()).y), () => Math.Max(0f, DeadZone(prev()).y));
-            down = new ButtonControl(d, n + "/down", () => Math.Max(0f, -DeadZone(now()).y), () => Math.Max(0f, -DeadZone(prev()).y));
-            left = new ButtonControl(d, n + "/left", () => Math.Max(0f, -DeadZone(now()).x), () => Math.Max(0f, -DeadZone(prev()).x));
-            right = new ButtonControl(d, n + "/right", () => Math.Max(0f, DeadZone(now()).x), () => Math.Max(0f, DeadZone(prev()).x));
-        }
+        internal StickControl(InputDevice d, string n, Func<Vector2> now) : base(d, n, () => DeadZone(now())) { }
         internal static Vector2 DeadZone(Vector2 v)
         {
             float min = InputSystem.settings.defaultDeadzoneMin, max = InputSystem.settings.defaultDeadzoneMax;

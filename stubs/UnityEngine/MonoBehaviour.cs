@@ -39,7 +39,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            return CoreCoroutines.Start(this, routine, null);
+            return CoreCoroutines.Start(this, routine);
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null && routine.m_Owner == this) CoreCoroutines.Stop(routine); }
         public void StopAllCoroutines() { foreach (var c in m_Coroutines.ToArray()) CoreCoroutines.Stop(c); }
@@ -52,8 +52,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal int m_WaitKind;     // see CoreCoroutines
         internal double m_WaitUntil;

@@ -14,7 +14,7 @@ namespace UnityEngine.Networking
     /// The request runs on the thread pool; isDone, result, responseCode, error and the handler's
     /// data are published on the main thread: when a poll of isDone sees the finished task, or when
     /// the completion posted to the SynchronizationContext captured at SendWebRequest runs, whichever
-    /// comes first. <c>completed</c> is raised there, once.
+    /// comes first.
     /// A URL whose host is a key of DORSATOR_HOST_MAP ("host=http://127.0.0.1:PORT,...") is sent to
     /// that base instead (path and query kept, the mapped base's path prefixed); the original host
     /// goes along as X-Forwarded-Host. Other hosts are tried as they are.
@@ -26,7 +26,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD";
 
         readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        Dictionary<string, string> responseHeaders;
         CancellationTokenSource cancel;
         Task<Outcome> task;
         UnityWebRequestAsyncOperation operation;
@@ -49,10 +48,7 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public bool isDone { get { Poll(); return finished; } }
         public bool isModifiable => task == null;
-        public ulong downloadedBytes { get; private set; }
-        public ulong uploadedBytes { get; private set; }
 
-        public UnityWebRequest() { }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
             this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler;
@@ -114,12 +110,8 @@ namespace UnityEngine.Networking
             result = o.result;
             error = o.error;
             responseCode = o.code;
-            responseHeaders = o.headers;
-            downloadedBytes = o.downloaded;
-            uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
             cancel?.Dispose();
             cancel = null;
-            operation.m_Progress = 1f;
             operation.Finish();
         }
 
@@ -128,8 +120,6 @@ namespace UnityEngine.Networking
             public Result result;
             public string error;
             public long code;
-            public Dictionary<string, string> headers;
-            public ulong downloaded;
         }
 
         static readonly HttpClient follow = new HttpClient(new SocketsHttpHandler
@@ -170,12 +160,6 @@ namespace UnityEngine.Networking
                 Uri target = MapUrl(original);
                 using var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), target);
                 if (target != original) message.Headers.TryAddWithoutValidation("X-Forwarded-Host", original.Authority);
-                if (uploadHandler?.data != null)
-                {
-                    message.Content = new ByteArrayContent(uploadHandler.data);
-                    if (!string.IsNullOrEmpty(uploadHandler.contentType))
-                        message.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
-                }
                 foreach (var h in requestHeaders)
                 {
                     if (message.Headers.TryAddWithoutValidation(h.Key, h.Value)) continue;
@@ -186,9 +170,6 @@ namespace UnityEngine.Networking
                 var client = redirectLimit > 0 ? follow : noFollow;
                 using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
                 o.code = (long)response.StatusCode;
-                o.headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var h in response.Headers) o.headers[h.Key] = string.Join(", ", h.Value);
-                foreach (var h in response.Content.Headers) o.headers[h.Key] = string.Join(", ", h.Value);
                 if (downloadHandler != null && method != kHttpVerbHEAD)
                 {
                     long? length = response.Content.Headers.ContentLength;
@@ -243,7 +224,6 @@ namespace UnityEngine.Networking
             int n;
             while ((n = await body.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
             {
-                o.downloaded += (ulong)n;
                 if (!downloadHandler.OnData(buffer, n))
                 {
                     o.result = Result.DataProcessingError;
@@ -267,7 +247,6 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandler : IDisposable
     {
         public bool isDone { get; private set; }
-        public string error { get; protected set; }
         public byte[] data => GetData();
         public string text => GetText();
 
@@ -307,11 +286,8 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerTexture : DownloadHandler
     {
         readonly MemoryStream buffer = new MemoryStream();
-        readonly bool readable = true;
         Texture2D decoded;
         bool tried;
-        public DownloadHandlerTexture() { }
-        public DownloadHandlerTexture(bool readable) { this.readable = readable; }
         protected override bool ReceiveData(byte[] data, int dataLength) { lock (buffer) buffer.Write(data, 0, dataLength); return true; }
         protected override byte[] GetData() { lock (buffer) return buffer.ToArray(); }
         public Texture2D texture
@@ -322,7 +298,7 @@ namespace UnityEngine.Networking
                 tried = true;
                 var t = new Texture2D(2, 2);
                 if (t.LoadImage(GetData())) decoded = t;
-                else { error = "Failed to decode the image"; Object.Destroy(t); }
+                else Object.Destroy(t);
                 return decoded;
             }
         }
@@ -336,8 +312,6 @@ namespace UnityEngine.Networking
 
     public abstract class UploadHandler : IDisposable
     {
-        public byte[] data { get; protected set; }
-        public string contentType { get; set; }
         public virtual void Dispose() { }
     }
 
@@ -348,8 +322,7 @@ namespace UnityEngine.Networking
 
     public static class UnityWebRequestTexture
     {
-        public static UnityWebRequest GetTexture(string uri) => GetTexture(uri, false);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) =>
-            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(!nonReadable), null);
+        public static UnityWebRequest GetTexture(string uri) =>
+            new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
     }
 }

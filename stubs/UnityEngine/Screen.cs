@@ -12,13 +12,7 @@ namespace UnityEngine
         public int width { get; set; }
         public int height { get; set; }
         public int refreshRate { get; set; }
-        public RefreshRate refreshRateRatio { get; set; }
         public override string ToString() => width + " x " + height + " @ " + refreshRate + "Hz";
-    }
-
-    public struct RefreshRate
-    {
-        public uint numerator, denominator;
     }
 
     public static class Screen
@@ -27,19 +21,16 @@ namespace UnityEngine
         static int s_Width = kDefaultWidth, s_Height = kDefaultHeight;
         public static int width => s_Width;
         public static int height => s_Height;
-        public static bool fullScreen { get; set; }
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
         /// <summary>As in a windowed player, the desktop's resolution, not the window's.</summary>
-        public static Resolution currentResolution => new Resolution { width = kDefaultWidth, height = kDefaultHeight, refreshRate = 60, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static Resolution currentResolution => new Resolution { width = kDefaultWidth, height = kDefaultHeight, refreshRate = 60 };
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             s_Width = Math.Max(1, width); s_Height = Math.Max(1, height);
-            fullScreenMode = fullscreenMode; fullScreen = fullscreenMode != FullScreenMode.Windowed;
         }
         internal static void ResetAll()
         {
-            s_Width = kDefaultWidth; s_Height = kDefaultHeight; fullScreen = false; fullScreenMode = FullScreenMode.Windowed;
+            s_Width = kDefaultWidth; s_Height = kDefaultHeight;
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
         }
     }

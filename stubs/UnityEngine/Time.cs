@@ -5,8 +5,8 @@ namespace UnityEngine
 {
     public static class Time
     {
-        internal static double s_Time, s_FixedTime, s_Unscaled, s_Realtime, s_LevelLoadTime;
-        internal static float s_Delta, s_UnscaledDelta, s_Smooth;
+        internal static double s_Time, s_FixedTime, s_Unscaled, s_Realtime;
+        internal static float s_Delta, s_UnscaledDelta;
         internal static bool s_InFixed;
         static int s_FrameCount;
         static float s_TimeScale = 1f, s_FixedDelta = 0.02f, s_MaxDelta = 1f / 3f;
@@ -20,16 +20,14 @@ namespace UnityEngine
             s_Realtime += dt;
             s_Delta = Math.Min(dt, s_MaxDelta) * s_TimeScale;
             s_Time += s_Delta;
-            s_Smooth = s_FrameCount == 1 ? s_Delta : s_Smooth + (s_Delta - s_Smooth) * 0.2f;
         }
 
         internal static void ResetAll()
         {
-            s_Time = s_FixedTime = s_Unscaled = s_Realtime = s_LevelLoadTime = 0;
-            s_Delta = s_UnscaledDelta = s_Smooth = 0;
+            s_Time = s_FixedTime = s_Unscaled = s_Realtime = 0;
+            s_Delta = s_UnscaledDelta = 0;
             s_InFixed = false; s_FrameCount = 0;
             s_TimeScale = 1f; s_FixedDelta = 0.02f; s_MaxDelta = 1f / 3f;
-            captureFramerate = 0;
         }
 
         public static float time => (float)timeAsDouble;
@@ -40,7 +38,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)s_Realtime;
         public static double realtimeSinceStartupAsDouble => s_Realtime;
         public static int frameCount => s_FrameCount;
-        public static int captureFramerate { get; set; }
         public static float timeScale
         {
             get => s_TimeScale;

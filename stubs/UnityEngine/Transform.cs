@@ -18,25 +18,22 @@ namespace UnityEngine
 
         protected Transform() { }
 
-        public bool hasChanged { get; set; } = true;
-        void Changed() { hasChanged = true; }
-
         // ---- local ----
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; Changed(); } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = Quaternion.Normalize(value); Changed(); } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; Changed(); } }
+        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         // ---- world ----
         public Vector3 position
         {
             get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
-            set { m_LocalPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value); Changed(); }
+            set => m_LocalPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
             get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
-            set { m_LocalRotation = Quaternion.Normalize(m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value); Changed(); }
+            set => m_LocalRotation = Quaternion.Normalize(m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value);
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
@@ -133,7 +130,6 @@ namespace UnityEngine
                     m_LocalScale = new Vector3(SafeDiv(ws.x, ps.x), SafeDiv(ws.y, ps.y), SafeDiv(ws.z, ps.z));
                 }
             }
-            Changed();
             bool isActive = m_GameObject.activeInHierarchy;
             if (!wasActive && isActive) CoreLifecycle.Activate(m_GameObject);
             else if (wasActive && !isActive) CoreLifecycle.Deactivate(m_GameObject);
