@@ -10,7 +10,7 @@ namespace UnityEngine.InputSystem
 {
     public class InputSettings
     {
-        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices = 0, ResetAndDisableAllDevices = 1, IgnoreFocus = 2 }
+        public enum BackgroundBehavior { ResetAndDisableNonBackgroundDevices = 0, IgnoreFocus = 2 }
         public BackgroundBehavior backgroundBehavior { get; set; }
         public float defaultButtonPressPoint { get; set; } = 0.5f;
         public float defaultDeadzoneMin { get; set; } = 0.125f;
@@ -27,10 +27,8 @@ namespace UnityEngine.InputSystem
     {
         static readonly List<InputDevice> list = new List<InputDevice>();
         static readonly List<(InputDevice device, object state)> queue = new List<(InputDevice, object)>();
-        static int nextId = 1;
 
         public static InputSettings settings { get; set; } = new InputSettings();
-        public static IReadOnlyList<InputDevice> devices => list;
 
         // The desktop always has a keyboard and a mouse.
         static InputSystem() => AddDesktop();
@@ -51,7 +49,6 @@ namespace UnityEngine.InputSystem
             if (device.added) return;
             if (list.Any(d => d.name == device.name))
                 device.name += list.Count(d => d.GetType() == device.GetType());
-            device.deviceId = nextId++;
             device.added = true;
             device.enabled = true;
             list.Add(device);
@@ -67,9 +64,6 @@ namespace UnityEngine.InputSystem
             device.enabled = false;
             device.OnRemoved();
         }
-
-        public static void EnableDevice(InputDevice device) { if (device != null && device.added) device.enabled = true; }
-        public static void DisableDevice(InputDevice device) { if (device != null) device.enabled = false; }
 
         public static void QueueStateEvent<TState>(InputDevice device, TState state, double time = -1) where TState : struct
         {
@@ -108,7 +102,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl
     {
         public string name { get; internal set; }
-        public string displayName => name;
         public InputDevice device { get; internal set; }
         public string path => device == null || device == this ? "/" + name : device.path + "/" + name;
         public override string ToString() => path;
@@ -117,21 +110,17 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
         public abstract TValue ReadValue();
-        public object ReadValueAsObject() => ReadValue();
     }
 
     public abstract class InputDevice : InputControl
     {
-        public int deviceId { get; internal set; }
         public bool added { get; internal set; }
         public bool enabled { get; internal set; }
-        public bool wasUpdatedThisFrame { get; internal set; }
-        public double lastUpdateTime { get; internal set; }
         public virtual void MakeCurrent() { }
         internal virtual void OnAdded() { }
         internal virtual void OnRemoved() { }
         internal virtual void ApplyState(object state) => throw new ArgumentException("State not accepted by " + name);
-        internal virtual void Roll() => wasUpdatedThisFrame = false;
+        internal virtual void Roll() { }
     }
 
     public class Gamepad : InputDevice
@@ -140,7 +129,6 @@ namespace UnityEngine.InputSystem
         internal GamepadState state, previous;
 
         public static Gamepad current { get; private set; }
-        public static IReadOnlyList<Gamepad> all => pads;
 
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
@@ -157,23 +145,6 @@ namespace UnityEngine.InputSystem
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
         public DpadControl dpad { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
-
-        public ButtonControl this[GamepadButton button] => button switch
-        {
-            GamepadButton.DpadUp => dpad.up, GamepadButton.DpadDown => dpad.down,
-            GamepadButton.DpadLeft => dpad.left, GamepadButton.DpadRight => dpad.right,
-            GamepadButton.North => buttonNorth, GamepadButton.East => buttonEast,
-            GamepadButton.South => buttonSouth, GamepadButton.West => buttonWest,
-            GamepadButton.LeftStick => leftStickButton, GamepadButton.RightStick => rightStickButton,
-            GamepadButton.LeftShoulder => leftShoulder, GamepadButton.RightShoulder => rightShoulder,
-            GamepadButton.Start => startButton, GamepadButton.Select => selectButton,
-            GamepadButton.LeftTrigger => leftTrigger, GamepadButton.RightTrigger => rightTrigger,
-            _ => throw new ArgumentOutOfRangeException(nameof(button)),
-        };
 
         public Gamepad()
         {
@@ -191,8 +162,8 @@ namespace UnityEngine.InputSystem
             rightStickButton = Button("rightStickPress", GamepadButton.RightStick);
             leftTrigger = new ButtonControl(this, "leftTrigger", () => state.leftTrigger, () => previous.leftTrigger);
             rightTrigger = new ButtonControl(this, "rightTrigger", () => state.rightTrigger, () => previous.rightTrigger);
-            leftStick = new StickControl(this, "leftStick", () => state.leftStick, () => previous.leftStick);
-            rightStick = new StickControl(this, "rightStick", () => state.rightStick, () => previous.rightStick);
+            leftStick = new StickControl(this, "leftStick", () => state.leftStick);
+            rightStick = new StickControl(this, "rightStick", () => state.rightStick);
             dpad = new DpadControl(this, "dpad",
                 () => Bit(state, GamepadButton.DpadUp), () => Bit(state, GamepadButton.DpadDown),
                 () => Bit(state, GamepadButton.DpadLeft), () => Bit(state, GamepadButton.DpadRight),
@@ -216,8 +187,6 @@ namespace UnityEngine.InputSystem
         {
             if (!(s is GamepadState gs)) { base.ApplyState(s); return; }
             state = gs;
-            wasUpdatedThisFrame = true;
-            lastUpdateTime = Time.realtimeSinceStartup;
             current = this;
         }
         internal override void Roll() { base.Roll(); previous = state; }
@@ -245,7 +214,6 @@ namespace UnityEngine.InputSystem
     {
         static Mouse s_current;
         public static Mouse current { get { InputSystem.Init(); return s_current; } private set => s_current = value; }
-        public Vector2Control position { get; }
         public Vector2Control delta { get; }
         public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
@@ -255,7 +223,6 @@ namespace UnityEngine.InputSystem
         {
             name = "Mouse";
             device = this;
-            position = new Vector2Control(this, "position", () => (Vector2)InputState.MousePosition);
             delta = new Vector2Control(this, "delta", () => InputState.MouseDelta);
             // The Input System reports 120 per wheel notch.
             scroll = new Vector2Control(this, "scroll", () => InputState.Scroll * 120f);
@@ -295,7 +262,6 @@ namespace UnityEngine.InputSystem.Controls
         bool WasPressed => device.enabled && prev != null && prev() >= PressPoint;
         public bool wasPressedThisFrame => down != null ? device.enabled && down() : isPressed && !WasPressed;
         public bool wasReleasedThisFrame => up != null ? device.enabled && up() : !isPressed && WasPressed;
-        public bool IsPressed(float buttonPressPoint = 0) => ReadValue() >= (buttonPressPoint > 0 ? buttonPressPoint : PressPoint);
     }
 
     public class AnyKeyControl : ButtonControl
@@ -307,31 +273,14 @@ namespace UnityEngine.InputSystem.Controls
     public class Vector2Control : InputControl<Vector2>
     {
         readonly Func<Vector2> now;
-        public AxisControl x { get; }
-        public AxisControl y { get; }
-        internal Vector2Control(InputDevice d, string n, Func<Vector2> now)
-        {
-            device = d; name = n; this.now = now;
-            x = new AxisControl(d, n + "/x", () => ReadValue().x);
-            y = new AxisControl(d, n + "/y", () => ReadValue().y);
-        }
+        internal Vector2Control(InputDevice d, string n, Func<Vector2> now) { device = d; name = n; this.now = now; }
         public override Vector2 ReadValue() => now != null && device.enabled ? now() : Vector2.zero;
     }
 
     /// <summary>A stick with the Input System's default radial dead zone (0.125..0.925).</summary>
     public class StickControl : Vector2Control
     {
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-        internal StickControl(InputDevice d, string n, Func<Vector2> now, Func<Vector2> prev) : base(d, n, () => DeadZone(now()))
-        {
-            up = new ButtonControl(d, n + "/up", () => Math.Max(0f, DeadZone(now()).y), () => Math.Max(0f, DeadZone(prev()).y));
-            down = new ButtonControl(d, n + "/down", () => Math.Max(0f, -DeadZone(now()).y), () => Math.Max(0f, -DeadZone(prev()).y));
-            left = new ButtonControl(d, n + "/left", () => Math.Max(0f, -DeadZone(now()).x), () => Math.Max(0f, -DeadZone(prev()).x));
-            right = new ButtonControl(d, n + "/right", () => Math.Max(0f, DeadZone(now()).x), () => Math.Max(0f, DeadZone(prev()).x));
-        }
+        internal StickControl(InputDevice d, string n, Func<Vector2> now) : base(d, n, () => DeadZone(now())) { }
         internal static Vector2 DeadZone(Vector2 v)
         {
             float min = InputSystem.settings.defaultDeadzoneMin, max = InputSystem.settings.defaultDeadzoneMax;
@@ -372,7 +321,6 @@ namespace UnityEngine.InputSystem.LowLevel
         DpadUp = 0, DpadDown = 1, DpadLeft = 2, DpadRight = 3, North = 4, East = 5, South = 6, West = 7,
         LeftStick = 8, RightStick = 9, LeftShoulder = 10, RightShoulder = 11, Start = 12, Select = 13,
         LeftTrigger = 32, RightTrigger = 33,
-        X = West, Y = North, A = South, B = East, Cross = South, Square = West, Triangle = North, Circle = East,
     }
 
     public struct GamepadState
@@ -382,11 +330,6 @@ namespace UnityEngine.InputSystem.LowLevel
         public Vector2 rightStick;
         public float leftTrigger;
         public float rightTrigger;
-
-        public GamepadState(params GamepadButton[] pressed) : this()
-        {
-            foreach (var b in pressed) this = WithButton(b);
-        }
 
         /// <summary>A copy with the button set (LeftTrigger/RightTrigger set the trigger to 1 or 0).</summary>
         public GamepadState WithButton(GamepadButton button, bool value = true)
@@ -422,7 +365,6 @@ namespace UnityEngine.InputSystem.UI
 
         /// <summary>The default UI actions are built in here; nothing to assign.</summary>
         public void AssignDefaultActions() { }
-        public void UnassignActions() { }
 
         static Vector2 NavigationVector()
         {
