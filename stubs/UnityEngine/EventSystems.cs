@@ -11,7 +11,6 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
         internal override void EngineOnEnable() { UILayout.MarkDirty(); }
         internal override void EngineOnDisable() { UILayout.MarkDirty(); }
     }
@@ -21,7 +20,6 @@ namespace UnityEngine.EventSystems
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
@@ -42,7 +40,6 @@ namespace UnityEngine.EventSystems
     {
         protected bool m_Used;
         public virtual void Reset() => m_Used = false;
-        public virtual void Use() => m_Used = true;
         public virtual bool used => m_Used;
     }
 
@@ -50,7 +47,6 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
         public GameObject selectedObject
         {
             get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
@@ -68,7 +64,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
@@ -92,11 +87,7 @@ namespace UnityEngine.EventSystems
         public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public float pressure { get; set; } = 1f;
-        public Camera enterEventCamera => pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null;
         public Camera pressEventCamera => pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null;
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
         public override string ToString() => "<b>Position</b>: " + position + " <b>pointerEnter</b>: " + pointerEnter + " <b>pointerPress</b>: " + pointerPress;
     }
 
@@ -113,9 +104,7 @@ namespace UnityEngine.EventSystems
         public Vector3 worldPosition;
         public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
         public bool isValid => module != null && gameObject != null;
-        public void Clear() { this = default; }
         public override string ToString() => isValid ? "Name: " + gameObject + " module: " + module + " depth: " + depth : "";
     }
 
@@ -148,7 +137,6 @@ namespace UnityEngine.EventSystems
         public int pixelDragThreshold { get; set; } = 10;
         public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => m_Selected != null ? m_Selected : null;
-        [Obsolete] public GameObject lastSelectedGameObject => null;
         public bool isFocused { get; private set; } = true;
         public bool alreadySelecting { get; private set; }
         public BaseInputModule currentInputModule { get; private set; }
@@ -342,7 +330,6 @@ namespace UnityEngine.EventSystems
             if (es != null && es.currentInputModule == this) es.SetCurrentModule(null);
         }
 
-        protected static MoveDirection DetermineMoveDirection(float x, float y) => DetermineMoveDirection(x, y, 0.6f);
         protected static MoveDirection DetermineMoveDirection(float x, float y, float deadZone)
         {
             if (new Vector2(x, y).sqrMagnitude < deadZone * deadZone) return MoveDirection.None;
@@ -614,10 +601,7 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public abstract class PointerInputModule : BaseInputModule
-    {
-        public const int kMouseLeftId = -1, kMouseRightId = -2, kMouseMiddleId = -3, kFakeTouchesId = -4;
-    }
+    public abstract class PointerInputModule : BaseInputModule { }
 
     public class StandaloneInputModule : PointerInputModule
     {
@@ -735,7 +719,6 @@ namespace UnityEngine.EventSystems
             return t;
         }
 
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, e) => h.OnPointerMove(ValidateEventData<PointerEventData>(e));
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter(ValidateEventData<PointerEventData>(e));
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit(ValidateEventData<PointerEventData>(e));
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown(ValidateEventData<PointerEventData>(e));

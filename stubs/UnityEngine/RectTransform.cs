@@ -9,12 +9,8 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
 
         Vector2 _anchorMin = new Vector2(0.5f, 0.5f), _anchorMax = new Vector2(0.5f, 0.5f), _pivot = new Vector2(0.5f, 0.5f);
@@ -88,12 +84,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); Vector3 lp = localPosition; localPosition = new Vector3(lp.x, lp.y, value.z); }
-        }
-
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(_sizeDelta, _pivot);
@@ -128,19 +118,6 @@ namespace UnityEngine
             sizeDelta = s;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1f : 0f;
-            Vector2 min = _anchorMin, max = _anchorMax; min[axis] = a; max[axis] = a;
-            anchorMin = min; anchorMax = max;
-            Vector2 s = _sizeDelta; s[axis] = size; sizeDelta = s;
-            Vector2 ap = anchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - _pivot[axis]) : inset + size * _pivot[axis];
-            anchoredPosition = ap;
-        }
-
         public void GetLocalCorners(Vector3[] corners)
         {
             Rect r = rect;
@@ -156,8 +133,6 @@ namespace UnityEngine
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
 
         /// Screen-space rectangle of this RectTransform (min/max of its projected corners); false when not on screen.
         internal bool TryGetScreenRect(Camera cam, out Rect screen)
@@ -190,18 +165,12 @@ namespace UnityEngine
         public RenderMode renderMode { get => _renderMode; set { _renderMode = value; UpdateRoot(); } }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public float scaleFactor { get => _scaleFactor; set { _scaleFactor = Mathf.Max(0.0001f, value); UpdateRoot(); } }
         public bool isRootCanvas => FindParentCanvas() == null;
         public Canvas rootCanvas { get { Canvas c = this, p; while ((p = c.FindParentCanvas()) != null) c = p; return c; } }
         public int renderOrder => sortingOrder;
-        public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
 
         Canvas FindParentCanvas()
         {
@@ -279,23 +248,9 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         Color _color = Color.white;
-        public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public int absoluteDepth { get; internal set; }
         public void SetColor(Color c) => _color = c;
         public Color GetColor() => _color;
         public void SetAlpha(float a) => _color.a = a;
-        public float GetAlpha() => _color.a;
-        public float GetInheritedAlpha()
-        {
-            float a = _color.a;
-            for (Transform t = transform; t != null; t = t.parent)
-                foreach (var g in t.GetComponents<CanvasGroup>()) { if (g.enabled) a *= g.alpha; }
-            return a;
-        }
-        public void Clear() { }
-        public void SetMaterial(Material material, int index) { }
-        public void SetTexture(Texture texture) { }
     }
 
     public static class RectTransformUtility
@@ -330,11 +285,6 @@ namespace UnityEngine
             return false;
         }
 
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam = null)
-        {
-            return ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 l) && rect.rect.Contains(l);
-        }
-
         public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
         {
             UILayout.EnsureFrame();
@@ -355,10 +305,5 @@ namespace UnityEngine
             b.Encapsulate(max);
             return b;
         }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
-
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
     }
 }

@@ -9,8 +9,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     [Serializable]
     public class RectOffset
@@ -28,8 +28,7 @@ namespace UnityEngine
         public Vector3 normal;
         public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
-        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = new Vector3(0, 0, -1), tangent = new Vector4(1, 0, 0, -1) };
+        public Vector4 uv0;
     }
 }
 
@@ -40,27 +39,16 @@ namespace UnityEngine.UI
         readonly List<UIVertex> verts = new List<UIVertex>();
         readonly List<int> indices = new List<int>();
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
             => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, normal = new Vector3(0, 0, -1), tangent = new Vector4(1, 0, 0, -1) });
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0, 0));
-        public void AddVert(UIVertex v) => verts.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
             if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= verts.Count || idx1 >= verts.Count || idx2 >= verts.Count)
                 throw new ArgumentOutOfRangeException("AddTriangle index outside the added vertices");
             indices.Add(idx0); indices.Add(idx1); indices.Add(idx2);
         }
-        public void AddUIVertexQuad(UIVertex[] q)
-        {
-            int s = verts.Count;
-            for (int i = 0; i < 4; i++) verts.Add(q[i]);
-            AddTriangle(s, s + 1, s + 2); AddTriangle(s + 2, s + 3, s);
-        }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
-        public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (int i in indices) stream.Add(verts[i]); }
         public void Dispose() { Clear(); }
     }
 
@@ -69,7 +57,6 @@ namespace UnityEngine.UI
     public class Graphic : UIBehaviour
     {
         Color _color = Color.white;
-        Material _material;
         internal bool verticesDirty = true;
         internal int lastVertexCount;
 
@@ -79,18 +66,12 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer { get { var c = GetComponent<CanvasRenderer>(); return c != null ? c : gameObject.AddComponent<CanvasRenderer>(); } }
-        public static Material defaultGraphicMaterial => null;
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Material material { get => _material != null ? _material : defaultMaterial; set => _material = value; }
-        public virtual Material materialForRendering => material;
-        public virtual Texture mainTexture => null;
         public int depth { get; internal set; } = -1;
 
         public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); SetLayoutDirty(); }
         public virtual void SetVerticesDirty() { verticesDirty = true; UILayout.MarkDirty(); }
         public virtual void SetMaterialDirty() { }
         public virtual void SetLayoutDirty() { }
-        public virtual void SetNativeSize() { }
         public virtual void Rebuild(CanvasUpdate update) { if (update == CanvasUpdate.PreRender) UpdateGeometry(); }
 
         protected virtual void UpdateGeometry()
@@ -120,9 +101,6 @@ namespace UnityEngine.UI
             Color cur = canvasRenderer.GetColor();
             canvasRenderer.SetColor(new Color(useRGB ? targetColor.r : cur.r, useRGB ? targetColor.g : cur.g, useRGB ? targetColor.b : cur.b, useAlpha ? targetColor.a : cur.a));
         }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
-
-        public virtual Rect GetPixelAdjustedRect() => rectTransform.rect;
 
         /// Filters up the hierarchy (masks); the rectangle test itself is done by GraphicRaycaster.
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -144,45 +122,20 @@ namespace UnityEngine.UI
         internal override void EngineOnEnable() { base.EngineOnEnable(); SetAllDirty(); }
     }
 
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4 }
+    public enum CanvasUpdate { PreRender = 3 }
 
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
-    public interface IMaskable { void RecalculateMasking(); }
+    public interface IMaskable { }
 
-    public class MaskableGraphic : Graphic, IMaskable
-    {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
-        public virtual void RecalculateMasking() { }
-        public virtual void RecalculateClipping() { }
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
-    }
+    public class MaskableGraphic : Graphic, IMaskable { }
 
     public class Image : MaskableGraphic, ICanvasRaycastFilter
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left = 0, Right = 1 }
-        public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin90 { BottomLeft = 0, TopLeft = 1, TopRight = 2, BottomRight = 3 }
-        public enum Origin180 { Bottom = 0, Left = 1, Top = 2, Right = 3 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
+        public enum Type { Simple = 0, Sliced = 1 }
 
         Sprite _sprite;
-        float _fillAmount = 1f;
         public Sprite sprite { get => _sprite; set { _sprite = value; SetAllDirty(); } }
-        public Sprite overrideSprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => _fillAmount; set { _fillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool useSpriteMesh { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public override Texture mainTexture => _sprite != null ? _sprite.texture : null;
         public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
     }
 
@@ -191,7 +144,6 @@ namespace UnityEngine.UI
         Texture _texture;
         public Texture texture { get => _texture; set { _texture = value; SetVerticesDirty(); } }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => _texture;
     }
 
     public class Text : MaskableGraphic
@@ -200,19 +152,13 @@ namespace UnityEngine.UI
         public virtual string text { get => _text; set { _text = value ?? ""; SetVerticesDirty(); } }
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-        public bool alignByGeometry { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
         public bool supportRichText { get; set; } = true;
         public float lineSpacing { get; set; } = 1f;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
         public virtual float preferredWidth => TextRule.Width(_text, fontSize, 0f);
         public virtual float preferredHeight => TextRule.Height(_text, fontSize, horizontalOverflow == HorizontalWrapMode.Wrap && rectTransform != null ? rectTransform.rect.width : 0f, lineSpacing, 0f);
-        public override Texture mainTexture => null;
     }
 
     /// The simple text measure: a character is fontSize*0.5 wide, a line fontSize*1.2 high.
@@ -272,24 +218,13 @@ namespace UnityEngine.UI
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
-    [Serializable]
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
-    }
-
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+        public enum Transition { ColorTint = 1 }
         protected enum SelectionState { Normal = 0, Highlighted = 1, Pressed = 2, Selected = 3, Disabled = 4 }
 
         internal static readonly List<Selectable> s_Selectables = new List<Selectable>();
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-        public static int allSelectableCount => s_Selectables.Count;
 
         bool _interactable = true;
         ColorBlock _colors = ColorBlock.defaultColorBlock;
@@ -299,9 +234,7 @@ namespace UnityEngine.UI
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get => _colors; set { _colors = value; DoStateTransition(true); } }
-        public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get => _targetGraphic; set { _targetGraphic = value; DoStateTransition(true); } }
-        public Image image { get => _targetGraphic as Image; set => _targetGraphic = value; }
         public bool interactable { get => _interactable; set { if (_interactable == value) return; _interactable = value; if (!value && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject) EventSystem.current.SetSelectedGameObject(null); DoStateTransition(true); } }
 
         protected SelectionState currentSelectionState
@@ -317,8 +250,6 @@ namespace UnityEngine.UI
         }
 
         public virtual bool IsInteractable() => _interactable && CanvasGroup.Allows(transform, false);
-        protected bool IsHighlighted() => isPointerInside && !isPointerDown && IsInteractable();
-        protected bool IsPressed() => isPointerDown && isPointerInside && IsInteractable();
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
@@ -451,19 +382,12 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ToggleTransition { None = 0, Fade = 1 }
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         bool _isOn;
         ToggleGroup _group;
-        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public ToggleGroup group
-        {
-            get => _group;
-            set { if (_group != null) _group.UnregisterToggle(this); _group = value; if (_group != null && IsActive()) { _group.RegisterToggle(this); if (_isOn) _group.NotifyToggleOn(this); } }
-        }
 
         public bool isOn { get => _isOn; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
@@ -500,19 +424,11 @@ namespace UnityEngine.UI
                 if (o != t && o != null) { if (sendCallback) o.isOn = false; else o.SetIsOnWithoutNotify(false); }
         }
         public bool AnyTogglesOn() => toggles.Any(t => t != null && t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t != null && t.isOn);
-        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = allowSwitchOff; allowSwitchOff = true;
-            foreach (var t in toggles.ToArray()) if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            allowSwitchOff = old;
-        }
     }
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
     {
-        public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
+        public enum Direction { LeftToRight = 0, RightToLeft = 1, TopToBottom = 3 }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
         float _min, _max = 1f, _value;
@@ -628,7 +544,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public float size { get => _size; set { _size = Mathf.Clamp01(value); UpdateVisuals(); } }
         public float value { get => _value; set => Set(value, true); }
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -674,7 +589,7 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IInitializePotentialDragHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
+        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1 }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         Scrollbar _hBar, _vBar;
@@ -685,21 +600,12 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Scrollbar horizontalScrollbar { get => _hBar; set { _hBar = value; if (value != null) value.onValueChanged.AddListener(v => horizontalNormalizedPosition = v); } }
         public Scrollbar verticalScrollbar { get => _vBar; set { _vBar = value; if (value != null) value.onValueChanged.AddListener(v => verticalNormalizedPosition = v); } }
         RectTransform viewRect => viewport != null ? viewport : transform as RectTransform;
-
-        public void StopMovement() => velocity = Vector2.zero;
 
         /// Content rect in viewport-local coordinates.
         bool Bounds(out Rect view, out Rect c)
@@ -806,12 +712,10 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable, IPointerClickHandler, ISubmitHandler, IUpdateSelectedHandler
     {
-        public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
-        public enum InputType { Standard = 0, AutoCorrect = 1, Password = 2 }
-        public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2, Alphanumeric = 3, Name = 4, EmailAddress = 5 }
-        public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
+        public enum ContentType { Standard = 0, Password = 7 }
+        public enum InputType { Standard = 0, Password = 2 }
+        public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class EndEditEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
@@ -827,17 +731,12 @@ namespace UnityEngine.UI
         public int characterLimit { get; set; }
         public ContentType contentType { get; set; }
         public InputType inputType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
         public LineType lineType { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
         public bool readOnly { get; set; }
         public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
-        public float caretBlinkRate { get; set; } = 0.85f;
-        public int caretWidth { get; set; } = 1;
         public char asteriskChar { get; set; } = '*';
-        public bool shouldHideMobileInput { get; set; }
         public bool isFocused { get; private set; }
         public bool wasCanceled { get; private set; }
         public int caretPosition { get => _caret; set { _caret = Mathf.Clamp(value, 0, _text.Length); selectionAnchorPosition = selectionFocusPosition = _caret; } }
@@ -865,9 +764,7 @@ namespace UnityEngine.UI
             if (placeholder != null) placeholder.enabled = string.IsNullOrEmpty(_text);
         }
 
-        public void ForceLabelUpdate() => UpdateLabel();
         public void MoveTextEnd(bool shift) { _caret = _text.Length; if (!shift) selectionAnchorPosition = _caret; selectionFocusPosition = _caret; }
-        public void MoveTextStart(bool shift) { _caret = 0; if (!shift) selectionAnchorPosition = 0; selectionFocusPosition = 0; }
 
         public void ActivateInputField()
         {
@@ -925,7 +822,7 @@ namespace UnityEngine.UI
 
     public interface ILayoutElement { }
     public interface ILayoutController { }
-    public interface ILayoutIgnorer { bool ignoreLayout { get; } }
+    public interface ILayoutIgnorer { }
 
     [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
@@ -937,7 +834,6 @@ namespace UnityEngine.UI
         float _preferredHeight = -1f; public float preferredHeight { get => _preferredHeight; set { _preferredHeight = value; UILayout.MarkDirty(); } }
         float _flexibleWidth = -1f; public float flexibleWidth { get => _flexibleWidth; set { _flexibleWidth = value; UILayout.MarkDirty(); } }
         float _flexibleHeight = -1f; public float flexibleHeight { get => _flexibleHeight; set { _flexibleHeight = value; UILayout.MarkDirty(); } }
-        int _layoutPriority = 1; public int layoutPriority { get => _layoutPriority; set { _layoutPriority = value; UILayout.MarkDirty(); } }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -980,11 +876,6 @@ namespace UnityEngine.UI
             ap[axis] = axis == 0 ? pos + size * child.pivot.x : -pos - size * (1f - child.pivot.y);
             child.anchoredPosition = ap;
         }
-
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -994,8 +885,7 @@ namespace UnityEngine.UI
         bool _childForceExpandHeight = true; public bool childForceExpandHeight { get => _childForceExpandHeight; set { _childForceExpandHeight = value; UILayout.MarkDirty(); } }
         bool _childControlWidth = true; public bool childControlWidth { get => _childControlWidth; set { _childControlWidth = value; UILayout.MarkDirty(); } }
         bool _childControlHeight = true; public bool childControlHeight { get => _childControlHeight; set { _childControlHeight = value; UILayout.MarkDirty(); } }
-        bool _childScaleWidth; public bool childScaleWidth { get => _childScaleWidth; set { _childScaleWidth = value; UILayout.MarkDirty(); } }
-        bool _childScaleHeight; public bool childScaleHeight { get => _childScaleHeight; set { _childScaleHeight = value; UILayout.MarkDirty(); } }
+
         bool _reverseArrangement; public bool reverseArrangement { get => _reverseArrangement; set { _reverseArrangement = value; UILayout.MarkDirty(); } }
         internal abstract bool IsVertical { get; }
 
@@ -1072,8 +962,6 @@ namespace UnityEngine.UI
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
         FitMode _horizontalFit; public FitMode horizontalFit { get => _horizontalFit; set { _horizontalFit = value; UILayout.MarkDirty(); } }
         FitMode _verticalFit; public FitMode verticalFit { get => _verticalFit; set { _verticalFit = value; UILayout.MarkDirty(); } }
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -1103,22 +991,6 @@ namespace UnityEngine.UI
                     break;
             }
         }
-    }
-
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) => UILayout.RunAll();
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
-
-    public static class LayoutUtility
-    {
-        public static float GetMinWidth(RectTransform rect) { UILayout.Sizes(rect, 0, out float m, out _, out _); return m; }
-        public static float GetMinHeight(RectTransform rect) { UILayout.Sizes(rect, 1, out float m, out _, out _); return m; }
-        public static float GetPreferredWidth(RectTransform rect) { UILayout.Sizes(rect, 0, out _, out float p, out _); return p; }
-        public static float GetPreferredHeight(RectTransform rect) { UILayout.Sizes(rect, 1, out _, out float p, out _); return p; }
-        public static float GetFlexibleWidth(RectTransform rect) { UILayout.Sizes(rect, 0, out _, out _, out float f); return f; }
-        public static float GetFlexibleHeight(RectTransform rect) { UILayout.Sizes(rect, 1, out _, out _, out float f); return f; }
     }
 
     /// The layout pass: run for every root canvas once a frame (and on ForceUpdateCanvases,
@@ -1222,7 +1094,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters = 0, Millimeters = 1, Inches = 2, Points = 3, Picas = 4 }
 
         ScaleMode _mode;
         Vector2 _ref = new Vector2(800f, 600f);
@@ -1234,12 +1105,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get => _ref; set { _ref = value; Changed(); } }
         public float matchWidthOrHeight { get => _match; set { _match = value; Changed(); } }
         public ScreenMatchMode screenMatchMode { get => _matchMode; set { _matchMode = value; Changed(); } }
-        public float scaleFactor { get => _scale; set { _scale = Mathf.Max(0.01f, value); Changed(); } }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         internal float ComputeScale()
         {
@@ -1268,9 +1133,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
         Canvas _canvas;
         Canvas canvas => _canvas != null ? _canvas : (_canvas = GetComponent<Canvas>());
 
@@ -1329,9 +1191,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour, ICanvasRaycastFilter
     {
-        public bool showMaskGraphic { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public virtual bool MaskEnabled() => IsActive();
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Inside(rectTransform, sp, eventCamera);
         internal static bool Inside(RectTransform rt, Vector2 sp, Camera cam)
         {
@@ -1346,16 +1206,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
-        public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Rect canvasRect => rectTransform.rect;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Mask.Inside(rectTransform, sp, eventCamera);
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
     {
-        protected Graphic graphic => GetComponent<Graphic>();
         public abstract void ModifyMesh(VertexHelper vh);
     }
 
@@ -1363,7 +1219,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
@@ -1373,7 +1228,7 @@ namespace UnityEngine.UI
     {
         public struct Resources
         {
-            public Sprite standard, background, inputField, knob, checkmark, dropdown, mask;
+            public Sprite standard, background, knob, checkmark;
         }
 
         static GameObject Ui(string name, Transform parent, Vector2 size)
