@@ -12,11 +12,9 @@ namespace UnityEngine.UIElements
     {
         public virtual bool focusable { get; set; }
         public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public abstract FocusController focusController { get; }
         public virtual bool canGrabFocus => focusable;
         public virtual void Focus() { if (canGrabFocus) focusController?.SwitchFocus(this, true); }
-        public virtual void Blur() { if (focusController?.focusedElement == this) focusController.SwitchFocus(null, true); }
     }
 
     public class FocusController
@@ -67,23 +65,11 @@ namespace UnityEngine.UIElements
     public interface IPanel
     {
         VisualElement visualTree { get; }
-        FocusController focusController { get; }
         VisualElement Pick(Vector2 point);
         IEventHandler GetCapturingElement(int pointerId);
     }
 
-    public interface IVisualElementScheduledItem
-    {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
-        void Pause();
-        void ExecuteLater(long delayMs);
-        IVisualElementScheduledItem StartingIn(long delayMs);
-        IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
-    }
+    public interface IVisualElementScheduledItem { }
 
     public interface IVisualElementScheduler
     {
@@ -109,11 +95,6 @@ namespace UnityEngine.UIElements
         }
         public void Resume() { if (!isActive) { isActive = true; all.Add(this); } }
         public void Pause() { if (isActive) { isActive = false; all.Remove(this); } }
-        public void ExecuteLater(long delayMs) { due = Now + delayMs; madeInTick = Panel.tick; Resume(); }
-        public IVisualElementScheduledItem StartingIn(long delayMs) { due = created + delayMs; return this; }
-        public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; return this; }
-        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { until = stopCondition; return this; }
-        public IVisualElementScheduledItem ForDuration(long durationMs) { endTime = created + durationMs; return this; }
         internal void Tick()
         {
             if (madeInTick == Panel.tick || element.panel == null || Now < due) return;
@@ -141,9 +122,6 @@ namespace UnityEngine.UIElements
             foreach (var c in e.hierarchy.children.ToArray()) Collect(c, into);
         }
         public T First() => ToList().FirstOrDefault();
-        public T Last() => ToList().LastOrDefault();
-        public T AtIndex(int index) { var l = ToList(); return index >= 0 && index < l.Count ? l[index] : null; }
-        public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
     }
 
     public struct VisualElementStyleSheetSet
@@ -152,11 +130,7 @@ namespace UnityEngine.UIElements
         internal VisualElementStyleSheetSet(VisualElement owner) { this.owner = owner; }
         // A null sheet (an asset that is missing here) is ignored rather than thrown on.
         public void Add(StyleSheet styleSheet) { if (styleSheet != null && !owner.sheets.Contains(styleSheet)) owner.sheets.Add(styleSheet); }
-        public bool Remove(StyleSheet styleSheet) => owner.sheets.Remove(styleSheet);
         public bool Contains(StyleSheet styleSheet) => styleSheet != null && owner.sheets.Contains(styleSheet);
-        public void Clear() => owner.sheets.Clear();
-        public int count => owner.sheets.Count;
-        public StyleSheet this[int index] => owner.sheets[index];
     }
 
     public class VisualElement : Focusable
@@ -170,8 +144,6 @@ namespace UnityEngine.UIElements
             internal Hierarchy(VisualElement owner) { this.owner = owner; }
             internal List<VisualElement> children => owner.kids;
             public VisualElement parent => owner.hierarchyParent;
-            public int childCount => owner.kids.Count;
-            public VisualElement this[int index] => owner.kids[index];
             public void Add(VisualElement child) => Insert(owner.kids.Count, child);
             public void Insert(int index, VisualElement child)
             {
@@ -191,10 +163,6 @@ namespace UnityEngine.UIElements
                 layoutVersion++;
                 if (child.elementPanel != null) child.SetPanel(null);
             }
-            public void RemoveAt(int index) => Remove(owner.kids[index]);
-            public void Clear() { foreach (var c in owner.kids.ToArray()) Remove(c); }
-            public int IndexOf(VisualElement element) => owner.kids.IndexOf(element);
-            public IEnumerable<VisualElement> Children() => owner.kids.ToArray();
         }
 
         readonly List<VisualElement> kids = new List<VisualElement>();
@@ -213,7 +181,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public object userData { get; set; }
-        public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
         public Hierarchy hierarchy => new Hierarchy(this);
         public VisualElement parent => hierarchyParent;
@@ -224,24 +191,10 @@ namespace UnityEngine.UIElements
         public IVisualElementScheduler schedule => scheduler ??= new Scheduler(this);
         public IPanel panel => elementPanel;
         public override FocusController focusController => elementPanel?.focusController;
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
 
         // tree
         public void Add(VisualElement child) => contentContainer.hierarchy.Add(child);
-        public void Insert(int index, VisualElement element) => contentContainer.hierarchy.Insert(index, element);
-        public void Remove(VisualElement element) => contentContainer.hierarchy.Remove(element);
-        public void RemoveAt(int index) => contentContainer.hierarchy.RemoveAt(index);
-        public void Clear() => contentContainer.hierarchy.Clear();
         public void RemoveFromHierarchy() { if (hierarchyParent != null) hierarchyParent.hierarchy.Remove(this); }
-        public int childCount => contentContainer.kids.Count;
-        public VisualElement this[int key] => contentContainer.kids[key];
-        public VisualElement ElementAt(int index) => this[index];
-        public int IndexOf(VisualElement element) => contentContainer.kids.IndexOf(element);
-        public IEnumerable<VisualElement> Children() => contentContainer.kids.ToArray();
         public bool Contains(VisualElement child)
         {
             for (var p = child; p != null; p = p.hierarchyParent) if (p == this) return true;
@@ -252,8 +205,6 @@ namespace UnityEngine.UIElements
             for (var p = hierarchyParent; p != null; p = p.hierarchyParent) if (p is T t) return t;
             return null;
         }
-        public void BringToFront() { if (hierarchyParent != null) hierarchyParent.hierarchy.Add(this); }
-        public void SendToBack() { if (hierarchyParent != null) hierarchyParent.hierarchy.Insert(0, this); }
 
         // queries (include the element itself, as UQuery does)
         public UQueryBuilder<VisualElement> Query(string name = null, string className = null) => new UQueryBuilder<VisualElement>(this, name, className);
@@ -264,14 +215,11 @@ namespace UnityEngine.UIElements
         // classes
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string cls) => classes.Contains(cls);
-        public void ClearClassList() => classes.Clear();
         public IEnumerable<string> GetClasses() => classes.ToArray();
 
         // enabled state
-        public bool enabledSelf => enabledSelfValue;
         public bool enabledInHierarchy { get { for (var p = this; p != null; p = p.hierarchyParent) if (!p.enabledSelfValue) return false; return true; } }
         public void SetEnabled(bool value)
         {
@@ -311,11 +259,6 @@ namespace UnityEngine.UIElements
                 return new Rect(Px(style.paddingLeft, l.width), Px(style.paddingTop, l.height), Mathf.Max(0, w), Mathf.Max(0, h));
             }
         }
-        public Rect localBound => layout;
-        public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
-        public Vector2 LocalToWorld(Vector2 p) => p + worldBound.position;
-        public bool ContainsPoint(Vector2 localPoint) => new Rect(0, 0, worldBound.width, worldBound.height).Contains(localPoint);
-        public void MarkDirtyRepaint() { }
 
         internal static float Px(StyleLength l, float basis) => l.IsValue ? l.value.Resolve(basis) : 0f;
 
@@ -630,28 +573,22 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
-    public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
+    public enum PanelScaleMode { ConstantPixelSize, ScaleWithScreenSize = 2 }
 
     public class PanelSettings : ScriptableObject
     {
         public PanelScaleMode scaleMode = PanelScaleMode.ConstantPixelSize;
-        public PanelScreenMatchMode screenMatchMode = PanelScreenMatchMode.MatchWidthOrHeight;
         public Vector2Int referenceResolution = new Vector2Int(1200, 800);
         public float match;
         public float scale = 1f;
         public float sortingOrder;
-        public ThemeStyleSheet themeStyleSheet;
     }
 
     // Style sheets are named assets only: no USS is parsed here.
     public class StyleSheet : ScriptableObject { }
-    public class ThemeStyleSheet : StyleSheet { }
 
     public class VisualTreeAsset : ScriptableObject
     {
-        public TemplateContainer Instantiate() => new TemplateContainer();
-        public TemplateContainer CloneTree() => Instantiate();
         public void CloneTree(VisualElement target) { }
     }
     public class TemplateContainer : VisualElement { }

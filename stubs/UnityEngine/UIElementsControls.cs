@@ -4,11 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 
     public static class INotifyValueChangedExtensions
     {
@@ -16,12 +12,6 @@ namespace UnityEngine.UIElements
         {
             if (control is not CallbackEventHandler handler) return false;
             handler.RegisterCallback(callback);
-            return true;
-        }
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not CallbackEventHandler handler) return false;
-            handler.UnregisterCallback(callback);
             return true;
         }
     }
@@ -179,12 +169,8 @@ namespace UnityEngine.UIElements
             RegisterCallback<PointerDownEvent>(e => { if (e.button == 0 && enabledInHierarchy) ShowMenu(); });
             RegisterCallback<NavigationSubmitEvent>(e => { if (enabledInHierarchy) { ShowMenu(); e.StopPropagation(); } });
         }
-        public DropdownField(List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(null, choices, defaultValue) { }
         public DropdownField(List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
             : this(null, choices, defaultIndex) { }
-        public DropdownField(string label, List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(label) { this.choices = choices; SetValueWithoutNotify(defaultValue); }
         public DropdownField(string label, List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
             : this(label)
         {
@@ -232,7 +218,6 @@ namespace UnityEngine.UIElements
         public static readonly string labelUssClassName = ussClassName + "__label";
         public static readonly string containerInnerUssClassName = ussClassName + "__container-inner";
         public static readonly string containerOuterUssClassName = ussClassName + "__container-outer";
-        public static readonly string checkmarkUssClassName = ussClassName + "__checkmark";
         const int VisibleRows = 10;
 
         internal readonly VisualElement root;
@@ -338,7 +323,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical }
 
     // The viewport clips; its height is the style height, else the content height capped by
     // maxHeight. The wheel scrolls mouseWheelScrollSize per unit of wheel delta.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, ScrollWheel = 6 }
 
     // IMGUI event: only the fields the UI Toolkit pointer events are built from.
     public class Event
@@ -14,23 +14,18 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
     }
 }
 
 namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
+    public enum PropagationPhase { None, TrickleDown, AtTarget, BubbleUp = 4, DefaultAction }
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
     public interface IEventHandler
     {
         void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract class EventBase : IDisposable
@@ -43,35 +38,23 @@ namespace UnityEngine.UIElements
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = (long)(Time.realtimeSinceStartup * 1000f);
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public virtual void Dispose() { }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
         public static T GetPooled() => new T();
-        public static long TypeId() => typeof(T).GetHashCode();
     }
 
-    public interface IPointerEvent
-    {
-        int pointerId { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        int button { get; }
-    }
+    public interface IPointerEvent { }
 
-    public static class PointerId { public const int mousePointerId = 0; public const int maxPointers = 32; }
+    public static class PointerId { public const int mousePointerId = 0; }
 
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; protected set; } = PointerId.mousePointerId;
-        public string pointerType { get; protected set; } = "mouse";
         public Vector3 position { get; protected set; }
-        public Vector3 localPosition => currentTarget is VisualElement ve ? position - (Vector3)ve.worldBound.position : position;
         public Vector3 deltaPosition { get; protected set; }
         public int button { get; protected set; } = -1;
         public int pressedButtons { get; protected set; }
@@ -161,16 +144,6 @@ namespace UnityEngine.UIElements
             callbacks.Add(new Entry { type = typeof(TEventType), callback = callback, run = e => callback((TEventType)e), trickle = trickle });
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            bool trickle = useTrickleDown == TrickleDown.TrickleDown;
-            callbacks.RemoveAll(c => c.type == typeof(TEventType) && c.callback.Equals(callback) && c.trickle == trickle);
-        }
-
-        public bool HasTrickleDownHandlers() => callbacks.Exists(c => c.trickle);
-        public bool HasBubbleUpHandlers() => callbacks.Exists(c => !c.trickle);
-
         internal void Invoke(EventBase evt, bool trickle)
         {
             foreach (var c in callbacks.ToArray())
@@ -182,8 +155,6 @@ namespace UnityEngine.UIElements
                 if (evt.isImmediatePropagationStopped) return;
             }
         }
-
-        void IEventHandler.HandleEvent(EventBase evt) { Invoke(evt, evt.propagationPhase == PropagationPhase.TrickleDown); }
 
         // Dispatch at once: trickle-down from the root to the target, callbacks at the target,
         // bubble-up to the root, then the panel's default actions (focus, focus navigation).

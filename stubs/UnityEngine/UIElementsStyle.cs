@@ -4,25 +4,19 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined }
     public enum LengthUnit { Pixel, Percent }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
     public enum Position { Relative, Absolute }
     public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround }
-    public enum Wrap { NoWrap, Wrap, WrapReverse }
-    public enum Overflow { Visible, Hidden }
-    public enum WhiteSpace { Normal, NoWrap }
+    public enum WhiteSpace { Normal }
 
     public struct Length
     {
         public float value { get; set; }
         public LengthUnit unit { get; set; }
         public Length(float value, LengthUnit unit = LengthUnit.Pixel) { this.value = value; this.unit = unit; }
-        public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-        public static implicit operator Length(float value) => new Length(value);
         internal float Resolve(float basis) => unit == LengthUnit.Percent ? basis * value / 100f : value;
         public override string ToString() => unit == LengthUnit.Percent ? value + "%" : value + "px";
     }
@@ -34,10 +28,7 @@ namespace UnityEngine.UIElements
         public Length value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; set = true; }
-        public StyleLength(StyleKeyword k) { value = default; keyword = k; set = true; }
-        public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public static implicit operator StyleLength(float v) => new StyleLength(new Length(v));
-        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
         internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
@@ -46,22 +37,6 @@ namespace UnityEngine.UIElements
         bool set;
         public float value { get; set; }
         public StyleKeyword keyword { get; set; }
-        public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; set = true; }
-        public StyleFloat(StyleKeyword k) { value = 0; keyword = k; set = true; }
-        public static implicit operator StyleFloat(float v) => new StyleFloat(v);
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
-        internal bool IsValue => set && keyword == StyleKeyword.Undefined;
-    }
-
-    public struct StyleColor
-    {
-        bool set;
-        public Color value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; set = true; }
-        public StyleColor(StyleKeyword k) { value = default; keyword = k; set = true; }
-        public static implicit operator StyleColor(Color v) => new StyleColor(v);
-        public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
         internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
@@ -71,9 +46,7 @@ namespace UnityEngine.UIElements
         public T value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; set = true; }
-        public StyleEnum(StyleKeyword k) { value = default; keyword = k; set = true; }
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T>(k);
         internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
@@ -83,9 +56,7 @@ namespace UnityEngine.UIElements
         public Font value { get; set; }
         public StyleKeyword keyword { get; set; }
         public StyleFont(Font v) { value = v; keyword = StyleKeyword.Undefined; set = true; }
-        public StyleFont(StyleKeyword k) { value = null; keyword = k; set = true; }
         public static implicit operator StyleFont(Font v) => new StyleFont(v);
-        public static implicit operator StyleFont(StyleKeyword k) => new StyleFont(k);
         internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
@@ -94,7 +65,6 @@ namespace UnityEngine.UIElements
         public Font font { get; set; }
         public TextCore.Text.FontAsset fontAsset { get; set; }
         public static FontDefinition FromFont(Font f) => new FontDefinition { font = f };
-        public static FontDefinition FromSDFFont(TextCore.Text.FontAsset f) => new FontDefinition { fontAsset = f };
     }
 
     public struct StyleFontDefinition
@@ -102,10 +72,6 @@ namespace UnityEngine.UIElements
         bool set;
         public FontDefinition value { get; set; }
         public StyleKeyword keyword { get; set; }
-        public StyleFontDefinition(FontDefinition v) { value = v; keyword = StyleKeyword.Undefined; set = true; }
-        public StyleFontDefinition(StyleKeyword k) { value = default; keyword = k; set = true; }
-        public static implicit operator StyleFontDefinition(FontDefinition v) => new StyleFontDefinition(v);
-        public static implicit operator StyleFontDefinition(StyleKeyword k) => new StyleFontDefinition(k);
         internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
@@ -134,15 +100,8 @@ namespace UnityEngine.UIElements
         StyleLength paddingRight { get; set; }
         StyleLength paddingBottom { get; set; }
         StyleEnum<FlexDirection> flexDirection { get; set; }
-        StyleFloat flexGrow { get; set; }
-        StyleFloat flexShrink { get; set; }
-        StyleEnum<Overflow> overflow { get; set; }
-        StyleColor color { get; set; }
-        StyleColor backgroundColor { get; set; }
         StyleLength fontSize { get; set; }
         StyleEnum<WhiteSpace> whiteSpace { get; set; }
-        StyleEnum<TextAnchor> unityTextAlign { get; set; }
-        StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
         StyleFont unityFont { get; set; }
         StyleFontDefinition unityFontDefinition { get; set; }
     }
@@ -176,15 +135,8 @@ namespace UnityEngine.UIElements
         public StyleLength paddingRight { get => Get<StyleLength>("paddingRight"); set => Set("paddingRight", value); }
         public StyleLength paddingBottom { get => Get<StyleLength>("paddingBottom"); set => Set("paddingBottom", value); }
         public StyleEnum<FlexDirection> flexDirection { get => Get<StyleEnum<FlexDirection>>("flexDirection"); set => Set("flexDirection", value); }
-        public StyleFloat flexGrow { get => Get<StyleFloat>("flexGrow"); set => Set("flexGrow", value); }
-        public StyleFloat flexShrink { get => Get<StyleFloat>("flexShrink"); set => Set("flexShrink", value); }
-        public StyleEnum<Overflow> overflow { get => Get<StyleEnum<Overflow>>("overflow"); set => Set("overflow", value); }
-        public StyleColor color { get => Get<StyleColor>("color"); set => Set("color", value); }
-        public StyleColor backgroundColor { get => Get<StyleColor>("backgroundColor"); set => Set("backgroundColor", value); }
         public StyleLength fontSize { get => Get<StyleLength>("fontSize"); set => Set("fontSize", value); }
         public StyleEnum<WhiteSpace> whiteSpace { get => Get<StyleEnum<WhiteSpace>>("whiteSpace"); set => Set("whiteSpace", value); }
-        public StyleEnum<TextAnchor> unityTextAlign { get => Get<StyleEnum<TextAnchor>>("unityTextAlign"); set => Set("unityTextAlign", value); }
-        public StyleEnum<FontStyle> unityFontStyleAndWeight { get => Get<StyleEnum<FontStyle>>("unityFontStyleAndWeight"); set => Set("unityFontStyleAndWeight", value); }
         public StyleFont unityFont { get => Get<StyleFont>("unityFont"); set => Set("unityFont", value); }
         public StyleFontDefinition unityFontDefinition { get => Get<StyleFontDefinition>("unityFontDefinition"); set => Set("unityFontDefinition", value); }
     }
@@ -195,18 +147,9 @@ namespace UnityEngine.UIElements
         Visibility visibility { get; }
         float opacity { get; }
         Position position { get; }
-        float width { get; }
-        float height { get; }
-        float left { get; }
-        float top { get; }
         FlexDirection flexDirection { get; }
-        float flexGrow { get; }
-        Color color { get; }
-        Color backgroundColor { get; }
         float fontSize { get; }
         WhiteSpace whiteSpace { get; }
-        TextAnchor unityTextAlign { get; }
-        FontStyle unityFontStyleAndWeight { get; }
         Font unityFont { get; }
         FontDefinition unityFontDefinition { get; }
     }
@@ -230,18 +173,9 @@ namespace UnityEngine.UIElements
         public Visibility visibility => Inherit(s => (s.visibility.IsValue, s.visibility.value), Visibility.Visible);
         public float opacity => e.style.opacity.IsValue ? e.style.opacity.value : 1f;
         public Position position => e.style.position.IsValue ? e.style.position.value : Position.Relative;
-        public float width => e.layout.width;
-        public float height => e.layout.height;
-        public float left => e.layout.x;
-        public float top => e.layout.y;
         public FlexDirection flexDirection => e.style.flexDirection.IsValue ? e.style.flexDirection.value : FlexDirection.Column;
-        public float flexGrow => e.style.flexGrow.IsValue ? e.style.flexGrow.value : 0f;
-        public Color color => Inherit(s => (s.color.IsValue, s.color.value), Color.black);
-        public Color backgroundColor => e.style.backgroundColor.IsValue ? e.style.backgroundColor.value : new Color(0, 0, 0, 0);
         public float fontSize => Inherit(s => (s.fontSize.IsValue, s.fontSize.value.value), 14f);
         public WhiteSpace whiteSpace => Inherit(s => (s.whiteSpace.IsValue, s.whiteSpace.value), WhiteSpace.Normal);
-        public TextAnchor unityTextAlign => Inherit(s => (s.unityTextAlign.IsValue, s.unityTextAlign.value), TextAnchor.UpperLeft);
-        public FontStyle unityFontStyleAndWeight => Inherit(s => (s.unityFontStyleAndWeight.IsValue, s.unityFontStyleAndWeight.value), FontStyle.Normal);
         public Font unityFont => Inherit(s => (s.unityFont.IsValue, s.unityFont.value), null);
         public FontDefinition unityFontDefinition => Inherit(s => (s.unityFontDefinition.IsValue, s.unityFontDefinition.value), FontDefinition.FromFont(unityFont));
     }
