@@ -56,9 +56,8 @@ namespace UnityEngine.EventSystems
 
     public class AxisEventData : BaseEventData
     {
-        public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; }
-        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { moveVector = Vector2.zero; moveDir = MoveDirection.None; }
+        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { moveDir = MoveDirection.None; }
     }
 
     public class PointerEventData : BaseEventData
@@ -70,14 +69,12 @@ namespace UnityEngine.EventSystems
         public GameObject lastPress { get; private set; }
         GameObject m_PointerPress;
         public GameObject pointerPress { get => m_PointerPress; set { if (m_PointerPress == value) return; lastPress = m_PointerPress; m_PointerPress = value; } }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
         public bool eligibleForClick { get; set; }
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
@@ -101,9 +98,6 @@ namespace UnityEngine.EventSystems
         public int depth;
         public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
         public bool isValid => module != null && gameObject != null;
         public override string ToString() => isValid ? "Name: " + gameObject + " module: " + module + " depth: " + depth : "";
     }
@@ -130,7 +124,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get { systems.RemoveAll(s => s == null); return systems.Count > 0 ? systems[0] : null; }
-            set { int i = systems.IndexOf(value); if (i > 0) { systems.RemoveAt(i); systems.Insert(0, value); } }
         }
 
         public bool sendNavigationEvents { get; set; } = true;
@@ -356,7 +349,6 @@ namespace UnityEngine.EventSystems
         {
             m_AxisEventData ??= new AxisEventData(eventSystem);
             m_AxisEventData.Reset();
-            m_AxisEventData.moveVector = new Vector2(x, y);
             m_AxisEventData.moveDir = DetermineMoveDirection(x, y, moveDeadZone);
             return m_AxisEventData;
         }
@@ -408,7 +400,7 @@ namespace UnityEngine.EventSystems
         {
             if (!m_PointerData.TryGetValue(id, out data) && create)
             {
-                data = new PointerEventData(eventSystem) { pointerId = id };
+                data = new PointerEventData(eventSystem);
                 m_PointerData.Add(id, data);
                 return true;
             }
@@ -507,7 +499,6 @@ namespace UnityEngine.EventSystems
                 else pointerEvent.clickCount = 1;
                 pointerEvent.clickTime = time;
                 pointerEvent.pointerPress = newPressed;
-                pointerEvent.rawPointerPress = currentOverGo;
                 pointerEvent.pointerClick = newClick;
                 pointerEvent.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(currentOverGo);
                 if (pointerEvent.pointerDrag != null) ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.initializePotentialDrag);
@@ -522,7 +513,6 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.ExecuteHierarchy(currentOverGo, pointerEvent, ExecuteEvents.dropHandler);
                 pointerEvent.eligibleForClick = false;
                 pointerEvent.pointerPress = null;
-                pointerEvent.rawPointerPress = null;
                 pointerEvent.pointerClick = null;
                 if (pointerEvent.pointerDrag != null && pointerEvent.dragging)
                     ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.endDragHandler);
@@ -556,7 +546,6 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.Execute(pointerEvent.pointerPress, pointerEvent, ExecuteEvents.pointerUpHandler);
                     pointerEvent.eligibleForClick = false;
                     pointerEvent.pointerPress = null;
-                    pointerEvent.rawPointerPress = null;
                 }
                 ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.dragHandler);
             }

@@ -167,7 +167,7 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
-        public float scaleFactor { get => _scaleFactor; set { _scaleFactor = Mathf.Max(0.0001f, value); UpdateRoot(); } }
+        public float scaleFactor => _scaleFactor;
         public bool isRootCanvas => FindParentCanvas() == null;
         public Canvas rootCanvas { get { Canvas c = this, p; while ((p = c.FindParentCanvas()) != null) c = p; return c; } }
         public int renderOrder => sortingOrder;

@@ -3,7 +3,6 @@
 // CanvasScaler, GraphicRaycaster (the pointer-hit rule), masks and effects, DefaultControls.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -21,33 +20,21 @@ namespace UnityEngine
         public int horizontal => left + right;
         public int vertical => top + bottom;
     }
-
-    public struct UIVertex
-    {
-        public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
-        public Color32 color;
-        public Vector4 uv0;
-    }
 }
 
 namespace UnityEngine.UI
 {
+    /// Nothing is drawn: the helper counts the vertices and checks that triangles index added ones.
     public class VertexHelper : IDisposable
     {
-        readonly List<UIVertex> verts = new List<UIVertex>();
-        readonly List<int> indices = new List<int>();
-        public int currentVertCount => verts.Count;
-        public void Clear() { verts.Clear(); indices.Clear(); }
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
-            => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, normal = new Vector3(0, 0, -1), tangent = new Vector4(1, 0, 0, -1) });
-        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0, 0));
+        int vertCount;
+        public int currentVertCount => vertCount;
+        public void Clear() { vertCount = 0; }
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => vertCount++;
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
-            if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= verts.Count || idx1 >= verts.Count || idx2 >= verts.Count)
+            if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= vertCount || idx1 >= vertCount || idx2 >= vertCount)
                 throw new ArgumentOutOfRangeException("AddTriangle index outside the added vertices");
-            indices.Add(idx0); indices.Add(idx1); indices.Add(idx2);
         }
         public void Dispose() { Clear(); }
     }
@@ -58,7 +45,6 @@ namespace UnityEngine.UI
     {
         Color _color = Color.white;
         internal bool verticesDirty = true;
-        internal int lastVertexCount;
 
         public virtual Color color { get => _color; set { if (_color != value) { _color = value; SetVerticesDirty(); } } }
         public virtual bool raycastTarget { get; set; } = true;
@@ -66,7 +52,6 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer { get { var c = GetComponent<CanvasRenderer>(); return c != null ? c : gameObject.AddComponent<CanvasRenderer>(); } }
-        public int depth { get; internal set; } = -1;
 
         public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); SetLayoutDirty(); }
         public virtual void SetVerticesDirty() { verticesDirty = true; UILayout.MarkDirty(); }
@@ -79,7 +64,6 @@ namespace UnityEngine.UI
             var vh = new VertexHelper();
             if (rectTransform != null && rectTransform.rect.width >= 0f && rectTransform.rect.height >= 0f) OnPopulateMesh(vh);
             foreach (var m in GetComponents<BaseMeshEffect>()) if (m.enabled) m.ModifyMesh(vh);
-            lastVertexCount = vh.currentVertCount;
             verticesDirty = false;
         }
 
@@ -125,18 +109,13 @@ namespace UnityEngine.UI
     public enum CanvasUpdate { PreRender = 3 }
 
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
-    public interface IMaskable { }
 
-    public class MaskableGraphic : Graphic, IMaskable { }
+    public class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic, ICanvasRaycastFilter
+    public class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1 }
-
         Sprite _sprite;
         public Sprite sprite { get => _sprite; set { _sprite = value; SetAllDirty(); } }
-        public Type type { get; set; }
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
     }
 
     public class RawImage : MaskableGraphic
@@ -385,7 +364,6 @@ namespace UnityEngine.UI
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         bool _isOn;
-        ToggleGroup _group;
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
 
@@ -396,10 +374,6 @@ namespace UnityEngine.UI
         {
             if (_isOn == value) return;
             _isOn = value;
-            if (_group != null && _group.isActiveAndEnabled && IsActive())
-            {
-                if (_isOn || (!_group.AnyTogglesOn() && !_group.allowSwitchOff)) { _isOn = true; _group.NotifyToggleOn(this, send); }
-            }
             if (graphic != null) graphic.canvasRenderer.SetAlpha(_isOn ? 1f : 0f);
             if (send) onValueChanged.Invoke(_isOn);
         }
@@ -408,22 +382,7 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; InternalToggle(); }
         public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
 
-        internal override void EngineOnEnable() { base.EngineOnEnable(); if (_group != null) _group.RegisterToggle(this); if (graphic != null) graphic.canvasRenderer.SetAlpha(_isOn ? 1f : 0f); }
-        internal override void EngineOnDisable() { base.EngineOnDisable(); if (_group != null) _group.UnregisterToggle(this); }
-    }
-
-    public class ToggleGroup : UIBehaviour
-    {
-        readonly List<Toggle> toggles = new List<Toggle>();
-        public bool allowSwitchOff { get; set; }
-        public void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
-        public void UnregisterToggle(Toggle t) => toggles.Remove(t);
-        public void NotifyToggleOn(Toggle t, bool sendCallback = true)
-        {
-            foreach (var o in toggles.ToArray())
-                if (o != t && o != null) { if (sendCallback) o.isOn = false; else o.SetIsOnWithoutNotify(false); }
-        }
-        public bool AnyTogglesOn() => toggles.Any(t => t != null && t.isOn);
+        internal override void EngineOnEnable() { base.EngineOnEnable(); if (graphic != null) graphic.canvasRenderer.SetAlpha(_isOn ? 1f : 0f); }
     }
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
@@ -586,13 +545,13 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IInitializePotentialDragHandler
+    public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
         public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1 }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        Scrollbar _hBar, _vBar;
+        Scrollbar _vBar;
         Vector2 dragStartPointer, dragStartContent;
         bool dragging;
         public RectTransform content { get; set; }
@@ -602,7 +561,6 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
         public Scrollbar verticalScrollbar { get => _vBar; set { _vBar = value; if (value != null) value.onValueChanged.AddListener(v => verticalNormalizedPosition = v); } }
         RectTransform viewRect => viewport != null ? viewport : transform as RectTransform;
@@ -655,17 +613,12 @@ namespace UnityEngine.UI
 
         void SyncBars()
         {
-            if (_hBar != null) _hBar.SetValueWithoutNotify(GetNormalized(0));
             if (_vBar != null) _vBar.SetValueWithoutNotify(GetNormalized(1));
         }
 
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
+        public float horizontalNormalizedPosition => GetNormalized(0);
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
+        public Vector2 normalizedPosition => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
 
         void MoveBy(Vector2 delta)
         {
@@ -693,7 +646,6 @@ namespace UnityEngine.UI
             MoveBy(delta * scrollSensitivity);
         }
 
-        public virtual void OnInitializePotentialDrag(PointerEventData e) { velocity = Vector2.zero; }
         public virtual void OnBeginDrag(PointerEventData e)
         {
             if (e.button != PointerEventData.InputButton.Left || !IsActive() || content == null) return;
@@ -738,10 +690,7 @@ namespace UnityEngine.UI
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
         public char asteriskChar { get; set; } = '*';
         public bool isFocused { get; private set; }
-        public bool wasCanceled { get; private set; }
-        public int caretPosition { get => _caret; set { _caret = Mathf.Clamp(value, 0, _text.Length); selectionAnchorPosition = selectionFocusPosition = _caret; } }
-        public int selectionAnchorPosition { get; set; }
-        public int selectionFocusPosition { get; set; }
+        public int caretPosition { get => _caret; set => _caret = Mathf.Clamp(value, 0, _text.Length); }
 
         public string text { get => _text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -764,12 +713,12 @@ namespace UnityEngine.UI
             if (placeholder != null) placeholder.enabled = string.IsNullOrEmpty(_text);
         }
 
-        public void MoveTextEnd(bool shift) { _caret = _text.Length; if (!shift) selectionAnchorPosition = _caret; selectionFocusPosition = _caret; }
+        public void MoveTextEnd(bool shift) => _caret = _text.Length;
 
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable() || isFocused) return;
-            isFocused = true; wasCanceled = false;
+            isFocused = true;
             MoveTextEnd(false);
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
         }
@@ -791,7 +740,7 @@ namespace UnityEngine.UI
         internal override void EngineUpdate()
         {
             if (!isFocused) return;
-            if (Input.GetKeyDown(KeyCode.Escape)) { wasCanceled = true; DeactivateInputField(); return; }
+            if (Input.GetKeyDown(KeyCode.Escape)) { DeactivateInputField(); return; }
             string s = Input.inputString;
             if (string.IsNullOrEmpty(s) || readOnly) return;
             foreach (char ch in s)
@@ -820,12 +769,8 @@ namespace UnityEngine.UI
 
     // ---- layout ------------------------------------------------------------------------
 
-    public interface ILayoutElement { }
-    public interface ILayoutController { }
-    public interface ILayoutIgnorer { }
-
     [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
+    public class LayoutElement : UIBehaviour
     {
         bool _ignoreLayout; public bool ignoreLayout { get => _ignoreLayout; set { _ignoreLayout = value; UILayout.MarkDirty(); } }
         float _minWidth = -1f; public float minWidth { get => _minWidth; set { _minWidth = value; UILayout.MarkDirty(); } }
@@ -837,7 +782,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutController
+    public abstract class LayoutGroup : UIBehaviour
     {
         RectOffset _padding = new RectOffset(); public RectOffset padding { get => _padding; set { _padding = value; UILayout.MarkDirty(); } }
         TextAnchor _childAlignment = TextAnchor.UpperLeft; public TextAnchor childAlignment { get => _childAlignment; set { _childAlignment = value; UILayout.MarkDirty(); } }
@@ -957,7 +902,7 @@ namespace UnityEngine.UI
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override bool IsVertical => true; }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ContentSizeFitter : UIBehaviour, ILayoutController
+    public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
         FitMode _horizontalFit; public FitMode horizontalFit { get => _horizontalFit; set { _horizontalFit = value; UILayout.MarkDirty(); } }
@@ -965,7 +910,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class AspectRatioFitter : UIBehaviour, ILayoutController
+    public class AspectRatioFitter : UIBehaviour
     {
         public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
         AspectMode _aspectMode; public AspectMode aspectMode { get => _aspectMode; set { _aspectMode = value; UILayout.MarkDirty(); } }
@@ -1025,11 +970,9 @@ namespace UnityEngine.UI
                     if (!(canvas.transform is RectTransform rt)) continue;
                     Layout(rt, 0);
                     Layout(rt, 1);
-                    int depth = 0;
                     foreach (var g in rt.GetComponentsInChildren<Graphic>(false))
                     {
-                        if (!g.isActiveAndEnabled) { g.depth = -1; continue; }
-                        g.depth = depth++;
+                        if (!g.isActiveAndEnabled) continue;
                         if (g.verticesDirty) { try { g.Rebuild(CanvasUpdate.PreRender); } catch (Exception e) { g.verticesDirty = false; Debug.LogException(e); } }
                     }
                 }
@@ -1125,10 +1068,10 @@ namespace UnityEngine.UI
         internal override void EngineOnEnable() { base.EngineOnEnable(); Changed(); }
     }
 
-    /// The pointer-hit rule: a Graphic (raycastTarget, active and enabled, depth assigned) of this canvas is hit
+    /// The pointer-hit rule: a Graphic (raycastTarget, active and enabled) of this canvas is hit
     /// when the screen point lies inside the screen rectangle of its RectTransform (its world corners, which for
     /// a screen-space canvas are screen pixels; a world-space canvas projects them through its camera), no
-    /// enclosing Mask/RectMask2D excludes the point and no CanvasGroup above it has blocksRaycasts off.
+    /// enclosing RectMask2D excludes the point and no CanvasGroup above it has blocksRaycasts off.
     /// Results: nearest last-drawn (later in hierarchy) first.
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
@@ -1180,26 +1123,10 @@ namespace UnityEngine.UI
                 if (cam != null) distance = Vector3.Distance(cam.transform.position, h.g.transform.position);
                 resultAppendList.Add(new RaycastResult
                 {
-                    gameObject = h.g.gameObject, module = this, distance = distance, screenPosition = sp,
+                    gameObject = h.g.gameObject, module = this, distance = distance,
                     index = resultAppendList.Count, depth = h.depth, sortingLayer = c.sortingLayerID, sortingOrder = c.EffectiveSortingOrder,
-                    worldPosition = cam == null ? new Vector3(sp.x, sp.y, 0f) : h.g.transform.position, worldNormal = Vector3.back,
                 });
             }
-        }
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour, ICanvasRaycastFilter
-    {
-        public RectTransform rectTransform => transform as RectTransform;
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Inside(rectTransform, sp, eventCamera);
-        internal static bool Inside(RectTransform rt, Vector2 sp, Camera cam)
-        {
-            if (rt == null) return true;
-            Canvas c = rt.GetComponentInParent<Canvas>();
-            if (c != null && c.rootCanvas.renderMode != RenderMode.WorldSpace) cam = null;
-            else if (cam == null) cam = Camera.main;
-            return rt.TryGetScreenRect(cam, out Rect r) && r.Contains(sp);
         }
     }
 
@@ -1207,7 +1134,15 @@ namespace UnityEngine.UI
     public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
         public RectTransform rectTransform => transform as RectTransform;
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Mask.Inside(rectTransform, sp, eventCamera);
+        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Inside(rectTransform, sp, eventCamera);
+        static bool Inside(RectTransform rt, Vector2 sp, Camera cam)
+        {
+            if (rt == null) return true;
+            Canvas c = rt.GetComponentInParent<Canvas>();
+            if (c != null && c.rootCanvas.renderMode != RenderMode.WorldSpace) cam = null;
+            else if (cam == null) cam = Camera.main;
+            return rt.TryGetScreenRect(cam, out Rect r) && r.Contains(sp);
+        }
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
@@ -1248,14 +1183,14 @@ namespace UnityEngine.UI
             GameObject handleArea = Ui("Handle Slide Area", root.transform, Vector2.zero);
             GameObject handle = Ui("Handle", handleArea.transform, Vector2.zero);
 
-            var bg = background.AddComponent<Image>(); bg.sprite = resources.background; bg.type = Image.Type.Sliced;
+            var bg = background.AddComponent<Image>(); bg.sprite = resources.background;
             var bgRect = (RectTransform)background.transform;
             bgRect.anchorMin = new Vector2(0f, 0.25f); bgRect.anchorMax = new Vector2(1f, 0.75f); bgRect.sizeDelta = Vector2.zero;
 
             var fillAreaRect = (RectTransform)fillArea.transform;
             fillAreaRect.anchorMin = new Vector2(0f, 0.25f); fillAreaRect.anchorMax = new Vector2(1f, 0.75f);
             fillAreaRect.anchoredPosition = new Vector2(-5f, 0f); fillAreaRect.sizeDelta = new Vector2(-20f, 0f);
-            var fillImage = fill.AddComponent<Image>(); fillImage.sprite = resources.standard; fillImage.type = Image.Type.Sliced;
+            var fillImage = fill.AddComponent<Image>(); fillImage.sprite = resources.standard;
             ((RectTransform)fill.transform).sizeDelta = new Vector2(10f, 0f);
 
             var handleAreaRect = (RectTransform)handleArea.transform;
@@ -1280,7 +1215,7 @@ namespace UnityEngine.UI
 
             var toggle = root.AddComponent<Toggle>();
             toggle.isOn = true;
-            var bgImage = background.AddComponent<Image>(); bgImage.sprite = resources.standard; bgImage.type = Image.Type.Sliced;
+            var bgImage = background.AddComponent<Image>(); bgImage.sprite = resources.standard;
             var checkImage = checkmark.AddComponent<Image>(); checkImage.sprite = resources.checkmark;
             var text = label.AddComponent<Text>(); text.text = "Toggle"; text.color = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
             toggle.graphic = checkImage;
