@@ -14,17 +14,7 @@ namespace TMPro
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2 }
 
-    public class TMP_Asset : ScriptableObject { }
-
-    public class TMP_FontAsset : TMP_Asset
-    {
-        public TMP_FontAsset() { }
-    }
-
-    public class TMP_Settings : ScriptableObject
-    {
-        public static TMP_FontAsset defaultFontAsset { get; set; }
-    }
+    public class TMP_FontAsset : ScriptableObject { }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class TMP_Text : MaskableGraphic
@@ -34,7 +24,7 @@ namespace TMPro
         bool _overflowing;
 
         public virtual string text { get => m_text; set { m_text = value ?? ""; SetVerticesDirty(); } }
-        public TMP_FontAsset font { get; set; } = TMP_Settings.defaultFontAsset;
+        public TMP_FontAsset font { get; set; }
         public float fontSize { get => _fontSize; set { _fontSize = value; SetVerticesDirty(); } }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
@@ -105,17 +95,13 @@ namespace TMPro
         public float preferredWidth => TextRule.Width(Visible(), _fontSize, SpacingPx(_fontSize)) + margin.x + margin.z;
         public float preferredHeight => HeightAt(Visible(), _fontSize, RectSize().x) + margin.y + margin.w;
 
-        /// Font size actually used (after auto-size) at the last mesh update.
-        public float fontSizeResolved { get; private set; }
         public bool isTextOverflowing { get { ForceMeshUpdate(); return _overflowing; } }
 
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             string s = Visible();
             Vector2 area = RectSize();
-            float size = ResolvedSize(s, area);
-            fontSizeResolved = size;
-            _overflowing = !Fits(s, size, area);
+            _overflowing = !Fits(s, ResolvedSize(s, area), area);
         }
     }
 
