@@ -31,14 +31,14 @@ namespace UnityEngine.UIElements
             if (previous == next) return;
             if (previous != null)
             {
-                previous.SendEvent(FocusOutEvent.Make(previous, next, true));
-                previous.SendEvent(BlurEvent.Make(previous, next, false));
+                previous.SendEvent(FocusOutEvent.Make(previous, true));
+                previous.SendEvent(BlurEvent.Make(previous, false));
             }
             focusedElement = next;
             if (next != null)
             {
-                next.SendEvent(FocusInEvent.Make(next, previous, true));
-                next.SendEvent(FocusEvent.Make(next, previous, false));
+                next.SendEvent(FocusInEvent.Make(next, true));
+                next.SendEvent(FocusEvent.Make(next, false));
             }
         }
 
@@ -83,14 +83,13 @@ namespace UnityEngine.UIElements
         internal static readonly List<ScheduledItem> all = new List<ScheduledItem>();
         static float Now => Time.realtimeSinceStartup * 1000f;
         readonly Action action;
-        float due, created, interval = -1, endTime = float.MaxValue;
-        Func<bool> until;
+        float due;
         internal int madeInTick;
         public VisualElement element { get; }
         public bool isActive { get; private set; }
         internal ScheduledItem(VisualElement element, Action action)
         {
-            this.element = element; this.action = action; created = due = Now; madeInTick = Panel.tick;
+            this.element = element; this.action = action; due = Now; madeInTick = Panel.tick;
             Resume();
         }
         public void Resume() { if (!isActive) { isActive = true; all.Add(this); } }
@@ -98,9 +97,8 @@ namespace UnityEngine.UIElements
         internal void Tick()
         {
             if (madeInTick == Panel.tick || element.panel == null || Now < due) return;
-            if ((until != null && until()) || Now > endTime) { Pause(); return; }
             try { action(); } catch (Exception ex) { Debug.LogException(ex); }
-            if (interval < 0) Pause(); else due = Now + interval;
+            Pause();
         }
     }
 
@@ -278,17 +276,12 @@ namespace UnityEngine.UIElements
                 {
                     if (previous.focusController.focusedElement == e) previous.focusController.SwitchFocus(null, false);
                     foreach (var k in previous.captures.Where(c => c.Value == e).Select(c => c.Key).ToList()) previous.captures.Remove(k);
-                    var detach = DetachFromPanelEvent.GetPooled(); detach.originPanel = previous; detach.destinationPanel = next;
-                    e.SendEvent(detach);
+                    e.SendEvent(DetachFromPanelEvent.GetPooled());
                 }
             }
             foreach (var e in all) e.elementPanel = next;
             if (next != null)
-                foreach (var e in all)
-                {
-                    var attach = AttachToPanelEvent.GetPooled(); attach.originPanel = previous; attach.destinationPanel = next;
-                    e.SendEvent(attach);
-                }
+                foreach (var e in all) e.SendEvent(AttachToPanelEvent.GetPooled());
         }
         static void Gather(VisualElement e, List<VisualElement> into) { into.Add(e); foreach (var c in e.kids) Gather(c, into); }
 
@@ -394,7 +387,7 @@ namespace UnityEngine.UIElements
 
         internal void AfterDispatch(EventBase e)
         {
-            if (e is NavigationMoveEvent move && !e.isPropagationStopped && !e.isDefaultPrevented) focusController.Move(move.direction);
+            if (e is NavigationMoveEvent move && !e.isPropagationStopped) focusController.Move(move.direction);
         }
 
         // Once per frame for all panels: scheduled items, then keyboard/pad navigation and the mouse.
@@ -455,7 +448,7 @@ namespace UnityEngine.UIElements
                 if (hit == panel.visualTree && captured == null) continue;
                 if (press && hit != null) hit.SendEvent(PointerDownEvent.At(at, 0));
                 if (release) (captured ?? hit)?.SendEvent(PointerUpEvent.At(at, 0));
-                if (wheel != Vector2.zero && hit != null) hit.SendEvent(WheelEvent.At(at, new Vector2(0, -wheel.y * 3f)));
+                if (wheel != Vector2.zero && hit != null) hit.SendEvent(WheelEvent.At(new Vector2(0, -wheel.y * 3f)));
                 break;
             }
         }
@@ -587,10 +580,6 @@ namespace UnityEngine.UIElements
     // Style sheets are named assets only: no USS is parsed here.
     public class StyleSheet : ScriptableObject { }
 
-    public class VisualTreeAsset : ScriptableObject
-    {
-        public void CloneTree(VisualElement target) { }
-    }
     public class TemplateContainer : VisualElement { }
 
     public class UIDocument : MonoBehaviour
@@ -598,7 +587,6 @@ namespace UnityEngine.UIElements
         PanelSettings settings;
         float order;
         VisualElement root;
-        public VisualTreeAsset visualTreeAsset;
 
         public PanelSettings panelSettings
         {
@@ -622,7 +610,6 @@ namespace UnityEngine.UIElements
                     root.style.position = Position.Absolute;
                     root.style.left = 0; root.style.top = 0; root.style.right = 0; root.style.bottom = 0;
                     root.pickingMode = PickingMode.Ignore;
-                    if (visualTreeAsset != null) visualTreeAsset.CloneTree(root);
                 }
                 if (root.panel == null && isActiveAndEnabled) Attach();
                 return root;

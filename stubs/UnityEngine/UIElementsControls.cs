@@ -70,7 +70,6 @@ namespace UnityEngine.UIElements
     {
         public new static readonly string ussClassName = "unity-button";
         public event Action clicked;
-        public Button() : this(null) { }
         public Button(Action clickEvent)
         {
             AddToClassList(ussClassName);
@@ -131,10 +130,9 @@ namespace UnityEngine.UIElements
             set
             {
                 if (EqualityComparer<TValue>.Default.Equals(rawValue, value)) return;
-                var previous = rawValue;
                 SetValueWithoutNotify(value);
                 if (panel == null) return;
-                using var change = ChangeEvent<TValue>.GetPooled(previous, rawValue);
+                using var change = ChangeEvent<TValue>.GetPooled();
                 change.target = this;
                 SendEvent(change);
             }
@@ -152,7 +150,6 @@ namespace UnityEngine.UIElements
         readonly TextElement shown;
         GenericDropdownMenu menu;
 
-        public DropdownField() : this(null) { }
         public DropdownField(string label) : base(label, new VisualElement())
         {
             AddToClassList(ussClassName);
@@ -335,10 +332,8 @@ namespace UnityEngine.UIElements
         readonly VisualElement content;
         Vector2 offset;
 
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode scrollViewMode)
         {
-            mode = scrollViewMode;
             AddToClassList(ussClassName);
             contentViewport = new VisualElement { clips = true };
             contentViewport.AddToClassList(viewportUssClassName);
@@ -349,7 +344,6 @@ namespace UnityEngine.UIElements
             RegisterCallback<WheelEvent>(OnWheel);
         }
 
-        public ScrollViewMode mode { get; set; }
         public VisualElement contentViewport { get; }
         public override VisualElement contentContainer => content;
         public float mouseWheelScrollSize { get; set; } = 18f;

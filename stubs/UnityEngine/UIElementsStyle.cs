@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UI Toolkit inline style (IStyle, StyleLength/StyleFloat/StyleColor/StyleEnum...), resolved style and the style enums.
+// Stand-in for the Unity engine: UI Toolkit inline style (IStyle, StyleLength/StyleEnum/StyleFont), resolved style and the style enums.
 using System;
 using System.Collections.Generic;
 
@@ -32,14 +32,6 @@ namespace UnityEngine.UIElements
         internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
-    public struct StyleFloat
-    {
-        bool set;
-        public float value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        internal bool IsValue => set && keyword == StyleKeyword.Undefined;
-    }
-
     public struct StyleEnum<T> where T : struct, IConvertible
     {
         bool set;
@@ -62,24 +54,13 @@ namespace UnityEngine.UIElements
 
     public struct FontDefinition
     {
-        public Font font { get; set; }
         public TextCore.Text.FontAsset fontAsset { get; set; }
-        public static FontDefinition FromFont(Font f) => new FontDefinition { font = f };
-    }
-
-    public struct StyleFontDefinition
-    {
-        bool set;
-        public FontDefinition value { get; set; }
-        public StyleKeyword keyword { get; set; }
-        internal bool IsValue => set && keyword == StyleKeyword.Undefined;
     }
 
     public interface IStyle
     {
         StyleEnum<DisplayStyle> display { get; set; }
         StyleEnum<Visibility> visibility { get; set; }
-        StyleFloat opacity { get; set; }
         StyleEnum<Position> position { get; set; }
         StyleLength left { get; set; }
         StyleLength top { get; set; }
@@ -103,7 +84,6 @@ namespace UnityEngine.UIElements
         StyleLength fontSize { get; set; }
         StyleEnum<WhiteSpace> whiteSpace { get; set; }
         StyleFont unityFont { get; set; }
-        StyleFontDefinition unityFontDefinition { get; set; }
     }
 
     // The inline style of an element: holds what code sets; every write marks the layout dirty.
@@ -114,7 +94,6 @@ namespace UnityEngine.UIElements
         void Set<T>(string key, T v) { values[key] = v; VisualElement.layoutVersion++; }
         public StyleEnum<DisplayStyle> display { get => Get<StyleEnum<DisplayStyle>>("display"); set => Set("display", value); }
         public StyleEnum<Visibility> visibility { get => Get<StyleEnum<Visibility>>("visibility"); set => Set("visibility", value); }
-        public StyleFloat opacity { get => Get<StyleFloat>("opacity"); set => Set("opacity", value); }
         public StyleEnum<Position> position { get => Get<StyleEnum<Position>>("position"); set => Set("position", value); }
         public StyleLength left { get => Get<StyleLength>("left"); set => Set("left", value); }
         public StyleLength top { get => Get<StyleLength>("top"); set => Set("top", value); }
@@ -138,7 +117,6 @@ namespace UnityEngine.UIElements
         public StyleLength fontSize { get => Get<StyleLength>("fontSize"); set => Set("fontSize", value); }
         public StyleEnum<WhiteSpace> whiteSpace { get => Get<StyleEnum<WhiteSpace>>("whiteSpace"); set => Set("whiteSpace", value); }
         public StyleFont unityFont { get => Get<StyleFont>("unityFont"); set => Set("unityFont", value); }
-        public StyleFontDefinition unityFontDefinition { get => Get<StyleFontDefinition>("unityFontDefinition"); set => Set("unityFontDefinition", value); }
     }
 
     public interface IResolvedStyle
@@ -154,8 +132,9 @@ namespace UnityEngine.UIElements
         FontDefinition unityFontDefinition { get; }
     }
 
-    // Resolved style: the inline value or the default; text properties (font, size, color,
-    // visibility, white-space, alignment) inherit from ancestors as in USS.
+    // Resolved style: the inline value or the default (opacity and the font definition are
+    // never set here); text properties (font, size, visibility, white-space) inherit from
+    // ancestors as in USS.
     sealed class ResolvedStyle : IResolvedStyle
     {
         readonly VisualElement e;
@@ -171,13 +150,13 @@ namespace UnityEngine.UIElements
         }
         public DisplayStyle display => e.style.display.IsValue ? e.style.display.value : DisplayStyle.Flex;
         public Visibility visibility => Inherit(s => (s.visibility.IsValue, s.visibility.value), Visibility.Visible);
-        public float opacity => e.style.opacity.IsValue ? e.style.opacity.value : 1f;
+        public float opacity => 1f;
         public Position position => e.style.position.IsValue ? e.style.position.value : Position.Relative;
         public FlexDirection flexDirection => e.style.flexDirection.IsValue ? e.style.flexDirection.value : FlexDirection.Column;
         public float fontSize => Inherit(s => (s.fontSize.IsValue, s.fontSize.value.value), 14f);
         public WhiteSpace whiteSpace => Inherit(s => (s.whiteSpace.IsValue, s.whiteSpace.value), WhiteSpace.Normal);
         public Font unityFont => Inherit(s => (s.unityFont.IsValue, s.unityFont.value), null);
-        public FontDefinition unityFontDefinition => Inherit(s => (s.unityFontDefinition.IsValue, s.unityFontDefinition.value), FontDefinition.FromFont(unityFont));
+        public FontDefinition unityFontDefinition => default;
     }
 }
 
