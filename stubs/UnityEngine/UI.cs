@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: uGUI (namespace UnityEngine.UI): graphics, selectables and their events,
 // a simple layout pass (horizontal/vertical groups, LayoutElement, ContentSizeFitter, AspectRatioFitter),
-// CanvasScaler, GraphicRaycaster (the pointer-hit rule), masks and effects, DefaultControls.
+// CanvasScaler, GraphicRaycaster (the pointer-hit rule), the RectMask2D and effects, DefaultControls.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -938,8 +938,8 @@ namespace UnityEngine.UI
         }
     }
 
-    /// The layout pass: run for every root canvas once a frame (and on ForceUpdateCanvases,
-    /// ForceRebuildLayoutImmediate and before the input module's raycast). Horizontal first, then vertical,
+    /// The layout pass: run for every root canvas once a frame (and on ForceUpdateCanvases
+    /// and before the input module's raycast). Horizontal first, then vertical,
     /// each top-down: ContentSizeFitter, then the group places its children (Unity's HorizontalOrVertical rule).
     internal static class UILayout
     {
