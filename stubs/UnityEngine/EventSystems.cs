@@ -11,7 +11,6 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
         internal override void EngineOnEnable() { UILayout.MarkDirty(); }
         internal override void EngineOnDisable() { UILayout.MarkDirty(); }
     }
@@ -21,7 +20,6 @@ namespace UnityEngine.EventSystems
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
@@ -42,7 +40,6 @@ namespace UnityEngine.EventSystems
     {
         protected bool m_Used;
         public virtual void Reset() => m_Used = false;
-        public virtual void Use() => m_Used = true;
         public virtual bool used => m_Used;
     }
 
@@ -50,7 +47,6 @@ namespace UnityEngine.EventSystems
     {
         readonly EventSystem m_EventSystem;
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
         public GameObject selectedObject
         {
             get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
@@ -60,29 +56,25 @@ namespace UnityEngine.EventSystems
 
     public class AxisEventData : BaseEventData
     {
-        public Vector2 moveVector { get; set; }
         public MoveDirection moveDir { get; set; }
-        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { moveVector = Vector2.zero; moveDir = MoveDirection.None; }
+        public AxisEventData(EventSystem eventSystem) : base(eventSystem) { moveDir = MoveDirection.None; }
     }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed = 0, Released = 1, PressedAndReleased = 2, NotChanged = 3 }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
         public GameObject lastPress { get; private set; }
         GameObject m_PointerPress;
         public GameObject pointerPress { get => m_PointerPress; set { if (m_PointerPress == value) return; lastPress = m_PointerPress; m_PointerPress = value; } }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
         public List<GameObject> hovered = new List<GameObject>();
         public bool eligibleForClick { get; set; }
-        public int pointerId { get; set; } = -1;
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
@@ -92,11 +84,7 @@ namespace UnityEngine.EventSystems
         public bool useDragThreshold { get; set; } = true;
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public float pressure { get; set; } = 1f;
-        public Camera enterEventCamera => pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null;
         public Camera pressEventCamera => pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null;
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
         public override string ToString() => "<b>Position</b>: " + position + " <b>pointerEnter</b>: " + pointerEnter + " <b>pointerPress</b>: " + pointerPress;
     }
 
@@ -110,12 +98,7 @@ namespace UnityEngine.EventSystems
         public int depth;
         public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
-        public int displayIndex;
         public bool isValid => module != null && gameObject != null;
-        public void Clear() { this = default; }
         public override string ToString() => isValid ? "Name: " + gameObject + " module: " + module + " depth: " + depth : "";
     }
 
@@ -141,14 +124,12 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get { systems.RemoveAll(s => s == null); return systems.Count > 0 ? systems[0] : null; }
-            set { int i = systems.IndexOf(value); if (i > 0) { systems.RemoveAt(i); systems.Insert(0, value); } }
         }
 
         public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
         public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => m_Selected != null ? m_Selected : null;
-        [Obsolete] public GameObject lastSelectedGameObject => null;
         public bool isFocused { get; private set; } = true;
         public bool alreadySelecting { get; private set; }
         public BaseInputModule currentInputModule { get; private set; }
@@ -342,7 +323,6 @@ namespace UnityEngine.EventSystems
             if (es != null && es.currentInputModule == this) es.SetCurrentModule(null);
         }
 
-        protected static MoveDirection DetermineMoveDirection(float x, float y) => DetermineMoveDirection(x, y, 0.6f);
         protected static MoveDirection DetermineMoveDirection(float x, float y, float deadZone)
         {
             if (new Vector2(x, y).sqrMagnitude < deadZone * deadZone) return MoveDirection.None;
@@ -369,7 +349,6 @@ namespace UnityEngine.EventSystems
         {
             m_AxisEventData ??= new AxisEventData(eventSystem);
             m_AxisEventData.Reset();
-            m_AxisEventData.moveVector = new Vector2(x, y);
             m_AxisEventData.moveDir = DetermineMoveDirection(x, y, moveDeadZone);
             return m_AxisEventData;
         }
@@ -421,7 +400,7 @@ namespace UnityEngine.EventSystems
         {
             if (!m_PointerData.TryGetValue(id, out data) && create)
             {
-                data = new PointerEventData(eventSystem) { pointerId = id };
+                data = new PointerEventData(eventSystem);
                 m_PointerData.Add(id, data);
                 return true;
             }
@@ -520,7 +499,6 @@ namespace UnityEngine.EventSystems
                 else pointerEvent.clickCount = 1;
                 pointerEvent.clickTime = time;
                 pointerEvent.pointerPress = newPressed;
-                pointerEvent.rawPointerPress = currentOverGo;
                 pointerEvent.pointerClick = newClick;
                 pointerEvent.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(currentOverGo);
                 if (pointerEvent.pointerDrag != null) ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.initializePotentialDrag);
@@ -535,7 +513,6 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.ExecuteHierarchy(currentOverGo, pointerEvent, ExecuteEvents.dropHandler);
                 pointerEvent.eligibleForClick = false;
                 pointerEvent.pointerPress = null;
-                pointerEvent.rawPointerPress = null;
                 pointerEvent.pointerClick = null;
                 if (pointerEvent.pointerDrag != null && pointerEvent.dragging)
                     ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.endDragHandler);
@@ -569,7 +546,6 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.Execute(pointerEvent.pointerPress, pointerEvent, ExecuteEvents.pointerUpHandler);
                     pointerEvent.eligibleForClick = false;
                     pointerEvent.pointerPress = null;
-                    pointerEvent.rawPointerPress = null;
                 }
                 ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.dragHandler);
             }
@@ -614,10 +590,7 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public abstract class PointerInputModule : BaseInputModule
-    {
-        public const int kMouseLeftId = -1, kMouseRightId = -2, kMouseMiddleId = -3, kFakeTouchesId = -4;
-    }
+    public abstract class PointerInputModule : BaseInputModule { }
 
     public class StandaloneInputModule : PointerInputModule
     {
@@ -735,7 +708,6 @@ namespace UnityEngine.EventSystems
             return t;
         }
 
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, e) => h.OnPointerMove(ValidateEventData<PointerEventData>(e));
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, e) => h.OnPointerEnter(ValidateEventData<PointerEventData>(e));
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, e) => h.OnPointerExit(ValidateEventData<PointerEventData>(e));
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, e) => h.OnPointerDown(ValidateEventData<PointerEventData>(e));

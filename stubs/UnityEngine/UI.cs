@@ -1,16 +1,15 @@
 // Stand-in for the Unity engine: uGUI (namespace UnityEngine.UI): graphics, selectables and their events,
 // a simple layout pass (horizontal/vertical groups, LayoutElement, ContentSizeFitter, AspectRatioFitter),
-// CanvasScaler, GraphicRaycaster (the pointer-hit rule), masks and effects, DefaultControls.
+// CanvasScaler, GraphicRaycaster (the pointer-hit rule), the RectMask2D and effects, DefaultControls.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     [Serializable]
     public class RectOffset
@@ -21,46 +20,22 @@ namespace UnityEngine
         public int horizontal => left + right;
         public int vertical => top + bottom;
     }
-
-    public struct UIVertex
-    {
-        public Vector3 position;
-        public Vector3 normal;
-        public Vector4 tangent;
-        public Color32 color;
-        public Vector4 uv0, uv1, uv2, uv3;
-        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255), normal = new Vector3(0, 0, -1), tangent = new Vector4(1, 0, 0, -1) };
-    }
 }
 
 namespace UnityEngine.UI
 {
+    /// Nothing is drawn: the helper counts the vertices and checks that triangles index added ones.
     public class VertexHelper : IDisposable
     {
-        readonly List<UIVertex> verts = new List<UIVertex>();
-        readonly List<int> indices = new List<int>();
-        public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
-        public void Clear() { verts.Clear(); indices.Clear(); }
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
-            => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0, normal = new Vector3(0, 0, -1), tangent = new Vector4(1, 0, 0, -1) });
-        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => AddVert(position, color, new Vector4(uv0.x, uv0.y, 0, 0));
-        public void AddVert(UIVertex v) => verts.Add(v);
+        int vertCount;
+        public int currentVertCount => vertCount;
+        public void Clear() { vertCount = 0; }
+        public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => vertCount++;
         public void AddTriangle(int idx0, int idx1, int idx2)
         {
-            if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= verts.Count || idx1 >= verts.Count || idx2 >= verts.Count)
+            if (idx0 < 0 || idx1 < 0 || idx2 < 0 || idx0 >= vertCount || idx1 >= vertCount || idx2 >= vertCount)
                 throw new ArgumentOutOfRangeException("AddTriangle index outside the added vertices");
-            indices.Add(idx0); indices.Add(idx1); indices.Add(idx2);
         }
-        public void AddUIVertexQuad(UIVertex[] q)
-        {
-            int s = verts.Count;
-            for (int i = 0; i < 4; i++) verts.Add(q[i]);
-            AddTriangle(s, s + 1, s + 2); AddTriangle(s + 2, s + 3, s);
-        }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
-        public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (int i in indices) stream.Add(verts[i]); }
         public void Dispose() { Clear(); }
     }
 
@@ -69,9 +44,7 @@ namespace UnityEngine.UI
     public class Graphic : UIBehaviour
     {
         Color _color = Color.white;
-        Material _material;
         internal bool verticesDirty = true;
-        internal int lastVertexCount;
 
         public virtual Color color { get => _color; set { if (_color != value) { _color = value; SetVerticesDirty(); } } }
         public virtual bool raycastTarget { get; set; } = true;
@@ -79,18 +52,11 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer { get { var c = GetComponent<CanvasRenderer>(); return c != null ? c : gameObject.AddComponent<CanvasRenderer>(); } }
-        public static Material defaultGraphicMaterial => null;
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Material material { get => _material != null ? _material : defaultMaterial; set => _material = value; }
-        public virtual Material materialForRendering => material;
-        public virtual Texture mainTexture => null;
-        public int depth { get; internal set; } = -1;
 
         public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); SetLayoutDirty(); }
         public virtual void SetVerticesDirty() { verticesDirty = true; UILayout.MarkDirty(); }
         public virtual void SetMaterialDirty() { }
         public virtual void SetLayoutDirty() { }
-        public virtual void SetNativeSize() { }
         public virtual void Rebuild(CanvasUpdate update) { if (update == CanvasUpdate.PreRender) UpdateGeometry(); }
 
         protected virtual void UpdateGeometry()
@@ -98,7 +64,6 @@ namespace UnityEngine.UI
             var vh = new VertexHelper();
             if (rectTransform != null && rectTransform.rect.width >= 0f && rectTransform.rect.height >= 0f) OnPopulateMesh(vh);
             foreach (var m in GetComponents<BaseMeshEffect>()) if (m.enabled) m.ModifyMesh(vh);
-            lastVertexCount = vh.currentVertCount;
             verticesDirty = false;
         }
 
@@ -120,9 +85,6 @@ namespace UnityEngine.UI
             Color cur = canvasRenderer.GetColor();
             canvasRenderer.SetColor(new Color(useRGB ? targetColor.r : cur.r, useRGB ? targetColor.g : cur.g, useRGB ? targetColor.b : cur.b, useAlpha ? targetColor.a : cur.a));
         }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
-
-        public virtual Rect GetPixelAdjustedRect() => rectTransform.rect;
 
         /// Filters up the hierarchy (masks); the rectangle test itself is done by GraphicRaycaster.
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -144,46 +106,16 @@ namespace UnityEngine.UI
         internal override void EngineOnEnable() { base.EngineOnEnable(); SetAllDirty(); }
     }
 
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4 }
+    public enum CanvasUpdate { PreRender = 3 }
 
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
-    public interface IMaskable { void RecalculateMasking(); }
 
-    public class MaskableGraphic : Graphic, IMaskable
+    public class MaskableGraphic : Graphic { }
+
+    public class Image : MaskableGraphic
     {
-        public bool maskable { get; set; } = true;
-        public bool isMaskingGraphic { get; set; }
-        public virtual void RecalculateMasking() { }
-        public virtual void RecalculateClipping() { }
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
-    }
-
-    public class Image : MaskableGraphic, ICanvasRaycastFilter
-    {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left = 0, Right = 1 }
-        public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin90 { BottomLeft = 0, TopLeft = 1, TopRight = 2, BottomRight = 3 }
-        public enum Origin180 { Bottom = 0, Left = 1, Top = 2, Right = 3 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
-
         Sprite _sprite;
-        float _fillAmount = 1f;
         public Sprite sprite { get => _sprite; set { _sprite = value; SetAllDirty(); } }
-        public Sprite overrideSprite { get; set; }
-        public Type type { get; set; }
-        public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get => _fillAmount; set { _fillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
-        public bool useSpriteMesh { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float alphaHitTestMinimumThreshold { get; set; }
-        public override Texture mainTexture => _sprite != null ? _sprite.texture : null;
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => true;
     }
 
     public class RawImage : MaskableGraphic
@@ -191,7 +123,6 @@ namespace UnityEngine.UI
         Texture _texture;
         public Texture texture { get => _texture; set { _texture = value; SetVerticesDirty(); } }
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => _texture;
     }
 
     public class Text : MaskableGraphic
@@ -200,19 +131,13 @@ namespace UnityEngine.UI
         public virtual string text { get => _text; set { _text = value ?? ""; SetVerticesDirty(); } }
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; } = TextAnchor.UpperLeft;
-        public bool alignByGeometry { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; } = HorizontalWrapMode.Wrap;
         public VerticalWrapMode verticalOverflow { get; set; } = VerticalWrapMode.Truncate;
         public bool supportRichText { get; set; } = true;
         public float lineSpacing { get; set; } = 1f;
-        public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
         public virtual float preferredWidth => TextRule.Width(_text, fontSize, 0f);
         public virtual float preferredHeight => TextRule.Height(_text, fontSize, horizontalOverflow == HorizontalWrapMode.Wrap && rectTransform != null ? rectTransform.rect.width : 0f, lineSpacing, 0f);
-        public override Texture mainTexture => null;
     }
 
     /// The simple text measure: a character is fontSize*0.5 wide, a line fontSize*1.2 high.
@@ -272,24 +197,13 @@ namespace UnityEngine.UI
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
-    [Serializable]
-    public struct SpriteState
-    {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
-    }
-
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
+        public enum Transition { ColorTint = 1 }
         protected enum SelectionState { Normal = 0, Highlighted = 1, Pressed = 2, Selected = 3, Disabled = 4 }
 
         internal static readonly List<Selectable> s_Selectables = new List<Selectable>();
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-        public static int allSelectableCount => s_Selectables.Count;
 
         bool _interactable = true;
         ColorBlock _colors = ColorBlock.defaultColorBlock;
@@ -299,9 +213,7 @@ namespace UnityEngine.UI
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get => _colors; set { _colors = value; DoStateTransition(true); } }
-        public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get => _targetGraphic; set { _targetGraphic = value; DoStateTransition(true); } }
-        public Image image { get => _targetGraphic as Image; set => _targetGraphic = value; }
         public bool interactable { get => _interactable; set { if (_interactable == value) return; _interactable = value; if (!value && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject) EventSystem.current.SetSelectedGameObject(null); DoStateTransition(true); } }
 
         protected SelectionState currentSelectionState
@@ -317,8 +229,6 @@ namespace UnityEngine.UI
         }
 
         public virtual bool IsInteractable() => _interactable && CanvasGroup.Allows(transform, false);
-        protected bool IsHighlighted() => isPointerInside && !isPointerDown && IsInteractable();
-        protected bool IsPressed() => isPointerDown && isPointerInside && IsInteractable();
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
@@ -451,19 +361,11 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ToggleTransition { None = 0, Fade = 1 }
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         bool _isOn;
-        ToggleGroup _group;
-        public ToggleTransition toggleTransition { get; set; } = ToggleTransition.Fade;
         public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public ToggleGroup group
-        {
-            get => _group;
-            set { if (_group != null) _group.UnregisterToggle(this); _group = value; if (_group != null && IsActive()) { _group.RegisterToggle(this); if (_isOn) _group.NotifyToggleOn(this); } }
-        }
 
         public bool isOn { get => _isOn; set => Set(value, true); }
         public void SetIsOnWithoutNotify(bool value) => Set(value, false);
@@ -472,10 +374,6 @@ namespace UnityEngine.UI
         {
             if (_isOn == value) return;
             _isOn = value;
-            if (_group != null && _group.isActiveAndEnabled && IsActive())
-            {
-                if (_isOn || (!_group.AnyTogglesOn() && !_group.allowSwitchOff)) { _isOn = true; _group.NotifyToggleOn(this, send); }
-            }
             if (graphic != null) graphic.canvasRenderer.SetAlpha(_isOn ? 1f : 0f);
             if (send) onValueChanged.Invoke(_isOn);
         }
@@ -484,35 +382,12 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; InternalToggle(); }
         public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
 
-        internal override void EngineOnEnable() { base.EngineOnEnable(); if (_group != null) _group.RegisterToggle(this); if (graphic != null) graphic.canvasRenderer.SetAlpha(_isOn ? 1f : 0f); }
-        internal override void EngineOnDisable() { base.EngineOnDisable(); if (_group != null) _group.UnregisterToggle(this); }
-    }
-
-    public class ToggleGroup : UIBehaviour
-    {
-        readonly List<Toggle> toggles = new List<Toggle>();
-        public bool allowSwitchOff { get; set; }
-        public void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
-        public void UnregisterToggle(Toggle t) => toggles.Remove(t);
-        public void NotifyToggleOn(Toggle t, bool sendCallback = true)
-        {
-            foreach (var o in toggles.ToArray())
-                if (o != t && o != null) { if (sendCallback) o.isOn = false; else o.SetIsOnWithoutNotify(false); }
-        }
-        public bool AnyTogglesOn() => toggles.Any(t => t != null && t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t != null && t.isOn);
-        public Toggle GetFirstActiveToggle() => ActiveToggles().FirstOrDefault();
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = allowSwitchOff; allowSwitchOff = true;
-            foreach (var t in toggles.ToArray()) if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            allowSwitchOff = old;
-        }
+        internal override void EngineOnEnable() { base.EngineOnEnable(); if (graphic != null) graphic.canvasRenderer.SetAlpha(_isOn ? 1f : 0f); }
     }
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
     {
-        public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
+        public enum Direction { LeftToRight = 0, RightToLeft = 1, TopToBottom = 3 }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
         float _min, _max = 1f, _value;
@@ -628,7 +503,6 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public int numberOfSteps { get; set; }
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        public float size { get => _size; set { _size = Mathf.Clamp01(value); UpdateVisuals(); } }
         public float value { get => _value; set => Set(value, true); }
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -671,13 +545,13 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IInitializePotentialDragHandler
+    public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
-        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
+        public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1 }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
-        Scrollbar _hBar, _vBar;
+        Scrollbar _vBar;
         Vector2 dragStartPointer, dragStartContent;
         bool dragging;
         public RectTransform content { get; set; }
@@ -685,21 +559,11 @@ namespace UnityEngine.UI
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
-        public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Scrollbar horizontalScrollbar { get => _hBar; set { _hBar = value; if (value != null) value.onValueChanged.AddListener(v => horizontalNormalizedPosition = v); } }
         public Scrollbar verticalScrollbar { get => _vBar; set { _vBar = value; if (value != null) value.onValueChanged.AddListener(v => verticalNormalizedPosition = v); } }
         RectTransform viewRect => viewport != null ? viewport : transform as RectTransform;
-
-        public void StopMovement() => velocity = Vector2.zero;
 
         /// Content rect in viewport-local coordinates.
         bool Bounds(out Rect view, out Rect c)
@@ -749,17 +613,12 @@ namespace UnityEngine.UI
 
         void SyncBars()
         {
-            if (_hBar != null) _hBar.SetValueWithoutNotify(GetNormalized(0));
             if (_vBar != null) _vBar.SetValueWithoutNotify(GetNormalized(1));
         }
 
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
+        public float horizontalNormalizedPosition => GetNormalized(0);
         public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { SetNormalized(value.x, 0); SetNormalized(value.y, 1); }
-        }
+        public Vector2 normalizedPosition => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
 
         void MoveBy(Vector2 delta)
         {
@@ -787,7 +646,6 @@ namespace UnityEngine.UI
             MoveBy(delta * scrollSensitivity);
         }
 
-        public virtual void OnInitializePotentialDrag(PointerEventData e) { velocity = Vector2.zero; }
         public virtual void OnBeginDrag(PointerEventData e)
         {
             if (e.button != PointerEventData.InputButton.Left || !IsActive() || content == null) return;
@@ -806,12 +664,10 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable, IPointerClickHandler, ISubmitHandler, IUpdateSelectedHandler
     {
-        public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
-        public enum InputType { Standard = 0, AutoCorrect = 1, Password = 2 }
-        public enum CharacterValidation { None = 0, Integer = 1, Decimal = 2, Alphanumeric = 3, Name = 4, EmailAddress = 5 }
-        public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
+        public enum ContentType { Standard = 0, Password = 7 }
+        public enum InputType { Standard = 0, Password = 2 }
+        public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class EndEditEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
@@ -827,22 +683,14 @@ namespace UnityEngine.UI
         public int characterLimit { get; set; }
         public ContentType contentType { get; set; }
         public InputType inputType { get; set; }
-        public CharacterValidation characterValidation { get; set; }
         public LineType lineType { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
         public bool readOnly { get; set; }
         public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
         public Color selectionColor { get; set; } = new Color(168f / 255f, 206f / 255f, 1f, 192f / 255f);
-        public float caretBlinkRate { get; set; } = 0.85f;
-        public int caretWidth { get; set; } = 1;
         public char asteriskChar { get; set; } = '*';
-        public bool shouldHideMobileInput { get; set; }
         public bool isFocused { get; private set; }
-        public bool wasCanceled { get; private set; }
-        public int caretPosition { get => _caret; set { _caret = Mathf.Clamp(value, 0, _text.Length); selectionAnchorPosition = selectionFocusPosition = _caret; } }
-        public int selectionAnchorPosition { get; set; }
-        public int selectionFocusPosition { get; set; }
+        public int caretPosition { get => _caret; set => _caret = Mathf.Clamp(value, 0, _text.Length); }
 
         public string text { get => _text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
@@ -865,14 +713,12 @@ namespace UnityEngine.UI
             if (placeholder != null) placeholder.enabled = string.IsNullOrEmpty(_text);
         }
 
-        public void ForceLabelUpdate() => UpdateLabel();
-        public void MoveTextEnd(bool shift) { _caret = _text.Length; if (!shift) selectionAnchorPosition = _caret; selectionFocusPosition = _caret; }
-        public void MoveTextStart(bool shift) { _caret = 0; if (!shift) selectionAnchorPosition = 0; selectionFocusPosition = 0; }
+        public void MoveTextEnd(bool shift) => _caret = _text.Length;
 
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable() || isFocused) return;
-            isFocused = true; wasCanceled = false;
+            isFocused = true;
             MoveTextEnd(false);
             if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
         }
@@ -894,7 +740,7 @@ namespace UnityEngine.UI
         internal override void EngineUpdate()
         {
             if (!isFocused) return;
-            if (Input.GetKeyDown(KeyCode.Escape)) { wasCanceled = true; DeactivateInputField(); return; }
+            if (Input.GetKeyDown(KeyCode.Escape)) { DeactivateInputField(); return; }
             string s = Input.inputString;
             if (string.IsNullOrEmpty(s) || readOnly) return;
             foreach (char ch in s)
@@ -923,12 +769,8 @@ namespace UnityEngine.UI
 
     // ---- layout ------------------------------------------------------------------------
 
-    public interface ILayoutElement { }
-    public interface ILayoutController { }
-    public interface ILayoutIgnorer { bool ignoreLayout { get; } }
-
     [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
+    public class LayoutElement : UIBehaviour
     {
         bool _ignoreLayout; public bool ignoreLayout { get => _ignoreLayout; set { _ignoreLayout = value; UILayout.MarkDirty(); } }
         float _minWidth = -1f; public float minWidth { get => _minWidth; set { _minWidth = value; UILayout.MarkDirty(); } }
@@ -937,11 +779,10 @@ namespace UnityEngine.UI
         float _preferredHeight = -1f; public float preferredHeight { get => _preferredHeight; set { _preferredHeight = value; UILayout.MarkDirty(); } }
         float _flexibleWidth = -1f; public float flexibleWidth { get => _flexibleWidth; set { _flexibleWidth = value; UILayout.MarkDirty(); } }
         float _flexibleHeight = -1f; public float flexibleHeight { get => _flexibleHeight; set { _flexibleHeight = value; UILayout.MarkDirty(); } }
-        int _layoutPriority = 1; public int layoutPriority { get => _layoutPriority; set { _layoutPriority = value; UILayout.MarkDirty(); } }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutController
+    public abstract class LayoutGroup : UIBehaviour
     {
         RectOffset _padding = new RectOffset(); public RectOffset padding { get => _padding; set { _padding = value; UILayout.MarkDirty(); } }
         TextAnchor _childAlignment = TextAnchor.UpperLeft; public TextAnchor childAlignment { get => _childAlignment; set { _childAlignment = value; UILayout.MarkDirty(); } }
@@ -980,11 +821,6 @@ namespace UnityEngine.UI
             ap[axis] = axis == 0 ? pos + size * child.pivot.x : -pos - size * (1f - child.pivot.y);
             child.anchoredPosition = ap;
         }
-
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -994,8 +830,7 @@ namespace UnityEngine.UI
         bool _childForceExpandHeight = true; public bool childForceExpandHeight { get => _childForceExpandHeight; set { _childForceExpandHeight = value; UILayout.MarkDirty(); } }
         bool _childControlWidth = true; public bool childControlWidth { get => _childControlWidth; set { _childControlWidth = value; UILayout.MarkDirty(); } }
         bool _childControlHeight = true; public bool childControlHeight { get => _childControlHeight; set { _childControlHeight = value; UILayout.MarkDirty(); } }
-        bool _childScaleWidth; public bool childScaleWidth { get => _childScaleWidth; set { _childScaleWidth = value; UILayout.MarkDirty(); } }
-        bool _childScaleHeight; public bool childScaleHeight { get => _childScaleHeight; set { _childScaleHeight = value; UILayout.MarkDirty(); } }
+
         bool _reverseArrangement; public bool reverseArrangement { get => _reverseArrangement; set { _reverseArrangement = value; UILayout.MarkDirty(); } }
         internal abstract bool IsVertical { get; }
 
@@ -1067,17 +902,15 @@ namespace UnityEngine.UI
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override bool IsVertical => true; }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ContentSizeFitter : UIBehaviour, ILayoutController
+    public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
         FitMode _horizontalFit; public FitMode horizontalFit { get => _horizontalFit; set { _horizontalFit = value; UILayout.MarkDirty(); } }
         FitMode _verticalFit; public FitMode verticalFit { get => _verticalFit; set { _verticalFit = value; UILayout.MarkDirty(); } }
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class AspectRatioFitter : UIBehaviour, ILayoutController
+    public class AspectRatioFitter : UIBehaviour
     {
         public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
         AspectMode _aspectMode; public AspectMode aspectMode { get => _aspectMode; set { _aspectMode = value; UILayout.MarkDirty(); } }
@@ -1105,24 +938,8 @@ namespace UnityEngine.UI
         }
     }
 
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) => UILayout.RunAll();
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
-    }
-
-    public static class LayoutUtility
-    {
-        public static float GetMinWidth(RectTransform rect) { UILayout.Sizes(rect, 0, out float m, out _, out _); return m; }
-        public static float GetMinHeight(RectTransform rect) { UILayout.Sizes(rect, 1, out float m, out _, out _); return m; }
-        public static float GetPreferredWidth(RectTransform rect) { UILayout.Sizes(rect, 0, out _, out float p, out _); return p; }
-        public static float GetPreferredHeight(RectTransform rect) { UILayout.Sizes(rect, 1, out _, out float p, out _); return p; }
-        public static float GetFlexibleWidth(RectTransform rect) { UILayout.Sizes(rect, 0, out _, out _, out float f); return f; }
-        public static float GetFlexibleHeight(RectTransform rect) { UILayout.Sizes(rect, 1, out _, out _, out float f); return f; }
-    }
-
-    /// The layout pass: run for every root canvas once a frame (and on ForceUpdateCanvases,
-    /// ForceRebuildLayoutImmediate and before the input module's raycast). Horizontal first, then vertical,
+    /// The layout pass: run for every root canvas once a frame (and on ForceUpdateCanvases
+    /// and before the input module's raycast). Horizontal first, then vertical,
     /// each top-down: ContentSizeFitter, then the group places its children (Unity's HorizontalOrVertical rule).
     internal static class UILayout
     {
@@ -1153,11 +970,9 @@ namespace UnityEngine.UI
                     if (!(canvas.transform is RectTransform rt)) continue;
                     Layout(rt, 0);
                     Layout(rt, 1);
-                    int depth = 0;
                     foreach (var g in rt.GetComponentsInChildren<Graphic>(false))
                     {
-                        if (!g.isActiveAndEnabled) { g.depth = -1; continue; }
-                        g.depth = depth++;
+                        if (!g.isActiveAndEnabled) continue;
                         if (g.verticesDirty) { try { g.Rebuild(CanvasUpdate.PreRender); } catch (Exception e) { g.verticesDirty = false; Debug.LogException(e); } }
                     }
                 }
@@ -1222,7 +1037,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize = 0, ScaleWithScreenSize = 1, ConstantPhysicalSize = 2 }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters = 0, Millimeters = 1, Inches = 2, Points = 3, Picas = 4 }
 
         ScaleMode _mode;
         Vector2 _ref = new Vector2(800f, 600f);
@@ -1234,12 +1048,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get => _ref; set { _ref = value; Changed(); } }
         public float matchWidthOrHeight { get => _match; set { _match = value; Changed(); } }
         public ScreenMatchMode screenMatchMode { get => _matchMode; set { _matchMode = value; Changed(); } }
-        public float scaleFactor { get => _scale; set { _scale = Mathf.Max(0.01f, value); Changed(); } }
-        public float referencePixelsPerUnit { get; set; } = 100f;
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         internal float ComputeScale()
         {
@@ -1260,17 +1068,14 @@ namespace UnityEngine.UI
         internal override void EngineOnEnable() { base.EngineOnEnable(); Changed(); }
     }
 
-    /// The pointer-hit rule: a Graphic (raycastTarget, active and enabled, depth assigned) of this canvas is hit
+    /// The pointer-hit rule: a Graphic (raycastTarget, active and enabled) of this canvas is hit
     /// when the screen point lies inside the screen rectangle of its RectTransform (its world corners, which for
     /// a screen-space canvas are screen pixels; a world-space canvas projects them through its camera), no
-    /// enclosing Mask/RectMask2D excludes the point and no CanvasGroup above it has blocksRaycasts off.
+    /// enclosing RectMask2D excludes the point and no CanvasGroup above it has blocksRaycasts off.
     /// Results: nearest last-drawn (later in hierarchy) first.
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
-        public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; }
         Canvas _canvas;
         Canvas canvas => _canvas != null ? _canvas : (_canvas = GetComponent<Canvas>());
 
@@ -1318,22 +1123,19 @@ namespace UnityEngine.UI
                 if (cam != null) distance = Vector3.Distance(cam.transform.position, h.g.transform.position);
                 resultAppendList.Add(new RaycastResult
                 {
-                    gameObject = h.g.gameObject, module = this, distance = distance, screenPosition = sp,
+                    gameObject = h.g.gameObject, module = this, distance = distance,
                     index = resultAppendList.Count, depth = h.depth, sortingLayer = c.sortingLayerID, sortingOrder = c.EffectiveSortingOrder,
-                    worldPosition = cam == null ? new Vector3(sp.x, sp.y, 0f) : h.g.transform.position, worldNormal = Vector3.back,
                 });
             }
         }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour, ICanvasRaycastFilter
+    public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
-        public bool showMaskGraphic { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-        public virtual bool MaskEnabled() => IsActive();
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Inside(rectTransform, sp, eventCamera);
-        internal static bool Inside(RectTransform rt, Vector2 sp, Camera cam)
+        static bool Inside(RectTransform rt, Vector2 sp, Camera cam)
         {
             if (rt == null) return true;
             Canvas c = rt.GetComponentInParent<Canvas>();
@@ -1343,19 +1145,8 @@ namespace UnityEngine.UI
         }
     }
 
-    [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
-    {
-        public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
-        public Rect canvasRect => rectTransform.rect;
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || Mask.Inside(rectTransform, sp, eventCamera);
-    }
-
     public abstract class BaseMeshEffect : UIBehaviour
     {
-        protected Graphic graphic => GetComponent<Graphic>();
         public abstract void ModifyMesh(VertexHelper vh);
     }
 
@@ -1363,7 +1154,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
@@ -1373,7 +1163,7 @@ namespace UnityEngine.UI
     {
         public struct Resources
         {
-            public Sprite standard, background, inputField, knob, checkmark, dropdown, mask;
+            public Sprite standard, background, knob, checkmark;
         }
 
         static GameObject Ui(string name, Transform parent, Vector2 size)
@@ -1393,14 +1183,14 @@ namespace UnityEngine.UI
             GameObject handleArea = Ui("Handle Slide Area", root.transform, Vector2.zero);
             GameObject handle = Ui("Handle", handleArea.transform, Vector2.zero);
 
-            var bg = background.AddComponent<Image>(); bg.sprite = resources.background; bg.type = Image.Type.Sliced;
+            var bg = background.AddComponent<Image>(); bg.sprite = resources.background;
             var bgRect = (RectTransform)background.transform;
             bgRect.anchorMin = new Vector2(0f, 0.25f); bgRect.anchorMax = new Vector2(1f, 0.75f); bgRect.sizeDelta = Vector2.zero;
 
             var fillAreaRect = (RectTransform)fillArea.transform;
             fillAreaRect.anchorMin = new Vector2(0f, 0.25f); fillAreaRect.anchorMax = new Vector2(1f, 0.75f);
             fillAreaRect.anchoredPosition = new Vector2(-5f, 0f); fillAreaRect.sizeDelta = new Vector2(-20f, 0f);
-            var fillImage = fill.AddComponent<Image>(); fillImage.sprite = resources.standard; fillImage.type = Image.Type.Sliced;
+            var fillImage = fill.AddComponent<Image>(); fillImage.sprite = resources.standard;
             ((RectTransform)fill.transform).sizeDelta = new Vector2(10f, 0f);
 
             var handleAreaRect = (RectTransform)handleArea.transform;
@@ -1425,7 +1215,7 @@ namespace UnityEngine.UI
 
             var toggle = root.AddComponent<Toggle>();
             toggle.isOn = true;
-            var bgImage = background.AddComponent<Image>(); bgImage.sprite = resources.standard; bgImage.type = Image.Type.Sliced;
+            var bgImage = background.AddComponent<Image>(); bgImage.sprite = resources.standard;
             var checkImage = checkmark.AddComponent<Image>(); checkImage.sprite = resources.checkmark;
             var text = label.AddComponent<Text>(); text.text = "Toggle"; text.color = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
             toggle.graphic = checkImage;

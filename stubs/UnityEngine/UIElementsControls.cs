@@ -4,11 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 
     public static class INotifyValueChangedExtensions
     {
@@ -16,12 +12,6 @@ namespace UnityEngine.UIElements
         {
             if (control is not CallbackEventHandler handler) return false;
             handler.RegisterCallback(callback);
-            return true;
-        }
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not CallbackEventHandler handler) return false;
-            handler.UnregisterCallback(callback);
             return true;
         }
     }
@@ -80,7 +70,6 @@ namespace UnityEngine.UIElements
     {
         public new static readonly string ussClassName = "unity-button";
         public event Action clicked;
-        public Button() : this(null) { }
         public Button(Action clickEvent)
         {
             AddToClassList(ussClassName);
@@ -141,10 +130,9 @@ namespace UnityEngine.UIElements
             set
             {
                 if (EqualityComparer<TValue>.Default.Equals(rawValue, value)) return;
-                var previous = rawValue;
                 SetValueWithoutNotify(value);
                 if (panel == null) return;
-                using var change = ChangeEvent<TValue>.GetPooled(previous, rawValue);
+                using var change = ChangeEvent<TValue>.GetPooled();
                 change.target = this;
                 SendEvent(change);
             }
@@ -162,7 +150,6 @@ namespace UnityEngine.UIElements
         readonly TextElement shown;
         GenericDropdownMenu menu;
 
-        public DropdownField() : this(null) { }
         public DropdownField(string label) : base(label, new VisualElement())
         {
             AddToClassList(ussClassName);
@@ -179,12 +166,8 @@ namespace UnityEngine.UIElements
             RegisterCallback<PointerDownEvent>(e => { if (e.button == 0 && enabledInHierarchy) ShowMenu(); });
             RegisterCallback<NavigationSubmitEvent>(e => { if (enabledInHierarchy) { ShowMenu(); e.StopPropagation(); } });
         }
-        public DropdownField(List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(null, choices, defaultValue) { }
         public DropdownField(List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
             : this(null, choices, defaultIndex) { }
-        public DropdownField(string label, List<string> choices, string defaultValue, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
-            : this(label) { this.choices = choices; SetValueWithoutNotify(defaultValue); }
         public DropdownField(string label, List<string> choices, int defaultIndex, Func<string, string> formatSelectedValueCallback = null, Func<string, string> formatListItemCallback = null)
             : this(label)
         {
@@ -232,7 +215,6 @@ namespace UnityEngine.UIElements
         public static readonly string labelUssClassName = ussClassName + "__label";
         public static readonly string containerInnerUssClassName = ussClassName + "__container-inner";
         public static readonly string containerOuterUssClassName = ussClassName + "__container-outer";
-        public static readonly string checkmarkUssClassName = ussClassName + "__checkmark";
         const int VisibleRows = 10;
 
         internal readonly VisualElement root;
@@ -338,7 +320,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical }
 
     // The viewport clips; its height is the style height, else the content height capped by
     // maxHeight. The wheel scrolls mouseWheelScrollSize per unit of wheel delta.
@@ -350,10 +332,8 @@ namespace UnityEngine.UIElements
         readonly VisualElement content;
         Vector2 offset;
 
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode scrollViewMode)
         {
-            mode = scrollViewMode;
             AddToClassList(ussClassName);
             contentViewport = new VisualElement { clips = true };
             contentViewport.AddToClassList(viewportUssClassName);
@@ -364,7 +344,6 @@ namespace UnityEngine.UIElements
             RegisterCallback<WheelEvent>(OnWheel);
         }
 
-        public ScrollViewMode mode { get; set; }
         public VisualElement contentViewport { get; }
         public override VisualElement contentContainer => content;
         public float mouseWheelScrollSize { get; set; } = 18f;

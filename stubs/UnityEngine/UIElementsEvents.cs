@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, ScrollWheel = 6 }
 
     // IMGUI event: only the fields the UI Toolkit pointer events are built from.
     public class Event
@@ -14,76 +14,46 @@ namespace UnityEngine
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
     }
 }
 
 namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
     public interface IEventHandler
     {
         void SendEvent(EventBase e);
-        void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract class EventBase : IDisposable
     {
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = (long)(Time.realtimeSinceStartup * 1000f);
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         public virtual void Dispose() { }
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
         public static T GetPooled() => new T();
-        public static long TypeId() => typeof(T).GetHashCode();
     }
 
-    public interface IPointerEvent
-    {
-        int pointerId { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        int button { get; }
-    }
+    public static class PointerId { public const int mousePointerId = 0; }
 
-    public static class PointerId { public const int mousePointerId = 0; public const int maxPointers = 32; }
-
-    public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; protected set; } = PointerId.mousePointerId;
-        public string pointerType { get; protected set; } = "mouse";
         public Vector3 position { get; protected set; }
-        public Vector3 localPosition => currentTarget is VisualElement ve ? position - (Vector3)ve.worldBound.position : position;
-        public Vector3 deltaPosition { get; protected set; }
         public int button { get; protected set; } = -1;
-        public int pressedButtons { get; protected set; }
-        public int clickCount { get; protected set; }
         public static T GetPooled(Event systemEvent)
         {
             var e = new T();
             e.position = systemEvent.mousePosition;
-            e.deltaPosition = systemEvent.delta;
             e.button = systemEvent.type == EventType.MouseMove ? -1 : systemEvent.button;
-            e.pressedButtons = systemEvent.type == EventType.MouseDown ? 1 << Math.Max(0, systemEvent.button) : 0;
-            e.clickCount = systemEvent.clickCount;
             return e;
         }
         internal static T At(Vector2 position, int button) { var e = new T(); e.position = position; e.button = button; return e; }
@@ -97,38 +67,24 @@ namespace UnityEngine.UIElements
     public sealed class WheelEvent : EventBase<WheelEvent>
     {
         public Vector3 delta { get; private set; }
-        public Vector2 mousePosition { get; private set; }
-        public static WheelEvent GetPooled(Event systemEvent) => new WheelEvent { delta = systemEvent.delta, mousePosition = systemEvent.mousePosition };
-        internal static WheelEvent At(Vector2 position, Vector2 delta) => new WheelEvent { delta = delta, mousePosition = position };
+        public static WheelEvent GetPooled(Event systemEvent) => new WheelEvent { delta = systemEvent.delta };
+        internal static WheelEvent At(Vector2 delta) => new WheelEvent { delta = delta };
     }
 
-    public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
-    {
-        public T previousValue { get; private set; }
-        public T newValue { get; private set; }
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue) => new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
-    }
+    public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>> { }
 
     public sealed class NavigationMoveEvent : EventBase<NavigationMoveEvent>
     {
         public enum Direction { None, Left, Up, Right, Down, Next, Previous }
         public Direction direction { get; private set; }
-        public Vector2 move { get; private set; }
-        public static NavigationMoveEvent GetPooled(Direction direction) => new NavigationMoveEvent
-        {
-            direction = direction,
-            move = direction == Direction.Left ? Vector2.left : direction == Direction.Right ? Vector2.right
-                : direction == Direction.Up ? Vector2.up : direction == Direction.Down ? Vector2.down : Vector2.zero
-        };
+        public static NavigationMoveEvent GetPooled(Direction direction) => new NavigationMoveEvent { direction = direction };
     }
     public sealed class NavigationSubmitEvent : EventBase<NavigationSubmitEvent> { }
     public sealed class NavigationCancelEvent : EventBase<NavigationCancelEvent> { }
 
     public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
     {
-        public Focusable relatedTarget { get; private set; }
-        internal static T Make(Focusable target, Focusable related, bool bubbles)
-        { var e = new T { relatedTarget = related }; e.target = target; e.bubbles = bubbles; return e; }
+        internal static T Make(Focusable target, bool bubbles) { var e = new T(); e.target = target; e.bubbles = bubbles; return e; }
     }
     public sealed class FocusInEvent : FocusEventBase<FocusInEvent> { }
     public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
@@ -137,14 +93,10 @@ namespace UnityEngine.UIElements
 
     public sealed class AttachToPanelEvent : EventBase<AttachToPanelEvent>
     {
-        public IPanel originPanel { get; internal set; }
-        public IPanel destinationPanel { get; internal set; }
         public AttachToPanelEvent() { bubbles = false; tricklesDown = false; }
     }
     public sealed class DetachFromPanelEvent : EventBase<DetachFromPanelEvent>
     {
-        public IPanel originPanel { get; internal set; }
-        public IPanel destinationPanel { get; internal set; }
         public DetachFromPanelEvent() { bubbles = false; tricklesDown = false; }
     }
 
@@ -161,29 +113,15 @@ namespace UnityEngine.UIElements
             callbacks.Add(new Entry { type = typeof(TEventType), callback = callback, run = e => callback((TEventType)e), trickle = trickle });
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            bool trickle = useTrickleDown == TrickleDown.TrickleDown;
-            callbacks.RemoveAll(c => c.type == typeof(TEventType) && c.callback.Equals(callback) && c.trickle == trickle);
-        }
-
-        public bool HasTrickleDownHandlers() => callbacks.Exists(c => c.trickle);
-        public bool HasBubbleUpHandlers() => callbacks.Exists(c => !c.trickle);
-
         internal void Invoke(EventBase evt, bool trickle)
         {
             foreach (var c in callbacks.ToArray())
             {
                 if (c.trickle != trickle || c.type != evt.GetType()) continue;
-                evt.currentTarget = this;
                 // As in the engine, an exception in a callback is logged and dispatch goes on.
                 try { c.run(evt); } catch (Exception ex) { Debug.LogException(ex); }
-                if (evt.isImmediatePropagationStopped) return;
             }
         }
-
-        void IEventHandler.HandleEvent(EventBase evt) { Invoke(evt, evt.propagationPhase == PropagationPhase.TrickleDown); }
 
         // Dispatch at once: trickle-down from the root to the target, callbacks at the target,
         // bubble-up to the root, then the panel's default actions (focus, focus navigation).
@@ -198,25 +136,15 @@ namespace UnityEngine.UIElements
             var panel = (target as VisualElement)?.elementPanel;
             panel?.BeforeDispatch(e);
             if (e.tricklesDown)
-            {
-                e.propagationPhase = PropagationPhase.TrickleDown;
                 foreach (var p in path) { if (e.isPropagationStopped) break; p.Invoke(e, true); }
-            }
             if (!e.isPropagationStopped)
             {
-                e.propagationPhase = PropagationPhase.AtTarget;
                 target.Invoke(e, true);
-                if (!e.isImmediatePropagationStopped) target.Invoke(e, false);
+                target.Invoke(e, false);
             }
             if (e.bubbles)
-            {
-                e.propagationPhase = PropagationPhase.BubbleUp;
                 for (int i = path.Count - 1; i >= 0 && !e.isPropagationStopped; i--) path[i].Invoke(e, false);
-            }
-            e.propagationPhase = PropagationPhase.DefaultAction;
-            e.currentTarget = null;
             panel?.AfterDispatch(e);
-            e.propagationPhase = PropagationPhase.None;
         }
     }
 }
