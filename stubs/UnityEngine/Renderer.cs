@@ -17,8 +17,6 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 
         void Put(int i, Material m)
