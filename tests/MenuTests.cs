@@ -286,7 +286,9 @@ namespace Tests
             var desk = Find<PlaytestView>();
             Assert.True(desk.IsOpen && DorsatorGate.WorldInputBlocked);
             Press(game, Captioned(desk, Copy("PlaytestView.idea")));
-            desk.GetComponentsInChildren<InputField>().Single(f => f.name == "Report details").text = "Lamps hum";
+            EventSystem.current.SetSelectedGameObject(desk.GetComponentsInChildren<InputField>().Single(f => f.name == "Report details").gameObject);
+            InputState.TypeText("Lamps hum");
+            game.Frames(1);
             Switch(desk, Copy("PlaytestView.diagnostics")).isOn = true;
             string report = desk.GetComponentsInChildren<InputField>().Single(f => f.name == "Exact report preview").text;
             Assert.Contains(Copy("PlaytestView.idea"), report);

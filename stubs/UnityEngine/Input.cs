@@ -53,8 +53,7 @@ namespace UnityEngine
             _ => null,
         };
 
-        /// <summary>Nothing is typed here: always empty.</summary>
-        public static string inputString => "";
+        public static string inputString => InputState.Typed;
         public static Vector3 mousePosition => InputState.MousePosition;
         public static Vector2 mouseScrollDelta => InputState.Scroll;
     }

@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine: the one input state (keys, mouse, scroll) that tests and runs set.
+// Stand-in for the Unity engine: the one input state (keys, mouse, scroll, typed text) that tests and runs set.
 using System.Collections.Generic;
+using System.Text;
 
 namespace UnityEngine.StandIn
 {
@@ -14,6 +15,7 @@ namespace UnityEngine.StandIn
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> downNow = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> upNow = new HashSet<KeyCode>();
+        static readonly StringBuilder typed = new StringBuilder();
 
         /// <summary>Screen position of the mouse in pixels (origin bottom-left), kept across frames.</summary>
         public static Vector3 MousePosition;
@@ -42,6 +44,9 @@ namespace UnityEngine.StandIn
             MousePosition += new Vector3(delta.x, delta.y, 0f);
         }
         public static void AddScroll(Vector2 scroll) => Scroll += scroll;
+        /// <summary>Characters typed this frame (Input.inputString); '\b' is backspace, '\n' return.</summary>
+        public static void TypeText(string text) => typed.Append(text);
+        internal static string Typed => typed.ToString();
 
         public static bool IsHeld(KeyCode key) => held.Contains(key);
         public static bool WentDown(KeyCode key) => downNow.Contains(key);
@@ -57,6 +62,7 @@ namespace UnityEngine.StandIn
         {
             downNow.Clear();
             upNow.Clear();
+            typed.Clear();
             MouseDelta = Vector2.zero;
             Scroll = Vector2.zero;
             FramesEnded++;
@@ -66,7 +72,7 @@ namespace UnityEngine.StandIn
         /// <summary>Back to nothing held, mouse at the origin, no pads (called by Engine.Reset).</summary>
         internal static void Reset()
         {
-            held.Clear(); downNow.Clear(); upNow.Clear();
+            held.Clear(); downNow.Clear(); upNow.Clear(); typed.Clear();
             MousePosition = Vector3.zero;
             MouseDelta = Vector2.zero;
             Scroll = Vector2.zero;
