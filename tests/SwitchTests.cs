@@ -206,11 +206,12 @@ namespace Tests
                 CommandLine.SetValue(null, before.Take(1).Concat(switches).ToArray());
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "dorsator-fresh-" + Guid.NewGuid().ToString("N")));
                 Assembly player = game.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-                engine = game.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.StandIn.Engine");
+                Assembly unity = game.LoadFromAssemblyName(new AssemblyName("UnityEngine"));
+                engine = unity.GetType("UnityEngine.StandIn.Engine");
                 Type layout = game.LoadFromAssemblyName(new AssemblyName("Game")).GetType("ArtWorldLayout");
                 player.GetType("Player.Program").GetMethod("Start").Invoke(null, new object[] { switches });
                 for (int frame = 0; frame < 30; frame++) engine.GetMethod("Frame").Invoke(null, new object[] { GameSession.FrameSeconds });
-                Assert.NotNull(game.LoadFromAssemblyName(new AssemblyName("UnityEngine")).GetType("UnityEngine.GameObject").GetMethod("Find").Invoke(null, new object[] { "Rooms" }));
+                Assert.NotNull(unity.GetType("UnityEngine.GameObject").GetMethod("Find").Invoke(null, new object[] { "Rooms" }));
                 return ((int)layout.GetProperty("Seed").GetValue(null), (float)layout.GetProperty("GalleryW").GetValue(null));
             }
             finally
