@@ -111,6 +111,7 @@ public class AppManager : MonoBehaviour
         {
             // Create error canvas
             GameObject errorCanvasObj = new GameObject("ErrorCanvas");
+            DontDestroyOnLoad(errorCanvasObj);
             errorCanvas = errorCanvasObj.AddComponent<Canvas>();
             errorCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Sorts above the loading canvas (500) so errors stay visible over the loading
@@ -213,6 +214,7 @@ public class AppManager : MonoBehaviour
         {
             // Create loading canvas
             GameObject loadingCanvasObj = new GameObject("LoadingCanvas");
+            DontDestroyOnLoad(loadingCanvasObj);
             loadingCanvas = loadingCanvasObj.AddComponent<Canvas>();
             loadingCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
             loadingCanvas.sortingOrder = 500;
