@@ -1333,10 +1333,15 @@ public class CardInteraction : MonoBehaviour
         {
             PerformCleanup();
         }
+        else
+        {
+            ResumeCardFocus();
+        }
     }
 
     private void PerformCleanup()
     {
+        StopAllUpdateCoroutines();
         if (heldCard != null)
         {
             handPoseDriver?.End(heldCard.transform);
