@@ -20,8 +20,14 @@ public static class DorsatorLook
     internal static void Install()
     {
         // The named root is the idempotence guard: a second call, including after a scene load,
-        // finds the surviving object and builds nothing twice.
-        if (GameObject.Find("[DorsatorLook]") != null) return;
+        // finds the surviving object and builds nothing twice; it only reapplies the scene-level
+        // render settings and the camera post layers.
+        if (GameObject.Find("[DorsatorLook]") != null)
+        {
+            ApplyEnvironment();
+            EnableCameraPost();
+            return;
+        }
 
         var go = new GameObject("[DorsatorLook]");
         // Lights, volume and probe are children of this root, so they persist across scene loads
@@ -136,7 +142,7 @@ public static class DorsatorLook
         ao.radius.Override(0.48f);
     }
 
-    static void BuildEnvironment(GameObject root)
+    static void ApplyEnvironment()
     {
         // An HDRI dome, where one is bundled; it supplies its own ambient light.
         var hdri = Resources.Load<Texture>("DorsatorHDRI");
@@ -188,6 +194,11 @@ public static class DorsatorLook
         // At density 0.0008, exponential fog leaves about 1 - e^(-0.0008 × 100) ≈ 8% haze at 100
         // m, tinting only distant geometry.
         RenderSettings.fogDensity = 0.0008f;
+    }
+
+    static void BuildEnvironment(GameObject root)
+    {
+        ApplyEnvironment();
 
         // Key light from above; rim from the far side.
         QualitySettings.pixelLightCount = Mathf.Max(QualitySettings.pixelLightCount, 12);
