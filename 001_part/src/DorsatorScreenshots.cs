@@ -441,7 +441,8 @@ public class DorsatorScreenshots : MonoBehaviour
             session_seconds = Time.unscaledTime,
             travel_since_previous_m = travelSinceCapture,
             turn_since_previous_deg = turnSinceCapture,
-            auto_trail_enabled = autoTrailEnabled
+            auto_trail_enabled = autoTrailEnabled,
+            clean_capture = CardPresentationContext.IsCleanCapture
         };
 
         if (player != null)
@@ -451,7 +452,14 @@ public class DorsatorScreenshots : MonoBehaviour
         }
 
         if (playerCamera != null)
+        {
             note.camera_pitch = SignedAngle(playerCamera.transform.eulerAngles.x);
+            note.capture_camera_id = playerCamera.name;
+            note.capture_camera_position = playerCamera.transform.position;
+            note.capture_camera_rotation = playerCamera.transform.rotation;
+            note.capture_camera_fov = playerCamera.fieldOfView;
+            note.capture_focus_distance = playerCamera.focusDistance;
+        }
 
         var focusCard = FindFocusCard(out var focusKind);
         note.focus_kind = focusKind;

@@ -15,6 +15,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
+        public float focusDistance { get; set; } = 10f;
         public float nearClipPlane { get; set; } = .3f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
