@@ -344,7 +344,7 @@ public class DorsatorLibrary : MonoBehaviour
         // brightest part.
         board.SetColor("_EmissionColor", new Color(color.r, color.g, color.b) * 0.035f);
         // Set slightly behind the text so the two are never coplanar.
-        MakeBox(go.transform, "Backboard", new Vector3(0f, 0f, -0.025f),
+        MakeBox(go.transform, "Backboard", new Vector3(0f, 0f, 0.025f),
             new Vector3(3.25f, 1.05f, 0.035f), board, solid: false);
         var tm = DorsatorUI.WorldText(go);
         tm.text = text;
