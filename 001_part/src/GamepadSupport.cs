@@ -54,8 +54,11 @@ public sealed class GamepadSupport : MonoBehaviour
                 module.enabled = false;
             }
         }
-        InputSystemUIInputModule input = es.GetComponent<InputSystemUIInputModule>() ??
-            es.gameObject.AddComponent<InputSystemUIInputModule>();
+        InputSystemUIInputModule input = es.GetComponent<InputSystemUIInputModule>();
+        if (input == null)
+        {
+            input = es.gameObject.AddComponent<InputSystemUIInputModule>();
+        }
         input.AssignDefaultActions();
         // Clicking empty space keeps the current selection, so a controller user never loses focus
         // to a stray mouse click.
