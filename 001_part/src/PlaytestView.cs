@@ -249,9 +249,9 @@ public sealed class PlaytestView : MonoBehaviour
         // Close runs from the back button, Escape, OnDisable and OnDestroy; without this guard a
         // second call would apply stale prior values.
         if (!IsOpen) return;
-        // The freeze set on open is not undone here; the player's canMove value restored below is
-        // the only movement state put back.
-        IsOpen = false; DorsatorGate.PlaytestActive = false;
+        // The freeze set on open is released here; the player's canMove value is then restored
+        // below.
+        IsOpen = false; DorsatorGate.PlaytestActive = false; DorsatorGate.SetPlayerFrozen(false);
         canvas.gameObject.SetActive(false);
         Time.timeScale = priorTime;
         if (player != null) player.canMove = priorMovement;
