@@ -701,15 +701,18 @@ public class TradingCardView : MonoBehaviour
         {
             artCanvas = CreatePanel("ArtCanvas", front,
                 PanelScale(region, Mathf.Max(0.008f, layout.panelDepth - 0.006f)), Color.white);
+        }
+        if (artCanvasMaterial == null)
+        {
             // Copy the host renderer's material when there is one, so no card shares its art material.
             var host = GetComponent<Renderer>();
-            // A new material is built only on first creation and is destroyed in OnDestroy. A
+            // A new material is built only when none exists yet and is destroyed in OnDestroy. A
             // Rebuild tears down the wrapper but leaves this material in place.
             artCanvasMaterial = host != null
                 ? new Material(host.sharedMaterial) : new Material(artCanvas.sharedMaterial);
             artCanvasMaterial.name = "ArtCanvasMaterial";
-            artCanvas.sharedMaterial = artCanvasMaterial;
         }
+        artCanvas.sharedMaterial = artCanvasMaterial;
         artCanvas.gameObject.SetActive(true);
 
         // Tiling, offset and tint are reset on every refresh so a copied host material cannot
