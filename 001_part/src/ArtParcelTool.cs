@@ -324,7 +324,8 @@ public sealed class ArtParcelTool : MonoBehaviour
             else if (equipped && targetKind == ArtKnifeTarget.Artwork)
             {
                 // A card without an ArtParcel gets one restored before it is cut.
-                var parcel = card.GetComponent<ArtParcel>() ?? ArtParcel.Restore(card, 0, 0, null);
+                var parcel = card.GetComponent<ArtParcel>();
+                if (parcel == null) parcel = ArtParcel.Restore(card, 0, 0, null);
                 // Cuts only join consecutive points on the same parcel less than maximumStrokeGap
                 // apart. The first point only sets the start.
                 if (lastArt == parcel && Vector3.Distance(lastPoint, hit.point) < ArtParcelConfig.Physics.maximumStrokeGap

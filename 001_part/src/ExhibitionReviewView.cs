@@ -818,7 +818,8 @@ public sealed class ExhibitionReviewView : MonoBehaviour
     {
         // The CanvasGroup is added on first use and reused after that, so repeated calls never
         // stack components.
-        CanvasGroup group = root.GetComponent<CanvasGroup>() ?? root.gameObject.AddComponent<CanvasGroup>();
+        CanvasGroup group = root.GetComponent<CanvasGroup>();
+        if (group == null) group = root.gameObject.AddComponent<CanvasGroup>();
         group.interactable = enabled;
         group.blocksRaycasts = enabled;
     }
