@@ -93,6 +93,28 @@ namespace Tests
         }
 
         [Fact]
+        public void HandlingComesBackAfterTheAppResumes()
+        {
+            using var game = GameSession.Start();
+            game.Seconds(1f);
+            var card = SpawnAhead();
+            Grab(game, card);
+            // The host pauses the player: the hand lets go of its card.
+            Engine.Pause(true);
+            Engine.Pause(false);
+            Assert.Null(Hand.HeldCard);
+            card.GetComponent<Rigidbody>().isKinematic = true;
+            card.transform.position = Camera.main.transform.position + Camera.main.transform.forward * 2f;
+            Physics.SyncTransforms();
+            // The card can be focused and taken again, and the carry follows the scroll wheel.
+            Grab(game, card);
+            float low = card.transform.localPosition.y;
+            InputState.AddScroll(new Vector2(0f, 5f));
+            game.Frames(2);
+            Assert.True(card.transform.localPosition.y > low + .04f);
+        }
+
+        [Fact]
         public void HangACard()
         {
             using var game = GameSession.Start();

@@ -111,6 +111,9 @@ namespace UnityEngine.StandIn
             PlayerPrefs.Save();
         }
 
+        /// What the engine does when the host pauses or resumes the player: OnApplicationPause on scripts.
+        public static void Pause(bool paused) => CoreLifecycle.ForEachScript("OnApplicationPause", paused);
+
         /// Destroys every object and resets time, input and the registries, so a test can start fresh.
         public static void Reset()
         {
