@@ -134,6 +134,7 @@ namespace Tests
             Assert.All(images, image => Assert.True(File.Exists(Path.ChangeExtension(image, ".json"))));
             string[] log = File.ReadAllLines(Path.Combine(shots.SessionDirectory, "captures.jsonl"));
             Assert.Contains("\"trigger\":\"manual\"", log[0]);
+            Assert.Contains("\"capture_camera_id\":\"Main Camera\"", log[0]);
             Assert.Contains("\"trigger\":\"print\"", log[1]);
 
             // Auto Trail takes its own photo once a walk settles.

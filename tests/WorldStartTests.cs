@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -15,6 +16,10 @@ namespace Tests
             Assert.NotNull(Object.FindFirstObjectByType<CardManager>());
             Assert.NotNull(Object.FindFirstObjectByType<CardSpawner>().cardPrefab);
             Assert.NotNull(GameObject.Find("Rooms"));
+            // A loop sign's text reads from its -Z side, so its backboard stands on the +Z side.
+            var signs = Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None).Where(text => text.name.StartsWith("Sign_")).ToList();
+            Assert.NotEmpty(signs);
+            Assert.All(signs, sign => Assert.True(sign.transform.Find("Backboard").localPosition.z > 0f));
             Assert.NotNull(Object.FindFirstObjectByType<GalleryConsole>());
         }
     }
