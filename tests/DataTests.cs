@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The shipped data (issue 3) loads through the game's own loaders.</summary>
+    /// <summary>The shipped data loads through the game's own loaders.</summary>
     public class DataTests
     {
         static readonly string Root = Player.Program.ProjectRoot();
