@@ -46,23 +46,23 @@ public sealed class ArtParcel : MonoBehaviour
         // An existing parcel is returned as is; the given style, removed mask, cuts and seal count
         // are not applied to it.
         if (existing != null) return existing;
-        var listed = card.gameObject.AddComponent<ArtParcel>();
+        var parcel = card.gameObject.AddComponent<ArtParcel>();
         // Style must be set before anything reads Personality, because the recipe depends on the
         // card id and the style.
-        listed.Style = Mathf.Clamp(style, 0, 2);
+        parcel.Style = Mathf.Clamp(style, 0, 2);
         // Removed is a six-bit mask, one bit per carton face (0 top, 1 bottom, 2 −X, 3 +X, 4 −Z, 5
         // +Z). 63 means every face is gone, and cloth uses 63 as "unwrapped".
-        listed.Removed = removed & 63;
+        parcel.Removed = removed & 63;
         // Clamped against the recipe, so stored data cannot report more broken seals than the box
         // has.
-        listed.BrokenSeals = Mathf.Clamp(brokenSeals, 0, listed.Personality.Seals);
+        parcel.BrokenSeals = Mathf.Clamp(brokenSeals, 0, parcel.Personality.Seals);
         // Only finite points within ±2 local units are restored, and at most 1024 of them, which
         // is the upper bound Validate allows for maxCuts.
         if (cuts != null)
             foreach (var it in cuts)
-                if (listed.Cuts.Count < 1024 && Valid(it.from) && Valid(it.to))
-                    listed.Cuts.Add(it);
-        listed.Build(); ArtParcelTool.Install(); return listed;
+                if (parcel.Cuts.Count < 1024 && Valid(it.from) && Valid(it.to))
+                    parcel.Cuts.Add(it);
+        parcel.Build(); ArtParcelTool.Install(); return parcel;
     }
 
     /// <summary>

@@ -103,9 +103,9 @@ public class CardManager : MonoBehaviour
     {
         // Saving while a delivery or restore is still running would record a partial collection,
         // so the save is skipped.
-        CardSpawner openingLifecycle = UnityEngine.Object.FindFirstObjectByType<CardSpawner>();
-        if (openingLifecycle != null &&
-            (openingLifecycle.DeliveryRequestInFlight || openingLifecycle.CollectionRestoreInFlight))
+        CardSpawner spawner = UnityEngine.Object.FindFirstObjectByType<CardSpawner>();
+        if (spawner != null &&
+            (spawner.DeliveryRequestInFlight || spawner.CollectionRestoreInFlight))
             return false;
         if (saveBlockedByNewerVersion)
         {

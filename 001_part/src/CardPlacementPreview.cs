@@ -451,15 +451,15 @@ public sealed class CardPlacementPreview
         {
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
-            Material source_material = renderer.sharedMaterial;
-            if (source_material == null)
+            Material sourceMaterial = renderer.sharedMaterial;
+            if (sourceMaterial == null)
             {
                 continue;
             }
             // Each renderer gets its own copy of the material, so the alpha change leaves the
             // source's shared material alone. Every copy is tracked so DestroyGhost can destroy
             // it.
-            Material ghostMaterial = new Material(source_material)
+            Material ghostMaterial = new Material(sourceMaterial)
             {
                 name = OwnedGhostMaterialName,
                 hideFlags = HideFlags.DontSave

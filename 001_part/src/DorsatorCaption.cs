@@ -218,12 +218,12 @@ public class DorsatorCaption : MonoBehaviour
     static string Shorten(string value, int limit)
     {
         // Counted in text elements, so a surrogate pair or combined character is never cut in half.
-        string one = SanitizeUnicode(value ?? "").Trim();
-        var e = new StringInfo(one);
-        if (e.LengthInTextElements <= limit) return one;
+        string clean = SanitizeUnicode(value ?? "").Trim();
+        var info = new StringInfo(clean);
+        if (info.LengthInTextElements <= limit) return clean;
         // limit - 1 elements leave room for the ellipsis, so the result is exactly limit elements
         // long.
-        return e.SubstringByTextElements(0, limit - 1).TrimEnd() + "…";
+        return info.SubstringByTextElements(0, limit - 1).TrimEnd() + "…";
     }
 
     static string SanitizeUnicode(string value)

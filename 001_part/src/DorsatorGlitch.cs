@@ -33,13 +33,13 @@ public class DorsatorGlitch : MonoBehaviour
     void OnEnable()
     {
         instance = this;
-        var profile = DorsatorLook.ResolveGlobalVolume();
-        if (profile != null && profile.sharedProfile != null)
+        var volume = DorsatorLook.ResolveGlobalVolume();
+        if (volume != null && volume.sharedProfile != null)
         {
-            profile.sharedProfile.TryGetSettings(out ca);
-            profile.sharedProfile.TryGetSettings(out lens);
-            profile.sharedProfile.TryGetSettings(out grain);
-            profile.sharedProfile.TryGetSettings(out color);
+            volume.sharedProfile.TryGetSettings(out ca);
+            volume.sharedProfile.TryGetSettings(out lens);
+            volume.sharedProfile.TryGetSettings(out grain);
+            volume.sharedProfile.TryGetSettings(out color);
         }
         // Resting values are captured when enabled; a glitch wobbles around them and ResetToRest
         // returns to them.

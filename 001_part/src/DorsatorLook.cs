@@ -289,10 +289,10 @@ public static class DorsatorLook
         // resources stays null and new layers are added uninitialised.
         var resourcesField = typeof(PostProcessLayer).GetField(
             "m_Resources", BindingFlags.Instance | BindingFlags.NonPublic);
-        foreach (var l0 in UnityEngine.Object.FindObjectsByType<PostProcessLayer>(FindObjectsSortMode.None))
+        foreach (var existingLayer in UnityEngine.Object.FindObjectsByType<PostProcessLayer>(FindObjectsSortMode.None))
         {
             resources = resourcesField != null
-                ? resourcesField.GetValue(l0) as PostProcessResources : null;
+                ? resourcesField.GetValue(existingLayer) as PostProcessResources : null;
             // The first existing layer holding resources supplies them for every new layer.
             if (resources != null) break;
         }

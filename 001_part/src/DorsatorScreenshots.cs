@@ -531,11 +531,11 @@ public class DorsatorScreenshots : MonoBehaviour
     private void CreateSessionDirectory()
     {
         // Pictures folder first; the persistent data path is used when the platform reports none.
-        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-        if (string.IsNullOrWhiteSpace(documents))
-            documents = Application.persistentDataPath;
+        var picturesDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+        if (string.IsNullOrWhiteSpace(picturesDirectory))
+            picturesDirectory = Application.persistentDataPath;
 
-        rootDirectory = Path.Combine(documents, "dorsator");
+        rootDirectory = Path.Combine(picturesDirectory, "dorsator");
         sessionId = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
         sessionDirectory = Path.Combine(rootDirectory, sessionId);
         var suffix = 2;

@@ -82,8 +82,8 @@ public class DorsatorSmokeTest : MonoBehaviour
                 yield break;
             }
             var deliverySpawner = UnityEngine.Object.FindFirstObjectByType<CardSpawner>();
-            ArtDeliveryOrder.ShowWithArrival((count, source, style) =>
-                deliverySpawner.RequestArtworkDelivery(count, source, style));
+            ArtDeliveryOrder.ShowWithArrival((count, source, arrival) =>
+                deliverySpawner.RequestArtworkDelivery(count, source, arrival));
             Debug.LogWarning("[SmokeTest] Manual playtest ready: isolated save, real delivery controls.");
             yield break;
         }

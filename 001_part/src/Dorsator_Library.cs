@@ -383,9 +383,9 @@ public class DorsatorLibrary : MonoBehaviour
 
         var view = new Ray(camera.transform.position, camera.transform.forward);
         bool aimed = WorldButtonTargeting.IsAimedAt(deliveryButton, view);
-        var launcher = FindFirstObjectByType<CardSpawner>();
-        bool curating = launcher != null &&
-            launcher.DeliveryRequestInFlight;
+        var spawner = FindFirstObjectByType<CardSpawner>();
+        bool curating = spawner != null &&
+            spawner.DeliveryRequestInFlight;
         bool inbound = ArtDelivery.Instance != null && ArtDelivery.Instance.IsBusy;
 
         // The console visual updates every frame, aimed at or not, so the status text and light
@@ -397,7 +397,7 @@ public class DorsatorLibrary : MonoBehaviour
             return;
         }
 
-        string action = launcher == null
+        string action = spawner == null
             ? GameCopy.Get("DorsatorLibrary.delivery_console_booting")
             : deliveryButtonAnimating
                 ? GameCopy.Get("DorsatorLibrary.sending_your_order")
@@ -501,7 +501,7 @@ public class DorsatorLibrary : MonoBehaviour
     }
 
     IEnumerator PressDeliveryButton(CardSpawner spawner, int count, string source,
-        ArtworkArrival style) {
+        ArtworkArrival arrival) {
         // A second confirmation during the animation is dropped, so one press sends at most one
         // request.
         if (deliveryButtonAnimating || spawner == null) {
@@ -526,7 +526,7 @@ public class DorsatorLibrary : MonoBehaviour
         SetDeliveryButtonVisual(1f);
 
         // The request goes out with the cap fully down, between the press and the release.
-        spawner.RequestArtworkDelivery(count, source, style);
+        spawner.RequestArtworkDelivery(count, source, arrival);
 
         // Request at the peak of the press, then return the switch.
         yield return new WaitForSeconds(0.18f);

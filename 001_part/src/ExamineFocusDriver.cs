@@ -88,8 +88,8 @@ public class ExamineFocusDriver : MonoBehaviour
         bool wantsDof = (examining && (DorsatorGate.InspectActive || CardPresentationContext.IsReading)) || presenting;
         // Holding or reading a card during a cinematic keeps depth of field on, and the aperture
         // is pinned to the capture value below.
-        bool macroOnly = wantsDof && CardPresentationContext.IsCinematic;
-        if (macroOnly)
+        bool cinematicDof = wantsDof && CardPresentationContext.IsCinematic;
+        if (cinematicDof)
         {
             if (!dof.enabled.value) dof.enabled.Override(true);
         }
@@ -107,13 +107,13 @@ public class ExamineFocusDriver : MonoBehaviour
             ? CardPresentationContext.CaptureFocusDistance
             : (examining ? Vector3.Distance(cam.transform.position, heldCard.transform.position) : idleFocusDistance);
         float targetAperture = presenting ? apertureCapture : (examining ? apertureExamining : apertureIdle);
-        if (macroOnly) targetAperture = apertureCapture;
+        if (cinematicDof) targetAperture = apertureCapture;
         // Closer reads tighter, even within the examining band (handoffs feel deliberate).
         if (examining && !presenting)
             targetAperture = Mathf.Lerp(8f, apertureExamining, Mathf.InverseLerp(0.45f, 1.4f, targetFocus));
         // Reapplied after the distance-based aperture, which would otherwise replace the capture
         // aperture.
-        if (macroOnly) targetAperture = apertureCapture;
+        if (cinematicDof) targetAperture = apertureCapture;
 
         // Macro: unheld, pointing at a card inside macroRange.
         if (!examining && Physics.Raycast(cam.transform.position, cam.transform.forward, out RaycastHit hit, macroRange))

@@ -142,7 +142,7 @@ public class ExhibitionLoop : MonoBehaviour
     public void Decide(ExhibitionOffer offer, bool accept)
     {
         if (!ExhibitionRules.TryDecide(State, offer, accept)) return;
-        bool coinsAreRead = ExhibitionProfit.TryGetOfferProfit(
+        bool profitKnown = ExhibitionProfit.TryGetOfferProfit(
             State, offer, out int profitIfSold);
         if (accept && reviewView != null)
             OfferAcceptanceFlight.Play(
@@ -151,9 +151,9 @@ public class ExhibitionLoop : MonoBehaviour
                 reviewView.SaleDestination,
                 offer.amount,
                 null,
-                coinsAreRead ? (int?)profitIfSold : null);
+                profitKnown ? (int?)profitIfSold : null);
         deskFeedback = (accept
-            ? (coinsAreRead ? GameCopy.Format("ExhibitionLoop.exhibitionprofit_signedcredits_profit_credits_profit_reserved", ExhibitionProfit.SignedCredits(profitIfSold)) : GameCopy.Format("ExhibitionLoop.offer_amount_credits_reserved", offer.amount))
+            ? (profitKnown ? GameCopy.Format("ExhibitionLoop.exhibitionprofit_signedcredits_profit_credits_profit_reserved", ExhibitionProfit.SignedCredits(profitIfSold)) : GameCopy.Format("ExhibitionLoop.offer_amount_credits_reserved", offer.amount))
               + GameCopy.Format("ExhibitionLoop.offer_visitor_chose_your_painting_close_the_show_to_collect", offer.visitor)
             : GameCopy.Format("ExhibitionLoop.offer_declined_offer_title_stays_with_you_unless_you_accept_anoth", offer.title));
         CardManager.Instance?.SaveCardPositions();

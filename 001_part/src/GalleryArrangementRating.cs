@@ -106,7 +106,7 @@ public static class GalleryArrangementRating
     private static bool TryPairRead(CardData a, CardData b,
         out float horizontalGap, out float verticalGap)
     {
-        const float easternDot = 0.94f; // about a twenty degree wall plane
+        const float samePlaneMinDot = 0.94f; // about a twenty degree wall plane
         horizontalGap = verticalGap = float.MaxValue;
         if (a == null || b == null)
         {
@@ -115,7 +115,7 @@ public static class GalleryArrangementRating
         // Cards face along transform.up; the absolute dot admits pairs that face opposite ways on
         // the same plane.
         Vector3 normal = a.transform.up.normalized;
-        if (Mathf.Abs(Vector3.Dot(normal, b.transform.up.normalized)) < easternDot)
+        if (Mathf.Abs(Vector3.Dot(normal, b.transform.up.normalized)) < samePlaneMinDot)
         {
             return false;
         }

@@ -182,10 +182,10 @@ public static class GalleryProgressionEffectsHarness
             Func<ArtworkRecord, Vector3, CardData> spawn =
             (record, position) =>
             {
-                GameObject bg = UnityEngine.Object.Instantiate(spawner.cardPrefab, position,
-                                                               Quaternion.Euler(-90f, 0f, 0f),
-                                                               root.transform);
-                floating = bg.GetComponent<CardData>();
+                GameObject cardObject = UnityEngine.Object.Instantiate(spawner.cardPrefab, position,
+                                                                       Quaternion.Euler(-90f, 0f, 0f),
+                                                                       root.transform);
+                floating = cardObject.GetComponent<CardData>();
                 floating.Initialize(record);
                 // The spawned card is stored in the captured variable so the wait loops below can
                 // see when the delivery produced it.

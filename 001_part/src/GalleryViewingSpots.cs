@@ -59,7 +59,7 @@ public sealed class GalleryViewingSpots
         // Spacing uses the largest radius among this agent and all current reservations, so the
         // slot grid never packs tighter than the widest body present.
         var spacing = occupiedRadius * 2f + PersonalSpace;
-        var bestDistance = float.PositiveInfinity;
+        var bestScore = float.PositiveInfinity;
         var filter = new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask };
 
         for (var rank = 1; rank <= 3; rank++)
@@ -96,11 +96,11 @@ public sealed class GalleryViewingSpots
                 // artwork, so shorter walks to nearer spots win. The 0.0001 tolerance keeps the
                 // earlier slot on ties.
                 var score = pathLength + Vector3.Distance(hit.position, origin) * 1.2f;
-                if (score >= bestDistance - 0.0001f)
+                if (score >= bestScore - 0.0001f)
                 {
                     continue;
                 }
-                bestDistance = score;
+                bestScore = score;
                 position = hit.position;
                 path = calculated;
             }

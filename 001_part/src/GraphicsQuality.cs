@@ -25,18 +25,18 @@ public static class GraphicsQuality
     public static void SelectPreset(AppSettings s, int preset)
     {
         s.graphicsQuality = Normalize(preset);
-        bool tall = s.graphicsQuality == 2;
+        bool high = s.graphicsQuality == 2;
         bool balanced = s.graphicsQuality != 0;
         s.customGraphics = false;
-        s.resolutionLimit = tall ? 0 : balanced ? 2560 : 1920;
+        s.resolutionLimit = high ? 0 : balanced ? 2560 : 1920;
         s.displayScale = 100;
-        s.shadowQuality = tall ? 2 : balanced ? 1 : 0;
-        s.shadowDetail = tall ? 3 : 0;
-        s.shadowDistance = tall ? 45 : 25;
-        s.pixelLights = tall ? 12 : balanced ? 4 : 2;
-        s.edgeSmoothing = tall ? 2 : balanced ? 1 : 0;
+        s.shadowQuality = high ? 2 : balanced ? 1 : 0;
+        s.shadowDetail = high ? 3 : 0;
+        s.shadowDistance = high ? 45 : 25;
+        s.pixelLights = high ? 12 : balanced ? 4 : 2;
+        s.edgeSmoothing = high ? 2 : balanced ? 1 : 0;
         s.detailedLighting = s.hdr = s.colorGrading = s.bloom = balanced;
-        s.ambientOcclusion = s.depthOfField = s.filmGrain = s.crt = s.glitch = s.dust = tall;
+        s.ambientOcclusion = s.depthOfField = s.filmGrain = s.crt = s.glitch = s.dust = high;
     }
 
     /// <summary>Fills partial/older local data and clamps every saved choice to its valid range.</summary>

@@ -91,26 +91,26 @@ public sealed class HeldArtworkFade : MonoBehaviour
         }
 
         held.GetComponentsInChildren(true, renderers);
-        foreach (MeshRenderer held in renderers)
+        foreach (MeshRenderer part in renderers)
         {
-            if (held == null || !held.enabled || !held.gameObject.activeInHierarchy ||
-                held.forceRenderingOff)
+            if (part == null || !part.enabled || !part.gameObject.activeInHierarchy ||
+                part.forceRenderingOff)
             {
                 continue;
             }
-            MeshFilter filter = held.GetComponent<MeshFilter>();
+            MeshFilter filter = part.GetComponent<MeshFilter>();
             if (filter == null || filter.sharedMesh == null)
             {
                 continue;
             }
-            held.GetSharedMaterials(materials);
+            part.GetSharedMaterials(materials);
             if (materials.Count == 0)
             {
                 continue;
             }
             // Hide the renderer and draw each submesh with its fading material instead.
-            hidden.Add(held, held.forceRenderingOff);
-            held.forceRenderingOff = true;
+            hidden.Add(part, part.forceRenderingOff);
+            part.forceRenderingOff = true;
             for (int i = 0; i < filter.sharedMesh.subMeshCount; i++)
             {
                 // Submeshes beyond the material count reuse the last material, as Unity does.
@@ -120,8 +120,8 @@ public sealed class HeldArtworkFade : MonoBehaviour
                     continue;
                 }
                 Material fade = FadeMaterial(source);
-                Graphics.DrawMesh(filter.sharedMesh, held.localToWorldMatrix, fade, held.gameObject.layer,
-                    eye, i, null, UnityEngine.Rendering.ShadowCastingMode.Off, held.receiveShadows);
+                Graphics.DrawMesh(filter.sharedMesh, part.localToWorldMatrix, fade, part.gameObject.layer,
+                    eye, i, null, UnityEngine.Rendering.ShadowCastingMode.Off, part.receiveShadows);
             }
         }
     }

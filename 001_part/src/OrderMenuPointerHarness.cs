@@ -187,18 +187,18 @@ public static class OrderMenuPointerHarness
             bool[] recoveries = { false, true };
             for (int cycle = 0; cycle < recoveries.Length; cycle++)
             {
-                bool expectedVan = recoveries[cycle];
+                bool ordersExhausted = recoveries[cycle];
                 // Cycle 0 (false) has 0 funds and 3 orders, so funds are insufficient. Cycle 1
                 // (true) has 120 funds and 0 orders, so orders are exhausted. The failure message
                 // picks its wording from this flag.
-                ExhibitionState.Current = new ExhibitionState { funds = expectedVan ? 120 : 0, orders = expectedVan ? 0 : 3 };
+                ExhibitionState.Current = new ExhibitionState { funds = ordersExhausted ? 120 : 0, orders = ordersExhausted ? 0 : 3 };
                 ArtDeliveryOrder.Show(submit);
                 yield return null;
                 var recovery = Button(order, "Prepare next show");
                 Require(OrderToolkitPointer.Focused(recovery), "Blocked order focused a hidden control.");
                 yield return OrderToolkitPointer.Click(recovery);
                 Require(DorsatorGate.ExhibitionActive && !DorsatorGate.DeliveryOrderActive,
-                    "No pointer recovery for " + (expectedVan ? "exhausted orders" : "insufficient funds"));
+                    "No pointer recovery for " + (ordersExhausted ? "exhausted orders" : "insufficient funds"));
                 // Return to gallery is clicked every cycle, so the next Show starts with the
                 // exhibition desk closed.
                 yield return pointer.Click(exhibition.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<TMP_Text>().text.StartsWith("Return to gallery")).gameObject);

@@ -220,13 +220,13 @@ public static class OrderToolkitPointer
             var viewportHit = option.panel.Pick(pointer);
             Require(viewportHit != null && (viewportHit == scroll || scroll.Contains(viewportHit)),
                 "Dropdown viewport is covered: " + ReachabilityDetails(option, viewportHit));
-            using (var scroll_event = WheelEvent.GetPooled(new Event
+            using (var wheel = WheelEvent.GetPooled(new Event
             {
                 type = UnityEngine.EventType.ScrollWheel,
                 mousePosition = pointer,
                 delta = new Vector2(0f, direction * 3f)
             }))
-                viewportHit.SendEvent(scroll_event);
+                viewportHit.SendEvent(wheel);
             yield return null;
         }
         throw new System.InvalidOperationException("Mouse wheel did not reveal the option: " +

@@ -264,14 +264,14 @@ public static class VisitorReactionHarness
             yield return CompactPair(firstVisitor, true, secondVisitor, false,
                 "nearby focus returns before occlusion");
 
-            Vector3 body = peer.transform.position + Vector3.up * 1.4f;
+            Vector3 peerHead = peer.transform.position + Vector3.up * 1.4f;
             wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
             wall.name = "Only the aimed visitor is occluded";
             wall.transform.SetParent(root, false);
             // The wall is 90% of the way to the peer and only 0.16 wide, so it hides the peer
             // without covering the first visitor 0.44 units away.
             wall.transform.position = Vector3.Lerp(
-                camera.transform.position, body, .9f);
+                camera.transform.position, peerHead, .9f);
                 wall.transform.localScale = new Vector3(.16f, .5f, .16f);
                 Physics.SyncTransforms();
                 yield return Visible(secondVisitor, false, "aimed visitor behind a wall");

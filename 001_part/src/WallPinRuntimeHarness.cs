@@ -22,7 +22,7 @@ public static class WallPinRuntimeHarness
         var cameraPosition = camera.transform.localPosition;
         var cameraRotation = camera.transform.localRotation;
         var moving = player.canMove;
-        var clock = Time.timeScale;
+        var savedTimeScale = Time.timeScale;
         try
         {
             player.canMove = false;
@@ -45,7 +45,7 @@ public static class WallPinRuntimeHarness
             camera.transform.localPosition = cameraPosition;
             camera.transform.localRotation = cameraRotation;
             player.canMove = moving;
-            Time.timeScale = clock;
+            Time.timeScale = savedTimeScale;
         }
         yield return null;
         Require(interaction.HeldCard == null && !DorsatorGate.PlacementActive,
