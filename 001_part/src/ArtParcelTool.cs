@@ -115,8 +115,7 @@ public sealed class ArtParcelTool : MonoBehaviour
 
     void Update()
     {
-        var cam = Camera.main;
-        if (Blocked(cam))
+        if (Blocked(Camera.main))
         {
             Suspend();
             return;

@@ -669,8 +669,7 @@ public class CardInteraction : MonoBehaviour
             Vector3 localSize = heldCardRenderer != null
                 ? heldCardRenderer.localBounds.size
                 : Vector3.one;
-            Vector3 scale = heldCard.transform.lossyScale;
-            Vector3 worldSize = Vector3.Scale(localSize, scale);
+            Vector3 worldSize = Vector3.Scale(localSize, heldCard.transform.lossyScale);
 
             // Size of the rolled card as seen by the camera. At 90 degrees width and height swap:
             // a 1 x 0.5 card shows as 0.5 x 1.

@@ -294,8 +294,7 @@ public class MinimapManager : MonoBehaviour
         Vector3 playerPos = playerTransform.position;
         // Y is fixed at zero so the child camera stays cameraHeight above the world origin plane
         // rather than above the player's height.
-        Vector3 cameraPos = new Vector3(playerPos.x, 0, playerPos.z);
-        cameraParent.position = cameraPos;
+        cameraParent.position = new Vector3(playerPos.x, 0, playerPos.z);
     }
     
     void UpdateDotPositions()

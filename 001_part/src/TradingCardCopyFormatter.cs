@@ -200,12 +200,11 @@ public static class TradingCardCopyFormatter
         parts.Add("R " + Mathf.Min(input.relationshipCount, 99)
             .ToString("00", CultureInfo.InvariantCulture));
 
-        var facts = parts;
         string createdYear = YearOf(input.createdAt);
-        if (!string.IsNullOrEmpty(createdYear)) facts.Add(createdYear);
-        if (input.readLater) facts.Add(GameCopy.Get("TradingCardCopy.read"));
-        if (!string.IsNullOrEmpty(input.location)) facts.Add(GameCopy.Get("TradingCardCopy.loc"));
-        return string.Join(" · ", facts);
+        if (!string.IsNullOrEmpty(createdYear)) parts.Add(createdYear);
+        if (input.readLater) parts.Add(GameCopy.Get("TradingCardCopy.read"));
+        if (!string.IsNullOrEmpty(input.location)) parts.Add(GameCopy.Get("TradingCardCopy.loc"));
+        return string.Join(" · ", parts);
     }
 
     static string BuildArtCaption(string source, string contentType)

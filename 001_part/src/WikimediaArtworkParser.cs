@@ -102,7 +102,7 @@ public static class WikimediaArtworkParser
                 CultureInfo.InvariantCulture, out long pageId)
                 ? pageId.ToString(CultureInfo.InvariantCulture)
                 : CardScreenshotService.CacheKey(title);
-        var art = new ArtworkRecord {
+        return new ArtworkRecord {
             id = "wm" + stableSource,
             scrap_id = "wm" + stableSource,
             title = displayTitle,
@@ -122,7 +122,6 @@ public static class WikimediaArtworkParser
             },
             art_width_m = artWidthMeters, art_height_m = artHeightMeters
         };
-        return art;
     }
 
     /// <summary>Hanging size for a photograph: the artist's house print long
