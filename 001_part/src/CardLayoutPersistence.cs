@@ -101,7 +101,7 @@ public static class CardLayoutPersistence
             if (progression != null && progression["version"]?.Type == JTokenType.Integer &&
                 long.TryParse(progression["version"].ToString(), NumberStyles.Integer,
                     CultureInfo.InvariantCulture, out progressionVersion) &&
-                progressionVersion > 1)
+                progressionVersion > GalleryProgression.CurrentVersion)
             { newerVersion = true; return new List<CardSaveData>(); }
             ValidateOptionalArray(exhibition, "works", JTokenType.Object, false);
             ValidateOptionalArray(exhibition, "offers", JTokenType.Object, false);

@@ -227,7 +227,7 @@ public class DorsatorInspect : MonoBehaviour {
         tiltTarget.x = Mathf.Clamp(tiltTarget.x + Input.GetAxis("Mouse Y") * TiltGain + gamepadLook.y,
             -TiltMaxX, TiltMaxX);
         tiltTarget.y = Mathf.Clamp(tiltTarget.y - Input.GetAxis("Mouse X") * TiltGain - gamepadLook.x,
-            -14f, TiltMaxY);
+            -TiltMaxY, TiltMaxY);
         // The target decays toward zero: after one second it keeps exp(-1.4) ≈ 25% of its value.
         float returnK = Mathf.Exp(-TiltReturn * dt);
         tiltTarget *= returnK;

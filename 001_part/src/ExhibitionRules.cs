@@ -89,7 +89,7 @@ public static class ExhibitionRules
         var provisional = checked(state.funds + revenue);
         // Tops funds up to a floor of 60 after sales. For example, funds 20 plus revenue 25 gives
         // provisional 45, a grant of 15, and next funds of 60.
-        var grant = provisional < 60 ? checked(60 - provisional) : 0;
+        var grant = provisional < ExhibitionEconomy.RecoveryFunds ? checked(ExhibitionEconomy.RecoveryFunds - provisional) : 0;
         var nextFunds = checked(provisional + grant);
         var nextShow = checked(state.show + 1);
         var billReport = ExhibitionProfit.Summarize(state, sold, grant, nextFunds);
@@ -111,7 +111,7 @@ public static class ExhibitionRules
         state.lastSaleReport = billReport;
         state.opened = false;
         // Order count is reset to 3 for the next show.
-        state.orders = 3;
+        state.orders = ExhibitionEconomy.OrdersPerShow;
         state.show = nextShow;
         settlement = new ExhibitionSettlement(sold.Select(offer => offer.id), revenue, grant, billReport);
         return true;

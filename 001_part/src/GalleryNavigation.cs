@@ -13,7 +13,7 @@ public static class GalleryNavigation
         FirstPersonController player = Object.FindFirstObjectByType<FirstPersonController>();
         CharacterController controller = player != null ? player.GetComponent<CharacterController>() : null;
         // With no player or controller, the default is 2 m, which matches VisitorHeight.
-        if (controller == null) return 2;
+        if (controller == null) return VisitorHeight;
         return Mathf.Max(controller.height, controller.radius * 2) * Mathf.Abs(controller.transform.lossyScale.y);
     }
 

@@ -58,35 +58,35 @@ public static class GalleryShell
 
         // Each Cube is exactly one meter before its transform scale.
         Box(room, "Floor", Vector3.down * 0.1f,
-            new Vector3(width + 0.4f, 0.2f, depth + 0.4f), material);
+            new Vector3(width + WallThickness, FloorThickness, depth + WallThickness), material);
         // Floor and ceiling overhang 0.2 on every side because each wall is centered on the room
         // edge and sticks out half of its 0.4 thickness.
         Box(room, "Ceiling", new Vector3(0f, height + 0.1f, 0f),
-            new Vector3(width + 0.4f, 0.2f, depth + 0.4f), material).layer = roofLayer;
+            new Vector3(width + WallThickness, CeilingThickness, depth + WallThickness), material).layer = roofLayer;
         Wall(room, "WallE", new Vector3(half, wallY, 0f),
-            new Vector3(0.4f, height, depth), material);
+            new Vector3(WallThickness, height, depth), material);
         Wall(room, "WallW", new Vector3(-half, wallY, 0f),
-            new Vector3(0.4f, height, depth), material);
+            new Vector3(WallThickness, height, depth), material);
 
         float solidSign = doorInNorth ? -1f : 1f;
         // The door wall always faces the solid wall. With doorInNorth the solid wall is at -z and
         // the door at +z.
         float doorZ = -solidSign * sideHalf;
         Wall(room, "WallSolid", new Vector3(0f, wallY, solidSign * sideHalf),
-            new Vector3(width, height, 0.4f), material);
+            new Vector3(width, height, WallThickness), material);
 
         // A jamb remains a separate solid object; the opening is the gap.
         float jambWidth = half - doorHalfWidth;
         Wall(room, "WallDoorL", new Vector3(-(doorHalfWidth + jambWidth * 0.5f), wallY, doorZ),
-            new Vector3(jambWidth, height, 0.4f), material);
+            new Vector3(jambWidth, height, WallThickness), material);
         Wall(room, "WallDoorR", new Vector3(doorHalfWidth + jambWidth * 0.5f, wallY, doorZ),
-            new Vector3(jambWidth, height, 0.4f), material);
+            new Vector3(jambWidth, height, WallThickness), material);
 
         // The header fills the space from DoorHeight up to the ceiling. With height 5 it is 1.8
         // tall and centered at 4.1.
         float lintelHeight = height - DoorHeight;
         Wall(room, "DoorHeader", new Vector3(0f, (height + DoorHeight) * 0.5f, doorZ),
-            new Vector3(doorHalfWidth * 2f, lintelHeight, 0.4f), material);
+            new Vector3(doorHalfWidth * 2f, lintelHeight, WallThickness), material);
     }
 
     static void BuildPassage(
