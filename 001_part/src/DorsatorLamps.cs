@@ -189,13 +189,13 @@ public class DorsatorLamps : MonoBehaviour {
 
 	bool TryGrabAimed(Camera cam) {
 		if (!Physics.Raycast(cam.transform.position, cam.transform.forward, out var hit, GrabRange,
-				~(1 << 2), QueryTriggerInteraction.Collide)) return false;
+				Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide)) return false;
 		// The collider belongs to the Head child, so the marker is looked up on the parents.
 		var hitMarker = hit.collider.GetComponentInParent<DorsatorLampMarker>();
 		var lamp = hitMarker ? hitMarker.transform : null;
 		if (lamp == null) return false;
 		Carry(lamp, cam);
-		DorsatorAudio.PlayCue(DorsatorSfxCue.LampPickup, lamp.position, HorizontalColorSensitivity, 1f);
+		DorsatorAudio.PlayCue(DorsatorSfxCue.LampPickup, lamp.position, 0.45f, 1f);
 		return true;
 	}
 
@@ -212,7 +212,7 @@ public class DorsatorLamps : MonoBehaviour {
 		var lamp = BuildLamp().transform;
 		lamps.Add(lamp);
 		BeginCarry(lamp, cam, created: true);
-		DorsatorAudio.PlayCue(DorsatorSfxCue.LampSpawn, lamp.position, HorizontalColorSensitivity, 1f);
+		DorsatorAudio.PlayCue(DorsatorSfxCue.LampSpawn, lamp.position, 0.45f, 1f);
 		return true;
 	}
 

@@ -163,7 +163,7 @@ public sealed class ExhibitionReceiptCelebration : MonoBehaviour
             float lane = i / 2f;
             // Flecks alternate left and right of the number, offset by 30% of the outcome width,
             // capped at 145 units.
-            starts[i] = origin + new Vector2(side * Mathf.Min(outcome.rect.width * StampAt, 145f), -10f + lane * 5f);
+            starts[i] = origin + new Vector2(side * Mathf.Min(outcome.rect.width * 0.30f, 145f), -10f + lane * 5f);
             // Upward speed is 70 + (i*37 % 65), a fixed spread of 70 to 134 that is the same on
             // every run.
             velocities[i] = new Vector2(side * (32f + lane * 10f), 70f + (i * 37 % 65));
