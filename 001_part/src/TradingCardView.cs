@@ -455,28 +455,28 @@ public class TradingCardView : MonoBehaviour
         // rebuilds cannot pile copies into saved files.
         if (!Application.isPlaying) visualRoot.gameObject.hideFlags = HideFlags.DontSaveInEditor;
 
-        var region = t.Layout;
+        var layout = t.Layout;
         // 0.515 puts the face elements just past the half-unit cube's top surface; surfaceLift
         // adds the theme's extra offset.
         float front = 0.515f + t.surfaceLift;
 
-        CreatePanel("NamePlate", FacePosition(region.nameRail, front), PanelScale(region.nameRail, region.panelDepth), t.cardBack);
-        CreatePanel("RulesPlate", FacePosition(region.knowledgeBox, front), PanelScale(region.knowledgeBox, region.panelDepth), t.cardBack);
-        CreatePanel("StatsPlate", FacePosition(region.statsRail, front), PanelScale(region.statsRail, region.panelDepth), t.cardBack);
+        CreatePanel("NamePlate", FacePosition(layout.nameRail, front), PanelScale(layout.nameRail, layout.panelDepth), t.cardBack);
+        CreatePanel("RulesPlate", FacePosition(layout.knowledgeBox, front), PanelScale(layout.knowledgeBox, layout.panelDepth), t.cardBack);
+        CreatePanel("StatsPlate", FacePosition(layout.statsRail, front), PanelScale(layout.statsRail, layout.panelDepth), t.cardBack);
 
         // Edge frame: four thin panels around the card's sides.
         float frameThickness = Mathf.Max(t.frameWidth, 0.05f);
-        float edgeSpan = 1f - 2f * region.edgeBandInset;
+        float edgeSpan = 1f - 2f * layout.edgeBandInset;
         CreatePanel("FrameEdgeFar", new Vector3(0f, 0f, 0.5f), new Vector3(1f, edgeSpan, frameThickness), t.sourceOther);
         CreatePanel("FrameEdgeNear", new Vector3(0f, 0f, -0.5f), new Vector3(1f, edgeSpan, frameThickness), t.sourceOther);
         CreatePanel("FrameEdgeLeft", new Vector3(-0.5f, 0f, 0f), new Vector3(frameThickness, edgeSpan, 1f), t.sourceOther);
         CreatePanel("FrameEdgeRight", new Vector3(0.5f, 0f, 0f), new Vector3(frameThickness, edgeSpan, 1f), t.sourceOther);
 
         // Face frame: top/bottom/side strips plus four corner blocks on the front face.
-        float faceFrameThickness = region.faceFrameWidth;
-        float faceInset = 0.5f - region.faceFrameInset;
-        float faceSpan = 1f - 2f * region.faceFrameInset + faceFrameThickness;
-        float faceNormal = region.panelDepth + 0.002f;
+        float faceFrameThickness = layout.faceFrameWidth;
+        float faceInset = 0.5f - layout.faceFrameInset;
+        float faceSpan = 1f - 2f * layout.faceFrameInset + faceFrameThickness;
+        float faceNormal = layout.panelDepth + 0.002f;
         CreatePanel("FrameFaceTop", new Vector3(0f, front, -faceInset), new Vector3(faceSpan, faceNormal, faceFrameThickness), t.sourceOther);
         CreatePanel("FrameFaceBottom", new Vector3(0f, front, faceInset), new Vector3(faceSpan, faceNormal, faceFrameThickness), t.sourceOther);
         CreatePanel("FrameFaceLeft", new Vector3(-faceInset, front, 0f), new Vector3(faceFrameThickness, faceNormal, faceSpan), t.sourceOther);
@@ -487,97 +487,93 @@ public class TradingCardView : MonoBehaviour
         CreatePanel("FrameFaceCornerBR", new Vector3(faceInset, front, faceInset), new Vector3(faceFrameThickness, faceNormal, faceFrameThickness), t.sourceOther);
 
         // Hollow keyline at the ArtWindow boundary.
-        CardRegion art = region.artWindow;
-        float artT = art.Top;
-        float artB = art.Bottom;
-        float artL = art.Left;
-        float artR = art.Right;
-        float artWidth = region.artKeylineWidth;
-        CreatePanel("FrameArtTop", new Vector3(art.center.x, front, artT), new Vector3(art.size.x, faceNormal, artWidth), t.sourceOther);
-        CreatePanel("FrameArtBottom", new Vector3(art.center.x, front, artB), new Vector3(art.size.x, faceNormal, artWidth), t.sourceOther);
-        CreatePanel("FrameArtLeft", new Vector3(artL, front, art.center.y), new Vector3(artWidth, faceNormal, art.size.y), t.sourceOther);
-        CreatePanel("FrameArtRight", new Vector3(artR, front, art.center.y), new Vector3(artWidth, faceNormal, art.size.y), t.sourceOther);
+        CardRegion art = layout.artWindow;
+        float artWidth = layout.artKeylineWidth;
+        CreatePanel("FrameArtTop", new Vector3(art.center.x, front, art.Top), new Vector3(art.size.x, faceNormal, artWidth), t.sourceOther);
+        CreatePanel("FrameArtBottom", new Vector3(art.center.x, front, art.Bottom), new Vector3(art.size.x, faceNormal, artWidth), t.sourceOther);
+        CreatePanel("FrameArtLeft", new Vector3(art.Left, front, art.center.y), new Vector3(artWidth, faceNormal, art.size.y), t.sourceOther);
+        CreatePanel("FrameArtRight", new Vector3(art.Right, front, art.center.y), new Vector3(artWidth, faceNormal, art.size.y), t.sourceOther);
 
         // This blend must match the one in ApplyAccent, which later re-tints this plate with the
         // source accent in place of sourceOther.
         Color archivePlateColor = Color.Lerp(t.cardBack, t.sourceOther, Mathf.Clamp01(t.textCardPlateAlpha) * 0.38f);
         textPlate = CreatePanel("ArtFallbackPlate",
             FacePosition(art, front - 0.002f),
-            new Vector3(Mathf.Max(0.01f, art.size.x - 2 * region.artContentPadding.x), Mathf.Max(0.01f, region.panelDepth - 0.005f),
-                Mathf.Max(0.01f, art.size.y - 2 * region.artContentPadding.y)), archivePlateColor, true);
+            new Vector3(Mathf.Max(0.01f, art.size.x - 2 * layout.artContentPadding.x), Mathf.Max(0.01f, layout.panelDepth - 0.005f),
+                Mathf.Max(0.01f, art.size.y - 2 * layout.artContentPadding.y)), archivePlateColor, true);
         TradingCardMaterialFactory.ScaleFoil(textPlate.sharedMaterial, Theme, 0.32f, 0.58f);
 
         sourceBadgePlate = CreatePanel("SourceBadgePlate",
-            FacePosition(region.sourceBadge, front + 0.004f),
-            PanelScale(region.sourceBadge, region.panelDepth + 0.005f), t.sourceOther, true);
+            FacePosition(layout.sourceBadge, front + 0.004f),
+            PanelScale(layout.sourceBadge, layout.panelDepth + 0.005f), t.sourceOther, true);
         typeBadgePlate = CreatePanel("TypeBadgePlate",
-            FacePosition(region.typeBadge, front + 0.004f),
-            PanelScale(region.typeBadge, region.panelDepth + 0.005f),
+            FacePosition(layout.typeBadge, front + 0.004f),
+            PanelScale(layout.typeBadge, layout.panelDepth + 0.005f),
             Color.Lerp(t.cardBack, t.sourceOther, 0.32f));
 
         // Single-line rule along the stats band.
-        CreatePanel("FrameStatsRule", FacePosition(region.statsRule, front + 0.002f),
-            PanelScale(region.statsRule, region.panelDepth + 0.004f), t.sourceOther);
+        CreatePanel("FrameStatsRule", FacePosition(layout.statsRule, front + 0.002f),
+            PanelScale(layout.statsRule, layout.panelDepth + 0.004f), t.sourceOther);
 
         TMP_FontAsset display = DorsatorUI.Display;
         TMP_FontAsset body = DorsatorUI.Body;
-        float front2 = front + region.frontTextLift;
-        titleLabel = CreateRegionLabel("Title", region.title, front2, t.titleSize,
+        float frontTextDepth = front + layout.frontTextLift;
+        titleLabel = CreateRegionLabel("Title", layout.title, frontTextDepth, t.titleSize,
             FontStyles.Bold, TextAlignmentOptions.TopLeft, t.ink,
             t.titleTracking, -8f, true, false, display);
         titleLabel.fontSizeMin = t.titleSize * t.titleAutoSizeFloor;
 
-        metaLabel = CreateRegionLabel("TypeLine", region.typeLine, front2, t.labelSize,
+        metaLabel = CreateRegionLabel("TypeLine", layout.typeLine, frontTextDepth, t.labelSize,
             FontStyles.Normal, TextAlignmentOptions.Left, t.mutedInk,
             t.labelTracking, 0f, false, true, body);
 
-        sourceIconLabel = CreateRegionLabel("SourceIcon", region.sourceIcon, front2 + 0.005f, t.titleSize,
+        sourceIconLabel = CreateRegionLabel("SourceIcon", layout.sourceIcon, frontTextDepth + 0.005f, t.titleSize,
             FontStyles.Bold, TextAlignmentOptions.Center, t.cardBack, 0f, 0f, true, true, display);
-        typeIconLabel = CreateRegionLabel("TypeIcon", region.typeIcon, front2 + 0.005f, t.titleSize,
+        typeIconLabel = CreateRegionLabel("TypeIcon", layout.typeIcon, frontTextDepth + 0.005f, t.titleSize,
             FontStyles.Bold, TextAlignmentOptions.Center, t.ink, 0f, 0f, true, true, display);
 
-        textTitleLabel = CreateRegionLabel("ArtMark", region.artMark, front2, t.textCardTitleSize,
+        textTitleLabel = CreateRegionLabel("ArtMark", layout.artMark, frontTextDepth, t.textCardTitleSize,
             FontStyles.Bold, TextAlignmentOptions.Center, t.sourceOther,
             t.titleTracking, 0f, false, true, display);
-        artCaptionLabel = CreateRegionLabel("ArtCaption", region.artCaption, front2, t.labelSize, FontStyles.Normal,
+        artCaptionLabel = CreateRegionLabel("ArtCaption", layout.artCaption, frontTextDepth, t.labelSize, FontStyles.Normal,
             TextAlignmentOptions.Center, t.mutedInk, t.labelTracking, 4f, false, true, body);
         artCaptionLabel.textWrappingMode = TextWrappingModes.Normal;
 
-        textTagsLabel = CreateRegionLabel("RulesTags", region.topicLine, front2, t.labelSize, FontStyles.Normal,
+        textTagsLabel = CreateRegionLabel("RulesTags", layout.topicLine, frontTextDepth, t.labelSize, FontStyles.Normal,
             TextAlignmentOptions.Left, t.mutedInk, t.labelTracking * 0.5f, 0f, false, true, body);
 
-        textBodyLabel = CreateRegionLabel("RulesBody", region.knowledgeBody, front2, t.textCardMetaSize,
+        textBodyLabel = CreateRegionLabel("RulesBody", layout.knowledgeBody, frontTextDepth, t.textCardMetaSize,
             FontStyles.Normal, TextAlignmentOptions.TopLeft, t.ink, 0f, t.bodyLineSpacing,
             true, false, body);
         textBodyLabel.fontSizeMin = Mathf.Max(4.2f, t.textCardMetaSize * 0.46f);
 
-        serialLabel = CreateRegionLabel("Stats", region.statsText, front2, t.serialSize, FontStyles.Normal,
+        serialLabel = CreateRegionLabel("Stats", layout.statsText, frontTextDepth, t.serialSize, FontStyles.Normal,
             TextAlignmentOptions.Center, t.ink, 4f, 0f, false, true, body);
 
         Color backBodyText = t.ink;
         backBodyText.a = 0.94f;
 
-        CreatePanel("BackPlate", BackFacePosition(region.backPlate, -(front - 0.006f)),
-            PanelScale(region.backPlate, Mathf.Max(0.01f, region.panelDepth - 0.01f)), t.cardBack);
+        CreatePanel("BackPlate", BackFacePosition(layout.backPlate, -(front - 0.006f)),
+            PanelScale(layout.backPlate, Mathf.Max(0.01f, layout.panelDepth - 0.01f)), t.cardBack);
 
         // Back-face z override (negative = toward the back face).
-        float back2 = -(front + region.backTextLift);
-        backTitleLabel = CreateRegionLabel("BackTitle", region.backTitle, back2, t.backTitleSize,
+        float backTextDepth = -(front + layout.backTextLift);
+        backTitleLabel = CreateRegionLabel("BackTitle", layout.backTitle, backTextDepth, t.backTitleSize,
             FontStyles.Bold, TextAlignmentOptions.TopLeft, t.ink,
             t.titleTracking, -6f, true, false, display, true);
         backTitleLabel.fontSizeMin = Mathf.Max(7, t.backTitleSize * 0.58f);
 
-        backBodyLabel = CreateRegionLabel("BackBody", region.backBody, back2, t.textCardMetaSize,
+        backBodyLabel = CreateRegionLabel("BackBody", layout.backBody, backTextDepth, t.textCardMetaSize,
             FontStyles.Normal, TextAlignmentOptions.TopLeft, backBodyText, 0f,
             t.bodyLineSpacing, true, false, body, true);
         backBodyLabel.fontSizeMin = Mathf.Max(4.2f, t.textCardMetaSize * 0.46f);
 
-        backStampLabel = CreateRegionLabel("BackStamp", region.backStamp, back2, t.detailSize,
+        backStampLabel = CreateRegionLabel("BackStamp", layout.backStamp, backTextDepth, t.detailSize,
             FontStyles.Normal, TextAlignmentOptions.TopLeft, t.mutedInk,
             t.labelTracking * 0.5f, t.detailLineSpacing, false, true, body, true);
         backStampLabel.textWrappingMode = TextWrappingModes.Normal;
 
-        backMetaLabel = CreateRegionLabel("BackMeta", region.backMeta, back2, t.detailSize, FontStyles.Normal,
+        backMetaLabel = CreateRegionLabel("BackMeta", layout.backMeta, backTextDepth, t.detailSize, FontStyles.Normal,
             TextAlignmentOptions.TopLeft, t.mutedInk, t.labelTracking * 0.5f, t.detailLineSpacing,
             false, true, body, true);
         backMetaLabel.textWrappingMode = TextWrappingModes.Normal;
@@ -585,15 +581,15 @@ public class TradingCardView : MonoBehaviour
         Color edgeText = t.mutedInk;
         edgeText.a = 0.75f;
         // Edge label just outside the side: offset by the edge frame's actual thickness.
-        float edge2 = 0.5f + frameThickness * 0.5f + region.edgeTextLift;
-        edgeSerialLabel = CreateLabel("EdgeSerial", new Vector3(edge2, 0f, 0f), region.edgeTextWidth,
+        float edgeTextOffset = 0.5f + frameThickness * 0.5f + layout.edgeTextLift;
+        edgeSerialLabel = CreateLabel("EdgeSerial", new Vector3(edgeTextOffset, 0f, 0f), layout.edgeTextWidth,
             t.edgeSize, FontStyles.Normal, TextAlignmentOptions.Center, edgeText, 6f, 0f,
             false, true, body);
         edgeSerialLabel.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
         // The odd Y scale of 0.3 is applied after the 0.01 uniform scale set in CreateLabel and
         // replaces it.
         edgeSerialLabel.transform.localScale = new Vector3(0.01f, 0.3f, 0.01f);
-        edgeSerialLabel.rectTransform.sizeDelta = new Vector2(region.edgeTextWidth * 100f, region.edgeTextHeight * 100f);
+        edgeSerialLabel.rectTransform.sizeDelta = new Vector2(layout.edgeTextWidth * 100f, layout.edgeTextHeight * 100f);
 
         accentRenderers = visualRoot.GetComponentsInChildren<Renderer>(true);
         CacheArtModeParts();
@@ -658,10 +654,10 @@ public class TradingCardView : MonoBehaviour
 
         // Otherwise shape the card from the loaded texture's aspect (clamped), with a small stable
         // per-card size variation.
-        Vector2 articleWindow = region.size;
+        Vector2 artSize = region.size;
         // Texture aspect is corrected by the art region's own shape, then clamped to 0.45..1.80 so
         // very tall or very wide screenshots cannot produce needle-thin cards.
-        float aspect = Mathf.Clamp((float)artTexture.width / artTexture.height * articleWindow.y / Mathf.Max(0.01f, articleWindow.x), 0.45f, 1.80f);
+        float aspect = Mathf.Clamp((float)artTexture.width / artTexture.height * artSize.y / Mathf.Max(0.01f, artSize.x), 0.45f, 1.80f);
         float visualLift = data != null ? StableUnit(data.GetCardId()) : 0.5f;
         // Squaring the unit value skews cards toward the small end. Example: lift 0.5 gives 0.25,
         // so the bias is about 0.81. The preview fixture always uses 0.5.
