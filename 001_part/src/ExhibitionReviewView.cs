@@ -329,8 +329,7 @@ public sealed class ExhibitionReviewView : MonoBehaviour
                     works.Add(new Work { id = offer.id ?? "", title = offer.title, card = card, offers = state.offers.Where(o => o.id == offer.id).ToList() });
                 }
         // Works with pending offers come first, then the rest sort by title, ignoring case. For
-        // example, "apple" with 1 pending offer comes before "Zebra", which comes before
-        // "banana"... no: "apple" pending comes first, then "banana", then "Zebra".
+        // example, "apple" with 1 pending offer comes first, then "banana", then "Zebra".
         works.Sort((a, b) =>
         {
             int pending = (b.Pending > 0).CompareTo(a.Pending > 0);
@@ -582,8 +581,7 @@ public sealed class ExhibitionReviewView : MonoBehaviour
             RefreshNavigation();
             return;
         }
-        string feedback = deskFeedback;
-        footerTitle.text = !string.IsNullOrWhiteSpace(feedback) ? feedback :
+        footerTitle.text = !string.IsNullOrWhiteSpace(deskFeedback) ? deskFeedback :
             presentation.PendingOffers > 0 ? presentation.PendingOffers + (presentation.PendingOffers == 1 ? GameCopy.Get("ExhibitionReviewView.offer_still_needs_your_decision") : GameCopy.Get("ExhibitionReviewView.offers_still_need_your_decision")) :
             GameCopy.Get("ExhibitionReviewView.your_decisions_are_up_to_date");
         // Feedback messages use the smaller size, since they can run longer than the status lines.
@@ -637,9 +635,9 @@ public sealed class ExhibitionReviewView : MonoBehaviour
         Anchor(outcome, Vector2.zero, new Vector2(.43f, 1), Vector2.zero, new Vector2(-12, 0));
         Anchor(Text(outcome, GameCopy.Get("ExhibitionReviewView.copy_exhibition_2") + report.show.ToString("00") + GameCopy.Get("ExhibitionReviewView.copy_the_takings"), 18, Earned, true).rectTransform,
             new Vector2(0, .90f), new Vector2(1, .97f), new Vector2(30, 0), new Vector2(-30, 0));
-        var sale = Text(outcome, report.soldCount == 0 ? GameCopy.Get("ExhibitionReviewView.an_exhibition_is_a_beginning") : report.soldCount == 1 ? GameCopy.Get("ExhibitionReviewView.a_painting_found_its_person") : GameCopy.Get("ExhibitionReviewView.your_paintings_found_their_people"), 36, Color.white, true);
-        Anchor(sale.rectTransform, new Vector2(0, .72f), new Vector2(1, .87f), new Vector2(30, 0), new Vector2(-30, 0));
-        sale.enableAutoSizing = true; sale.fontSizeMin = 24; sale.fontSizeMax = 36;
+        var headline = Text(outcome, report.soldCount == 0 ? GameCopy.Get("ExhibitionReviewView.an_exhibition_is_a_beginning") : report.soldCount == 1 ? GameCopy.Get("ExhibitionReviewView.a_painting_found_its_person") : GameCopy.Get("ExhibitionReviewView.your_paintings_found_their_people"), 36, Color.white, true);
+        Anchor(headline.rectTransform, new Vector2(0, .72f), new Vector2(1, .87f), new Vector2(30, 0), new Vector2(-30, 0));
+        headline.enableAutoSizing = true; headline.fontSizeMin = 24; headline.fontSizeMax = 36;
         // Profit is shown only when something sold and every sold work has a recorded cost.
         // Otherwise the total received is shown.
         bool fullProfit = report.soldCount > 0 && report.unknownCostSoldCount == 0;
@@ -684,8 +682,8 @@ public sealed class ExhibitionReviewView : MonoBehaviour
             edge.transform.localRotation = Quaternion.Euler(0,0,45);
         }
         // The ticket number is padded to three digits, so show 7 prints as "007".
-        TextMeshProUGUI heading = Text(ledger, GameCopy.Format("ExhibitionReceipt.ticket_number", report.show.ToString("000")), 18, Accent, true);
-        Top(heading.rectTransform,24,24,30);
+        TextMeshProUGUI ticketHeading = Text(ledger, GameCopy.Format("ExhibitionReceipt.ticket_number", report.show.ToString("000")), 18, Accent, true);
+        Top(ticketHeading.rectTransform,24,24,30);
         Button seeHanging = Action(ledger, GameCopy.Get("ExhibitionReviewView.copy_see_your_hanging"), () =>
         {
             // Hiding the receipt also changes the header heading, so the header is refreshed as
@@ -698,7 +696,7 @@ public sealed class ExhibitionReviewView : MonoBehaviour
         Anchor(seeHanging.transform as RectTransform, new Vector2(.64f,1), Vector2.one, new Vector2(0,-62), new Vector2(-22,-18));
         // Set after the button is placed. It leaves 245 on the right so the heading does not run
         // under "See your hanging".
-        heading.rectTransform.offsetMax = new Vector2(-245,-24);
+        ticketHeading.rectTransform.offsetMax = new Vector2(-245,-24);
         Top(Text(ledger, GameCopy.Get("ExhibitionReceipt.keep_this_moment"), 13, inkSoft).rectTransform,53,24,20);
         // Thirty segments, each 65% of its slot, draw a dashed rule.
         for (int i=0;i<30;i++) Anchor(DorsatorUI.Rule(ledger, new Color(.18f,.16f,.13f,.30f)).rectTransform, new Vector2(i/30f,1), new Vector2((i+.65f)/30f,1), new Vector2(10,-82), new Vector2(-3,-80));
@@ -722,13 +720,13 @@ public sealed class ExhibitionReviewView : MonoBehaviour
         if (report.recoveryGrant > 0)
             Block(printedDetails, GameCopy.Get("ExhibitionReviewView.next_show_grant") + report.recoveryGrant + GameCopy.Get("ExhibitionReviewView.credits_separate_from_profit"), 18, Dim);
         Divider(printedDetails);
-        foreach (ExhibitionSale sale2 in report.sales)
+        foreach (ExhibitionSale sale in report.sales)
         {
-            Block(printedDetails, sale2.title, 23, Color.white, true);
-            Block(printedDetails, GameCopy.Get("ExhibitionReviewView.collected_by") + sale2.visitor, 18, Dim);
-            Block(printedDetails, sale2.acquisitionCostKnown
-                  ? GameCopy.Get("ExhibitionReviewView.bought_for") + sale2.acquisitionCost + GameCopy.Get("ExhibitionReviewView.sold_for") + sale2.revenue + GameCopy.Get("ExhibitionReviewView.text_5") + ExhibitionProfit.SignedCredits(sale2.profit) + GameCopy.Get("ExhibitionReviewView.profit")
-                  : GameCopy.Get("ExhibitionReviewView.sold_for_2") + sale2.revenue + GameCopy.Get("ExhibitionReviewView.credits_purchase_cost_unrecorded"), 20, sale2.acquisitionCostKnown && sale2.profit >= 0 ? Earned : Dim);
+            Block(printedDetails, sale.title, 23, Color.white, true);
+            Block(printedDetails, GameCopy.Get("ExhibitionReviewView.collected_by") + sale.visitor, 18, Dim);
+            Block(printedDetails, sale.acquisitionCostKnown
+                  ? GameCopy.Get("ExhibitionReviewView.bought_for") + sale.acquisitionCost + GameCopy.Get("ExhibitionReviewView.sold_for") + sale.revenue + GameCopy.Get("ExhibitionReviewView.text_5") + ExhibitionProfit.SignedCredits(sale.profit) + GameCopy.Get("ExhibitionReviewView.profit")
+                  : GameCopy.Get("ExhibitionReviewView.sold_for_2") + sale.revenue + GameCopy.Get("ExhibitionReviewView.credits_purchase_cost_unrecorded"), 20, sale.acquisitionCostKnown && sale.profit >= 0 ? Earned : Dim);
             Divider(printedDetails);
         }
         // Picks the visited work with the most viewing time. Works with no visits are never
