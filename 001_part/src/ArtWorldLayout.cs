@@ -267,13 +267,13 @@ public static class ArtWorldLayout
             errors.Add("receiving alcove is too small for a delivery pile");
         // 10.7639 converts square metres to square feet. A 7.4 × 7.4 room is 54.76 m², about 589
         // sq ft. The double arithmetic keeps the product from overflowing float.
-        double galleryCeiling = g.width * (double)g.depth * 10.7639;
-        if (galleryCeiling > 600) errors.Add($"gallery is {galleryCeiling:0} sq ft; cap is 600");
+        double galleryAreaSqFt = g.width * (double)g.depth * 10.7639;
+        if (galleryAreaSqFt > 600) errors.Add($"gallery is {galleryAreaSqFt:0} sq ft; cap is 600");
         if (g.width < 6 || g.depth < 6)
             errors.Add("gallery is too narrow for viewing distance");
-        if (Mathf.Abs(w.center.x) > .0001f || Mathf.Abs(g.center.x) > .0001f)
+        if (Mathf.Abs(w.center.x) > GeometryTolerance || Mathf.Abs(g.center.x) > GeometryTolerance)
             errors.Add("room doorways must align with the passage at x=0");
-        if (Mathf.Abs(w.center.y) > .0001f || Mathf.Abs(g.center.y) > .0001f)
+        if (Mathf.Abs(w.center.y) > GeometryTolerance || Mathf.Abs(g.center.y) > GeometryTolerance)
             errors.Add("room floors must meet the passage floor at y=0");
         double passage = (g.center.z - g.depth * .5) - (w.center.z + w.depth * .5);
         // A passage above float.MaxValue means the room edges overflowed single precision, even
@@ -319,7 +319,7 @@ public static class ArtWorldLayout
             layout.maxArtworkAreaM2 > (double)layout.maxArtworkWidthM * layout.maxArtworkHeightM)
             errors.Add("artwork sizing budget is invalid for this gallery");
         report = errors.Count == 0
-            ? $"PASS seed:{layout.seed} · gallery:{galleryCeiling:0.0}sqft · wall:{playableWall:0.0}m · threshold:{passage:0.0}m"
+            ? $"PASS seed:{layout.seed} · gallery:{galleryAreaSqFt:0.0}sqft · wall:{playableWall:0.0}m · threshold:{passage:0.0}m"
             : string.Join("; ", errors);
         return errors.Count == 0;
     }
