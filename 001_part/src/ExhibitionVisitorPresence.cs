@@ -250,7 +250,7 @@ public class ExhibitionVisitorPresence : MonoBehaviour
         // Layer 2 is excluded and triggers are ignored; a hit on the visitor's own geometry still
         // counts as visible.
         return !Physics.Linecast(camera.transform.position, target,
-            out hit, ~(1 << 2), QueryTriggerInteraction.Ignore) ||
+            out hit, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) ||
             hit.transform.IsChildOf(transform);
     }
 
@@ -286,11 +286,11 @@ public class ExhibitionVisitorPresence : MonoBehaviour
                 visitor.Bubble.transform.position);
             // Distance from screen centre in aspect-corrected units, so horizontal and vertical
             // offsets weigh the same.
-            Vector2 aspect = new Vector2(
+            Vector2 centerOffset = new Vector2(
                 (viewport.x - 0.5f) * camera.aspect, viewport.y - 0.5f);
             Candidates.Add(new ThoughtCandidate {
                 visitor = visitor, bounds = full,
-                aimDistance = aspect.magnitude -
+                aimDistance = centerOffset.magnitude -
                     (visitor.IsCompact ? 0 : FocusTolerance)
             });
         }
