@@ -43,8 +43,8 @@ public class FirstPersonController : MonoBehaviour
     private Camera playerCamera;
     private float currentSpeed;
 
-    // Separate planar and vertical momentum (flight no longer shares the jump's
-    // Y-velocity).
+    // Separate planar and vertical momentum; flight does not share the jump's
+    // Y-velocity.
     private Vector2 planarVelocity;
     private float verticalVelocity;
     private bool waitForPlanarNeutral;
