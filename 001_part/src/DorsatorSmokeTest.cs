@@ -623,12 +623,12 @@ public static class DorsatorSystems
         }
         // The world host is created only when neither setup object is already in the scene, to
         // avoid building the world twice.
-        if (UnityEngine.Object.FindFirstObjectByType<DorsaTorSetup>() == null
+        if (UnityEngine.Object.FindFirstObjectByType<DorsatorSetup>() == null
             && UnityEngine.Object.FindFirstObjectByType<AppManager>() == null)
         {
             GameObject host = new GameObject("[DorsatorSystems]");
             UnityEngine.Object.DontDestroyOnLoad(host);
-            host.AddComponent<DorsaTorSetup>();
+            host.AddComponent<DorsatorSetup>();
             host.AddComponent<AccessibilityManager>();
         }
     }

@@ -7,7 +7,7 @@ using UnityEngine;
 /// effects. Anything that already exists is kept, and the installers guard themselves, so a second
 /// setup builds nothing twice.
 /// </summary>
-public sealed class DorsaTorSetup : MonoBehaviour
+public sealed class DorsatorSetup : MonoBehaviour
 {
     // A 2 m capsule centred on the player object; the eyes sit 0.7 m above its centre.
     const float PlayerHeight = 2f, PlayerRadius = 0.4f, EyeOffset = 0.7f;
