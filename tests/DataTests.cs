@@ -52,8 +52,7 @@ namespace Tests
         public void EveryCopyKeyTheCodeNamesResolvesWithTheArgumentsItsCallPasses()
         {
             GameCopy.Reload();
-            var sources = Directory.GetFiles(Path.Combine(Root, "001_part/src"), "*.cs")
-                .Concat(Directory.GetFiles(Path.Combine(Root, "002_part/src"), "*.cs"))
+            var sources = Directory.GetFiles(Path.Combine(Root, "Assets/Scripts"), "*.cs")
                 .ToDictionary(Path.GetFileName, File.ReadAllText);
             var faults = new List<string>();
             void Check(string key, int? arguments, string where)
